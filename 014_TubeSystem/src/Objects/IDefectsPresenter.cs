@@ -1,0 +1,23 @@
+using Objects = TubeSystem.Objects;
+
+namespace TubeSystem.Objects
+{
+	public enum NotifyAction
+	{
+		Invalidate,
+		UpdateMaximum,
+		NavigateToCurrent,
+		StopBackgroundWorker,
+		StartBackgroundWorker,
+		PauseBackgroundWorker,
+		ResumeBackgroundWorker,
+	}
+
+	/// <summary>
+	/// Receives defect data updates together with the action the presenter should take.
+	/// </summary>
+	public interface nqIDefectsPresenter
+	{
+        void NotifyUpdate(DefectsData aDefectsData, NotifyAction aNotifyAction);
+	}
+}

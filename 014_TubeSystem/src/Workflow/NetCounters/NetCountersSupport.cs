@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+using TubeSystem.Objects;
+using nqé = TubeSystem.Objects.nqParameterErrorsVisual;
+
+namespace TubeSystem.Workflow.NetCounters
+{
+    /// <summary>
+    /// Raised with the client whose net-counter support changed.
+    /// </summary>
+    public delegate void WebNetCountersSupportChangetFromClientDlg(WebNetCountersSupport client);
+}

@@ -1,0 +1,4 @@
+namespace TubeWpfControls.Zoom {
+    public partial class nqWpfZoomImageViewWindow  {
+    }
+}
