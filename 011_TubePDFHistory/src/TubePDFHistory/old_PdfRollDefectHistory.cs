@@ -1,14 +1,15 @@
 using System;
+using System.Linq;
 
-namespace TubePDFHistory
+namespace TubeRollHistory
 {
     /// <summary>
     /// Per-roll defect history: one row per label line (repeat times images per repeat) and one
     /// column per lane, plus per-line lane bitmasks for defects and disabled inspection.
     /// </summary>
-    public class old_PdfRollDefectHistory
+    public class PdfRollDefectHistory
     {
-        public old_PdfRollDefectHistory(int MaximumNumberOfRepeatsPerRoll, int nqSystemConst_MaxNumberOfImagesPerRepeat,
+        public PdfRollDefectHistory(int MaximumNumberOfRepeatsPerRoll, int nqSystemConst_MaxNumberOfImagesPerRepeat,
             int maxNumberOfLanes, int maxNumberOfRepeats = 250000, int maxNumberOfMeasurementZonesPerRepeat = 0)
         {
             // Every repeat reserves room for the maximum images per repeat, so rows are addressed
@@ -19,6 +20,7 @@ namespace TubePDFHistory
                 (typeof(TubeRollHistory.nqRollDefectTypes), new int[] { numberOfLabelLinesToStore, maxNumberOfLanes });
             labelCounterOfLane = new int[maxNumberOfLanes];
             defectiveLabelCounterOfLane = new int[maxNumberOfLanes];
+            inspectionOffLabelCounterOfLane = new int[maxNumberOfLanes];
             this.maxNumberOfMeasurementZonesPerRepeat = maxNumberOfMeasurementZonesPerRepeat;
             this.maxNumberOfRepeats = maxNumberOfRepeats;
             // Measurement zones are optional; with zero zones measurementDefects stays null, and
@@ -79,6 +81,11 @@ namespace TubePDFHistory
         private TubeRollHistory.nqRollMeasurementDefect[][] measurementDefects;
         private int[] labelCounterOfLane;
         private int[] defectiveLabelCounterOfLane;
+        // Repeats and labels that passed while the inspection was off; the getters with a bool
+        // count them as bad or as good.
+        private int inspectionOffRepeatCounterTotal = 0;
+        private int inspectionOffLabelCounterTotal = 0;
+        private int[] inspectionOffLabelCounterOfLane;
         private int maxNumberOfMeasurementZonesPerRepeat = 0;
         private int maxNumberOfRepeats = 0;
         private int lastDefectiveRepeat = -1;
@@ -155,7 +162,7 @@ namespace TubePDFHistory
         /// </summary>
         public bool SetResults(int[,] aInspectionResults, System.Collections.Generic.IEnumerable<bool> aLanes,
             int aImagesPerLane, int aNumberOfLanes, uint[] aLaneResults, uint[] aLaneResultMasks, bool[] aImageLineDefectDetected,
-            bool aStepperMotorStarted, bool aCountLabelsAsBadWhenLaneInspectionIsOff)
+            bool aStepperMotorStarted, bool aInspectionEnabled, bool aCountLabelsAsBadWhenLaneInspectionIsOff)
         {
             bool defectDetected = false;
             bool inspectionOff = false;
@@ -231,7 +238,8 @@ namespace TubePDFHistory
                     imageDefects[labelLine] = imageDefectMask;
                     // Marks the line as inspected so that GetInspectionDisabledIntervals leaves it
                     // out.
-                    imageInspectionOffMask |= GlobalInspectionOn;
+                    if (aInspectionEnabled)
+                        imageInspectionOffMask |= GlobalInspectionOn;
                     imageInspectionOff[labelLine] = imageInspectionOffMask;
                 }
             }
@@ -287,8 +295,12 @@ namespace TubePDFHistory
             measurementDefects[RepeatCounterTotal][zoneId].ErrorCode = errorCode;
         }
 
-        public bool IncrementRepeatAndLabelCounters(int numberOfImagesPerLane, int[] activeLanes, bool incrementBadCounters)
+        public bool IncrementRepeatAndLabelCounters(int numberOfImagesPerLane, int numberOfLanes,
+            System.Collections.Generic.IEnumerable<TubeContracts.Structs.LANEstruc> lanes, bool inspectionEnabled)
         {
+            // Every lane carries labels, also one whose inspection is disabled (SetResults may
+            // count those as bad), so all lanes up to numberOfLanes are counted.
+            int[] activeLanes = Enumerable.Range(0, lanes.Take(numberOfLanes).Count()).ToArray();
             // Refuses the step once the next repeat index would reach maxNumberOfRepeats, so
             // RepeatCounterTotal stays a valid index into measurementDefects.
             if (RepeatCounterTotal+1 >= maxNumberOfRepeats)
@@ -296,8 +308,8 @@ namespace TubePDFHistory
             ++RepeatCounterTotal;
             LabelLineCounter += numberOfImagesPerLane;
             // With no active lane there are no labels, so the repeat is not counted bad.
-            if (incrementBadCounters && activeLanes.Length>0)
-                ++DefectiveRepeatCounterTotal;
+            if (!inspectionEnabled && activeLanes.Length>0)
+                ++inspectionOffRepeatCounterTotal;
 
             foreach (int laneId in activeLanes) 
             {
@@ -305,8 +317,11 @@ namespace TubePDFHistory
                 // The total grows by images per lane for every active lane; e.g. 3 lanes with 4
                 // images add 12 labels.
                 LabelCounterTotal+= numberOfImagesPerLane;
-                if (incrementBadCounters)
-                    DefectiveLabelCounterTotal += numberOfImagesPerLane;
+                if (!inspectionEnabled)
+                {
+                    inspectionOffLabelCounterTotal += numberOfImagesPerLane;
+                    inspectionOffLabelCounterOfLane[laneId] += numberOfImagesPerLane;
+                }
             }
             return true;
         }
@@ -320,6 +335,9 @@ namespace TubePDFHistory
             LabelCounterTotal = 0;
             DefectiveLabelCounterTotal = 0;
             lastDefectiveRepeat = -1;
+            inspectionOffRepeatCounterTotal = 0;
+            inspectionOffLabelCounterTotal = 0;
+            Array.Clear(inspectionOffLabelCounterOfLane, 0, inspectionOffLabelCounterOfLane.Length);
 
             MeasurementDefectCounter = 0;
             Array.Clear(rollDefectMatrix, 0, rollDefectMatrix.Length);
@@ -337,7 +355,7 @@ namespace TubePDFHistory
         /// Both histories must have been built with the same sizes; the arrays are copied into the
         /// existing buffers.
         /// </summary>
-        public void CopyFrom(old_PdfRollDefectHistory from)
+        public void CopyFrom(PdfRollDefectHistory from)
         {
             RepeatCounterTotal = from.RepeatCounterTotal;
             DefectiveRepeatCounterTotal = from.DefectiveRepeatCounterTotal;
@@ -346,14 +364,20 @@ namespace TubePDFHistory
             LabelCounterTotal = from.LabelCounterTotal;
             DefectiveLabelCounterTotal = from.DefectiveLabelCounterTotal;
             lastDefectiveRepeat = from.lastDefectiveRepeat;
+            inspectionOffRepeatCounterTotal = from.inspectionOffRepeatCounterTotal;
+            inspectionOffLabelCounterTotal = from.inspectionOffLabelCounterTotal;
+            Array.Copy(from.inspectionOffLabelCounterOfLane, inspectionOffLabelCounterOfLane, inspectionOffLabelCounterOfLane.Length);
             MeasurementDefectCounter = from.MeasurementDefectCounter;
 
             Array.Copy(from.rollDefectMatrix, rollDefectMatrix, rollDefectMatrix.Length);
             Array.Copy(from.labelCounterOfLane, labelCounterOfLane, labelCounterOfLane.Length);
             Array.Copy(from.defectiveLabelCounterOfLane, defectiveLabelCounterOfLane, defectiveLabelCounterOfLane.Length);
 
+            // Zone arrays are copied one by one: sharing them would let a Clear of the source
+            // wipe the copy.
             if (measurementDefects != null)
-                Array.Copy(from.measurementDefects, measurementDefects, measurementDefects.Length);
+                for (int i = 0; i < measurementDefects.Length; i++)
+                    Array.Copy(from.measurementDefects[i], measurementDefects[i], maxNumberOfMeasurementZonesPerRepeat);
 
             Array.Copy(from.imageDefects, imageDefects, imageDefects.Length);
             Array.Copy(from.imageInspectionOff, imageInspectionOff, imageInspectionOff.Length);
@@ -364,9 +388,34 @@ namespace TubePDFHistory
             return labelCounterOfLane[laneID];
         }
 
-        public int GetDefectiveLabelCounterOfLane(int laneID)
+        public int GetDefectiveLabelCounterOfLane(int laneID, bool countInspectionOffAsBad = false)
         {
-            return defectiveLabelCounterOfLane[laneID];
+            return defectiveLabelCounterOfLane[laneID] + (countInspectionOffAsBad ? inspectionOffLabelCounterOfLane[laneID] : 0);
+        }
+
+        public int GetGoodLabelCounterOfLane(int laneID, bool countInspectionOffAsBad)
+        {
+            return labelCounterOfLane[laneID] - GetDefectiveLabelCounterOfLane(laneID, countInspectionOffAsBad);
+        }
+
+        public int GetDefectiveLabelCounterTotal(bool countInspectionOffAsBad)
+        {
+            return DefectiveLabelCounterTotal + (countInspectionOffAsBad ? inspectionOffLabelCounterTotal : 0);
+        }
+
+        public int GetGoodLabelCounterTotal(bool countInspectionOffAsBad)
+        {
+            return LabelCounterTotal - GetDefectiveLabelCounterTotal(countInspectionOffAsBad);
+        }
+
+        public int GetDefectiveRepeatCounterTotal(bool countInspectionOffAsBad)
+        {
+            return DefectiveRepeatCounterTotal + (countInspectionOffAsBad ? inspectionOffRepeatCounterTotal : 0);
+        }
+
+        public int GetGoodRepeatCounterTotal(bool countInspectionOffAsBad)
+        {
+            return RepeatCounterTotal - GetDefectiveRepeatCounterTotal(countInspectionOffAsBad);
         }
 
         /// <summary>
@@ -460,6 +509,54 @@ namespace TubePDFHistory
                 }
             }
             return inspectionDisabledIntervals.ToArray();
+        }
+
+        /// <summary>
+        /// The whole history for a remote reader, read by position: the counters, per lane the
+        /// label, defective and inspection-off counts, per stored label line the image defect
+        /// mask, the inspection-off mask and the lane states, then the measurement zones of each
+        /// repeat so far.
+        /// </summary>
+        public System.IO.Stream GetRemoteStreamOfAllData()
+        {
+            System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
+            System.IO.BinaryWriter bw = new System.IO.BinaryWriter(memoryStream);
+            bw.Write(RepeatCounterTotal);
+            bw.Write(DefectiveRepeatCounterTotal);
+            bw.Write(inspectionOffRepeatCounterTotal);
+            bw.Write(LabelLineCounter);
+            bw.Write(LabelCounterTotal);
+            bw.Write(DefectiveLabelCounterTotal);
+            bw.Write(inspectionOffLabelCounterTotal);
+            int lanes = labelCounterOfLane.Length;
+            bw.Write(lanes);
+            for (int lane = 0; lane < lanes; lane++)
+            {
+                bw.Write(labelCounterOfLane[lane]);
+                bw.Write(defectiveLabelCounterOfLane[lane]);
+                bw.Write(inspectionOffLabelCounterOfLane[lane]);
+            }
+            int labelLines = Math.Min(LabelLineCounter, rollDefectMatrix.GetLength(0));
+            bw.Write(labelLines);
+            for (int labelLine = 0; labelLine < labelLines; labelLine++)
+            {
+                bw.Write(imageDefects[labelLine]);
+                bw.Write(imageInspectionOff[labelLine]);
+                for (int lane = 0; lane < lanes; lane++)
+                    bw.Write((int)rollDefectMatrix[labelLine, lane]);
+            }
+            int repeats = measurementDefects == null ? 0 : Math.Min(RepeatCounterTotal + 1, measurementDefects.Length);
+            bw.Write(repeats);
+            bw.Write(maxNumberOfMeasurementZonesPerRepeat);
+            for (int repeat = 0; repeat < repeats; repeat++)
+                foreach (TubeRollHistory.nqRollMeasurementDefect zone in measurementDefects[repeat])
+                {
+                    bw.Write(zone.Result);
+                    bw.Write(zone.ErrorCode);
+                }
+            bw.Flush();
+            memoryStream.Position = 0;
+            return memoryStream;
         }
     }
 }

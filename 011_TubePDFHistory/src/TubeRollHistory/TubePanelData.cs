@@ -42,7 +42,26 @@ namespace TubeRollHistory
     {
         rdvActive,
         rdvInactive,
-        rdvCopy
+        rdvCopy,
+        // The names TubeScan passes for its reports: the finished roll's report reads the
+        // inactive history, a report during the roll reads a copy of the active one.
+        V2_0 = rdvInactive,
+        RollHistoryVersion2 = rdvCopy
+    }
+
+    /// <summary>
+    /// A run of consecutive label lines, Start to Stop inclusive.
+    /// </summary>
+    public struct nqRollInterval
+    {
+        public int Start { get; set; }
+        public int Stop { get; set; }
+
+        public int Length
+        {
+            get { return Stop - Start + 1; }
+            set { Stop = Start + value - 1; }
+        }
     }
 
     /// <summary>
