@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Native
 {
-  public sealed class ExclusiveNativeBuffer : IDisposable
+  public partial class ExclusiveNativeBuffer : IDisposable
   {
     static int mBytesPerPixel = 4;
     private long mProtector = 0;

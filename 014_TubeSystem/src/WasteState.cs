@@ -14,5 +14,12 @@ namespace TubeSystem
         Start = 4,
         Sample = 8,
         Stop = 16,
+        Detected = 32,
+        ManualWaste = 64,
+        PrecautionaryArea = 128,
+        UserPrecautionaryArea = 256,
+        InWasteMode = 512,
+        WasteFlag = 1024,
+        TubeSizeChangedFlag = 2048,
     }
 }

@@ -1,12 +1,9 @@
 using System;
 using TubeInterop;
 
-using TubeUtilities;
 
 using TubeSystem.Objects;
-using nqé = TubeSystem.Objects.nqParameterErrorsVisual;
 using System.Runtime.CompilerServices;
-using TubeInterop.CameraControl;
 
 namespace TubeSystem
 {
@@ -21,6 +18,8 @@ namespace TubeSystem
 		nusYes		= 2,
 		before_4_20_0 = 4,
         before_5_5_0 = 8,
+		ConfigurationFilesAreNotCurrent = 16,
+		Error = 32,
 	}
 
 	public delegate T ThreadStartWithResult<T>();

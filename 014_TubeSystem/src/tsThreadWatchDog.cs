@@ -1,4 +1,3 @@
-using TubeSystem.Services.SmartCamera;
 using TubeSystem.Threads.CameraThreads.SmartCamera;
 using TubeSystem.Threads.DataProcessing;
 

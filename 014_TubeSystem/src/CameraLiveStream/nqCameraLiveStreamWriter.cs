@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using TubeInterop.User32;
 using System.Windows.Forms;
 using TubeInterop;
 using System.Drawing.Drawing2D;
@@ -8,7 +7,6 @@ using System.Drawing.Imaging;
 using System.Xml.Serialization;
 using TubeSystem.Objects;
 using Microsoft.Win32.SafeHandles;
-using TubeUtilities;
 
 
 

@@ -2,9 +2,6 @@ using TubeInterop;
 using System.Xml.Serialization;
 using TubeStorage;
 using System.Diagnostics.Eventing;
-using nqé = TubeSystem.Objects.nqParameterErrorsVisual;
-using TubeSystem.UtilityClasses;
-using TubeSystem.RollHistory;
 
 namespace TubeSystem.Objects
 {

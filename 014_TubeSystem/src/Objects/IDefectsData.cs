@@ -10,7 +10,9 @@ namespace TubeSystem.Objects
     {
         Unknown,
         Accepted,
-        NotAccepted
+        NotAccepted,
+        Wasted,
+        Undecided
     }
 
     /// <summary>

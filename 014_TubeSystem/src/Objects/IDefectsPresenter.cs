@@ -11,6 +11,14 @@ namespace TubeSystem.Objects
 		StartBackgroundWorker,
 		PauseBackgroundWorker,
 		ResumeBackgroundWorker,
+		Update,
+		AddDefect,
+		AddEvent,
+		StopInspection,
+		InspectionRunning,
+		InspectionPause,
+		InspectionResume,
+		StopUpdate,
 	}
 
 	/// <summary>

@@ -1,7 +1,6 @@
 using TubeStorage.Binary;
 using TubeStorage.Binary.BaseGenericClasses;
 
-using TubeSystem.Objects.Defects;
 
 namespace TubeSystem.Objects
 {

@@ -1,14 +1,6 @@
 using TubeContracts.Pattern;
 using TubeSystem.Objects;
-using TubeSystem.OverlayControl;
-using TubeSystem.OverlayControl.Filters;
-using TubeSystem.OverlayControl.MeshOverlay;
-using TubeSystem.Services.Interfaces;
-using TubeSystem.Services.Logging;
-using TubeSystem.Services.Storing;
-using TubeSystem.Services.TransmissionMesh;
 using TubeSystem.StateManager.Production;
-using TubeSystem.Workflow.Configuration;
 using TubeSystem.Workflow.NetCounters;
 
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TubeSystem.OverlayControl.MeshOverlay;
 using TubeSystem.Objects;
 
 namespace TubeSystem.Workflow

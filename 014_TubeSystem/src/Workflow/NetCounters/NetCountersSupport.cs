@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using TubeSystem.Objects;
-using nqé = TubeSystem.Objects.nqParameterErrorsVisual;
 
 namespace TubeSystem.Workflow.NetCounters
 {

@@ -1,0 +1,82 @@
+using System.Threading;
+
+namespace TubeSystem
+{
+    /// <summary>
+    /// A worker thread made by a thread factory; the factory counts it as running from Start until
+    /// its body returns.
+    /// </summary>
+    public class nqThread
+    {
+        private static int lastSequencyID;
+        private readonly Thread thread;
+        private readonly nqThreadBody body;
+        private readonly nqThreadFactoryBase factory;
+
+        /// <summary>
+        /// Numbers every thread made, across all factories, from 1; the body gets it as its id.
+        /// </summary>
+        public readonly int uniqueSequencyID;
+
+        internal nqThread(nqThreadBody aBody, nqThreadFactoryBase aFactory)
+        {
+            body = aBody;
+            factory = aFactory;
+            uniqueSequencyID = Interlocked.Increment(ref lastSequencyID);
+            thread = new Thread(Run) { IsBackground = true, Name = aFactory.GetType().Name + " " + uniqueSequencyID };
+        }
+
+        public void Start()
+        {
+            factory.ThreadStarted();
+            thread.Start();
+        }
+
+        private void Run()
+        {
+            try
+            {
+                body(uniqueSequencyID);
+            }
+            finally
+            {
+                factory.ThreadEnded();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Makes the threads of one kind and counts those running.
+    /// </summary>
+    public abstract class nqThreadFactoryBase
+    {
+        private int runningThreadsCount;
+
+        public int RunningThreadsCount
+        {
+            get { return Volatile.Read(ref runningThreadsCount); }
+        }
+
+        public nqThread CreateThread(nqThreadBody aBody)
+        {
+            return new nqThread(aBody, this);
+        }
+
+        internal void ThreadStarted() { Interlocked.Increment(ref runningThreadsCount); }
+
+        internal void ThreadEnded() { Interlocked.Decrement(ref runningThreadsCount); }
+    }
+
+    /// <summary>
+    /// One shared factory per kind of thread.
+    /// </summary>
+    public abstract class nqThreadFactory<TFactory> : nqThreadFactoryBase where TFactory : nqThreadFactory<TFactory>, new()
+    {
+        private static readonly TFactory instance = new TFactory();
+
+        public static TFactory Instance
+        {
+            get { return instance; }
+        }
+    }
+}
