@@ -225,9 +225,11 @@ namespace TubeRollHistory
                                     rollDefectMatrix[labelLine, iLane] = TubeRollHistory.nqRollDefectTypes.LaneDisabled;
                                     inspectionOff = true;
                                     // This bad-label count adds only to the total, not to the
-                                    // lane's own defective counter.
+                                    // lane's own defective counter; the lane keeps it as an
+                                    // inspection-off label.
                                     if (aCountLabelsAsBadWhenLaneInspectionIsOff)
                                         ++DefectiveLabelCounterTotal;
+                                    ++inspectionOffLabelCounterOfLane[iLane];
                                 }
                                 imageInspectionOffMask |= imageLaneMask;
                             }
@@ -243,10 +245,12 @@ namespace TubeRollHistory
                     imageInspectionOff[labelLine] = imageInspectionOffMask;
                 }
             }
-            // The whole repeat counts bad once more, even when a defect already counted it in this
-            // call.
-            if (inspectionOff && aCountLabelsAsBadWhenLaneInspectionIsOff)
+            // The whole repeat counts bad, once, like a defective one.
+            if (inspectionOff && aCountLabelsAsBadWhenLaneInspectionIsOff && RepeatCounterTotal != lastDefectiveRepeat)
+            {
                 ++DefectiveRepeatCounterTotal;
+                lastDefectiveRepeat = RepeatCounterTotal;
+            }
             return defectDetected;
         }
 
