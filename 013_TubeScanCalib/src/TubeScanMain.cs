@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using TubeBase;
 using Native;
 using TubeScanCalib.Properties;
+using Utilities;
 
 
 
@@ -701,6 +702,7 @@ namespace TubeScanCalib
       uEye.GetNumberOfCameras(ref nCamera);
 
       string nCameraString = string.Format("Connected cameras: {0}", nCamera);
+      lblCopyright.Text = CurrentSDK + "   " + nCameraString;
 
       // Calibration and white-balance buttons are shown only once the camera reports open.
       if (mEyeThreadClass.m_uEye.IsOpen())

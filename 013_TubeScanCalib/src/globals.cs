@@ -51,6 +51,7 @@ namespace TubeScanCalib
                 return pathRenlatixConfig_data;
             }
         }
+        public static string pathNycamConfig { get { return pathRenlatixConfig; } } // the same folder, under the name TubeScanMain reads
 
         public static string CameraFileName = "ueye.ini";
         public static string SerialNumber = "";
