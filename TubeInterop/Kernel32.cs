@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 
 namespace TubeInterop
 {
@@ -50,5 +51,58 @@ namespace TubeInterop
 
         [DllImport(Dll, SetLastError = true)]
         public static extern bool CloseHandle(IntPtr hObject);
+
+        [Flags]
+        public enum EFileAccess : uint
+        {
+            GenericRead = 0x80000000,
+            GenericWrite = 0x40000000,
+        }
+
+        [Flags]
+        public enum EFileShare : uint
+        {
+            None = 0x00000000,
+            FileShareNone = None,
+            Read = 0x00000001,
+            ReadWrite = 0x00000003,
+        }
+
+        public enum ECreationDisposition : uint
+        {
+            CreateAlways = 2,
+            OpenExisting = 3,
+        }
+
+        [Flags]
+        public enum EFileAttributes : uint
+        {
+            Normal = 0x00000080,
+        }
+
+        public enum MoveMethod : uint
+        {
+            Begin = 0,
+            FileBegin = Begin,
+            FILE_BEGIN = Begin,
+            FileCurrent = 1,
+            FILE_CURRENT = FileCurrent,
+        }
+
+        [DllImport(Dll, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true, SetLastError = true)]
+        public static extern SafeFileHandle CreateFile(string lpFileName, EFileAccess dwDesiredAccess, EFileShare dwShareMode, IntPtr lpSecurityAttributes,
+            ECreationDisposition dwCreationDisposition, EFileAttributes dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool WriteFile(int hFile, IntPtr lpBuffer, uint nNumberOfBytesToWrite, out uint lpNumberOfBytesWritten, IntPtr lpOverlapped);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool SetFilePointerEx(int hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool SetFilePointerEx(int hFile, ulong liDistanceToMove, out ulong lpNewFilePointer, MoveMethod dwMoveMethod);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool FlushFileBuffers(int hFile);
     }
 }

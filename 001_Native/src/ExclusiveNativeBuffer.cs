@@ -139,6 +139,17 @@ namespace Native
       _FromBitmap( aBitmap, aVMirror, aHMirror, aHShift, aVShift );
     }
 
+    /// <summary>
+    /// Fills every pixel with a random value from aMinValue to below aMaxValue.
+    /// </summary>
+    public unsafe void RandomInt32Fill( int aMinValue, int aMaxValue )
+    {
+      Random random = new Random();
+      int* pixel = (int*)mNativeAlignedResource.ToPointer();
+      for (int i = 0; i < mSize / 4; i++)
+        pixel[i] = random.Next( aMinValue, aMaxValue );
+    }
+
     public unsafe Bitmap ToBitmap()
     {
       // The result is sized to the used area only. Source rows keep the full buffer width as their
@@ -213,6 +224,14 @@ namespace Native
     public int BytesPerPixel
     {
       get { return mBytesPerPixel; }
+    }
+
+    /// <summary>
+    /// Bytes from one row to the next.
+    /// </summary>
+    public int Stride
+    {
+      get { return mWidth * mBytesPerPixel; }
     }
     #endregion
 

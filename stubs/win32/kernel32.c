@@ -74,3 +74,31 @@ int CloseHandle(intptr_t handle)
 {
     return close((int)handle) == 0;
 }
+
+#define GENERIC_READ 0x80000000u
+#define GENERIC_WRITE 0x40000000u
+#define CREATE_ALWAYS 2
+
+/* Opens or creates a file for the access and creation mode asked; gives the descriptor, or -1
+   (INVALID_HANDLE_VALUE) with errno as the last error. Sharing modes are not enforced here. */
+intptr_t CreateFile(const char *name, unsigned int access, unsigned int share, void *security,
+                    unsigned int disposition, unsigned int attributes, void *template_file)
+{
+    int flags = (access & GENERIC_WRITE) ? ((access & GENERIC_READ) ? O_RDWR : O_WRONLY) : O_RDONLY;
+    if (disposition == CREATE_ALWAYS) flags |= O_CREAT | O_TRUNC; /* else OPEN_EXISTING */
+    return open(name, flags, 0666);
+}
+
+/* Moves the file position from the start (0), the current position (1) or the end (2). */
+int SetFilePointerEx(intptr_t handle, int64_t distance, int64_t *new_position, unsigned int method)
+{
+    off_t position = lseek((int)handle, (off_t)distance, method == 1 ? SEEK_CUR : method == 2 ? SEEK_END : SEEK_SET);
+    if (position < 0) return 0;
+    if (new_position) *new_position = (int64_t)position;
+    return 1;
+}
+
+int FlushFileBuffers(intptr_t handle)
+{
+    return fsync((int)handle) == 0;
+}

@@ -7,6 +7,8 @@ namespace TubeContracts.Enums
         /// </summary>
         Primary,
         Secondary,
-        Matrix
+        Matrix,
+        DefectInspection = Primary,
+        DuctInspection = Secondary
     }
 }

@@ -34,6 +34,7 @@ namespace TubeRecorder.DefectFile
     [Flags]
     public enum nqDefectRepeatFlags : ulong
     {
+        rfNone                = 0x0,
         drfHasLaneInformation = 0x1,
         drfHasBlobInformation = 0x2,
     }
@@ -49,5 +50,14 @@ namespace TubeRecorder.DefectFile
         dbfBlobDefectTypePrimary   = 0x20,
         dbfBlobDefectTypeSecondary = 0x40,
         dbfBlobDefectTypeMatrix    = 0x80,
+        // the blob types under the names of the inspection that found them
+        dbfIsProduceDefect         = dbfBlobDefectTypePrimary,
+        dbfIsMetalDefect           = dbfBlobDefectTypeSecondary,
+        dbfIsTransitionDefect      = dbfBlobDefectTypeMatrix,
+    }
+
+    [Flags]
+    public enum nqDefectLaneFlags : uint
+    {
     }
 }

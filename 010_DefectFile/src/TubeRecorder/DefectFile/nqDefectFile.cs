@@ -22,7 +22,8 @@ namespace TubeRecorder.DefectFile
       fmRead = 0x0,
       fmWrite = 0x1,
       fmShared = 0x2,
-      fmService = 0x3
+      fmService = 0x3,
+      Closed = 0x4
     }
     public readonly nqDefectFile.nqDefectFileMode Mode;
 
@@ -1527,11 +1528,11 @@ namespace TubeRecorder.DefectFile
         for (int lane = 1; lane < nqConst_MaxNoOfLanesForSIMDAlgorithms; lane++)
         {
           aMask = aMask << 1;
-          if (lane - 1 >= wasteStates.Count)
+          if (wasteStates != null && lane - 1 >= wasteStates.Count)
           {
             break;
           }
-          if (wasteStates[lane - 1] != WasteState.InWasteMode)
+          if (wasteStates == null || wasteStates[lane - 1] != WasteState.InWasteMode)
           {
             laneNumberOfDefectivePixels[lane] = 0;
             laneErrorDensityPercentMillions[lane] = 0;
