@@ -13,6 +13,8 @@ namespace TubeSystem
 
         public static string pathDebug { get { return Path.Combine(BasePath, "Debug"); } }
         public static string pathRenlatixConfig { get { return Path.Combine(BasePath, "Config"); } }
+        /// <summary>The config folder under the name the camera code uses.</summary>
+        public static string pathNycamConfig { get { return pathRenlatixConfig; } }
         public static string pathJobs { get { return Path.Combine(BasePath, "Jobs"); } }
 
         public static readonly string PathMailQueueSealed = Path.Combine("MailQueue", "Sealed");

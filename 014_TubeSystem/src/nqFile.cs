@@ -25,6 +25,13 @@ namespace TubeSystem
         public const string OutputSimulationStreamFileNamePattern = "SimulationStream{0}.raw";
         public const string InputSimulationStreamFileNamePattern = OutputSimulationStreamFileNamePattern;
 
+        /// <summary>
+        /// Starts of the camera files in the config folder: the camera model, the camera mode and
+        /// the serial number follow, as in "ueye_UI124xLE-C_Stripe_SC00000001.ini".
+        /// </summary>
+        public const string DefaultCameraIniFilenamePrefix = "ueye";
+        public const string DefaultWhiteBalanceFilenamePrefix = "whtbal";
+
         public static string GetInspectionZonesFileName(bool aIsRunCoarseInspection, bool aIsRunFineInspection)
         {
             if (aIsRunCoarseInspection && !aIsRunFineInspection)

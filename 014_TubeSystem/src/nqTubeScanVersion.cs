@@ -9,5 +9,14 @@ namespace TubeSystem
         {
             get { return TubeScanVersionStruct.TubeScanVersion + TubeScanVersionStruct.TubeScanVersionExtension; }
         }
+
+        /// <summary>
+        /// The cameras of this version stamp every image with their own clock, so the camera
+        /// thread can tell missed triggers from the spacing of the stamps.
+        /// </summary>
+        public static bool HasHardwareCameraTimer
+        {
+            get { return true; }
+        }
     }
 }

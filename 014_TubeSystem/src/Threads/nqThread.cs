@@ -26,6 +26,11 @@ namespace TubeSystem
             thread = new Thread(Run) { IsBackground = true, Name = aFactory.GetType().Name + " " + uniqueSequencyID };
         }
 
+        internal Thread Thread
+        {
+            get { return thread; }
+        }
+
         public void Start()
         {
             factory.ThreadStarted();
