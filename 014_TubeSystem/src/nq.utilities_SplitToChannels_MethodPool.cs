@@ -957,7 +957,7 @@ namespace TubeSystem
             int iColumnRealSIMD = 0;
             for (iRowReal = 0; iRowReal < destRowsInUse; iRowReal++)
             {
-                for (iColumnRealSIMD = 0; iColumnRealSIMD < SIMDColumnsInUse; iColumnRealSIMD++)
+                for (iColumnRealSIMD = 0; iColumnRealSIMD < SIMDColumnsInUseDest; iColumnRealSIMD++)
                 {
                     // Two word-packed uints, holding four pixels, become one byte-packed uint. In
                     // place this is safe, because the write index iColumnRealSIMD never passes the
@@ -982,9 +982,8 @@ namespace TubeSystem
             }
 
             aOutBuffer.RowsInUse = iRowReal;
-            // This reports the pair-rounded pixel count, not the groups of four used for the
-            // output layout.
-            aOutBuffer.ColumnsInUse = iColumnRealSIMD * 2;
+            // Four pixels per output uint, so the count is rounded up to a multiple of four.
+            aOutBuffer.ColumnsInUse = iColumnRealSIMD * 4;
             #endregion
 
             aInBuffer.Unlock();

@@ -52,7 +52,6 @@ namespace TubeSystem.CameraLiveStream
 						// It will actually dispose the SafeHandle.
 						// Note, that the object cannot be resurrected after this.
 						outputStream.Close();
-						outputStream.Dispose();
 					}
 				}
 

@@ -966,9 +966,12 @@ namespace TubeSystem.Objects
 			if (Position < Maximum)
 			{
 				Position++;
+				// Without a next defect (none yet, or the last one passed) one is looked for.
+				if (nextDefect.Lane < 0)
+					SetNextDefect(activeLanes, false);
 				// The check looks two positions ahead of the new position, so NextDefectReached
 				// fires two steps before the defect position is reached.
-				if (CheckNextDefect(Position + 2))
+				if (nextDefect.Lane >= 0 && CheckNextDefect(Position + 2))
 				{
 					NextDefectReached?.Invoke(nextDefect);
 					SetNextDefect(activeLanes, false);
@@ -986,11 +989,11 @@ namespace TubeSystem.Objects
 		private void SetNextDefect(int activeLanes, bool findAccepted)
 		{
 			var newDefect = FindNextDefectiveRepeat(Position, activeLanes, findAccepted);
-			// When no later defect is found, nextDefect keeps its old value; since that position
-			// is then at or behind the current one, CheckNextDefect stays true and
-			// NextDefectReached keeps firing on each increment.
+			// When no later defect is found, nextDefect is reset to none (lane -1).
 			if (newDefect != null)
 				nextDefect.CopyFrom(newDefect);
+			else
+				nextDefect.Reset();
 		}
 
 		protected void CheckForceNewUpdate()
@@ -1212,6 +1215,8 @@ namespace TubeSystem.Objects
 				// Then find accepted repeats
 				foundDefect = Workflow.AcceptedDefects[lane].FirstOrDefault(p => (p.DefectPosition == defectPosition));
 				defectAcceptedState = DefectAcceptedState.Accepted;
+				if (foundDefect != null)
+					break;
 			}
 
 			if (foundDefect == null)

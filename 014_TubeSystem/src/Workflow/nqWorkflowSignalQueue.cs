@@ -26,6 +26,15 @@ namespace TubeSystem.Workflow
         {
         }
 
+        /// <summary>
+        /// Empties the list and starts reading from its beginning again.
+        /// </summary>
+        public new void Clear()
+        {
+            base.Clear();
+            position = 0;
+        }
+
         public void MoveNext()
         {
             if (position < base.Count)
@@ -40,13 +49,14 @@ namespace TubeSystem.Workflow
         /// </summary>
         public nqWorkflowSignalRepeat Next()
         {
-            // Moves past the current entry and returns the next one; at the last entry the
-            // position stays and null is returned.
+            // Moves past the current entry and returns the next one; past the last entry null is
+            // returned.
             if (position + 1 < base.Count)
             {
                 return base[++position];
             }
 
+            MoveNext();
             return null;
         }
 

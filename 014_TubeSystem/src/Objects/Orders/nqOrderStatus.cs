@@ -19,6 +19,16 @@ namespace TubeSystem.Objects.Orders
         private readonly string defaultGUIName;
         private readonly uint internalValue; 
 		
+		// Entries for quick access:
+		private static readonly List<string> GUINamesList = new List<string>();
+		static private string[] GUINamesStrings = null;
+		/// <summary>
+		/// Name and GUI maps are keyed in lower case, so string casts are case-insensitive.
+		/// </summary>
+		private static readonly Dictionary<string, nqOrderStatus> instanceName = new Dictionary<string, nqOrderStatus>();
+		private static readonly Dictionary<string, nqOrderStatus> instanceGUI = new Dictionary<string, nqOrderStatus>();
+		private static readonly Dictionary<int, nqOrderStatus> instanceValue = new Dictionary<int, nqOrderStatus>();
+		
 		// Define the instances:
 		public static readonly nqOrderStatus None = new nqOrderStatus(0, "NONE", "None", 0);
 		/// <summary>
@@ -31,20 +41,9 @@ namespace TubeSystem.Objects.Orders
 		public static readonly nqOrderStatus Deleted = new nqOrderStatus(1, "DELETED", "Deleted", 3);
         public static readonly nqOrderStatus Default = None;
      
-		// Entries for quick access:
-		private static readonly List<string> GUINamesList = new List<string>();
-		static private string[] GUINamesStrings = null;
 		/// <summary>
-		/// Name and GUI maps are keyed in lower case, so string casts are case-insensitive.
-		/// </summary>
-		private static readonly Dictionary<string, nqOrderStatus> instanceName = new Dictionary<string, nqOrderStatus>();
-		private static readonly Dictionary<string, nqOrderStatus> instanceGUI = new Dictionary<string, nqOrderStatus>();
-		private static readonly Dictionary<int, nqOrderStatus> instanceValue = new Dictionary<int, nqOrderStatus>();
-		
-		/// <summary>
-		/// Registration runs during static field initialisation, so the lookup maps must be
-		/// declared before use; they are initialised in textual order after the instances, relying
-		/// on the instance constructors running first only if declared earlier.
+		/// Registration runs during static field initialisation, which goes in textual order, so
+		/// the lookup maps are declared before the instances.
 		/// </summary>
 		private nqOrderStatus(int value, string name, string GUI, uint InternalValue)
 		{

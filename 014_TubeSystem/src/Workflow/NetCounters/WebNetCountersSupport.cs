@@ -371,10 +371,8 @@ namespace TubeSystem.Workflow.NetCounters
                     }
                 }
                 retVal += laneSum;
-                // Assigned, not added, so a lane with several zones keeps only the last zone's
-                // value. The check in calculateNetCounters then fails unless the lane had one
-                // zone.
-                this.Lanes[lane].notAcceptedOverflowDefectsInsideUwzCount = laneSum;
+                // Added to, like the other lane counters, because a lane can have several zones.
+                this.Lanes[lane].notAcceptedOverflowDefectsInsideUwzCount += laneSum;
             }
             return retVal;
         }
