@@ -1178,8 +1178,8 @@ namespace TubeSystem.Objects
 			// Resume is sent only after every container and the position are reset, so background
 			// workers never see a half-cleared state.
 			NotifyAllPresentersToUpdate(NotifyAction.ResumeBackgroundWorker);
-			// The next-defect marker is reset last; until SetNextDefect runs again,
-			// LivePositionIncrement compares against the reset entry.
+			// The next-defect marker is reset last; LivePositionIncrement then looks for the next
+			// defect again.
 			nextDefect?.Reset();
 		}
 
