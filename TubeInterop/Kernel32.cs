@@ -104,5 +104,11 @@ namespace TubeInterop
 
         [DllImport(Dll, SetLastError = true)]
         public static extern bool FlushFileBuffers(int hFile);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool ReadFile(SafeFileHandle hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
+
+        [DllImport(Dll, SetLastError = true)]
+        public static extern bool SetFilePointerEx(SafeFileHandle hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod);
     }
 }

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Diagnostics;
 using TubeLog;
-using TubeUtilities;
 using TubeSystem;
 using TubeResources;
 using System.Threading;
@@ -497,8 +496,8 @@ namespace TubeHardware
         public unsafe void InitializeImageMemory(int numberOfBuffers, int imageWidth, int imageHeight)
         {
 
-            // Each slot first holds a small CoTaskMem cell with a marker value. AllocImageMem then
-            // writes the address of the real image buffer into that same pointer variable.
+            // Each slot holds a small CoTaskMem cell, first with a marker value, then with the
+            // address of the real image buffer that AllocImageMem gives.
             this.ImageBuffers = new UEYEIMAGE[numberOfBuffers];
 
             for (int i = 0; i < this.ImageBuffers.Length; i++)
@@ -515,17 +514,19 @@ namespace TubeHardware
 
             for (int i = 0; i < this.ImageBuffers.Length; i++)
             {
+                IntPtr imageMemory = IntPtr.Zero;
                 CheckUEyeReturnCode(
                 this.AllocImageMem(
                 imageWidth,
                 imageHeight,
                 32,
-                ref this.ImageBuffers[i].pMemory,
+                ref imageMemory,
                 ref ImageBuffers[i].MemID));
 
-                // pMemory is read through as a pointer to a 64-bit value. The value found there is
+                // pMemory is read through as a pointer to a 64-bit value. The value stored there is
                 // the address passed to AddToSequence. FreeImageMem reads it back the same way.
                 long* adr = (long*)this.ImageBuffers[i].pMemory.ToPointer();
+                *adr = imageMemory.ToInt64();
                 IntPtr pMem = new IntPtr(*adr);
 
                 CheckUEyeReturnCode(this.AddToSequence(pMem, this.ImageBuffers[i].MemID));
@@ -563,7 +564,7 @@ namespace TubeHardware
 
             for (int i = 0; i < this.ImageBuffers.Length; i++)
             {
-                lastRetVal = UnlockSeqBuf(-1, ImageBuffers[i].pMemory);
+                lastRetVal = UnlockSeqBuf(-1, Marshal.ReadIntPtr(ImageBuffers[i].pMemory));
                 // A return of -1 is not counted as a success. Any other return value is counted.
                 if (lastRetVal != -1)
                 {

@@ -10,11 +10,10 @@ using TubeContracts.Hardware;
 using TubeHardware.StepperMotor;
 using TubeHardware.StepperMotor.Parameters;
 using TubeLog;
-using TubeLog.Contracts;
 using TubeResources;
 using TubeSystem;
 using TubeSystem.Statistic;
-using TubeUtilities;
+using TubeSystem.Threads.CameraThreads.SmartCamera;
 
 namespace TubeHardware
 {
@@ -742,18 +741,18 @@ namespace TubeHardware
 
 			if (!isFpga5M570)
 			{
-				UpdateIllumination(false, IlluminationDevice.eFrontLight, false);
+				UpdateIllumination(false, IlluminationDevice.FrontLight, false);
 				return;
 			}
 
-			UpdateIllumination(true, IlluminationDevice.eFrontLight, false);
-			UpdateIllumination(true, IlluminationDevice.eUVLight, false);
-			UpdateIllumination(true, IlluminationDevice.eBackLight1, false);
-			UpdateIllumination(true, IlluminationDevice.eBackLight2, false);
-			UpdateIllumination(true, IlluminationDevice.eFrontLight, true);
-			UpdateIllumination(true, IlluminationDevice.eUVLight, true);
-			UpdateIllumination(true, IlluminationDevice.eBackLight1, true);
-			UpdateIllumination(true, IlluminationDevice.eBackLight2, true);
+			UpdateIllumination(true, IlluminationDevice.FrontLight, false);
+			UpdateIllumination(true, IlluminationDevice.UVLight, false);
+			UpdateIllumination(true, IlluminationDevice.BackLight1, false);
+			UpdateIllumination(true, IlluminationDevice.BackLight2, false);
+			UpdateIllumination(true, IlluminationDevice.FrontLight, true);
+			UpdateIllumination(true, IlluminationDevice.UVLight, true);
+			UpdateIllumination(true, IlluminationDevice.BackLight1, true);
+			UpdateIllumination(true, IlluminationDevice.BackLight2, true);
 		}
 
 		private void AssignIlluminationSettings(IIlluminationSettings illuminationSettingsDS, IIlluminationSettings illuminationSettingsEV, bool isHardwareFullResolutionMode)
@@ -1143,25 +1142,25 @@ namespace TubeHardware
 			IlluminationDeviceInfo deviceInfo;
 			switch (device)
 			{
-				case IlluminationDevice.eUVLight:
+				case IlluminationDevice.UVLight:
 					deviceInfo.DeviceEnabled = illuminationSettings.UVLightEnabled;
 					deviceInfo.FlashDurationInMicrons = illuminationSettings.UVLightFlashDurationInMicrons;
 					deviceInfo.FlashDelayInMicrons = illuminationSettings.UVLightFlashDelayInMicrons;
 					deviceInfo.ExposureTimeOffsetInMicrons = illuminationSettings.ExposureTimeOffsetInMicrons;
 					break;
-				case IlluminationDevice.eBackLight1:
+				case IlluminationDevice.BackLight1:
 					deviceInfo.DeviceEnabled = illuminationSettings.BackLight1Enabled;
 					deviceInfo.FlashDurationInMicrons = illuminationSettings.BackLight1FlashDurationInMicrons;
 					deviceInfo.FlashDelayInMicrons = illuminationSettings.BackLight1FlashDelayInMicrons;
 					deviceInfo.ExposureTimeOffsetInMicrons = illuminationSettings.ExposureTimeOffsetInMicrons;
 					break;
-				case IlluminationDevice.eBackLight2:
+				case IlluminationDevice.BackLight2:
 					deviceInfo.DeviceEnabled = illuminationSettings.BackLight2Enabled;
 					deviceInfo.FlashDurationInMicrons = illuminationSettings.BackLight2FlashDurationInMicrons;
 					deviceInfo.FlashDelayInMicrons = illuminationSettings.BackLight2FlashDelayInMicrons;
 					deviceInfo.ExposureTimeOffsetInMicrons = illuminationSettings.ExposureTimeOffsetInMicrons;
 					break;
-				case IlluminationDevice.eFrontLight:
+				case IlluminationDevice.FrontLight:
 				default:
 					deviceInfo.DeviceEnabled = illuminationSettings.FrontLightEnabled;
 					deviceInfo.FlashDurationInMicrons = illuminationSettings.FrontLightFlashDurationInMicrons;

@@ -5,6 +5,15 @@
  * a set of colour bars, a grid and a white line that moves one step each frame; gain, gamma,
  * saturation and the mirror effects change the pixels written. Parameter files are only checked
  * for presence, I2C writes are kept per device and register, edge enhancement is only stored.
+ *
+ * For TubeHardware (009) it is a set of such cameras, the stripe cameras and the traversing camera
+ * of a line: UEYE_STANDIN_CAMERAS in the environment gives how many are connected (1 when unset),
+ * with device ids 1..n and the device id in ten digits as serial number. Besides the above it
+ * keeps the settings written (pixel clock, exposure, flash, GPIOs, shutter mode, colour mode and
+ * converter, gain boost, trigger timeout), stamps every frame with its number and the camera clock
+ * (image info), counts frames lost because no image memory was free (capture status), answers I2C
+ * reads with what was written to that device and register (zeros before), saves parameter files
+ * with its AOI and pixel clock, and has no COM port.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +33,40 @@ public class uEye
   public const int IS_SET_TRIGGER_SOFTWARE = 0x1008;
   public const int IS_SET_ROP_MIRROR_UPDOWN = 0x0008;
   public const int IS_SET_ROP_MIRROR_LEFTRIGHT = 0x0040;
+  public const int IS_INVALID_CAMERA_HANDLE = 1;
+  public const int IS_CAPTURE_STATUS = 3;
+  public const int IS_USE_DEVICE_ID = 0x8000;
+  public const int IS_GET_COLOR_MODE = 0x8000;
+  public const int IS_I2C_DO_NOT_WAIT = 0x00800000;
+  public const int IS_SET_GAINBOOST_OFF = 0;
+  public const int IS_SET_GAINBOOST_ON = 1;
+  public const int IS_CONV_MODE_NONE = 0x00;
+  public const int IS_CONV_MODE_SOFTWARE = 0x01;
+  public const int IS_CONV_MODE_SOFTWARE_3X3 = 0x02;
+  public const int IS_CONV_MODE_SOFTWARE_5X5 = 0x04;
+  public const int IS_CONV_MODE_HARDWARE_3X3 = 0x08;
+  public const int IS_CONV_MODE_OPENCL_3X3 = 0x20;
+  public const int IS_CONV_MODE_OPENCL_5X5 = 0x40;
+  public const uint IS_GPIO_1 = 0x01;
+  public const uint IS_GPIO_2 = 0x02;
+  public const uint IS_IO_CMD_GPIOS_SET_CONFIGURATION = 1;
+  public const uint IS_IO_CMD_FLASH_SET_PARAMS = 2;
+  public const uint IS_IO_CMD_FLASH_GET_PARAMS = 3;
+  public const uint IS_EXPOSURE_CMD_SET_EXPOSURE = 1;
+  public const uint IS_EXPOSURE_CMD_GET_EXPOSURE = 2;
+  public const uint IS_EDGE_ENHANCEMENT_CMD_SET = 1;
+  public const uint IS_DEVICE_FEATURE_CMD_SET_SHUTTER_MODE = 1;
+  public const uint IS_DEVICE_FEATURE_CMD_GET_SHUTTER_MODE = 2;
+  public const uint IS_CAPTURE_STATUS_INFO_CMD_RESET = 1;
+  public const uint IS_CAPTURE_STATUS_INFO_CMD_GET = 2;
+  /// <summary>Indexes of UEYE_CAPTURE_STATUS_INFO.adwCapStatusCnt_Detail.</summary>
+  public const int IS_CAP_STATUS_API_NO_DEST_MEM = 1, IS_CAP_STATUS_API_IMAGE_LOCKED = 2, IS_CAP_STATUS_DRV_OUT_OF_BUFFERS = 3,
+    IS_CAP_STATUS_DRV_DEVICE_NOT_READY = 4, IS_CAP_STATUS_USB_TRANSFER_FAILED = 5, IS_CAP_STATUS_DEV_TIMEOUT = 6,
+    IS_CAP_STATUS_ETH_BUFFER_OVERRUN = 7, IS_CAP_STATUS_ETH_MISSED_IMAGES = 8;
+  /// <summary>Camera type of the simulated cameras (a USB camera with I2C on its connector).</summary>
+  public const byte CameraType = 66;
+
+  public enum PIXELCLOCK_CMD : uint { IS_PIXELCLOCK_CMD_GET = 1, IS_PIXELCLOCK_CMD_SET = 2 }
 
   const int SensorWidth = 1280, SensorHeight = 1024, FramePeriod_ms = 100;
 
@@ -32,15 +75,63 @@ public class uEye
     public ushort SensorID;
     public string strSensorName;
     public byte nColorMode;
-    public uint nMaxWidth;
-    public uint nMaxHeight;
+    public int nMaxWidth;
+    public int nMaxHeight;
   }
 
   public struct CAMINFO
   {
     public string SerNo;
-    public string ID;
+    public string id;
     public string Version;
+    public string Date;
+    public byte Type;
+  }
+
+  public struct UEYE_CAMERA_INFO
+  {
+    public uint dwCameraID;
+    public uint dwDeviceID;
+    public string SerNo;
+  }
+
+  /// <summary>dwCount in; uci sized by the caller to dwCount and filled.</summary>
+  public struct UEYE_CAMERA_LIST
+  {
+    public uint dwCount;
+    public UEYE_CAMERA_INFO[] uci;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  public struct UEYEIMAGEINFO
+  {
+    public ulong u64TimestampDevice;
+    public ulong u64FrameNumber;
+  }
+
+  /// <summary>Flash delay (us, may be negative) and duration (us); a class, so it can be filled in place.</summary>
+  [StructLayout(LayoutKind.Sequential)]
+  public class IO_FLASH_PARAMS
+  {
+    public int s32Delay;
+    public uint u32Duration;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  public struct IO_GPIO_CONFIGURATION
+  {
+    public uint u32Gpio;
+    public uint u32Caps;
+    public uint u32Configuration;
+    public uint u32State;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  public struct UEYE_CAPTURE_STATUS_INFO
+  {
+    public uint dwCapStatusCnt_Total;
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+    public uint[] adwCapStatusCnt_Detail;
   }
 
   [StructLayout(LayoutKind.Sequential)]
@@ -57,6 +148,7 @@ public class uEye
     public IntPtr Ptr;
     public int Id, Width, Height, Bits;
     public bool Locked;
+    public UEYEIMAGEINFO Info;
   }
 
   readonly object sync = new object();
@@ -71,18 +163,59 @@ public class uEye
   int masterGain, redGain, greenGain, blueGain, gamma = 100, saturationU = 100, saturationV = 100;
   int triggerMode = IS_SET_TRIGGER_SOFTWARE, triggerDelay_us, edgeEnhancement, hardwareGamma;
   bool mirrorUpDown, mirrorLeftRight;
+  int deviceId = 1, colorMode, colorConverter = IS_CONV_MODE_SOFTWARE_3X3, gainBoost;
+  uint pixelClock = 40, shutterMode = 2, deviceFeature96, triggerTimeout, edgeEnhancementValue;
+  double exposure_ms = 10;
+  IO_FLASH_PARAMS flash = new IO_FLASH_PARAMS();
+  readonly Dictionary<uint, IO_GPIO_CONFIGURATION> gpios = new Dictionary<uint, IO_GPIO_CONFIGURATION>();
+  readonly uint[] captureStatus = new uint[256];
+  bool lostCounted;
+  readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+
+  static int ConnectedCameras
+  {
+    get
+    {
+      int n;
+      return int.TryParse(Environment.GetEnvironmentVariable("UEYE_STANDIN_CAMERAS"), out n) && n >= 0 ? n : 1;
+    }
+  }
 
   public static int GetDLLVersion() { return (1 << 24) | (0 << 16) | 1; }
 
   public static int GetNumberOfCameras(ref int pnNumCams)
   {
-    pnNumCams = 1;
+    pnNumCams = ConnectedCameras;
     return IS_SUCCESS;
   }
 
+  /// <summary>hCam 0 opens the first camera, hCam | IS_USE_DEVICE_ID the one with that device id, any other the one with that camera id (equal to the device id here).</summary>
   public int InitCamera(int hCam, int hWnd)
   {
-    lock (sync) open = true;
+    int id = hCam == 0 ? 1 : hCam & ~IS_USE_DEVICE_ID;
+    if (id < 1 || id > ConnectedCameras) return IS_NO_SUCCESS;
+    lock (sync) { open = true; deviceId = id; }
+    return IS_SUCCESS;
+  }
+
+  public int InitCamera2(int hCam, int hWnd, out int phCam)
+  {
+    int ret = InitCamera(hCam, hWnd);
+    phCam = ret == IS_SUCCESS ? deviceId : 0;
+    return ret;
+  }
+
+  public int Renumerate(int hCam, int nMode) { return IS_SUCCESS; }
+
+  public int Handle { get { lock (sync) return open ? deviceId : 0; } }
+
+  public static int GetCameraList(ref UEYE_CAMERA_LIST pucl)
+  {
+    int n = ConnectedCameras;
+    if (pucl.uci == null || pucl.uci.Length < pucl.dwCount) return IS_INVALID_PARAMETER;
+    for (int i = 0; i < Math.Min(n, (int)pucl.dwCount); i++)
+      pucl.uci[i] = new UEYE_CAMERA_INFO { dwCameraID = (uint)(i + 1), dwDeviceID = (uint)(i + 1), SerNo = (i + 1).ToString("D10") };
+    pucl.dwCount = (uint)n;
     return IS_SUCCESS;
   }
 
@@ -115,9 +248,11 @@ public class uEye
 
   public int GetCameraInfo(ref CAMINFO pInfo)
   {
-    pInfo.SerNo = "0000000001";
-    pInfo.ID = "Simulated camera";
+    lock (sync) pInfo.SerNo = deviceId.ToString("D10");
+    pInfo.id = "Simulated camera";
     pInfo.Version = "1.0";
+    pInfo.Date = "01.01.2020";
+    pInfo.Type = CameraType;
     return IS_SUCCESS;
   }
 
@@ -200,6 +335,12 @@ public class uEye
         DateTime now = DateTime.UtcNow;
         target = NextFree();
         if (live && target != null && now >= nextFrameAt) break;
+        if (live && target == null && now >= nextFrameAt && !lostCounted)
+        {
+          // A frame is due but every image memory is locked: it is lost.
+          captureStatus[IS_CAP_STATUS_API_NO_DEST_MEM]++;
+          lostCounted = true;
+        }
         if (now >= deadline) return IS_TIMED_OUT;
         DateTime until = live && nextFrameAt < deadline ? nextFrameAt : deadline;
         Monitor.Wait(sync, TimeSpan.FromMilliseconds(Math.Max(1, (until - now).TotalMilliseconds)));
@@ -213,6 +354,8 @@ public class uEye
       lr = mirrorLeftRight;
       ud = mirrorUpDown;
       frame = ++frameNo;
+      lostCounted = false;
+      target.Info = new UEYEIMAGEINFO { u64TimestampDevice = (ulong)(clock.Elapsed.Ticks), u64FrameNumber = (ulong)frame };
     }
     if ((long)rect.s32Width * rect.s32Height > (long)target.Width * target.Height)
       rect.s32Height = target.Width * target.Height / rect.s32Width;
@@ -237,7 +380,14 @@ public class uEye
     lock (sync)
     {
       ImageMem m;
-      if (!memories.TryGetValue(nNum, out m) || m.Ptr != pcMem) return IS_INVALID_PARAMETER;
+      if (nNum == IS_IGNORE_PARAMETER)
+      {
+        // -1: the memory is named by its address alone.
+        m = null;
+        foreach (ImageMem c in memories.Values) if (c.Ptr == pcMem) m = c;
+        if (m == null) return IS_INVALID_PARAMETER;
+      }
+      else if (!memories.TryGetValue(nNum, out m) || m.Ptr != pcMem) return IS_INVALID_PARAMETER;
       m.Locked = false;
       Monitor.PulseAll(sync);
     }
@@ -379,4 +529,221 @@ public class uEye
   }
 
   static int Clamp(int v) { return v < 0 ? 0 : v > 255 ? 255 : v; }
+
+  public int LoadParameters(byte[] pFilename) { return LoadParameters(System.Text.Encoding.ASCII.GetString(pFilename).TrimEnd('\0')); }
+
+  /// <summary>Writes the AOI and the pixel clock into the file, ini style.</summary>
+  public int SaveParameters(byte[] pFilename)
+  {
+    IS_RECT r;
+    uint clockMHz;
+    lock (sync) { r = aoi; clockMHz = pixelClock; }
+    try
+    {
+      File.WriteAllLines(System.Text.Encoding.ASCII.GetString(pFilename).TrimEnd('\0'), new[] { "[Image size]", "Start X=" + r.s32X, "Start Y=" + r.s32Y,
+        "Width=" + r.s32Width, "Height=" + r.s32Height, "[Timing]", "Pixelclock=" + clockMHz });
+    }
+    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+    {
+      return IS_NO_SUCCESS;
+    }
+    return IS_SUCCESS;
+  }
+
+  public int FreeImageMem(IntPtr pcImgMem, int id)
+  {
+    lock (sync)
+    {
+      ImageMem m;
+      if (!memories.TryGetValue(id, out m) || m.Ptr != pcImgMem) return IS_INVALID_PARAMETER;
+      memories.Remove(id);
+      sequence.Remove(m);
+      Marshal.FreeHGlobal(m.Ptr);
+    }
+    return IS_SUCCESS;
+  }
+
+  public int SetImageMem(IntPtr pcImgMem, int id)
+  {
+    lock (sync)
+    {
+      ImageMem m;
+      return memories.TryGetValue(id, out m) && m.Ptr == pcImgMem ? IS_SUCCESS : IS_INVALID_PARAMETER;
+    }
+  }
+
+  public int ClearSequence()
+  {
+    lock (sync) { sequence.Clear(); nextSequence = 0; }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>The next frame of the live video is due at once.</summary>
+  public int ForceTrigger()
+  {
+    lock (sync)
+    {
+      if (!live) return IS_NO_SUCCESS;
+      nextFrameAt = DateTime.UtcNow;
+      Monitor.PulseAll(sync);
+    }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Ends the live video; frames come only through the image queue.</summary>
+  public int FreezeVideo(int wait) { return StopLiveVideo(wait); }
+
+  public int GetImageInfo(int nImageBufferID, ref UEYEIMAGEINFO pImageInfo, int nImageInfoSize)
+  {
+    lock (sync)
+    {
+      ImageMem m;
+      if (!memories.TryGetValue(nImageBufferID, out m) || nImageInfoSize < Marshal.SizeOf(typeof(UEYEIMAGEINFO))) return IS_INVALID_PARAMETER;
+      pImageInfo = m.Info;
+    }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Exposure in milliseconds, a double.</summary>
+  public int Exposure(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    if (cbSizeOfParam < sizeof(double)) return IS_INVALID_PARAMETER;
+    double[] value = new double[1];
+    lock (sync)
+    {
+      if (nCommand == IS_EXPOSURE_CMD_SET_EXPOSURE) { Marshal.Copy(pParam, value, 0, 1); exposure_ms = value[0]; }
+      else if (nCommand == IS_EXPOSURE_CMD_GET_EXPOSURE) { value[0] = exposure_ms; Marshal.Copy(value, 0, pParam, 1); }
+      else return IS_INVALID_PARAMETER;
+    }
+    return IS_SUCCESS;
+  }
+
+  public int IO(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    lock (sync)
+    {
+      if (nCommand == IS_IO_CMD_GPIOS_SET_CONFIGURATION && cbSizeOfParam >= Marshal.SizeOf(typeof(IO_GPIO_CONFIGURATION)))
+      {
+        IO_GPIO_CONFIGURATION gpio = (IO_GPIO_CONFIGURATION)Marshal.PtrToStructure(pParam, typeof(IO_GPIO_CONFIGURATION));
+        if (gpio.u32Gpio != IS_GPIO_1 && gpio.u32Gpio != IS_GPIO_2) return IS_INVALID_PARAMETER;
+        gpios[gpio.u32Gpio] = gpio;
+      }
+      else if (nCommand == IS_IO_CMD_FLASH_SET_PARAMS && cbSizeOfParam >= 8)
+        Marshal.PtrToStructure(pParam, flash);
+      else if (nCommand == IS_IO_CMD_FLASH_GET_PARAMS && cbSizeOfParam >= 8)
+        Marshal.StructureToPtr(flash, pParam, false);
+      else return IS_INVALID_PARAMETER;
+    }
+    return IS_SUCCESS;
+  }
+
+  public int EdgeEnhancement(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    if (nCommand != IS_EDGE_ENHANCEMENT_CMD_SET || cbSizeOfParam < 4) return IS_INVALID_PARAMETER;
+    lock (sync) edgeEnhancementValue = (uint)Marshal.ReadInt32(pParam);
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Shutter mode, and the sensor's overflow compensation (feature 96), each a uint.</summary>
+  public int DeviceFeature(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    if (cbSizeOfParam < 4) return IS_INVALID_PARAMETER;
+    lock (sync)
+    {
+      if (nCommand == IS_DEVICE_FEATURE_CMD_SET_SHUTTER_MODE) shutterMode = (uint)Marshal.ReadInt32(pParam);
+      else if (nCommand == IS_DEVICE_FEATURE_CMD_GET_SHUTTER_MODE) Marshal.WriteInt32(pParam, (int)shutterMode);
+      else if (nCommand == 96) deviceFeature96 = (uint)Marshal.ReadInt32(pParam);
+      else return IS_INVALID_PARAMETER;
+    }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Pixel clock in MHz, a uint.</summary>
+  public int PixelClock(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    if (cbSizeOfParam < 4) return IS_INVALID_PARAMETER;
+    lock (sync)
+    {
+      if (nCommand == (uint)PIXELCLOCK_CMD.IS_PIXELCLOCK_CMD_GET) Marshal.WriteInt32(pParam, (int)pixelClock);
+      else if (nCommand == (uint)PIXELCLOCK_CMD.IS_PIXELCLOCK_CMD_SET && Marshal.ReadInt32(pParam) > 0) pixelClock = (uint)Marshal.ReadInt32(pParam);
+      else return IS_INVALID_PARAMETER;
+    }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>IS_GET_COLOR_MODE gives the mode set; any other value sets it.</summary>
+  public int SetColorMode(int mode)
+  {
+    lock (sync)
+    {
+      if (mode == IS_GET_COLOR_MODE) return colorMode;
+      colorMode = mode;
+    }
+    return IS_SUCCESS;
+  }
+
+  const int SupportedConverters = IS_CONV_MODE_NONE | IS_CONV_MODE_SOFTWARE_3X3 | IS_CONV_MODE_SOFTWARE_5X5 | IS_CONV_MODE_HARDWARE_3X3;
+
+  public int SetColorConverter(int ColorMode, int ConvertMode)
+  {
+    if (ConvertMode != IS_CONV_MODE_NONE && (ConvertMode & SupportedConverters) != ConvertMode) return IS_INVALID_PARAMETER;
+    lock (sync) colorConverter = ConvertMode;
+    return IS_SUCCESS;
+  }
+
+  public int GetColorConverter(int ColorMode, ref int pCurrentConvertMode, ref int pDefaultConvertMode, ref int pSupportedConvertModes)
+  {
+    lock (sync) pCurrentConvertMode = colorConverter;
+    pDefaultConvertMode = IS_CONV_MODE_SOFTWARE_3X3;
+    pSupportedConvertModes = SupportedConverters;
+    return IS_SUCCESS;
+  }
+
+  public int SetGainBoost(int mode)
+  {
+    if (mode != IS_SET_GAINBOOST_ON && mode != IS_SET_GAINBOOST_OFF) return IS_INVALID_PARAMETER;
+    lock (sync) gainBoost = mode;
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Trigger timeout in 10 ms units.</summary>
+  public int SetTriggerTimeout(uint nTimeout)
+  {
+    lock (sync) triggerTimeout = nTimeout;
+    return IS_SUCCESS;
+  }
+
+  /// <summary>GET copies the counters of lost frames, RESET clears them.</summary>
+  public int CaptureStatus(uint nCommand, IntPtr pParam, uint cbSizeOfParam)
+  {
+    lock (sync)
+    {
+      if (nCommand == IS_CAPTURE_STATUS_INFO_CMD_RESET) Array.Clear(captureStatus, 0, captureStatus.Length);
+      else if (nCommand == IS_CAPTURE_STATUS_INFO_CMD_GET && cbSizeOfParam >= Marshal.SizeOf(typeof(UEYE_CAPTURE_STATUS_INFO)))
+      {
+        UEYE_CAPTURE_STATUS_INFO info = new UEYE_CAPTURE_STATUS_INFO { adwCapStatusCnt_Detail = (uint[])captureStatus.Clone() };
+        foreach (uint count in captureStatus) info.dwCapStatusCnt_Total += count;
+        Marshal.StructureToPtr(info, pParam, false);
+      }
+      else return IS_INVALID_PARAMETER;
+    }
+    return IS_SUCCESS;
+  }
+
+  /// <summary>Answers with the bytes last written to that device and register, zeros where none were.</summary>
+  public int ReadI2C(int nDeviceAddr, int nRegisterAddr, ref byte[] pbData)
+  {
+    if (pbData == null) return IS_INVALID_PARAMETER;
+    byte[] written;
+    lock (sync)
+    {
+      if (!i2cRegisters.TryGetValue((nDeviceAddr & 0xFF) << 16 | (nRegisterAddr & 0xFFFF), out written)) written = new byte[0];
+    }
+    Array.Clear(pbData, 0, pbData.Length);
+    Array.Copy(written, pbData, Math.Min(written.Length, pbData.Length));
+    return IS_SUCCESS;
+  }
+
+  /// <summary>The simulated cameras have no COM port.</summary>
+  public int GetComportNumber(ref uint pComportNumber) { return IS_NO_SUCCESS; }
 }
