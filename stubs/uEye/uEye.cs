@@ -4,7 +4,8 @@
  * current AOI (32 bits a pixel, blue-green-red-0) into the image memory it was given. The scene is
  * a set of colour bars, a grid and a white line that moves one step each frame; gain, gamma,
  * saturation and the mirror effects change the pixels written. Parameter files are only checked
- * for presence, I2C writes are kept per device and register, edge enhancement is only stored.
+ * for presence, I2C writes are kept per device and register, edge enhancement, the trigger mode and
+ * the hardware-gamma switch are only stored (the simulated trigger line pulses at the frame rate).
  *
  * For TubeHardware (009) it is a set of such cameras, the stripe cameras and the traversing camera
  * of a line: UEYE_STANDIN_CAMERAS in the environment gives how many are connected (1 when unset),
@@ -209,13 +210,20 @@ public class uEye
 
   public int Handle { get { lock (sync) return open ? deviceId : 0; } }
 
+  /// <summary>A count of 0 asks how many cameras there are; otherwise that many entries of uci are filled.</summary>
   public static int GetCameraList(ref UEYE_CAMERA_LIST pucl)
   {
     int n = ConnectedCameras;
+    if (pucl.dwCount == 0)
+    {
+      pucl.dwCount = (uint)n;
+      return IS_SUCCESS;
+    }
     if (pucl.uci == null || pucl.uci.Length < pucl.dwCount) return IS_INVALID_PARAMETER;
-    for (int i = 0; i < Math.Min(n, (int)pucl.dwCount); i++)
+    int filled = Math.Min(n, (int)pucl.dwCount);
+    for (int i = 0; i < filled; i++)
       pucl.uci[i] = new UEYE_CAMERA_INFO { dwCameraID = (uint)(i + 1), dwDeviceID = (uint)(i + 1), SerNo = (i + 1).ToString("D10") };
-    pucl.dwCount = (uint)n;
+    pucl.dwCount = (uint)filled;
     return IS_SUCCESS;
   }
 
