@@ -2,17 +2,17 @@ namespace TubeHardware
 {
 	/// <summary>
 	/// What happens to the trigger offset when a new distance between images is sent: only
-	/// tocResetToZero and tocSetToMaxValue change it; the other values name why the distance was
-	/// sent and leave the offset as it is.
+	/// tocResetToZero (also named Reset) and tocSetToMaxValue change it; the other values name why
+	/// the distance was sent and leave the offset as it is.
 	/// </summary>
 	public enum ResetTriggerOffsetControl
 	{
-		tocResetToZero,
-		tocSetToMaxValue,
-		Reset,
-		OnlyCylinderOffsetChanged,
-		LengthOffsetChanged,
-		AlwaysTransmitIfGreaterThanZero,
+		tocResetToZero = 0,
+		tocSetToMaxValue = 1,
+		Reset = tocResetToZero,
+		OnlyCylinderOffsetChanged = 2,
+		LengthOffsetChanged = 3,
+		AlwaysTransmitIfGreaterThanZero = 4,
 	}
 
 	public delegate void NotifyUpdateSpecialModesHandler(bool fullResolution, ushort currentDistanceBetweenImages_EncoderPulses);
