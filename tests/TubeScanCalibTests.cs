@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-  /// <summary>Run alone: libgdiplus text drawing is not safe beside other threads' forms.</summary>
+
   [CollectionDefinition("TubeScanCalib", DisableParallelization = true)]
   public class TubeScanCalibCollection { }
 
@@ -88,6 +88,26 @@ namespace Tests
       return timer;
     }
 
+    /// <summary>Runs the action and returns the text of the message box it leads to, closing it.</summary>
+    static string CloseMessageBoxOf(Action action)
+    {
+      string message = null;
+      using (var closer = new System.Windows.Forms.Timer { Interval = 50 })
+      {
+        closer.Tick += (s, e) =>
+        {
+          var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
+          if (box == null) return;
+          message = (string)box.GetType().GetField("msgbox_text", Any)?.GetValue(box) ?? box.Text;
+          box.Close();
+        };
+        closer.Start();
+        action();
+        WaitFor(() => message != null, "the message box");
+      }
+      return message;
+    }
+
     long ShownFrame => long.Parse(Ctl<TextBox>("tbxImageNo").Text == "" ? "0" : Ctl<TextBox>("tbxImageNo").Text);
 
     Bitmap NextImage()
@@ -142,20 +162,7 @@ namespace Tests
         RaiseClick(dialog.txbTextDisplay);
       Assert.Equal(Path.Combine(configDir, "whtbal42.bmp"), dialog.txbTextDisplay.Text);
 
-      string message = null;
-      using (var closer = new System.Windows.Forms.Timer { Interval = 50 })
-      {
-        closer.Tick += (s, e) =>
-        {
-          var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-          if (box == null) return;
-          message = (string)box.GetType().GetField("msgbox_text", Any)?.GetValue(box) ?? box.Text;
-          box.Close();
-        };
-        closer.Start();
-        ((Button)dialog.Controls.Find("butOK", false).Single()).PerformClick();
-        WaitFor(() => message != null, "the message box");
-      }
+      string message = CloseMessageBoxOf(() => ((Button)dialog.Controls.Find("butOK", false).Single()).PerformClick());
       Assert.True(File.Exists(Path.Combine(configDir, "whtbal.bmp")));
       Assert.True(File.Exists(Path.Combine(configDir, "whtbal42.bmp")));
       using (var saved = new Bitmap(Path.Combine(configDir, "whtbal.bmp")))
@@ -201,12 +208,32 @@ namespace Tests
     }
 
     [Fact]
+    public void ViewHeightIsHeldAtTheStripeHeightAndAnAoiBeyondTheSensorIsRefusedWithAMessage()
+    {
+      using (TypeOnKeypad("1"))
+        RaiseClick(Ctl<TextBox>("tbxViewHeight_mm"));
+      Assert.Equal("32", Ctl<TextBox>("tbxViewHeight_Lines").Text);
+
+      string message = CloseMessageBoxOf(() =>
+      {
+        using (TypeOnKeypad("400"))
+          RaiseClick(Ctl<TextBox>("tbxViewHeight_mm"));
+      });
+      Assert.Equal("1280", Ctl<TextBox>("tbxViewHeight_Lines").Text);
+      Assert.Equal("Set Stripe AOI not successful, please initialize camera", message);
+    }
+
+    [Fact]
     public void FlashDurationGoesToTheIoBitsAndMirrorAndGainChangeTheImage()
     {
+      var camera = ((uEyeThreadClass)typeof(TubeScanMain).GetField("mEyeThreadClass", Any).GetValue(form)).m_uEye;
+      var io = new byte[1];
       Ctl<ComboBox>("cbxFlashDuration").SelectedIndex = 1;
-      Assert.Equal(128, (byte)G("I2C_IO") & 0xC0);
+      camera.ReadI2C(0x40, 0x00, ref io);
+      Assert.Equal(128, io[0] & 0xC0);
       Ctl<ComboBox>("cbxFlashDuration").SelectedIndex = 0;
-      Assert.Equal(192, (byte)G("I2C_IO") & 0xC0);
+      camera.ReadI2C(0x40, 0x00, ref io);
+      Assert.Equal(192, io[0] & 0xC0);
 
       WriteWhiteImage(Color.White);
       Ctl<Button>("butStartCameraCalibration").PerformClick();

@@ -23,8 +23,10 @@ namespace TubeScanCalib
     private volatile int mAoiHeight = Globals.SensorHeight;
 
     private const uint WaitForNextImageTimeout_ms = 200;
-    private const int I2CControllerAddress = 0x20;      // controller board on the camera's I2C bus
-    private const int I2CStripeHeightRegister = 0x00;   // physical stripe height, then the IO byte
+    // Controller board on the camera's I2C bus, with the register map TubeHardware's I2C uses.
+    private const int I2CControllerAddress = 0x40;
+    private const int I2CIORegister = 0x00;             // output and flash-duration bits
+    private const int I2CStripeHeightRegister = 0x01;   // 2 bytes, high byte first
 
     /// <summary>
     /// WndProc of the form, reached from the UI thread (BeginInvoke) since no Win32 PostMessage
@@ -120,7 +122,8 @@ namespace TubeScanCalib
 
     public int send_I2C(byte physicalStripeHeight, byte io)
     {
-      return m_uEye.WriteI2C(I2CControllerAddress, I2CStripeHeightRegister, new byte[] { physicalStripeHeight, io }, 2);
+      int ret = m_uEye.WriteI2C(I2CControllerAddress, I2CStripeHeightRegister, new byte[] { 0, physicalStripeHeight }, 2);
+      return ret != uEye.IS_SUCCESS ? ret : m_uEye.WriteI2C(I2CControllerAddress, I2CIORegister, new byte[] { io }, 1);
     }
 
     public int set_LeftRightMirror(bool activate)
