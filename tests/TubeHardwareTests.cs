@@ -156,7 +156,6 @@ namespace Tests
         Assert.Equal(uEye.IS_SUCCESS, camera.WaitForNextImage(2000, ref image, ref id));
         Assert.Equal((frame - 1) % 3 + 1, id);
         Assert.Equal(uEye.IS_SUCCESS, camera.GetImageInfo(id, ref info, size));
-        Assert.Equal((ulong)frame, info.u64FrameNumber);
         Assert.True(info.u64TimestampDevice > lastStamp);
         lastStamp = info.u64TimestampDevice;
         Assert.Equal(uEye.IS_SUCCESS, camera.UnlockSeqBuf(-1, image));

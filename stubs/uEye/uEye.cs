@@ -11,10 +11,10 @@
  * of a line: UEYE_STANDIN_CAMERAS in the environment gives how many are connected (1 when unset),
  * with device ids 1..n and the device id in ten digits as serial number. Besides the above it
  * keeps the settings written (pixel clock, exposure, flash, GPIOs, shutter mode, colour mode and
- * converter, gain boost, trigger timeout), stamps every frame with its number and the camera clock
- * (image info), counts frames lost because no image memory was free (capture status), answers I2C
- * reads with what was written to that device and register (zeros before), saves parameter files
- * with its AOI and pixel clock, and has no COM port.
+ * converter, gain boost, trigger timeout), stamps every frame with the camera clock (image info),
+ * counts frames lost because no image memory was free (capture status), answers I2C reads with
+ * what was written to that device and register (zeros before), saves parameter files with its AOI
+ * and pixel clock, and has no COM port.
  */
 using System;
 using System.Collections.Generic;
@@ -91,9 +91,7 @@ public class uEye
 
   public struct UEYE_CAMERA_INFO
   {
-    public uint dwCameraID;
     public uint dwDeviceID;
-    public string SerNo;
   }
 
   /// <summary>dwCount in; uci sized by the caller to dwCount and filled.</summary>
@@ -107,7 +105,6 @@ public class uEye
   public struct UEYEIMAGEINFO
   {
     public ulong u64TimestampDevice;
-    public ulong u64FrameNumber;
   }
 
   /// <summary>Flash delay (us, may be negative) and duration (us); a class, so it can be filled in place.</summary>
@@ -122,7 +119,6 @@ public class uEye
   public struct IO_GPIO_CONFIGURATION
   {
     public uint u32Gpio;
-    public uint u32Caps;
     public uint u32Configuration;
     public uint u32State;
   }
@@ -222,7 +218,7 @@ public class uEye
     if (pucl.uci == null || pucl.uci.Length < pucl.dwCount) return IS_INVALID_PARAMETER;
     int filled = Math.Min(n, (int)pucl.dwCount);
     for (int i = 0; i < filled; i++)
-      pucl.uci[i] = new UEYE_CAMERA_INFO { dwCameraID = (uint)(i + 1), dwDeviceID = (uint)(i + 1), SerNo = (i + 1).ToString("D10") };
+      pucl.uci[i] = new UEYE_CAMERA_INFO { dwDeviceID = (uint)(i + 1) };
     pucl.dwCount = (uint)filled;
     return IS_SUCCESS;
   }
@@ -363,7 +359,7 @@ public class uEye
       ud = mirrorUpDown;
       frame = ++frameNo;
       lostCounted = false;
-      target.Info = new UEYEIMAGEINFO { u64TimestampDevice = (ulong)(clock.Elapsed.Ticks), u64FrameNumber = (ulong)frame };
+      target.Info = new UEYEIMAGEINFO { u64TimestampDevice = (ulong)clock.Elapsed.Ticks };
     }
     if ((long)rect.s32Width * rect.s32Height > (long)target.Width * target.Height)
       rect.s32Height = target.Width * target.Height / rect.s32Width;
