@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-
+  /// <summary>Run alone: forms drawn on several threads at once crashed libgdiplus (pango) here.</summary>
   [CollectionDefinition("TubeScanCalib", DisableParallelization = true)]
   public class TubeScanCalibCollection { }
 
