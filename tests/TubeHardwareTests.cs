@@ -168,6 +168,30 @@ namespace Tests
     }
 
     [Fact]
+    public void CaptureStatusForLockedMemoriesIsReadAndUnlockingAllResumesCapture()
+    {
+      nqEye camera = OpenRealCamera();
+      Assert.Equal(uEye.IS_SUCCESS, camera.SetAoi(0, 0, 1280, 64));
+      camera.InitializeImageMemory(2, 1280, 64);
+      camera.InitImageQueue(0);
+      camera.CaptureVideo(0);
+      IntPtr image = IntPtr.Zero;
+      int id = 0;
+      // Both memories stay locked, so the third frame has nowhere to go.
+      Assert.Equal(uEye.IS_SUCCESS, camera.WaitForNextImage(2000, ref image, ref id));
+      Assert.Equal(uEye.IS_SUCCESS, camera.WaitForNextImage(2000, ref image, ref id));
+      Assert.Equal(uEye.IS_CAPTURE_STATUS, camera.WaitForNextImage(2000, ref image, ref id));
+      Assert.Equal(nqEyeStatus.nqEyeStatusFlags.IS_CAP_STATUS_API_NO_DEST_MEM, nqEyeStatus.CaptureStatusAndLogErrors(new[] { camera }, 0, true));
+      Assert.Equal((nqEyeStatus.nqEyeStatusFlags)0, nqEyeStatus.CaptureStatusAndLogErrors(camera, 0, true));
+      Assert.Equal(2, camera.UnlockAllImageBuffers());
+      Assert.Equal(uEye.IS_SUCCESS, camera.WaitForNextImage(2000, ref image, ref id));
+      camera.StopLiveVideo(0);
+      camera.ExitImageQueue();
+      camera.FreeImageMem();
+      camera.ExitCamera();
+    }
+
+    [Fact]
     public void FindsIniAndWhiteBalanceFilesAndBuildsTheWhiteBalanceTable()
     {
       string basePath = nqDirectory.BasePath;

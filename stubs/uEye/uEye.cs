@@ -9,12 +9,12 @@
  *
  * For TubeHardware (009) it is a set of such cameras, the stripe cameras and the traversing camera
  * of a line: UEYE_STANDIN_CAMERAS in the environment gives how many are connected (1 when unset),
- * with device ids 1..n and the device id in ten digits as serial number. Besides the above it
- * keeps the settings written (pixel clock, exposure, flash, GPIOs, shutter mode, colour mode and
+ * with device ids 1..n and the device id in ten digits as serial number. Besides the above it keeps
+ * the settings written (pixel clock, exposure, flash, GPIOs, shutter mode, colour mode and
  * converter, gain boost, trigger timeout), stamps every frame with the camera clock (image info),
- * counts frames lost because no image memory was free (capture status), answers I2C reads with
- * what was written to that device and register (zeros before), saves parameter files with its AOI
- * and pixel clock, and has no COM port.
+ * reports a frame lost because no image memory was free (IS_CAPTURE_STATUS, counted for
+ * CaptureStatus), answers I2C reads with what was written to that device and register (zeros
+ * before), saves parameter files with its AOI and pixel clock, and has no COM port.
  */
 using System;
 using System.Collections.Generic;
@@ -65,7 +65,7 @@ public class uEye
     IS_CAP_STATUS_DRV_DEVICE_NOT_READY = 4, IS_CAP_STATUS_USB_TRANSFER_FAILED = 5, IS_CAP_STATUS_DEV_TIMEOUT = 6,
     IS_CAP_STATUS_ETH_BUFFER_OVERRUN = 7, IS_CAP_STATUS_ETH_MISSED_IMAGES = 8;
   /// <summary>Camera type of the simulated cameras (a USB camera with I2C on its connector).</summary>
-  public const byte CameraType = 66;
+  const byte CameraType = 66;
 
   public enum PIXELCLOCK_CMD : uint { IS_PIXELCLOCK_CMD_GET = 1, IS_PIXELCLOCK_CMD_SET = 2 }
 
@@ -166,7 +166,6 @@ public class uEye
   IO_FLASH_PARAMS flash = new IO_FLASH_PARAMS();
   readonly Dictionary<uint, IO_GPIO_CONFIGURATION> gpios = new Dictionary<uint, IO_GPIO_CONFIGURATION>();
   readonly uint[] captureStatus = new uint[256];
-  bool lostCounted;
   readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
 
   static int ConnectedCameras
@@ -339,11 +338,12 @@ public class uEye
         DateTime now = DateTime.UtcNow;
         target = NextFree();
         if (live && target != null && now >= nextFrameAt) break;
-        if (live && target == null && now >= nextFrameAt && !lostCounted)
+        if (live && target == null && now >= nextFrameAt)
         {
-          // A frame is due but every image memory is locked: it is lost.
+          // A frame is due but every image memory is locked: it is lost, and the wait says so.
           captureStatus[IS_CAP_STATUS_API_NO_DEST_MEM]++;
-          lostCounted = true;
+          nextFrameAt = now.AddMilliseconds(FramePeriod_ms + triggerDelay_us / 1000);
+          return IS_CAPTURE_STATUS;
         }
         if (now >= deadline) return IS_TIMED_OUT;
         DateTime until = live && nextFrameAt < deadline ? nextFrameAt : deadline;
@@ -358,7 +358,6 @@ public class uEye
       lr = mirrorLeftRight;
       ud = mirrorUpDown;
       frame = ++frameNo;
-      lostCounted = false;
       target.Info = new UEYEIMAGEINFO { u64TimestampDevice = (ulong)clock.Elapsed.Ticks };
     }
     if ((long)rect.s32Width * rect.s32Height > (long)target.Width * target.Height)
