@@ -169,6 +169,39 @@ namespace Tests
     }
 
     [Fact]
+    public void ReferenceReadRightAfterItsDefectEntryIsTheReference()
+    {
+      WriteRoll("roll");
+      using (var reader = new nqDefectFile(dir, "roll"))
+      {
+        reader.GotoAndReadEntry(4);
+        reader.GotoAndReadEntry(3);
+        Assert.True(reader.CurrentEntry.IsReference);
+      }
+    }
+
+    [Fact]
+    public void LaneInWasteHasItsDefectPixelsNotCounted()
+    {
+      // Lane 1 defective on two steps with activation 1: in waste (Waste|Start, then Waste).
+      var waste = new WasteOperationControl();
+      var results = new uint[20];
+      results[0] = 1;
+      for (int i = 0; i < 2; i++)
+        waste.ProcessStates(1, 1, false, results, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(uint.MaxValue, 20)), 20);
+      using (var writer = CreateWriter("waste"))
+        writer.DefectFileCreateInspectionEntry(1000, 1, RegX, RegY, 1.0, 0.9, references[0], 1, 1, live, featureMap, new[] { filter },
+          result, laneAreas, W - 4, waste, null, false);
+      using (var reader = new nqDefectFile(dir, "waste"))
+      {
+        reader.GotoAndReadEntry(1);
+        Assert.Equal(1u, reader.CurrentEntry.NumberOfDefectiveLanes);
+        reader.CurrentEntry.CurrentLane.SelectIndexedPosition(0);
+        Assert.Equal(3, reader.CurrentEntry.CurrentLane.RealLaneNumber);
+      }
+    }
+
+    [Fact]
     public void RewindWalksAllEntriesInOrder()
     {
       WriteRoll("roll");

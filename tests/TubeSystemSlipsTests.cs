@@ -56,6 +56,46 @@ namespace Tests
     }
 
     [Fact]
+    public void WasteNamesOf012AreTheStatesTheCalculationProduces()
+    {
+      // 012's non-automatic mode hands every defect on as Detected: it is recorded.
+      var data = NewDefectsData();
+      data.SetCurrentPosition(false, 4);
+      data.rmwAddLaneDefectOnCurrentPosition(1, 0, WasteState.Detected);
+      Assert.Equal(new[] { 4.0 }, data.Defects[0].Select(d => d.DefectPosition));
+
+      // Its automatic mode records lanes that the calculation put into waste.
+      var control = new WasteOperationControl();
+      var results = new uint[20];
+      results[0] = 1;
+      control.ProcessStates(1, 1, false, results, Enumerable.Repeat(uint.MaxValue, 20).ToArray(), 2);
+      Assert.NotEqual(WasteState.None, control[0] & (WasteState.Detected | WasteState.PrecautionaryArea | WasteState.UserPrecautionaryArea));
+      Assert.Equal(WasteState.None, control[1] & (WasteState.Detected | WasteState.PrecautionaryArea | WasteState.UserPrecautionaryArea));
+    }
+
+    [Fact]
+    public void SignalQueueFollowsTheSyncPosition()
+    {
+      var data = NewDefectsData();
+      data.AddLaneDefect(0, 12);
+      data.AddLaneDefect(0, 15);
+      var queue = new nqWorkflowSignalQueue(10);
+
+      queue.PopulateQueue(100, 0, 10, 0, 200, 100, 300, 0, 0, data, 2, new RewinderSyncInfo { TubeScanRepeatIndex = 20 }, false);
+
+      Assert.Equal(0, queue.Count);
+      Assert.Null(queue.Peek());
+
+      // A new sync position moves the defect queue's repeats as it moves the stop queue's.
+      queue = PopulatedQueue();
+      double[] before = queue.Select(s => s.EnqueueDefectSignalOnRepeatNumber).ToArray();
+
+      queue.AdaptNewSyncPosition(new RewinderSyncInfo { TubeScanRepeatIndex = 3 }, true);
+
+      Assert.Equal(before.Select(r => r + 3), queue.Select(s => s.EnqueueDefectSignalOnRepeatNumber));
+    }
+
+    [Fact]
     public void OverflowWasteOfTwoZonesOnOneLaneAddsUp()
     {
       var data = NewDefectsData();

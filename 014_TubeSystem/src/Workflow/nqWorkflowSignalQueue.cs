@@ -81,6 +81,7 @@ namespace TubeSystem.Workflow
                 // fraction.
                 base[i].DistanceSignalToTargetRepeatAtSyncTime += (long)syncInfo.RepeatOffset;
                 base[i].EnqueueStopSignalOnRepeatNumber += syncInfo.RepeatOffset;
+                base[i].EnqueueDefectSignalOnRepeatNumber += syncInfo.RepeatOffset;
                 base[i].StopTargetRepeat += syncInfo.RepeatOffset;
                 base[i].DefectTargetRepeat += syncInfo.RepeatOffset;
                 base[i].DefectPosition += syncInfo.RepeatOffset;
@@ -182,8 +183,10 @@ namespace TubeSystem.Workflow
                     EnqueueWorkflowSignal(userWasteZone.Stop, distanceSignalToCurrentRepeat, currentFinalStopTargetRepeat, currentDefectTargetRepeat, enqueueRepeatUwzOffset, enqueueRepeatDefectSignalOffset, cameraToWaste_lines);
             }
 
-            // Orders by enqueue repeat number, which SetCurrentPosition and Peek rely on.
+            // Orders by enqueue repeat number, which SetCurrentPosition and Peek rely on; as in
+            // AdaptNewSyncPosition, no entry past the sync position leaves the queue empty.
             Sort(delegate (nqWorkflowSignalRepeat x, nqWorkflowSignalRepeat y) { return x.CompareTo(y); });
+            position = base.Count;
             SetCurrentPosition(isDefectQueue ? syncInfo.SyncDefectTargetRepeat : syncInfo.TubeScanRepeatIndex);
         }
 

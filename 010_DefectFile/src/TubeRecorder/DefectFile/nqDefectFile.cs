@@ -595,7 +595,7 @@ namespace TubeRecorder.DefectFile
                 aReadIndex));
       if (indexFile.CurrentEntry.IsReference)
       {
-        if (CurrentEntry.FileReadAllAsReferenceEntry(hFileR, indexFile.CurrentEntry.DefectFilmPosition, suppressLastUsedReferenceCheck = false) > 0)
+        if (CurrentEntry.FileReadAllAsReferenceEntry(hFileR, indexFile.CurrentEntry.DefectFilmPosition, suppressLastUsedReferenceCheck || !CurrentEntry.IsReference) > 0)
         {
           defectFileEntries.CheckEntryConsistency(indexFile.CurrentEntry, CurrentEntry, aReadIndex, indexFile.CurrentEntry.DefectFilmPosition);
         }
