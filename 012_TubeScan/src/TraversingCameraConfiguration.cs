@@ -1,26 +1,16 @@
 using System.Drawing;
 using System.Windows.Forms;
 using TubeBase;
-using TubeBase.Other;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using TubeControls;
-using TubeControls.Rework;
-using TubeControls.Viewing;
-using TubeControls.Viewing.MeasurementAoi;
-using TubeControls.Viewing.View;
-using TubeForms.WinForming;
 using TubeHardware;
-using TubeHardware.Laser;
-using TubeHardware.MachineNet;
 using TubeLog;
 using TubeSystem;
 using TubeSystem.StateManager.Production;
 using TubeUtilities;
 using ImageUI;
-using TubeControls.Viewing.Scene.Targets;
-using TraversingCameraLightSwitch = TubeControls.Viewing.Scene.Targets.TraversingCameraLightSwitch;
 
 namespace TubeScan
 {
@@ -247,7 +237,7 @@ namespace TubeScan
         /// </summary>
         public TubeContracts.Enums.Rotation4 DefaultImageRotation
         {
-            get { return this.SwapYPosition ? Rotation4.Rotate180 : Rotation4.Rotate0; }
+            get { return this.SwapYPosition ? Rotation4.Rotation180 : Rotation4.RotationNone; }
         }
 
         public int ImageRotationToggleIndex
@@ -270,7 +260,7 @@ namespace TubeScan
         {
             get
             {
-                return this.DefaultImageRotation == Rotation4.Rotate90 || this.DefaultImageRotation == Rotation4.Rotate180;
+                return this.DefaultImageRotation == Rotation4.Rotation90 || this.DefaultImageRotation == Rotation4.Rotation180;
             }
         }
 

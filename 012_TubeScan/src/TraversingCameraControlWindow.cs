@@ -1685,7 +1685,7 @@ namespace TubeScan
 
         private void ShowCurrentRotationInTraverseImageAdjustWindow()
         {
-            this.traverseImageAdjustWindow.label_RotationDegrees.Text = string.Format("{0}°", this.traverseSettings.ImageRotationToggleIndex.ToDegrees());
+            this.traverseImageAdjustWindow.label_RotationDegrees.Text = string.Format("{0}°", ((Rotation4)this.traverseSettings.ImageRotationToggleIndex).ToDegrees());
         }
 
         private void TraverseImageAdjustWindowFormClosed(object sender, FormClosedEventArgs e)

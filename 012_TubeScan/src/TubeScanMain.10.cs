@@ -9,31 +9,22 @@ using TubeBase;
 using TubeBase.SystemQueues;
 
 using TubeContracts.Structs;
+using LANEstruc = TubeBase.LANEstruc;
 using TubeContracts.Enums;
 
 using TubeForms;
 using TubeHardware;
 using TubeLog;
 using TubeResources;
-using NSLite;
-using UI;
 using TubeSpeedAlgorithms;
-using TubeScan.Debugging;
 
 using Production = TubeBase.Production;
-using asDefectsInFeed = AuxiliaryFunctions.ThreadSafeValues.asDefectsInFeed;
 
-using DistanceToCamera = TubeBase.nqSettings.SignalGenerationSettings.DistanceToCamera;
-using TubeContracts.Enums.Traversing;
 using TubeSystem;
-using TubeSystem.CylinderImpulses;
+using TubeSystem.Threads.DataProcessing;
 using DomainObjects.Inspection;
 using AuxiliaryFunctions;
-using TubeSystem.StateManager.System;
 using TubeSystem.StateManager.Production;
-using SpeedStrobeStatistic = TubeSpeedAlgorithms.nqAlgorithms.SpeedStrobeStatistic;
-using TubeSystem.DefectsInFeed;
-using DomainObjects.Detection;
 
 namespace TubeScan
 {

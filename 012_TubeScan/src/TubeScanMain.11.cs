@@ -3,15 +3,11 @@ using TubeBase;
 using TubeHardware;
 using TubeBase.ImageProcessing;
 using TubeContracts;
-using TubeContracts.WinFormsHost;
 using TubeControls;
-using TubeControls.Extensions;
 using TubeForms;
 using TubeInterop;
 using TubeLog;
 using TubeRecorder.DefectFile;
-using TubeRecorder.DynamicRollMapFormsPresenter;
-using TubeRecorder.DynamicRollMapFormsWPFPresenter;
 using TubeResources;
 using TubeStorage;
 using TubeSystem;
@@ -30,7 +26,6 @@ using System.Windows.Interop;
 using Point = System.Drawing.Point;
 using Color = System.Drawing.Color;
 using PixelFormat = System.Windows.Media.PixelFormat;
-using TubeWpfControls.Messaging;
 using TubeWpfControls.SimulationTools;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
@@ -47,25 +42,6 @@ namespace TubeScan
         #region .... Member definitions
         // ..............
 
-        private nqSettingsWindow settingsWindow;
-        private StrobeWindowWPF strobeWindowWPF;
-        private TraversingCameraControlWindow traversingCameraControlWindow;
-        private TraversingCameraWindowWPF traversingCameraWindowWPF;
-        private nqSimulationToolWindow simulationToolWindow;
-
-        // Camera Thread
-        private uEyeThreadClass mEyeThreadClassObject;
-
-        // Dynamic Roll Map Thread
-        private nqDynamicRollMapProcessingClass dynamicRollMapProcessingClassObject;
-
-        // Snapshot recording
-        private nqSnapshotRecordingClass snapshotRecordingClassObject;
-
-        // Simulation Tools
-        private FileInfo simulationFileInfo;
-        private int simulationFileLines;
-        private byte[] repeatBytes;
         #endregion
 
 

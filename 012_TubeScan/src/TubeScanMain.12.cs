@@ -2,10 +2,8 @@ namespace TubeScan
 {
     using AuxiliaryFunctions;
     using AuxiliaryFunctions.Convert;
-    using Ghostscript.NET.Rasterizer;
     using ImageUI;
     using RemotableObjects;
-    using RemotableObjects.Host;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -22,36 +20,21 @@ namespace TubeScan
     using System.Windows.Forms.Layout;
     using System.Windows.Threading;
     using TubeBase;
-    using TubeBase.ComponentFactory;
-    using TubeBase.Measurement;
-    using TubeBase.SimpleTypes;
     using TubeContracts.Structs;
+    using LANEstruc = TubeBase.LANEstruc;
     using TubeControls;
-    using TubeControls.Numerical;
     using TubeForms;
-    using TubeForms.EnterJobData;
     using TubeHardware;
-    using TubeHardware.BoardInterface;
-    using TubeHardware.PowerStrobeWindow;
-    using TubePDF;
-    using TubePDF.Container;
-    using TubePDF.UI;
     using TubeResources;
     using TubeRollHistory;
-    using TubeSpeed;
-    using TubeSpeed.Remote;
     using TubeStorage;
     using TubeStorage.Binary;
-    using TubeStorage.Container;
     using TubeSystem;
+    using TubeLog;
     using TubeSystem.Objects;
-    using TubeSystem.Objects.ExportParameterLists;
     using TubeSystem.StateManager;
     using TubeSystem.StateManager.Production;
     using TubeWpfControls;
-    using TubeWpfControls.GlobalControls;
-    using TubeWpfControls.Header;
-    using TubeWpfControls.Interface;
     using TubeWpfControls.RollMap;
     using Binary = TubeStorage.Binary;
 
@@ -840,8 +823,8 @@ namespace TubeScan
                     {
                         // Presenters are unregistered right away so no selection or bookmark
                         // reaches a closing window. The field itself is nulled asynchronously.
-                        this.DefectPresentersRegistrarInstance.Presenter = null;
-                        this.BookmarksPresentersRegistrarInstance.UnregisterPresenter(this.dynamicRollMapWindow);
+                        DefectPresentersRegistrarInstance.Presenter = null;
+                        BookmarksPresentersRegistrarInstance.UnregisterPresenter(this.dynamicRollMapWindow);
 
                         this.dynamicRollMapWindow.Dispatcher.BeginInvoke(DispatcherPriority.Background,
                                         new DispatcherOperationCallback(delegate (object arg)

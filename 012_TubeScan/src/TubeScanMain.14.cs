@@ -12,23 +12,13 @@ using ImageUI;
 using TubeBase;
 using TubeContracts;
 using TubeControls;
-using TubeCommonControls;
 using TubeForms;
 using TubeHardware;
 using TubeRecorder;
 using TubeLog;
-using TubeResources.Messages;
 using TubeSpeedBaseAlgorithms;
-using TubeUtilities.Threading;
-using TubeUtilities.Helpers;
-using TubeUtilities.Communication;
-using TubeWcfServices.ServicesContracts.Nexus;
-using TubeWcfServices.Tasks;
 using TubeWpfControls;
-using TubeWpfControls.Helper;
-using TubeWpfControls.MessageBox;
 using AuxiliaryFunctions;
-using enLaneDebugMode = TubeContracts.TubeHardwareTraversingCameraProvider.enLaneDebugMode;
 
 
 namespace TubeScan

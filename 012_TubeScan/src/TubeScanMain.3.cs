@@ -10,7 +10,7 @@ using TubeHardware;
 using TubeLog;
 using TubeSpeedAlgorithms;
 using TubeSystem;
-using TubeTraverse;
+using nqUtilities = TubeSystem.nqUtilities;
 
 namespace TubeScan;
 
@@ -51,9 +51,9 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         {
           int lane = index + 1;
           if (this.NewInspectionZonesLanes[index].enabled)
-            this.DefectsDataInstance.rmwAddLaneInspectionEnabledBookmarkOnCurrentPosition(lane);
+            DefectsDataInstance.rmwAddLaneInspectionEnabledBookmarkOnCurrentPosition(lane);
           else
-            this.DefectsDataInstance.rmwAddLaneInspectionDisabledBookmarkOnCurrentPosition(lane);
+            DefectsDataInstance.rmwAddLaneInspectionDisabledBookmarkOnCurrentPosition(lane);
         }
       }
     }
@@ -86,7 +86,7 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         // or when fine tuning is off and the histogram is the only source.
         bool flag4 = (double) GD.Production.LastFineRegistrationPrecision > 0.85;
         bool maySyncX = !GD.Settings.EnableRegistrationFineTuning || flag4;
-        sRegistration sRegistration2 = nqCalc.CalculateHistogramForSnapshootLong4(maySyncX, stripedBitmapRingBufferSnapshot, GD.Settings.HistogramX, GD.Settings.HistogramW, GD.Settings.CameraRepeatHeightCorrected_lines, (int) byte.MaxValue, GD.Settings.WebMovementXMax, this.speedAboveZeroSpeedThreshold, GD.Production.HistogramActXData, GD.Production.HistogramRefXData, GD.Production.HistogramActYData, GD.Production.HistogramRefYData, GD.Production.HistogramDif2XData, GD.Production.HistogramDif2YData, GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat);
+        sRegistration sRegistration2 = nqCalc.CalculateHistogramForSnapshootLong4(maySyncX, stripedBitmapRingBufferSnapshot, GD.Settings.HistogramX, GD.Settings.HistogramW, GD.Settings.CameraRepeatHeightCorrected_lines, (int) byte.MaxValue, GD.Settings.WebMovementXMax, speedAboveZeroSpeedThreshold, GD.Production.HistogramActXData, GD.Production.HistogramRefXData, GD.Production.HistogramActYData, GD.Production.HistogramRefYData, GD.Production.HistogramDif2XData, GD.Production.HistogramDif2YData, GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat);
         if (GD.Settings.DisableXSynchronisation)
           sRegistration2.RegX = 0;
         if (GD.Settings.DisableYSynchronisation)

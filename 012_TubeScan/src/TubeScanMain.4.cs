@@ -7,11 +7,9 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
-using Misc;
 using AuxiliaryFunctions;
 using System.Windows;
 using System.Windows.Media;
-using TubeScan.InspectionDataPipes;
 using DomainObjects;
 using TubeLog;
 using System.ServiceModel;
@@ -19,31 +17,21 @@ using TubeContracts;
 using PixelFormat = System.Windows.Media.PixelFormats;
 
 using TubeUtilities;
-using AdvancedAlgorithms;
 using System.Runtime.InteropServices.ComTypes;
 using Native;
 using System.Windows.Media.Effects;
 using TubeSystem.Objects.Orders;
 using TubeBase;
-using TubeSpeedMain.Algorithms;
-using TubeUtilities.Properties;
 using GConvert = System.Convert;
-using TubeBase.Memory;
-using DomainObjects.Configuration;
 using System.Net.Sockets;
 using TubeSystem;
-using TubeSpeedMain;
-using ManagedIPC;
-using TubeSpeed.Digest;
+using nqUtilities = TubeSystem.nqUtilities;
 using DomainObjects.Inspection;
 using TubeWpfControls.DefectQueue;
 using TubeWpfControls;
-using TubeSystem.Launch;
 using System.Runtime.CompilerServices;
 using System.Windows.Threading;
-using ConstantsLib;
 using TubeAlgorithms;
-using TubeBase.Calc;
 using TubeHardware;
 
 namespace TubeScan

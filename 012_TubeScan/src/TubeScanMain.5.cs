@@ -14,26 +14,21 @@ using System.Windows.Forms;
 using TubeAlgorithms;
 using TubeBase;
 using TubeBase.ImageProcessing;
-using TubeBase.SequentialTasks;
+using static TubeBase.SequentialTasks;
 using TubeBase.SystemQueues;
 using TubeContracts;
-using TubeContracts.InputOutput;
-using TubeContracts.Traverse;
 using TubeForms;
-using TubeForms.DefectReport;
 using TubeHardware;
 using TubeLog;
 using TubeRecorder;
-using TubeResources.Properties;
 using TubeRollHistory;
 using TubeScan.Properties;
 using TubeSpeedAlgorithms;
 using TubeStorage;
 using TubeSystem;
+using nqUtilities = TubeSystem.nqUtilities;
 using TubeSystem.Objects;
 using TubeWpfControls;
-using DataBlock = TubeBase.nqDataBlock;
-using nqGlobalsData = TubeBase.GD_API;
 
 namespace TubeScan
 {

@@ -12,6 +12,7 @@ using TubeContracts.Enums;
 using TubeControls;
 using TubeForms;
 using TubeSystem;
+using TubeLog;
 using TubeSystem.StateManager;
 using TubeSystem.StateManager.Production;
 using TubeSystem.Workflow;

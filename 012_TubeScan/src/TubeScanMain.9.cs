@@ -13,7 +13,6 @@ using TubeRollHistory;
 using TubeSpeedAlgorithms;
 using TubeSystem;
 using TubeSystem.Workflow;
-using TubeTraverse;
 
 namespace TubeScan
 {

@@ -12,43 +12,25 @@ using System.Xml.Serialization;
 using System.Drawing.Drawing2D;
 
 using TubeBase;
-using TubeBase.Exceptions;
 using TubeBase.ImageProcessing;
-using TubeBase.RollHistoryService;
-using TubeBase.SpeedLib;
-using TubeBase.Storage;
-using TubeBase.StripeCameras;
-using TubeBase.TraversingCameras;
-using TubeBase.XMLTransferService.XmlTransferServiceSchema;
 using TubeContracts;
 using TubeContracts.Structs;
-using TubeContracts.Structs.InspectionSettings;
+using LANEstruc = TubeBase.LANEstruc;
 using TubeControls;
 using TubeForms;
 using TubeHardware;
 using TubeLog;
 using TubeRollHistory;
 using TubeSystem;
-using TubeSystem.FunctionalUnits;
-using TubeSystem.Domain.Operators;
 using TubeSystem.Objects;
-using TubePDF;
 using TubeRecorder.DefectFile;
-using TubeResources.Languages;
 
 using TubeUtilities;
 using TubeWpfControls.DefectQueue;
 using TubeWpfControls.SimulationTools;
 using TubeWpfControls.Workflow;
-using TubeSystem.Speed;
 using AuxiliaryFunctions;
-using TubeContracts.RollHistoryService;
-using TubeSystem.Local;
 using DomainObjects;
-using TubeHelpers;
-using TubeSpeedAdvancedAlgorithms;
-using TubeBase.KwsProduct.Processing;
-using TubeContracts.Messaging;
 using TubeInterop;
 
 
@@ -71,7 +53,7 @@ namespace TubeScan
 
         private int? lastRepeatNumberOfReferenceImageSinceLastProgramReset = null;
 
-        private StrobeWindowImageSource lastStrobeWindowImageSource = null;
+        private StrobeWindowImageSource? lastStrobeWindowImageSource = null;
 
         private long mCurrentTopLineOfSequence = 0;
 

@@ -4,18 +4,11 @@ using System.Windows;
 using System.Windows.Forms;
 
 using TubeBase;
-using TubeBase.BaseImportExport;
 using TubeBase.ImageProcessing;
-using TubeBase.TrackingFiles;
 using TubeContracts;
 using TubeControls;
-using TubeControls.TimingSettingsControl;
 using TubeStorage;
-using TubeWpfControls.UserRoles;
 using TubeWpfControls.Workflow;
-using static TubeStorage.Channels;
-using static TubeStorage.Constants.Constants;
-using static TubeBase.BaseEnums;
 using DomainObjects;
 
 

@@ -11,12 +11,11 @@ using Native;
 using TubeBase;
 using TubeBase.ImageProcessing;
 using TubeContracts.Configuration;
-using nqEdgeDetect;
 using TubeHardware;
 using TubeInterop;
 using TubeLog;
 using TubeSystem;
-using TubeTraverse;
+using nqUtilities = TubeSystem.nqUtilities;
 
 namespace TubeScan
 {
@@ -941,7 +940,7 @@ namespace TubeScan
             / GD.Settings.CameraResolution_mm * GD.Settings.StripeCamera_StaticStripeCorrectionFactor;
           int deltaLinesRounded = (int)Math.Round(deltaLines);
           long aimLine = (long)Math.Round(accumulatedLines + deltaLines);
-          int orientedTopLine = stripedBitmapRingBufferSnapshot.ApplyOffset(topLines[0], deltaLinesRounded);
+          int orientedTopLine = (int)stripedBitmapRingBufferSnapshot.ApplyOffset(topLines[0], deltaLinesRounded);
 
           GD.TCProduction.TriggerAbsolutePositions_lines.Enqueue(new AbsLine_TopLine { AbsLine = aimLine, TopLine = orientedTopLine });
         }
