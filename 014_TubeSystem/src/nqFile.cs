@@ -17,6 +17,43 @@ namespace TubeSystem
         public const string MinCombinedFileName = "MinCombined.bmp";
         public const string MaxCombinedFileName = "MaxCombined.bmp";
         public const string HRInspectionFeatureMapFileName = "HRInspectionFeatureMap.bmp";
+        public const string ReferenceImageSequenceFileName = "ReferenceImageSequence.bmp";
+        public const string TraverseCameraReferenceImageFileName = "TraverseCameraReference.bmp";
+        public const string TraverseCameraReferenceComputationFileName = "TraverseCameraReferenceComputation.txt";
+        public const string TraverseCameraLiveImageFileName = "TraverseCameraLive.bmp";
+        public const string TraversingCameraSyncLedsOffImageFileName = "TraversingCameraSyncLedsOff.bmp";
+        public const string TraversingCameraSyncLedsOnImageFileName = "TraversingCameraSyncLedsOn.bmp";
+        /// <summary>The user settings a job folder holds.</summary>
+        public const string DefinitionUserSettingsFileName = "DefinitionUserSettings.xml";
+
+        /// <summary>
+        /// Lies in the config folder while the program runs: made at the start, deleted after a
+        /// proper exit, so finding it at a start means the last run did not end properly.
+        /// </summary>
+        public const string SystemShutdownCookie = "SystemShutdown.cookie";
+
+        /// <summary>The activity log of this run; the start adds its date and time to the name.</summary>
+        public static string ActivityLogFileName = "ActivityLog.txt";
+
+        /// <summary>Date and time as a file name part, sorting in time order.</summary>
+        public const string CasualDateTimeFormat = "yyyyMMdd_HHmmss";
+
+        /// <summary>
+        /// The name with each character that a Windows file name cannot hold (control characters
+        /// and &lt; &gt; : " / \ | ? *) replaced by aReplacement; null stays null.
+        /// </summary>
+        public static string MakeSafeFileName(string aName, char aReplacement)
+        {
+            if (aName == null)
+                return null;
+            char[] chars = aName.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (chars[i] < ' ' || "<>:\"/\\|?*".IndexOf(chars[i]) >= 0)
+                    chars[i] = aReplacement;
+            }
+            return new string(chars);
+        }
 
         /// <summary>
         /// One raw stripe stream per camera, {0} is the camera index from 0; the simulation camera
