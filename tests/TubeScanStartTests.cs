@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using TubeLog;
 using TubeSystem;
 using Xunit;
 
@@ -40,6 +43,27 @@ namespace Tests
       Assert.Equal("Job_ A_B__c_d", nqFile.MakeSafeFileName("Job: A/B*?c\\d", '_'));
       Assert.Equal("Roll 12.3", nqFile.MakeSafeFileName("Roll 12.3", '_'));
       Assert.Null(nqFile.MakeSafeFileName(null, '_'));
+    }
+
+    [Fact]
+    public void ThreadCrashReportGoesThroughTheProgramsModalHandler()
+    {
+      string shown = null;
+      nqExceptionBox.ShowModalHandler = form =>
+      {
+        shown = string.Join("|", form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).Select(c => c.Text));
+        return DialogResult.OK;
+      };
+      try
+      {
+        nqExceptionHandler.HandleMessageWithExceptionWithID("DataProcessing", "Crash during task 7", new InvalidOperationException("no buffer"), 3);
+      }
+      finally
+      {
+        nqExceptionBox.ShowModalHandler = null;
+      }
+      Assert.Contains("Crash during task 7", shown);
+      Assert.Contains("no buffer", shown);
     }
   }
 }

@@ -12,10 +12,13 @@ namespace TubeLog
 			OK = MessageBoxButtons.OK,
 		}
 
+		/// <summary>Shows the box modal where the program set it (its window manager).</summary>
+		public static System.Func<Form, DialogResult> ShowModalHandler;
+
 		public static DialogResult Show(string message, nqMessageBoxButtons buttons)
 		{
 			nqLog.LogError(message);
-			return MessageBox.Show(message, Application.ProductName, (MessageBoxButtons)buttons, MessageBoxIcon.Error);
+			return nqMessageForm.Show(ShowModalHandler, message, Application.ProductName, (MessageBoxButtons)buttons, MessageBoxIcon.Error);
 		}
 	}
 }

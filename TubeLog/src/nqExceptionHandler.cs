@@ -14,5 +14,14 @@ namespace TubeLog
 			nqLog.LogException(exception, where);
 			nqExceptionBox.Show(where + " stopped by an error:\r\n" + exception.Message, nqExceptionBox.nqMessageBoxButtons.OK);
 		}
+
+		/// <summary>
+		/// As HandleExceptionWithID, with the message telling what the thread was doing; the
+		/// caller has logged the exception already.
+		/// </summary>
+		public static void HandleMessageWithExceptionWithID(string threadName, string message, Exception exception, int threadID)
+		{
+			nqExceptionBox.Show(string.Format("Thread '{0}' with sequence ID {1} stopped by an error:\r\n{2}\r\n{3}", threadName, threadID, message, exception.Message), nqExceptionBox.nqMessageBoxButtons.OK);
+		}
 	}
 }

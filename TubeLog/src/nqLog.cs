@@ -14,6 +14,16 @@ namespace TubeLog
 	{
 		private static readonly object writeLock = new object();
 
+		/// <summary>
+		/// The trace switches: trace entries of a kind are written only while its switch is on.
+		/// They slow the system down and serve debugging only; the program copies them from its
+		/// settings, and ParseCommandLineArguments turns them on by name.
+		/// </summary>
+		public static bool LogTraceWarnings;
+		public static bool LogTraceInfos;
+		public static bool LogTraceDebugs;
+		public static bool LogTraceTimings;
+
 		public static void LogInfo(string logMessage, params object[] args)
 		{
 			Write("INFO", logMessage, args);
@@ -29,14 +39,43 @@ namespace TubeLog
 			Write("ERROR", logMessage, args);
 		}
 
+		/// <summary>
+		/// Logs the error only when aLog is true, so a caller reports a lasting condition once.
+		/// </summary>
+		public static void LogError(bool aLog, string logMessage, params object[] args)
+		{
+			if (aLog)
+				Write("ERROR", logMessage, args);
+		}
+
 		public static void LogTraceInfo(string logMessage, params object[] args)
 		{
-			Write("TRACE INFO", logMessage, args);
+			if (LogTraceInfos)
+				Write("TRACE INFO", logMessage, args);
 		}
 
 		public static void LogTraceWarning(string logMessage, params object[] args)
 		{
-			Write("TRACE WARNING", logMessage, args);
+			if (LogTraceWarnings)
+				Write("TRACE WARNING", logMessage, args);
+		}
+
+		/// <summary>
+		/// The arguments /LogTraceWarnings, /LogTraceInfos, /LogTraceDebugs and /LogTraceTimings
+		/// (any case) turn that trace switch on; other arguments are left to the program.
+		/// </summary>
+		public static void ParseCommandLineArguments(string[] args)
+		{
+			foreach (string arg in args)
+			{
+				switch (arg.ToLowerInvariant())
+				{
+					case "/logtracewarnings": LogTraceWarnings = true; break;
+					case "/logtraceinfos": LogTraceInfos = true; break;
+					case "/logtracedebugs": LogTraceDebugs = true; break;
+					case "/logtracetimings": LogTraceTimings = true; break;
+				}
+			}
 		}
 
 		/// <summary>
@@ -46,6 +85,15 @@ namespace TubeLog
 		public static void LogException(Exception exception, string message = null)
 		{
 			Write("EXCEPTION", message == null ? "{0}" : message + ": {0}", new object[] { exception });
+		}
+
+		/// <summary>
+		/// Logs the exception of a worker thread with the message telling what it was doing and
+		/// the thread's sequence id.
+		/// </summary>
+		public static void LogExceptionWithCustomMessageWithID(Exception exception, string message, int threadID)
+		{
+			Write("EXCEPTION", "{0} (thread sequence ID {1}): {2}", new object[] { message, threadID, exception });
 		}
 
 		private static void Write(string level, string logMessage, object[] args)

@@ -7,10 +7,13 @@ namespace TubeLog
 	/// </summary>
 	public static class nqShowMessage
 	{
+		/// <summary>Shows the message window modal where the program set it (its window manager).</summary>
+		public static System.Func<Form, DialogResult> ShowModalHandler;
+
 		public static void Show(string message)
 		{
 			nqLog.LogInfo("Message shown to the user: {0}", message);
-			MessageBox.Show(message, Application.ProductName);
+			nqMessageForm.Show(ShowModalHandler, message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.None);
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -20,17 +19,8 @@ namespace TubeLog
 			ManualResetEvent shown = new ManualResetEvent(false);
 			Thread thread = new Thread(() =>
 			{
-				form = new Form
-				{
-					Text = caption,
-					TopMost = true,
-					ControlBox = false,
-					FormBorderStyle = FormBorderStyle.FixedDialog,
-					StartPosition = FormStartPosition.CenterScreen,
-					AutoSize = true,
-					AutoSizeMode = AutoSizeMode.GrowAndShrink,
-				};
-				form.Controls.Add(new Label { Text = text, AutoSize = true, Padding = new Padding(20), MaximumSize = new Size(500, 0) });
+				form = nqMessageForm.Create(text, caption);
+				form.TopMost = true;
 				form.Shown += (sender, e) => shown.Set();
 				Application.Run(form);
 			});
@@ -39,6 +29,19 @@ namespace TubeLog
 			thread.Start();
 			shown.WaitOne();
 			return form;
+		}
+
+		/// <summary>
+		/// Shows the text modal in a window on top of all others and returns the button chosen.
+		/// </summary>
+		public static DialogResult Show(string text, string caption, MessageBoxButtons buttons)
+		{
+			nqLog.LogInfo("Message shown to the user: {0}", text);
+			using (Form form = nqMessageForm.Create(text, caption, nqMessageForm.Answers(buttons)))
+			{
+				form.TopMost = true;
+				return form.ShowDialog();
+			}
 		}
 	}
 }

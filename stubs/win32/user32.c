@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Win32 user32 functions the programs call through P/Invoke, so their own
  * interop code runs unchanged on this machine. There are no windows here: PostMessage reports
- * what it was asked to post on standard output.
+ * what it was asked to post on standard output, FindWindowEx finds no window.
  */
 #include <stdio.h>
 #include <stdint.h>
@@ -25,4 +25,10 @@ int PostMessage(intptr_t hwnd, int msg, intptr_t wparam, intptr_t lparam)
            (long)hwnd, (unsigned)msg, (long)wparam, (long)lparam);
     fflush(stdout);
     return 1;
+}
+
+/* No window exists here, so none is found (Win32 returns NULL then). */
+intptr_t FindWindowEx(intptr_t parent, intptr_t childAfter, const char *className, const char *windowName)
+{
+    return 0;
 }
