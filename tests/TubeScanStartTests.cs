@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using TubeBase;
 using TubeLog;
+using TubeResources;
 using TubeSystem;
 using Xunit;
 
@@ -64,6 +68,64 @@ namespace Tests
       }
       Assert.Contains("Crash during task 7", shown);
       Assert.Contains("no buffer", shown);
+    }
+
+    [Fact]
+    public void UpgradeStateOfCurrentOldAndCorruptConfigFolders()
+    {
+      nqDirectory.pathNycamConfig = dir;
+      string ini = Path.Combine(dir, nqSystemUpdate.IniFileName);
+      Assert.Equal(SystemUpgradeState.nusNo, nqSystemUpdate.GetUpgradeState());
+
+      File.WriteAllText(ini, "<ini><Version>" + nqTubeScanVersion.TubeScanAssemblyVersion + "</Version></ini>");
+      Assert.Equal(SystemUpgradeState.nusNo, nqSystemUpdate.GetUpgradeState());
+
+      File.WriteAllText(ini, "<ini><Version>5.0.1</Version></ini>");
+      Assert.Equal(SystemUpgradeState.nusYes | SystemUpgradeState.ConfigurationFilesAreNotCurrent | SystemUpgradeState.before_5_5_0, nqSystemUpdate.GetUpgradeState());
+
+      File.WriteAllText(ini, "<ini><Version>6.0");
+      Assert.Equal(SystemUpgradeState.Error, nqSystemUpdate.GetUpgradeState());
+      File.Delete(ini);
+      File.WriteAllText(Path.Combine(dir, "Settings.xml"), "<Settings/>");
+      Assert.Equal(SystemUpgradeState.Error, nqSystemUpdate.GetUpgradeState());
+    }
+
+    [Fact]
+    public void LicenceRefusesWhateverTheSerialsAndEveryFeatureStaysOff()
+    {
+      foreach (string[] serials in new[] { null, new string[0], new[] { "4102779513" }, new[] { "4102779513", "4102779514", "0" }, new[] { "not a number" } })
+      {
+        LicenseInstallationCode code = tsLicense.InstallInterface(serials);
+        Assert.NotEqual(LicenseInstallationCode.InterfaceInstalledProvider, code);
+        Assert.NotEqual(LicenseInstallationCode.NoInterfaceAvailable, code);
+      }
+      PropertyInfo[] flags = typeof(tsProductionLicense).GetProperties(BindingFlags.Public | BindingFlags.Static).Where(p => p.PropertyType == typeof(bool)).ToArray();
+      Assert.Equal(13, flags.Length);
+      Assert.All(flags, p => Assert.False((bool)p.GetValue(null), p.Name));
+      Assert.Equal("", tsProductionLicense.LicenseSystemSN);
+    }
+
+    [Fact]
+    public void LanguageOptionSetsTheThreadsAndTheTextsLanguage()
+    {
+      string threadLanguage = null, textsLanguage = null;
+      var thread = new Thread(() =>
+      {
+        Thread.CurrentThread.SetThreadLanguage(nqLanguage.German);
+        threadLanguage = Thread.CurrentThread.CurrentUICulture.Name;
+        textsLanguage = UserMessages.Culture.Name;
+      });
+      try
+      {
+        thread.Start();
+        thread.Join();
+      }
+      finally
+      {
+        UserMessages.Culture = null;
+      }
+      Assert.Equal("de-DE", threadLanguage);
+      Assert.Equal("de-DE", textsLanguage);
     }
   }
 }
