@@ -127,5 +127,18 @@ namespace Tests
       Assert.Equal("de-DE", threadLanguage);
       Assert.Equal("de-DE", textsLanguage);
     }
+
+    [Fact]
+    public void WarmUpDocumentSavesAsAPdfIntoTheOpenStream()
+    {
+      using (var stream = new MemoryStream())
+      {
+        new Brilato.Pdf.PdfDocument().SaveToStream(stream);
+        Assert.True(stream.CanRead);
+        stream.Position = 0;
+        using (var read = PdfSharp.Pdf.IO.PdfReader.Open(stream, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+          Assert.Equal(1, read.PageCount);
+      }
+    }
   }
 }
