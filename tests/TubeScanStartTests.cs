@@ -140,5 +140,16 @@ namespace Tests
           Assert.Equal(1, read.PageCount);
       }
     }
+
+    [Fact]
+    public void PowerLossMessageOfTheShutDownHelperIsTheOneTubeScanRegisters()
+    {
+      // 003 registers and broadcasts it with its own P/Invoke; 012's WndProc compares with TubeInterop's.
+      Type shutDown = Type.GetType("TubeScanShutDown.Program, TubeScanShutDown", true);
+      int posted = (int)shutDown.GetField("WM_MY_TUBESCANCLOSE", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+      Assert.Equal((uint)posted, TubeInterop.User32.RegisterWindowMessage("WM_MY_TUBESCANCLOSE"));
+      // The workflow editor's message window is not found here, as no window exists.
+      Assert.Equal(IntPtr.Zero, TubeInterop.User32.FindWindowEx(TubeInterop.User32.HWND_MESSAGE, IntPtr.Zero, null, "nqWpfMessageOnlyWindow"));
+    }
   }
 }
