@@ -19,6 +19,35 @@ namespace Native
     }
 
     /// <summary>
+    /// A buffer over the same memory as aRing (nothing is copied or freed by it), with a lock of
+    /// its own.
+    /// </summary>
+    protected ExclusiveNativeBuffer(ExclusiveNativeBuffer aRing)
+    {
+      mRing = aRing;
+      mNumber = aRing.mNumber;
+      mWidth = aRing.mWidth;
+      mHeight = aRing.mHeight;
+      mSize = aRing.mSize;
+      mNativeAlignedResource = aRing.mNativeAlignedResource;
+      mIsCircular = true;
+    }
+
+    /// <summary>
+    /// Keeps the ring whose memory a snapshot uses from being finalized while the snapshot lives.
+    /// </summary>
+    private readonly ExclusiveNativeBuffer mRing;
+
+    /// <summary>
+    /// sizeY lines of this ring from line startY on, as a snapshot over the ring's own memory: its
+    /// TopLine is startY wrapped round the ring, its RowsInUse sizeY.
+    /// </summary>
+    public ExclusiveNativeSnapshootBuffer CreateCircularSnapShot(int startY, int sizeY)
+    {
+      return new ExclusiveNativeSnapshootBuffer( this ) { TopLine = startY & CircularRowsMask, RowsInUse = sizeY };
+    }
+
+    /// <summary>
     /// A circular buffer's rows form a ring: a line number wraps to a row through CircularRowsMask.
     /// </summary>
     public bool IsCircular

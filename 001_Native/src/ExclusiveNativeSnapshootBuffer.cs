@@ -13,6 +13,11 @@ namespace Native
     {
     }
 
+    internal ExclusiveNativeSnapshootBuffer(ExclusiveNativeBuffer aRing)
+      : base( aRing )
+    {
+    }
+
     /// <summary>
     /// The row after the last line held.
     /// </summary>

@@ -19,6 +19,11 @@ namespace TubeSystem
         public const string HRInspectionFeatureMapFileName = "HRInspectionFeatureMap.bmp";
 
         /// <summary>
+        /// The system types the calibration program offers, one "name;mm per pixel" line each.
+        /// </summary>
+        public const string TubeCalibrationIniFileName = "TubeCalibration.ini";
+
+        /// <summary>
         /// One raw stripe stream per camera, {0} is the camera index from 0; the simulation camera
         /// reads the files the stream writer records under the same pattern.
         /// </summary>
