@@ -294,9 +294,9 @@ namespace TubeCalibration
 		{
 			if (this.gainSettings != null)
 			{
-				this.cameraThreadClass.StopCameraThread(EventWasSignalled: out bool _,
-						HadError: out bool _,
-						joinAndTerminate: true);
+				this.cameraThreadClass.StopCameraThread(out bool _,
+						out bool _,
+						true);
 			}
 		}
 
@@ -308,7 +308,7 @@ namespace TubeCalibration
 		{
 			// Hardware trigger, falling edge
 			int trgMode = 0x1001;
-			this.cameraThreadClass.SetTriggerForStripeCameras(triggerMode: trgMode);
+			this.cameraThreadClass.SetTriggerForStripeCameras(trgMode);
 		}
 
 		/// <summary>
@@ -321,11 +321,11 @@ namespace TubeCalibration
 
 			int triggerDelay_us = 250000;
 			this.cameraThreadClass.SetTriggerDelayForStripeCameras(
-					triggerDelay_us: triggerDelay_us);
+					triggerDelay_us);
 
 			// Software trigger
 			const int trgMode = 0x1008;
-			this.cameraThreadClass.SetTriggerForStripeCameras(triggerMode: trgMode);
+			this.cameraThreadClass.SetTriggerForStripeCameras(trgMode);
 		}
 
 		/// <summary>
@@ -343,7 +343,7 @@ namespace TubeCalibration
 						: 2u;
 
 				this.cameraThreadClass.SetShutterModeForStripeCameras(
-						illuminationMode: illuminationMode);
+						illuminationMode);
 			}
 		}
 
@@ -357,8 +357,8 @@ namespace TubeCalibration
 			{
 				int deviceID = this.CurrentDeviceID;
 				this.gainSettings[deviceID].boost = enable;
-				this.cameraThreadClass.SetGainBoost(aCameraNumber: deviceID + 1,
-						aGainBoost: enable);
+				this.cameraThreadClass.SetGainBoost(deviceID + 1,
+						enable);
 				this.clearAccumulatedCameraImages = true;
 			}
 		}
@@ -368,8 +368,8 @@ namespace TubeCalibration
 			if (this.gainSettings != null)
 			{
 				int deviceID = this.CurrentDeviceID;
-				this.cameraThreadClass.SetMasterGain(aCameraNumber: deviceID + 1,
-						aMaster: this.gainSettings[deviceID].master);
+				this.cameraThreadClass.SetMasterGain(deviceID + 1,
+						this.gainSettings[deviceID].master);
 				this.clearAccumulatedCameraImages = true;
 			}
 		}
@@ -397,9 +397,9 @@ namespace TubeCalibration
 					}
 
 					GD.Vision.SendFlashDurationOverI2C_5M570(
-							device: IlluminationDevice.StripeCameras,
-							flashDuration: flashDuration,
-							WriteDontWait: false);
+							IlluminationDevice.FrontLight,
+							flashDuration,
+							false);
 					GD.Vision.MasterCamera.I2C.RefreshIO(writeDontWait: true);
 				} else
 				{
@@ -582,12 +582,12 @@ namespace TubeCalibration
 			// where the null check skips it.
 			this.ComboBox_SystemType.SelectedIndex = 0;
 
-			GD.SystemSettings.TraversingCameraExpected = false;
 			GD.ReInitFromDirectory(aDirPath: nqDirectory.pathRenlatixConfig,
 					reInitCameraAndMemory: true,
 					aLogToTextBufferIfErrorsInConfigFiles: false,
 					aMemoryImageBufferHeight: 1024,
 					aDoPreAllocateCalibrationImageBuffers: true);
+			GD.SystemSettings.TraversingCameraExpected = false;
 
 			this.FillFlashDurationComboBox();
 
@@ -605,14 +605,14 @@ namespace TubeCalibration
 				/* Start Camera Threads */
 				this.StartCameraThreadClassObject(aEyeThreadClassObject: this.cameraThreadClass);
 				this.cameraThreadClass.ChangeStripeCameraUndefinedStateSync(
-					aState: uEyeThreadClass.State.Paused);
+					uEyeThreadClass.State.Paused);
 
 				this.SendI2CCommands();
 
 				this.SetSoftwareTrigger();
 
 				Thread.Sleep(millisecondsTimeout: 5000);
-				this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Active);
+				this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running);
 			}
 
 			this.isInitialized = true;
@@ -659,30 +659,30 @@ namespace TubeCalibration
 		/// </summary>
 		private int InitializeCameras()
 		{
-			int numberOfCameras = nqEye.GetNumberOfCameras(detect: true,
-					serialBusMask: 0);
+			int numberOfCameras = nqEye.GetNumberOfCameras(true,
+					0);
 			numberOfCameras = GD.Settings.NumberOfStripeCamerasExpected;
 			if (numberOfCameras >= 1)
 			{
 				nqEye firstCamera = nqEye.CreateRealCamera(
-						cameraMode: nqEye.CameraModes.Fast,
-						desiredColorsCaptured: 0,
-						selectedFpgaType: 0,
-						maxAnzCamera: 0,
-						anzDatacontainer: 0,
-						portTypeAssociationEnabled: nqEye
+						nqEye.CameraModes.Stripe,
+						1, // the first device
+						0,
+						0,
+						0,
+						nqEye
 								.DefaultPortTypeAssociation,
-						unconditionalCreateNewCameraObject: false);
+						false);
 				nqEye.Resolution camRes = firstCamera.GetResolution();
 				firstCamera.ExitCamera();
 
 				// Initialize camera thread
 				this.cameraThreadClass = new uEyeCalibrationThreadClass(
-						maxAnzStripeCamera: numberOfCameras,
-						hardwareTriggerEnabled: false,
-						cameraSoftwareSnapshotEnabled: false,
-						cameraInspectionIsEnabled: false,
-						traversingCameraSettings: (IStepperMotorConfiguration)GD
+						numberOfCameras,
+						false,
+						false,
+						false,
+						(IStepperMotorConfiguration)GD
 							.SystemSettings.TraversingCameraConfiguration.StepperMotor);
 
 				int portToBeReset = 0;
@@ -713,87 +713,87 @@ namespace TubeCalibration
 								.CameraImage.BayerFilter).ColorConversionMode;
 
 				this.cameraThreadClass.InitCameras(
-					portTypeAssociationEnabled: nqEye.DefaultPortTypeAssociation,
-					reconnectTimeout_ms: GD.SystemSettings.StripeCameraConfiguration
+					nqEye.DefaultPortTypeAssociation,
+					GD.SystemSettings.StripeCameraConfiguration
 						.ReconnectTimeout_ms,
-					aCameraSettings: new CameraSettings(),
-					digitalStrobeSettings: GD.Settings.IlluminationSettingsDigitalStrobe,
-					eagleViewSettings: GD.Settings.IlluminationSettingsEagleView,
-					hasFpgaType5M570: GD.SystemSettings.HardwareDefinition
+					new CameraSettings(),
+					GD.Settings.IlluminationSettingsDigitalStrobe,
+					GD.Settings.IlluminationSettingsEagleView,
+					GD.SystemSettings.HardwareDefinition
 						.HasFpgaType5M570,
-					requiredOffsetTop: GD.Settings.ScanModeInspectionSetting
+					GD.Settings.ScanModeInspectionSetting
 						.StripeCamera_EncoderStripeOffset_pulses,
-					requiredOffsetBottom: GD.Settings
+					GD.Settings
 						.StripeCamera_EncoderStripeHeightWithOffset_pulses,
-					stripeCameraIlluminationMode: stripeCameraIlluminationMode,
-					stripeCameraColorConverter: colorConversionMode,
-					traversingCameraColorConverter: traversingCameraColorConversionMode,
-					stripeCameraGain: uint.MaxValue,
-					aUEyeImageBufferToLogAndPause: 10,
+					stripeCameraIlluminationMode,
+					colorConversionMode,
+					traversingCameraColorConversionMode,
+					uint.MaxValue,
+					10,
 					false,
 					false,
-					enableSoftwareTriggerForStripeCameras: GD.Production
+					GD.Production
 						.SoftwareTriggerForStripeCamerasEnabled,
-					aNumberOfStripeCamerasExpected: GD.Settings
+					GD.Settings
 						.NumberOfStripeCamerasExpected,
-					aFullNumberOfCamerasExpected: GD.Settings
+					GD.Settings
 						.GetFullNumberOfCamerasExpected(),
-					aStripeWidthPerCamera: out GD.Settings.StripeWidthPerCamera,
-					portToBeReset: portToBeReset,
-					portMaskToRewriteInitialRegisters: 0,
-					stripeOffsets: StripeOffsets16,
-					startOffsetForDevicesToRewrite: 0,
-					startIndexSerialNo: 0,
-					memoryLOE_Symbols: out uint memoryLOE_Symbols,
-					aUseSimulation: GD.StartParams.UseSimulation,
-					aForceUseRealTraversingCameraDuringSimulation: GD.StartParams
+					out GD.Settings.StripeWidthPerCamera,
+					portToBeReset,
+					0,
+					StripeOffsets16,
+					0,
+					0,
+					out uint memoryLOE_Symbols,
+					GD.StartParams.UseSimulation,
+					GD.StartParams
 						.ForceUseRealTraversingCameraDuringSimulation,
-					traversingCameraExpected: GD.SystemSettings
+					GD.SystemSettings
 						.TraversingCameraExpected,
-					tcSimulationEnabled: GD.StartParams.TcGuiSimulation,
-					userTraversingCameraSerialNumber: GD.Settings
+					GD.StartParams.TcGuiSimulation,
+					GD.Settings
 						.CameraSerialNumberOfTraversingCamera,
-					traversingCameraSerialNumber: ref GD.Settings
+					ref GD.Settings
 						.cameraSerialNumberOfTraversingCamera,
-					specificStripeCameraSerialNumbers: GD.Settings
+					GD.Settings
 						.CameraSerialNumberOfCameraIDMinus1,
-					cameraMasterGains: GD.SystemSettings.CameraMasterGains,
-					cameraGainBoosts: GD.SystemSettings.CameraGainBoosts,
-					stripeCameraImageHeight: out GD.Settings
+					GD.SystemSettings.CameraMasterGains,
+					GD.SystemSettings.CameraGainBoosts,
+					out GD.Settings
 						.CameraSensorHeightOfStripeCameras,
-					numberOfCameraDriverImageBuffersForTraversingCamera: GD.Settings
+					GD.Settings
 						.NumberOfCameraDriverImageBuffersForTraversingCamera,
-					traversingCameraImage_ImageWidth: out GD.SystemSettings
+					out GD.SystemSettings
 						.TraversingCameraConfiguration.CameraImage.ImageWidth,
-					traversingCameraImage_ImageHeight: out GD.SystemSettings
+					out GD.SystemSettings
 						.TraversingCameraConfiguration.CameraImage.ImageHeight,
-					stripeWidthTotal: GD.Settings.StripeWidthTotal,
-					maxCameraRepeatHeight_lines: GD.Settings.MaxCameraRepeatHeight_lines,
-					numberOfTubeScanImageBuffersForTraversingCamera: GD.Settings
+					GD.Settings.StripeWidthTotal,
+					GD.Settings.MaxCameraRepeatHeight_lines,
+					GD.Settings
 						.NumberOfTubeScanImageBuffersForTraversingCamera,
-					colorSaturationU: GD.Settings.ColorSaturationU,
-					colorSaturationV: GD.Settings.ColorSaturationV,
-					traversingCameraTriggerEnabled: GD.TCProduction
+					GD.Settings.ColorSaturationU,
+					GD.Settings.ColorSaturationV,
+					GD.TCProduction
 						.SoftwareTriggerEnabled,
-					camerasAreUsingInterlaceImageFormat: false,
-					useTraversingCameraMultiShutter: false,
-					traversingCameraColorSaturationU: GD.SystemSettings
+					false,
+					false,
+					GD.SystemSettings
 						.TraversingCameraConfiguration.CameraImage.ColorSaturationU,
-					traversingCameraColorSaturationV: GD.SystemSettings
+					GD.SystemSettings
 						.TraversingCameraConfiguration.CameraImage.ColorSaturationV,
-					traversingCameraCameraMasterGainFactor: GD.Settings
+					GD.Settings
 						.TraversingCameraCameraMasterGainFactor,
-					stepperMotorParameters: (nqIStepperMotorParameters)GD.SystemSettings
+					(nqIStepperMotorParameters)GD.SystemSettings
 						.TraversingCameraConfiguration.StepperMotor,
-					stripeCameraHShift: GD.SystemSettings.StripeCameraConfiguration
+					GD.SystemSettings.StripeCameraConfiguration
 						.CameraHShift,
-					stripeCameraVShift: GD.SystemSettings.StripeCameraConfiguration
+					GD.SystemSettings.StripeCameraConfiguration
 						.CameraVShift,
-					aWhiteBalanceLineShift: GD.StartParams.InputSimulationDelayMS,
-					aStripeCameraLinesPerStripe: GD.Settings
+					GD.StartParams.InputSimulationDelayMS,
+					GD.Settings
 						.CameraStripeHeight_lines,
-					aPixelWidth: GD.StartParams.InputSimulationPixelWidth,
-					aStreamFileNameSearchPattern: GD.StartParams
+					GD.StartParams.InputSimulationPixelWidth,
+					GD.StartParams
 						.InputSimulationStreamFileNamePattern);
 
 				int maxDistanceBetweenTraversingCameraImages_StripeCameraLines = 1;
@@ -801,8 +801,8 @@ namespace TubeCalibration
 					aRequiredHeight: aImageHeight,
 					aNumberOfStripeCamerasExpected: numberOfStripeCamerasExpected,
 					aStripeWidthPerCamera: this.GD_Settings_StripeWidthPerCamera,
-					aCameraSensorHeightOfStripeCameras: this
-						.GD_Settings_CameraSensorHeightOfStripeCameras,
+					aCameraSensorHeightOfStripeCameras: GD.Settings
+						.CameraSensorHeightOfStripeCameras,
 					maxDistanceBetweenTraversingCameraImages_StripeCameraLines:
 						maxDistanceBetweenTraversingCameraImages_StripeCameraLines,
 					traversingCameraImagesLength: GD_Settings_NumberOfTubeScanImageBuffersForTraversingCamera,
@@ -826,7 +826,7 @@ namespace TubeCalibration
 
 					// uint.MaxValue / 10 ms is about 4.3×10^8 ms, so trigger waits practically
 					// never time out.
-					uEyeThreadClass.CheckUEyeReturnCode(camera.SetTriggerTimeout(timeout_ms: uint.MaxValue / 10));
+					uEyeThreadClass.CheckUEyeReturnCode(camera.SetTriggerTimeout(uint.MaxValue / 10));
 					uEyeThreadClass.CheckUEyeReturnCode(camera.SetAoi(x: 0, y: 0, width: r.X,
 							height: r.Y));
 
@@ -834,9 +834,9 @@ namespace TubeCalibration
 					// Fields that fail to parse become 0.
 					GainSetting tmpGains = this.gainSettings[i] = new GainSetting();
 					tmpGains.Load(camera);
-					camera.SetHardwareGain(master: tmpGains.master, r: tmpGains.r,
-							g: tmpGains.g, b: tmpGains.b);
-					camera.SetGainBoost(aGainBoost: tmpGains.boost);
+					camera.SetHardwareGain(tmpGains.master, tmpGains.r,
+							tmpGains.g, tmpGains.b);
+					camera.SetGainBoost(tmpGains.boost);
 
 					this.ComboBox_DeviceID.Items.Add(s_No);
 				}
@@ -938,11 +938,11 @@ namespace TubeCalibration
 						&& (aEyeThreadClassObject.TraversingCameraExpected))
 				{
 					aEyeThreadClassObject.SendDistanceBetweenImages_FullEncoderPulses(
-							pulses: GD.Settings
+							GD.Settings
 								.TraversingCamera_DistanceBetweenImages_EncoderImpulses,
-							isHardwareFullResolutionMode: GD.Settings
+							GD.Settings
 								.TraversingCamera_IsHardwareFullResolutionMode,
-							resetMode: ResetTriggerOffsetControl
+							ResetTriggerOffsetControl
 								.AlwaysTransmitIfGreaterThanZero);
 				}
 
@@ -1071,10 +1071,10 @@ namespace TubeCalibration
 			} else
 			{
 				nqCalibrationCode.much_faster_ImageAdd(
-						sumImage: this.sumImage,
-						addingElement: imagesToAverage,
-						imageWidth: imageWidth,
-						imageHeight: imageHeight);
+						this.sumImage,
+						imagesToAverage,
+						imageWidth,
+						imageHeight);
 			}
 
 			this.numberOfAccumulatedCameraImages++;
@@ -1249,11 +1249,11 @@ namespace TubeCalibration
 				{
 					this.averagedCameraImageBitmap.Lock();
 					nqCalibrationCode.much_faster_ImageDivide(
-							dividableElement: this.averagedCameraImageBitmap.BackBuffer,
-							sumImage: this.sumImage,
-							imageWidth: imageWidth,
-							imageHeight: imageHeight,
-							divisor: this.numberOfAccumulatedCameraImages);
+							this.averagedCameraImageBitmap.BackBuffer,
+							this.sumImage,
+							imageWidth,
+							imageHeight,
+							this.numberOfAccumulatedCameraImages);
 					this.averagedCameraImageBitmap.AddDirtyRect(dirtyRect: this.cameraAoi);
 					this.averagedCameraImageBitmap.Unlock();
 				}
@@ -1273,11 +1273,11 @@ namespace TubeCalibration
 
 				nqCalibrationCode.SaturationTypes saturationType =
 					nqCalibrationCode.DetectAndWritePixelsSaturation(
-						pBytes: this.averagedCameraImageBitmapWithSaturationInformation
+						this.averagedCameraImageBitmapWithSaturationInformation
 								.BackBuffer,
-						width: this.cameraAoi.Width,
-						height: this.cameraAoi.Height,
-						threshold: MainWindow.maxUnsaturatedValue);
+						this.cameraAoi.Width,
+						this.cameraAoi.Height,
+						MainWindow.maxUnsaturatedValue);
 
 				switch (saturationType)
 				{
@@ -1410,8 +1410,8 @@ namespace TubeCalibration
 									path2: whiteBalanceFileName);
 
 					// save scaled bitmap data
-					nqCalibrationCode.SaveBitmapSource(bitmapSource: tempBitmap,
-							SavePathName: whiteBalanceFilePathName);
+					nqCalibrationCode.SaveBitmapSource(tempBitmap,
+							whiteBalanceFilePathName);
 
 					MessageBox.Show(string.Format("White balance file \"{0}\" and gain was saved.", whiteBalanceFilePathName));
 
@@ -1423,19 +1423,19 @@ namespace TubeCalibration
 				{
 					double maxGradient; double inflectionPoint;
 					nqCalibrationCode.GetGradient(
-							radiusY: MainWindow.gradientAndDistanceLineRadiusY,
-							length: MainWindow.gradientAndDistanceLineLength,
-							radiusX: MainWindow.gradientAndDistanceLineRadiusX,
-							width: MainWindow.gradientAndDistanceLineWidth,
-							imagesToAverage: this.averagedCameraImageBitmap
+							MainWindow.gradientAndDistanceLineRadiusY,
+							MainWindow.gradientAndDistanceLineLength,
+							MainWindow.gradientAndDistanceLineRadiusX,
+							MainWindow.gradientAndDistanceLineWidth,
+							this.averagedCameraImageBitmap
 									.BackBuffer,
-							aCameraAoiWidth: this.cameraAoi.Width,
-							aCameraAoiHeight: this.cameraAoi.Height,
-							middleX: this.gradientLinePositions[i],
-							NquarterOffset: 0,
-							direction: true,
-							aMaxGradient: out maxGradient,
-							anInflectionPoint: out inflectionPoint);
+							this.cameraAoi.Width,
+							this.cameraAoi.Height,
+							this.gradientLinePositions[i],
+							0,
+							true,
+							out maxGradient,
+							out inflectionPoint);
 					// The inflection point is converted from pixels to millimetres using the
 					// camera resolution.
 					double inflectionPointMM
@@ -1449,36 +1449,36 @@ namespace TubeCalibration
 				for (int i = 0; i < this.distanceLinePositions.Count; i++)
 				{
 					double maxGradientTop; double inflectionPointTop;
-					nqCalibrationCode.GetGradient(radiusY: MainWindow.gradientAndDistanceLineRadiusY,
-							length: MainWindow.gradientAndDistanceLineLength,
-							radiusX: MainWindow.gradientAndDistanceLineRadiusX,
-							width: MainWindow.gradientAndDistanceLineWidth,
-							imagesToAverage: this.averagedCameraImageBitmap.BackBuffer,
-							aCameraAoiWidth: this.cameraAoi.Width,
-							aCameraAoiHeight: this.cameraAoi.Height,
-							middleX: this.distanceLinePositions[i]
+					nqCalibrationCode.GetGradient(MainWindow.gradientAndDistanceLineRadiusY,
+							MainWindow.gradientAndDistanceLineLength,
+							MainWindow.gradientAndDistanceLineRadiusX,
+							MainWindow.gradientAndDistanceLineWidth,
+							this.averagedCameraImageBitmap.BackBuffer,
+							this.cameraAoi.Width,
+							this.cameraAoi.Height,
+							this.distanceLinePositions[i]
 									- hStripeHeight2_Nquarter,
 							// Need to position midlle of line on pixel
-							NquarterOffset: -1 * this.RealCameraStripeHeightDiv2_px,
-							direction: false,
-							aMaxGradient: out maxGradientTop,
-							anInflectionPoint: out inflectionPointTop);
+							-1 * this.RealCameraStripeHeightDiv2_px,
+							false,
+							out maxGradientTop,
+							out inflectionPointTop);
 
 					double maxGradientBottom; double inflectionPointBottom;
-					nqCalibrationCode.GetGradient(radiusY: MainWindow.gradientAndDistanceLineRadiusY,
-							length: MainWindow.gradientAndDistanceLineLength,
-							radiusX: MainWindow.gradientAndDistanceLineRadiusX,
-							width: MainWindow.gradientAndDistanceLineWidth,
-							imagesToAverage: this.averagedCameraImageBitmap.BackBuffer,
-							aCameraAoiWidth: this.cameraAoi.Width,
-							aCameraAoiHeight: this.cameraAoi.Height,
-							middleX: this.distanceLinePositions[i]
+					nqCalibrationCode.GetGradient(MainWindow.gradientAndDistanceLineRadiusY,
+							MainWindow.gradientAndDistanceLineLength,
+							MainWindow.gradientAndDistanceLineRadiusX,
+							MainWindow.gradientAndDistanceLineWidth,
+							this.averagedCameraImageBitmap.BackBuffer,
+							this.cameraAoi.Width,
+							this.cameraAoi.Height,
+							this.distanceLinePositions[i]
 									+ hStripeHeight2_Nquarter,
 							// Need to position midlle of line on pixel
-							NquarterOffset: +1 * this.RealCameraStripeHeightDiv2_px,
-							direction: true,
-							aMaxGradient: out maxGradientBottom,
-							anInflectionPoint: out inflectionPointBottom);
+							+1 * this.RealCameraStripeHeightDiv2_px,
+							true,
+							out maxGradientBottom,
+							out inflectionPointBottom);
 
 					// distance = top part + stripe height + bottom part
 					double distanceMM = (this.RealCameraStripeHeight_px
@@ -1740,14 +1740,14 @@ namespace TubeCalibration
 		{
 			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Paused);
 			this.SetHardwareTrigger();
-			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Active);
+			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running);
 		}
 
 		private void Checkbox_HardwareTrigger_Unchecked(object sender, RoutedEventArgs e)
 		{
 			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Paused);
 			this.SetSoftwareTrigger();
-			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Active);
+			this.cameraThreadClass.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running);
 		}
 
 		private void Checkbox_InvertEncoderDirection_Checked(object sender, RoutedEventArgs e)
@@ -1921,13 +1921,13 @@ namespace TubeCalibration
 				case TubeForms.I2COperationType.e_Write:
 					retCode = this.cameraThreadClass.MasterCamera
 						.WriteOverSerialBus(
-						_CamId: nqEye.SerialPortType.e_Hot1,
-						aSlaveDeviceAdress: slaveDeviceAdress,
-						aSlaveRegisterAdress: slaveRegisterAdress_userOperation,
-						WaitsForAcknowledge: !WriteDontWait,
-						writeBuffer: readWriteBytes,
-						_FPGA_Offset: 0,
-						doReWrite: disableRewrite);
+						nqEye.SerialPortType.sptAuto,
+						slaveDeviceAdress,
+						slaveRegisterAdress_userOperation,
+						!WriteDontWait,
+						readWriteBytes,
+						0,
+						disableRewrite);
 					break;
 
 				default:
@@ -1957,13 +1957,13 @@ namespace TubeCalibration
 			if (this.cameraThreadClass != null)
 			{
 				this.cameraThreadClass.InitStripeAOIs(
-						TagRemovedCode: false,
-						hTcStripeCamera_TagAdded_Hardline: false,
-						aImageHeight: this.GD_Settings_CameraSensorHeightOfStripeCameras,
-						aImageWidth: this.GD_Settings_StripeWidthPerCamera,
-						hAdditionalWindowSize: this.RealCameraStripeHeight_px,
-						aCamAnzahlV: this.GlobalStripeOffset,
-						stripeOffsets: StripeOffsets16);
+						false,
+						false,
+						GD.Settings.CameraSensorHeightOfStripeCameras,
+						this.GD_Settings_StripeWidthPerCamera,
+						this.RealCameraStripeHeight_px,
+						this.GlobalStripeOffset,
+						StripeOffsets16);
 			}
 		}
 
@@ -2008,8 +2008,8 @@ namespace TubeCalibration
 							&& int.TryParse(s: this.textBoxBGain?.Text, result: out g.b))
 					{
 						this.cameraThreadClass?.SetMasterGain(
-								aCameraNumber: this.CurrentDeviceID + 1, aMaster: g.master,
-								aRed: g.r, aGreen: g.g, aBlue: g.b);
+								this.CurrentDeviceID + 1, g.master,
+								g.r, g.g, g.b);
 					} else
 					{
 						_ = MessageBox.Show(

@@ -3,6 +3,9 @@ using System;
 using TubeHardware;
 using TubeContracts.Configuration;
 
+// The tests drive the camera thread, which needs no WPF, under Mono.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace TubeCalibration
 {
     class uEyeCalibrationThreadClass : uEyeThreadClass
@@ -41,6 +44,19 @@ namespace TubeCalibration
             }
             // Runs even when nobody is subscribed, so the buffers are always handed back.
             UnlockAllBuffers(aLastStripes);
+        }
+
+        // Calibration starts no traversing camera, so none of its events comes.
+        protected override void doEventTraversingCameraThreadInitialized()
+        {
+        }
+
+        protected override void doEventTraversingCameraThreadFinished()
+        {
+        }
+
+        protected override void doEventTraversingCameraFrame(IntPtr lastImage)
+        {
         }
 
         protected override double GetCurrentSpeed_m_per_sec()
