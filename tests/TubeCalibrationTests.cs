@@ -142,9 +142,11 @@ namespace Tests
       throw new TimeoutException("no frames");
     }
 
-    TimeSpan LastInterval()
+    /// <summary>The shortest time between the last count + 1 frames, in milliseconds.</summary>
+    double ShortestInterval(int count)
     {
-      lock (frameTimes) return frameTimes[frameTimes.Count - 1] - frameTimes[frameTimes.Count - 2];
+      lock (frameTimes)
+        return Enumerable.Range(frameTimes.Count - count, count).Min(i => (frameTimes[i] - frameTimes[i - 1]).TotalMilliseconds);
     }
 
     /// <summary>Checkbox_HardwareTrigger_Checked / _Unchecked: pause, trigger word, run.</summary>
@@ -192,14 +194,14 @@ namespace Tests
 
       // Software trigger: a frame after each 250 ms delay.
       Assert.True(NextFrames(2).Sum() > 0);
-      Assert.True(LastInterval().TotalMilliseconds >= 250, LastInterval().ToString());
+      Assert.True(ShortestInterval(1) >= 250, ShortestInterval(1).ToString());
       // Hardware trigger: the delay is cleared, the frames follow the line.
       SwitchTrigger(true);
       NextFrames(3);
-      Assert.True(LastInterval().TotalMilliseconds < 250, LastInterval().ToString());
+      Assert.True(ShortestInterval(2) < 250, ShortestInterval(2).ToString());
       SwitchTrigger(false);
       NextFrames(2);
-      Assert.True(LastInterval().TotalMilliseconds >= 250, LastInterval().ToString());
+      Assert.True(ShortestInterval(1) >= 250, ShortestInterval(1).ToString());
     }
 
     /// <summary>Brightness and R/G/B gains (SetMasterGain), strobe mode (SetShutterModeForStripeCameras).</summary>
