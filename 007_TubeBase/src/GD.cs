@@ -1,9 +1,12 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
 
 using TubeHardware;
+using TubeLog;
 using TubeStorage.Xml;
+using TubeSystem;
 
 namespace TubeBase
 {
@@ -14,9 +17,13 @@ namespace TubeBase
     public static class GD
     {
         /// <summary>
-        /// The settings file of a config folder.
+        /// The files of a config folder: the settings (system settings inside), the cylinders and
+        /// the traversing camera's calibration. A job folder holds its user settings in
+        /// nqFile.DefinitionUserSettingsFileName.
         /// </summary>
         private const string SettingsFileName = "ini.xml";
+        private const string CylinderSettingsFileName = "CylinderSettings.xml";
+        private const string TraversingCameraCalibrationFileName = "TraversingCameraCalibration.xml";
 
         public static tsSettings Settings = new tsSettings();
         public static tsProduction Production = new tsProduction();
@@ -27,6 +34,12 @@ namespace TubeBase
         /// Re-created by the camera initialisation when the cameras need more room.
         /// </summary>
         public static tsMemory Memory;
+
+        /// <summary>
+        /// The config folder the settings came from, where they are saved; the program's config
+        /// folder until one is loaded.
+        /// </summary>
+        private static string configDirectory;
 
         /// <summary>
         /// The camera thread of the running program, set by SetThreadClassObject.
@@ -44,29 +57,162 @@ namespace TubeBase
         /// <summary>
         /// Dots per inch of the screen, horizontally and vertically.
         /// </summary>
-        public static double SystemParametersDpiX
+        public static int SystemParametersDpiX
         {
-            get { using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero)) return graphics.DpiX; }
+            get { using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero)) return (int)Math.Round(graphics.DpiX); }
         }
 
-        public static double SystemParametersDpiY
+        public static int SystemParametersDpiY
         {
-            get { using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero)) return graphics.DpiY; }
+            get { using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero)) return (int)Math.Round(graphics.DpiY); }
+        }
+
+        private static string ConfigDirectory
+        {
+            get { return configDirectory ?? nqDirectory.pathRenlatixConfig; }
         }
 
         /// <summary>
-        /// Loads the settings of the folder from its ini.xml; without that file the settings are
-        /// the defaults. Settings missing from the file keep their defaults.
+        /// Loads the settings of a folder. A job folder (it holds the user settings file) gives
+        /// its user settings, the system settings stay those of the machine. Any other folder is
+        /// a config folder: settings from its ini.xml, cylinders and calibration from their files,
+        /// the defaults of what it lacks (written by the next save, which goes to this folder).
+        /// Settings missing from a file keep their defaults. A file that cannot be read is logged
+        /// when aLogToTextBufferIfErrorsInConfigFiles asks so, and the settings stay as they were.
         /// </summary>
         public static void ReInitFromDirectory(string aDirPath, bool reInitCameraAndMemory, bool aLogToTextBufferIfErrorsInConfigFiles, int aMemoryImageBufferHeight, bool aDoPreAllocateCalibrationImageBuffers)
         {
-            string fileName = Path.Combine(aDirPath, SettingsFileName);
-            Settings = File.Exists(fileName) ? CustomXmlDeserializer.DeserializeTypeFile<tsSettings>(fileName) : new tsSettings();
+            try
+            {
+                string jobFile = Path.Combine(aDirPath, nqFile.DefinitionUserSettingsFileName);
+                if (File.Exists(jobFile))
+                {
+                    tsSettings job = Load<tsSettings>(jobFile);
+                    job.mSystemSettings = Settings.mSystemSettings;
+                    Settings = job;
+                    return;
+                }
+
+                tsSettings settings = Load<tsSettings>(Path.Combine(aDirPath, SettingsFileName));
+                settings.mSystemSettings.CylinderSettings = Load<nqCylinderSettings>(Path.Combine(aDirPath, CylinderSettingsFileName));
+                settings.mSystemSettings.TraversingCameraCalibrationSettings = Load<nqTraversingCameraCalibrationSettings>(Path.Combine(aDirPath, TraversingCameraCalibrationFileName));
+                Settings = settings;
+                configDirectory = aDirPath;
+            }
+            catch (Exception ex) when (aLogToTextBufferIfErrorsInConfigFiles && LogLoadError(ex, aDirPath))
+            {
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Writes the settings (system settings inside) to the config folder, stamped with the
+        /// program version and the time.
+        /// </summary>
+        public static void SaveSettings()
+        {
+            SaveSettingsTo(ConfigDirectory);
+        }
+
+        /// <summary>
+        /// Writes every settings file into the folder (the config folder for none), as beside
+        /// emergency-saved images.
+        /// </summary>
+        public static void SaveAllSettings(string aDirPath)
+        {
+            string folder = aDirPath ?? ConfigDirectory;
+            SaveSettingsTo(folder);
+            Write(SystemSettings.CylinderSettings, folder, CylinderSettingsFileName);
+            Write(SystemSettings.TraversingCameraCalibrationSettings, folder, TraversingCameraCalibrationFileName);
+        }
+
+        public static void SaveCylinderSettings()
+        {
+            SaveBesideSettings(SystemSettings.CylinderSettings, CylinderSettingsFileName);
+        }
+
+        /// <summary>
+        /// Reads the cylinders back from the config folder, dropping changes not saved.
+        /// </summary>
+        public static void LoadCylinderSettings()
+        {
+            SystemSettings.CylinderSettings = Load<nqCylinderSettings>(Path.Combine(ConfigDirectory, CylinderSettingsFileName));
+        }
+
+        public static void SaveTCCalibrationSettings()
+        {
+            SaveBesideSettings(SystemSettings.TraversingCameraCalibrationSettings, TraversingCameraCalibrationFileName);
+        }
+
+        /// <summary>
+        /// Writes the user settings into the job's folder below the jobs folder.
+        /// </summary>
+        public static void SaveJob(string aJobName)
+        {
+            Settings.Version = nqTubeScanVersion.TubeScanAssemblyVersion;
+            Write(Settings.CopyWithoutSystemSettings(), Path.Combine(nqDirectory.pathJobs, aJobName), nqFile.DefinitionUserSettingsFileName);
+        }
+
+        /// <summary>
+        /// A repeat count as the counters show it: the count, or the length of web it stands for
+        /// in metres or feet.
+        /// </summary>
+        public static string RepeatCounterToText(int aRepeats)
+        {
+            if (!Settings.ShowLengthInsteadOfRepeatCount)
+                return aRepeats.ToString();
+            double metres = aRepeats * Settings.PhysicalRepeatHeight_mm / 1000.0;
+            return SystemSettings.bMetric
+                ? string.Format("{0:0.0} m", metres)
+                : string.Format("{0:0.0} ft", AuxiliaryFunctions.Convert.Length.From_m_To_ft(metres));
+        }
+
+        /// <summary>
+        /// Runs the method on the control's thread and returns its result.
+        /// </summary>
+        public static object MethInvoke(Control aControl, Delegate aMethod)
+        {
+            return aControl.InvokeRequired ? aControl.Invoke(aMethod) : aMethod.DynamicInvoke();
         }
 
         public static void SetThreadClassObject(uEyeThreadClass threadClassObject)
         {
             Vision = threadClassObject;
+        }
+
+        private static T Load<T>(string aFileName) where T : new()
+        {
+            return File.Exists(aFileName) ? CustomXmlDeserializer.DeserializeTypeFile<T>(aFileName) : new T();
+        }
+
+        private static void SaveSettingsTo(string aFolder)
+        {
+            Settings.Version = nqTubeScanVersion.TubeScanAssemblyVersion;
+            SystemSettings.SaveTicks = DateTime.UtcNow.Ticks;
+            Write(Settings, aFolder, SettingsFileName);
+        }
+
+        /// <summary>
+        /// A file beside ini.xml in the config folder; ini.xml is written too when it is missing,
+        /// as a config folder with other settings files but no ini.xml fails the next start.
+        /// </summary>
+        private static void SaveBesideSettings(object aSettings, string aFileName)
+        {
+            if (!File.Exists(Path.Combine(ConfigDirectory, SettingsFileName)))
+                SaveSettings();
+            Write(aSettings, ConfigDirectory, aFileName);
+        }
+
+        private static void Write(object aSettings, string aFolder, string aFileName)
+        {
+            CustomXmlSerializer.SerializeToFile(aSettings, Path.Combine(aFolder, aFileName), CustomXmlSerializer.EncodingEnum.Utf8,
+                "TubeScan", nqTubeScanVersion.TubeScanAssemblyVersion, FileOptions.WriteThrough);
+        }
+
+        private static bool LogLoadError(Exception ex, string aDirPath)
+        {
+            nqLog.LogException(ex, "The settings of " + aDirPath + " can't be read.");
+            return false;
         }
     }
 }

@@ -9,6 +9,14 @@ namespace TubeBase
         /// The stripe cameras are triggered by software instead of the encoder.
         /// </summary>
         public bool SoftwareTriggerForStripeCamerasEnabled;
+        /// <summary>
+        /// Command line /localxml: the program's XML files are read from where it runs.
+        /// </summary>
+        public bool UseLocalXML;
+        /// <summary>
+        /// Command line /captureonly: the stripes are captured, not inspected.
+        /// </summary>
+        public bool CaptureOnly;
     }
 
     /// <summary>
@@ -20,18 +28,39 @@ namespace TubeBase
     }
 
     /// <summary>
-    /// How the program was started (simulation instead of cameras, and its input).
+    /// How the program was started: the values of its command-line options (simulation instead
+    /// of cameras and its input, language, server, workflow).
     /// </summary>
     public class tsStartParams
     {
         public bool UseSimulation;
+        public bool UseSimulationMenu;
         public bool ForceUseRealTraversingCameraDuringSimulation;
         public bool TcGuiSimulation;
+        /// <summary>
+        /// Simulated sync LEDs at the left or the right of the first stripe camera's image.
+        /// </summary>
+        public bool TcLedSimulationLeft;
+        public bool TcLedSimulationRight;
         public int InputSimulationDelayMS;
         public int InputSimulationPixelWidth;
         /// <summary>
         /// Stream files a simulated camera reads; none means real cameras.
         /// </summary>
         public string InputSimulationStreamFileNamePattern;
+        /// <summary>
+        /// /l: or /ls: (which saves it as the system's language); none takes the system's.
+        /// </summary>
+        public nqLanguage? CurrentLanguage;
+        public bool langSave;
+        public nqServerMode ServerMode;
+        public bool UseWorkflow;
+        public bool QlinkClient;
+        public bool SaveZoneEditingDebugImageFiles;
+
+        public bool IsUseRealCameras
+        {
+            get { return !UseSimulation; }
+        }
     }
 }
