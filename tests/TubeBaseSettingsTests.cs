@@ -156,5 +156,116 @@ namespace Tests
       Assert.Equal(500.5, GD.SystemSettings.CylinderSettings.ElementFromName("b 500").RealLength_mm);
       Assert.Null(GD.SystemSettings.CylinderSettings.ElementFromName("none"));
     }
+
+    [Fact]
+    public void SettingsEventsAreRaisedWhenTheirValuesChangeAndLanesGrowWithTheirCount()
+    {
+      var settings = new tsSettings { NumberOfStripeCamerasExpected = 3 };
+      var raised = new List<string>();
+      settings.NumberOfLanesChanged += () => raised.Add("lanes");
+      settings.CountModeChanged += () => raised.Add("count");
+      settings.NeedReferenceImageViewRefresh += () => raised.Add("view");
+      settings.CameraIDsSwappedEvent += (first, second) => raised.Add("swap " + first + second);
+
+      settings.NumberOfLanes = 4;
+      settings.NumberOfLanes = 4;
+      Assert.Equal(tsSettings.MaxNumberOfLanes + 1, settings.Lanes.Length);
+      settings.Lanes[3].left_pos = 700;
+      settings.NumberOfLanes = 25;
+      Assert.Equal(26, settings.Lanes.Length);
+      Assert.Equal(700, settings.Lanes[3].left_pos);
+      settings.UseLabelCountInsteadOfRepeatCount = true;
+      settings.ShowLengthInsteadOfRepeatCount = false;
+      settings.RotateLiveImage = true;
+
+      // Mirroring reverses the order of the cameras across the web once.
+      settings.CameraSerialNumberOfCameraIDMinus1[0] = "A";
+      settings.CameraSerialNumberOfCameraIDMinus1[2] = "C";
+      settings.MirrorLeftRight = true;
+      settings.RefreshCameraSequence();
+      settings.RefreshCameraSequence();
+      Assert.Equal(new[] { "C", null, "A" }, settings.CameraSerialNumberOfCameraIDMinus1.Take(3));
+      Assert.Equal(new[] { "lanes", "lanes", "count", "view", "view", "swap 02" }, raised);
+    }
+
+    [Fact]
+    public void RepeatAndTraversingCameraGeometryFollowTheEnteredLengths()
+    {
+      tsSettings settings = GD.Settings = new tsSettings
+      {
+        CameraResolution_mm = 0.1, StripeCamera_StaticStripeCorrectionFactor = 1.02, PhysicalRepeatHeight_mm = 250, CameraStripeHeight_lines = 50,
+        StripeWidthPerCamera = 1280, NumberOfStripeCamerasExpected = 2, LeftOffsetInReferenceImage = 60, CameraToTarget_mm = 1000, LengthOffset_mm = 2,
+      };
+      Assert.Equal(2550, settings.CameraRepeatHeightCorrected_lines);
+      Assert.Equal(51, settings.CameraRepeatHeightCorrectedVsCameraStripeHeightRatio, 9);
+      Assert.Equal(2500, settings.StripeWidthTotalNumberOfUsedPixels);
+      Assert.Equal(10200, settings.CurrentCameraToTarget_lines);
+      Assert.Equal(4, settings.CurrentCameraToTargetRepeatIndex, 9);
+
+      // Without a cylinder the traversing camera takes an image each repeat, with it each turn.
+      Assert.Equal(252 / settings.mSystemSettings.TraversingCamera_EncoderResolution_mm, settings.TraversingCamera_DistanceBetweenImages_EncoderImpulses, 6);
+      settings.mSystemSettings.CylinderSettings.Add(new nqCylinderSetting { Name = "C", UserEnteredLength_mm = 999, LengthOffset_mm = 1 });
+      settings.TraversingCameraSelectedCylinderName = "C";
+      Assert.Equal(1000, settings.TraversingCamera_DistanceBetweenImages_mm, 9);
+      Assert.Equal(4, settings.TraversingCamera_NumberOfLabelsOnCylinder);
+      Assert.Equal(2550, settings.TraversingCamera_CorrectedLabelRepeatHeight_linesInt);
+
+      Assert.Equal("1000", GD.RepeatCounterToText(1000));
+      settings.ShowLengthInsteadOfRepeatCount = true;
+      Assert.Equal(string.Format("{0:0.0} m", 250.0), GD.RepeatCounterToText(1000));
+      settings.mSystemSettings.bMetric = false;
+      Assert.Equal(string.Format("{0:0.0} ft", 820.2), GD.RepeatCounterToText(1000));
+    }
+
+    [Fact]
+    public void CalibrationPointsCorrectWhereTheTraversingCameraIsSent()
+    {
+      var calibration = new nqTraversingCameraCalibrationSettings();
+      var traverse = new Traverse();
+      Assert.Equal(1000, calibration.StepperPositionFromImagePosition(100, traverse), 6);
+      traverse.SwapXPosition = true;
+      Assert.Equal(19000, calibration.StepperPositionFromImagePosition(100, traverse), 6);
+      Assert.Equal(100, calibration.ImagePositionFromStepperPosition(19000, traverse));
+      traverse.SwapXPosition = false;
+
+      calibration.SupportingPoints = new List<nqTraversingCameraCalibrationPosition>
+      {
+        new nqTraversingCameraCalibrationPosition { XPosition = 1000, XOffset = -20, YOffset = 5, XTraverse_steps = 9900 },
+        new nqTraversingCameraCalibrationPosition { XPosition = 100, XOffset = 10, YOffset = 1, XTraverse_steps = 1000 },
+      };
+      // At a point the motor goes where the user saw the place, between two points the
+      // correction goes over linearly, beyond them it is the nearest one's.
+      Assert.Equal(1000, calibration.StepperPositionFromImagePosition(110, traverse), 6);
+      Assert.Equal(980, calibration.ImagePositionFromStepperPosition(9900, traverse));
+      Assert.Equal(5450, calibration.StepperPositionFromImagePosition(545, traverse), 6);
+      Assert.Equal(15100, calibration.StepperPositionFromImagePosition(1500, traverse), 6);
+      Assert.Equal(53, calibration.CalculateYPosition(50));
+    }
+
+    class Traverse : ITraversingCameraConfiguration
+    {
+      public bool SwapXPosition { get; set; }
+      public double StripeCameraResolution => 0.1;
+      public double StepperMotorResolution => 0.01;
+      public int ReferenceImageWidth => 2000;
+      public double TraversingCameraResolution => 0;
+      public Size CylinderImageSize => Size.Empty;
+      public Rectangle TraversingCameraRegistrationArea => Rectangle.Empty;
+      public int StripeCameraRepeatHeightRounded => 0;
+      public double StripeCameraRepeatHeightDouble => 0;
+      public int TraversingCameraImageWidth => 0;
+      public int TraversingCameraImageHeight => 0;
+      public int NumberOfRepeats => 0;
+      public Rotation4 DefaultImageRotation => default(Rotation4);
+      public int ImageRotationToggleIndex { get; set; }
+      public bool InverseRepeatCountLogic => false;
+      public byte ProcessingAreaAlpha => 0;
+      public double ProcessingAreaOpacity => 0;
+      public bool IsLateralImageRotation => false;
+      public double AoiZoomFactor { get; set; }
+      public double AoiZoomLeft { get; set; }
+      public double AoiZoomTop { get; set; }
+      public bool SwapYPosition => false;
+    }
   }
 }
