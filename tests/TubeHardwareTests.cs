@@ -16,7 +16,7 @@ namespace Tests
   /// uEye stand-in (CreateRealCamera) and a simulated one over stream files written by 014's
   /// camera stream writer (CreateSimulatedCamera).
   /// </summary>
-  [Collection("nqDirectory")]
+  [Collection("GD")]
   public class TubeHardwareTests : IDisposable
   {
     const int Width = 16, StripeLines = 8, StreamLines = 64;

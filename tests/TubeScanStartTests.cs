@@ -17,7 +17,7 @@ namespace Tests
   /// file names, the upgrade state, the licence. nqDirectory is static, so the classes that move
   /// its folders run one after the other.
   /// </summary>
-  [Collection("nqDirectory")]
+  [Collection("GD")]
   public class TubeScanStartTests : IDisposable
   {
     private readonly string dir = Path.Combine(Path.GetTempPath(), "TubeScanStartTests_" + Guid.NewGuid().ToString("N"));
