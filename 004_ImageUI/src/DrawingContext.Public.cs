@@ -6,6 +6,7 @@ using ImageUI.MouseActions;
 using ImageUI.Shapes;
 using ImageUI.Strategies;
 using TubeContracts.Enums;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ImageUI {
 
@@ -93,9 +94,9 @@ namespace ImageUI {
 		/// </summary>
 		public static RotateFlipType RotateFlipTypeFromImageRotation(Rotation4 imageRotation) {
 			switch ( imageRotation ) {
-				case Rotation4.Rotate90: return RotateFlipType.Rotate90FlipNone;
-				case Rotation4.Rotate180: return RotateFlipType.Rotate180FlipNone;
-				case Rotation4.Rotate270: return RotateFlipType.Rotate270FlipNone;
+				case Rotation4.Rotation90: return RotateFlipType.Rotate90FlipNone;
+				case Rotation4.Rotation180: return RotateFlipType.Rotate180FlipNone;
+				case Rotation4.Rotation270: return RotateFlipType.Rotate270FlipNone;
 				default: return RotateFlipType.RotateNoneFlipNone;
 			}
 		}
@@ -141,7 +142,7 @@ namespace ImageUI {
 		public void AddReticle(Point center, int radius, Color color) {
 			AddShape(
 				new Shapes.Reticle( center, radius, drawingStrategie, color,
-					shapeOutlineThickness: this.ShapeOutlineThickness )
+					outlineThickness: this.ShapeOutlineThickness )
 			);
 		}
 
@@ -163,12 +164,12 @@ namespace ImageUI {
 					shape = new Shapes.Polygon( drawingStrategie, ShapeCreationColor ); break;
 				case ShapeCreationState.MeasurementRepeat:
 					shape = new Shapes.MeasurementZone( boundingBox, drawingStrategie,
-						drawingColor: ShapeCreationColor, outlineThickness: ShapeOutlineThickness ); break;
+						color: ShapeCreationColor, outlineThickness: ShapeOutlineThickness ); break;
 				case ShapeCreationState.MeasurementDual:
 					shape = new Shapes.MeasurementZone( boundingBox, drawingStrategie,
-						drawingColor: ShapeCreationColor, outlineThickness: ShapeOutlineThickness,
-						textLocation: GetPreferredLocation( GraphicCalculations.GetCenterOfRectangle( boundingBox ),
-						100 ), textColor: ShapeOutlineColor ); break;
+						color: ShapeCreationColor, outlineThickness: ShapeOutlineThickness,
+						reticleDistance: GetPreferredLocation( GraphicCalculations.GetCenterOfRectangle( boundingBox ),
+						100 ), connectorColor: ShapeOutlineColor ); break;
 				case ShapeCreationState.ImageBox:
 					shape = new ImageBox( boundingBox, drawingStrategie, ShapeCreationColor );
 					break;

@@ -3,6 +3,7 @@ using System.Drawing;
 using ImageUI.MouseActions;
 using ImageUI.Shapes;
 using ImageUI.Strategies;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ImageUI {
 	public abstract partial class DrawingContext {

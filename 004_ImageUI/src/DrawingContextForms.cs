@@ -11,6 +11,7 @@ using ImageUI.Shapes;
 using ImageUI.Strategies;
 using ImageUI.Properties;
 using TubeContracts.Enums;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ImageUI
 {
@@ -764,13 +765,13 @@ namespace ImageUI
 					switch((MovePointerLocation)i)
 					{
 						case MovePointerLocation.Top:
-							return ImageMoveDirection.South;
+							return ImageMoveDirection.North;
 
 						case MovePointerLocation.Right:
 							return ImageMoveDirection.West;
 
 						case MovePointerLocation.Bottom:
-							return ImageMoveDirection.North;
+							return ImageMoveDirection.South;
 
 						case MovePointerLocation.Left:
 							return ImageMoveDirection.East;

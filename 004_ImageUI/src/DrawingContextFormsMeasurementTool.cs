@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using ImageUI.Shapes;
 using TubeContracts.Configuration;
 using TubeContracts.Inspection;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ImageUI
 {

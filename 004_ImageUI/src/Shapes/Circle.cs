@@ -12,7 +12,7 @@ namespace ImageUI.Shapes
         public Circle(Point center, int radius, IDrawingStrategy drawingStrategy, Color color): base(GraphicCalculations.GetBoundingBoxOfCircle(center, radius), drawingStrategy, color)
         {}
 
-        public Circle(Rectangle boundingBox,IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color)
+        public Circle(System.Drawing.Rectangle boundingBox,IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color)
         {}
     }
 }

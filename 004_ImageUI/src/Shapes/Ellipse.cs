@@ -7,7 +7,7 @@ namespace ImageUI.Shapes
 {
     public class Ellipse: Shape 
     {
-        public Ellipse(Rectangle boundingBox, IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color, new ShapeDefinitionRectangle())
+        public Ellipse(System.Drawing.Rectangle boundingBox, IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color, new ShapeDefinitionRectangle())
         {}
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace ImageUI.Shapes
     /// </summary>
     public class ImageBox: Rectangle
     {
-        public ImageBox(Rectangle boundingBox, IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color)
+        public ImageBox(System.Drawing.Rectangle boundingBox, IDrawingStrategy drawingStrategy, Color color): base(boundingBox, drawingStrategy, color)
         {
             RegionsOfInterest=new List<Rectangle>();
         }
@@ -28,12 +28,12 @@ namespace ImageUI.Shapes
         /// Only the centre point has to stay inside the image while moving, so the box may hang
         /// partly over the edge.
         /// </summary>
-        public override Rectangle ValidBoundaries
+        public override System.Drawing.Rectangle ValidBoundaries
         {
             get
             {
                 Point center=GraphicCalculations.GetCenterOfRectangle(BoundingBox);
-                return new Rectangle(center.X, center.Y, 1, 1);
+                return new System.Drawing.Rectangle(center.X, center.Y, 1, 1);
             }
         }
 

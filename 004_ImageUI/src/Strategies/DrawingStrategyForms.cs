@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using ImageUI.Shapes;
 using TubeContracts.Enums;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace ImageUI.Strategies
 {
@@ -68,7 +69,7 @@ namespace ImageUI.Strategies
 
         public bool SuppressTouchHelpers { get; set; }
 
-        public void DrawRectangle(Rectangle rectangle)
+        public void DrawRectangle(Shapes.Rectangle rectangle)
         {
             if(Graphics==null)
             {
