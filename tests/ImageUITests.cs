@@ -202,5 +202,101 @@ namespace Tests
         Assert.Equal(new Point(199, 99), zoom.ScreenToImageConversion(new Point(5000, 5000), true, true));
       }
     }
+
+    [Fact]
+    public void CreatesRectanglesEllipsesAndPolygonsWithTheMouseAndDeletesThem()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var editor = new DrawingContextFormsMaskEditor(pictureBox) { Image = CodedImage() };
+        var added = new List<Shape>();
+        var removed = new List<Shape>();
+        editor.OnAfterShapeAdded = added.Add;
+        editor.OnBeforeShapeRemoved = removed.Add;
+
+        editor.CurrentShapeCreationState = ShapeCreationState.Rectangle;
+        Drag(editor, 20, 120, 100, 180);
+        Assert.Empty(added);
+        // The next press accepts the rectangle being created; a click alone makes one of 60 x 60.
+        Click(editor, 300, 250);
+        Assert.Equal(new Rectangle(10, 10, 40, 30), added.Single().BoundingBox);
+        editor.CurrentShapeCreationState = ShapeCreationState.Ellipse;
+        Assert.Equal(new Rectangle(120, 45, 60, 60), added[1].BoundingBox);
+        Drag(editor, 200, 120, 240, 160);
+        editor.CurrentShapeCreationState = ShapeCreationState.Polygon;
+        Assert.Equal(new Rectangle(100, 10, 20, 20), Assert.IsType<Ellipse>(added[2]).BoundingBox);
+
+        Click(editor, 20, 280);
+        Click(editor, 100, 280);
+        Click(editor, 60, 220);
+        Click(editor, 140, 260);
+        // Delete in creation mode takes the selected point, the one added last.
+        editor.DeleteShape();
+        editor.AcceptCreatedShape();
+        Assert.Equal(new[] { new Point(10, 90), new Point(50, 90), new Point(30, 60) }, added[3].Points);
+        Assert.Equal(4, editor.Shapes.Count);
+        // Accepted masks are yellow at the creation alpha 160 over the image, here pixel (30, 80).
+        AssertColor(160 + 30 * 95 / 255, 160 + 80 * 95 / 255, 128 * 95 / 255, Paint(pictureBox).GetPixel(60, 260));
+
+        editor.CurrentShapeCreationState = ShapeCreationState.Off;
+        Click(editor, 60, 150);
+        editor.DeleteShape();
+        Assert.Same(added[0], removed.Single());
+        Assert.Equal(3, editor.Shapes.Count);
+        AssertColor(30, 25, 128, Paint(pictureBox).GetPixel(60, 150));
+      }
+    }
+
+    [Fact]
+    public void AddsShapesFromCodeSelectsByClickAndMovesShapesAndGrips()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var editor = new DrawingContextFormsMaskEditor(pictureBox) { Image = CodedImage() };
+        editor.AddRectangle(new Rectangle(20, 20, 40, 30), Color.Red);
+        editor.AddEllipse(new Rectangle(100, 20, 40, 40), Color.Green);
+        editor.AddPolygon(new List<Point> { new Point(150, 60), new Point(190, 60), new Point(170, 90) }, Color.Blue);
+        editor.AddLine(new Point(10, 80), new Point(60, 95), Color.Black);
+        editor.AddReticle(new Point(120, 80), 10, Color.Black);
+        Shape rectangle = editor.Shapes[0], ellipse = editor.Shapes[1], line = editor.Shapes[3];
+        Assert.Equal(new[] { rectangle }, editor.GetHitShape(new Point(30, 30)));
+        Assert.Empty(editor.GetHitShape(new Point(101, 21)));
+        Assert.Equal(new[] { line }, editor.GetHitShape(new Point(35, 88)));
+        Assert.Equal(new[] { editor.Shapes[4] }, editor.GetHitShape(new Point(120, 80)));
+        AssertColor(255, 0, 0, Paint(pictureBox).GetPixel(80, 170));
+
+        var selections = new List<int>();
+        editor.OnSelectionStateChanged = (id, code) => selections.Add(id);
+        Click(editor, 80, 170);
+        Assert.True(rectangle.IsSelected);
+        Assert.Single(selections);
+        Drag(editor, 80, 170, 100, 190);
+        Assert.Equal(new Rectangle(30, 30, 40, 30), rectangle.BoundingBox);
+        // The bottom right grip, dragged 10 image pixels further.
+        Drag(editor, 140, 220, 160, 240);
+        Assert.Equal(new Rectangle(30, 30, 50, 40), rectangle.BoundingBox);
+        AssertColor(255, 0, 0, Paint(pictureBox).GetPixel(150, 190));
+
+        // All shapes move together, each only as far as the image lets it (the line by 5).
+        editor.MoveAllShapes = true;
+        Drag(editor, 300, 110, 300, 130);
+        Assert.Equal(new Rectangle(30, 40, 50, 40), rectangle.BoundingBox);
+        Assert.Equal(new Rectangle(100, 30, 40, 40), ellipse.BoundingBox);
+        Assert.Equal(new[] { new Point(10, 85), new Point(60, 100) }, line.Points);
+      }
+    }
+
+    [Fact]
+    public void PolygonHitTestCountsTheInsideOnly()
+    {
+      // A U: the notch between its arms is outside.
+      var u = new Polygon(new List<Point> { new Point(0, 0), new Point(10, 0), new Point(10, 20), new Point(20, 20),
+        new Point(20, 0), new Point(30, 0), new Point(30, 30), new Point(0, 30) }, null, Color.Red);
+      Assert.True(u.HitTest(new Point(5, 10)));
+      Assert.True(u.HitTest(new Point(25, 25)));
+      Assert.False(u.HitTest(new Point(15, 10)));
+      Assert.False(u.HitTest(new Point(40, 10)));
+      Assert.False(new Polygon(new List<Point> { new Point(0, 0), new Point(30, 30) }, null, Color.Red).HitTest(new Point(15, 15)));
+    }
   }
 }
