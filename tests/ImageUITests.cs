@@ -298,5 +298,205 @@ namespace Tests
       Assert.False(u.HitTest(new Point(40, 10)));
       Assert.False(new Polygon(new List<Point> { new Point(0, 0), new Point(30, 30) }, null, Color.Red).HitTest(new Point(15, 15)));
     }
+
+    class DistanceSettings : IDistanceMonitoringConfiguration
+    {
+      public int MaximumNumberOfZonesAllowed => 2;
+      public int MaximumNumberOfPixelsPerProcessingLine => 40;
+      public int InitialNumberOfPixelsPerProcessingLine => 10;
+      public int MaximumNumberOfProcessingLinesPerMeasurement => 40;
+      public int InitialNumberOfProcessingLinesPerMeasurement => 20;
+      public int EdgeThreshold => 0;
+      public int MinimumGradientPerEdgePixel => 0;
+      public GrayValueProfileChannelIndex ColorChannel => default;
+      public GrayValueProfileFilterType FilterType => default;
+      public GrayValueProfilePreciseEdgeDetectionMethod EdgeDetectionMethod => default;
+      public Color ProcessingAreaColor => Color.Violet;
+      public byte ProcessingAreaAlpha => 64;
+    }
+
+    class ReticleData : IReticleData
+    {
+      public int Id { get; set; }
+      public int ParentId { get; set; }
+      public Point Location { get; set; }
+      public int ProcessingAreaWidth { get; set; }
+      public int ProcessingAreaHeight { get; set; }
+    }
+
+    class ZoneData : IMeasurementData
+    {
+      public ZoneData(int id, params IReticleData[] reticles) { Id = id; ReticlesGeneric = reticles.ToList(); }
+      public int Id { get; set; }
+      public int ParentId { get; set; }
+      public IList<IReticleData> ReticlesGeneric { get; set; }
+      public double NegativeToleranceInMillimeter { get; set; }
+      public double PositiveToleranceInMillimeter { get; set; }
+      public MeasurementOrientation Orientation { get; set; }
+      public GrayValueProfileEvaluationMode EvaluationMode { get; set; }
+      public bool Failed { get; private set; }
+      public bool ReferenceFailed { get; set; }
+      public int RepeatIndexLastDefect { get; private set; }
+      public void SetResult(bool failed, string displayResult, int repeatIndex) { Failed = failed; RepeatIndexLastDefect = repeatIndex; }
+    }
+
+    [Fact]
+    public void LoadsSelectsMovesAndSavesAMeasurementZone()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var tool = new DrawingContextFormsMeasurementTool(pictureBox, new DistanceSettings()) { Image = CodedImage() };
+        var selections = new List<(int, int)>();
+        int moves = 0;
+        tool.OnSelectionStateChanged = (id, reticle) => selections.Add((id, reticle));
+        tool.OnMeasurementZoneMoved = () => moves++;
+        tool.AddZoneFromDataObject(new ZoneData(1,
+          new ReticleData { Location = new Point(50, 50), ProcessingAreaWidth = 30, ProcessingAreaHeight = 16 },
+          new ReticleData { Location = new Point(150, 50), ProcessingAreaWidth = 30, ProcessingAreaHeight = 16 }));
+        var zone = (MeasurementZone)tool.Shapes.Single();
+        Assert.NotNull(zone.Connector);
+        Assert.Equal(MeasurementZoneSelectionState.None, tool.SelectionState);
+        AssertColor(0, 255, 0, Paint(pictureBox).GetPixel(50, 200));
+
+        // A click on the second reticle selects it alone; a drag then moves it, processing area and all.
+        Click(tool, 300, 200);
+        Assert.Equal(MeasurementZoneSelectionState.OneOfTwo, tool.SelectionState);
+        Assert.Equal((1, 1), selections.Last());
+        Drag(tool, 300, 200, 320, 210);
+        Assert.Equal(1, moves);
+        Assert.Equal(new Point(50, 50), GraphicCalculations.GetCenterOfRectangle(zone.Reticles[0].BoundingBox));
+        Assert.Equal(new Point(320, 210), tool.GetReticleCenterScreenById(1));
+        tool.ChangeSelectedReticleProcesingAreaExtension(true, 40);
+
+        tool.SetValidStateOfMeasurementZone(1, false);
+        AssertColor(255, 0, 0, Paint(pictureBox).GetPixel(50, 200));
+
+        IMeasurementData saved = new ZoneData(0, new ReticleData(), new ReticleData());
+        IList<IReticleData> reticles = saved.ReticlesGeneric;
+        zone.FillDataObject(ref saved, ref reticles);
+        Assert.Equal(1, saved.Id);
+        Assert.Equal(new Point(50, 50), reticles[0].Location);
+        Assert.Equal(new Point(160, 55), reticles[1].Location);
+        Assert.Equal((40, 16), (reticles[1].ProcessingAreaWidth, reticles[1].ProcessingAreaHeight));
+        Assert.Equal((1, 2), (reticles[1].ParentId, reticles[1].Id));
+      }
+    }
+
+    [Fact]
+    public void PlacesDualAndRepeatZonesByClickUpToTheMaximum()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var tool = new DrawingContextFormsMeasurementTool(pictureBox, new DistanceSettings()) { Image = CodedImage() };
+        ButtonsActiveState buttons = null;
+        tool.OnButtonStateChangedAction = b => buttons = b;
+        tool.CurrentShapeCreationState = ShapeCreationState.MeasurementDual;
+        Assert.True(buttons.CreateMeasurementZoneDual);
+        Assert.False(buttons.CreateMeasurementZoneRepeat);
+        // At (50, 30) and 100 pixels towards the image centre, held so that the processing area
+        // (20 x 10) stays on the image.
+        Click(tool, 100, 160);
+        tool.CurrentShapeCreationState = ShapeCreationState.MeasurementRepeat;
+        var dual = (MeasurementZone)tool.Shapes.Single();
+        Assert.Equal(1, dual.Id);
+        Assert.Equal(new[] { new Point(50, 30), new Point(150, 95) }, dual.Reticles.Select(r => GraphicCalculations.GetCenterOfRectangle(r.BoundingBox)));
+
+        Click(tool, 300, 150);
+        Drag(tool, 300, 150, 320, 150);
+        tool.CurrentShapeCreationState = ShapeCreationState.Off;
+        var repeat = (MeasurementZone)tool.Shapes[1];
+        Assert.Equal((2, 1), (repeat.Id, repeat.Reticles.Count));
+        Assert.Equal(new Point(160, 25), GraphicCalculations.GetCenterOfRectangle(repeat.Reticles[0].BoundingBox));
+        Assert.False(buttons.CreateMeasurementZoneRepeat || buttons.CreateMeasurementZoneDual);
+        Assert.True(buttons.AllowMoveShapes);
+      }
+    }
+
+    [Fact]
+    public void ButtonStatesFollowTheCreationModeSelectionAndMovingAll()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var editor = new DrawingContextFormsMaskEditor(pictureBox);
+        var sent = new List<ButtonsActiveState>();
+        editor.OnButtonStateChangedAction = sent.Add;
+        editor.Image = CodedImage();
+        ButtonsActiveState buttons = sent.Last();
+        Assert.True(buttons.CreateRectangle && buttons.CreateEllipse && buttons.CreatePolygon);
+        editor.CurrentShapeCreationState = ShapeCreationState.Ellipse;
+        Assert.False(buttons.CreateRectangle || buttons.CreatePolygon || buttons.SelectedShapeExists);
+        Click(editor, 100, 150);
+        Assert.True(buttons.CreateEllipse && buttons.SelectedShapeExists);
+        editor.CurrentShapeCreationState = ShapeCreationState.Off;
+        editor.AddRectangle(new Rectangle(150, 10, 20, 20), Color.Red);
+        Assert.True(buttons.AllowMoveShapes);
+        editor.MoveAllShapes = true;
+        Assert.False(buttons.CreateRectangle || buttons.CreateEllipse);
+        Assert.True(buttons.MoveAllShapes);
+        Assert.Same(buttons, sent.Last());
+      }
+    }
+
+    [Fact]
+    public void ReportsTheColourUnderTheMouseFor32And8BitImages()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var editor = new DrawingContextFormsMaskEditor(pictureBox) { Image = CodedImage() };
+        var reports = new List<(Point, Color?)>();
+        editor.OnMouseAction = (point, color) => reports.Add((point, color));
+        Mouse(editor, "MouseMove", 101, 151, MouseButtons.None);
+        Assert.Equal((new Point(50, 25), (Color?)Color.FromArgb(50, 25, 128)), reports.Last());
+        // Beside the image the point is held on its edge.
+        Mouse(editor, "MouseMove", 10, 20, MouseButtons.None);
+        Assert.Equal((new Point(5, 0), (Color?)Color.FromArgb(5, 0, 128)), reports.Last());
+
+        var grey = new Bitmap(200, 100, PixelFormat.Format8bppIndexed);
+        BitmapData data = grey.LockBits(new Rectangle(0, 0, 200, 100), ImageLockMode.WriteOnly, grey.PixelFormat);
+        byte[] row = Enumerable.Range(0, data.Stride).Select(x => (byte)x).ToArray();
+        for (int y = 0; y < 100; y++)
+          System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, data.Stride);
+        grey.UnlockBits(data);
+        editor.Image = grey;
+        Mouse(editor, "MouseMove", 101, 151, MouseButtons.None);
+        Assert.Equal((Color?)Color.FromArgb(50, 50, 50), reports.Last().Item2);
+
+        editor.Image = new Bitmap(200, 100, PixelFormat.Format24bppRgb);
+        Mouse(editor, "MouseMove", 101, 151, MouseButtons.None);
+        Assert.Null(reports.Last().Item2);
+      }
+    }
+
+    [Fact]
+    public void RotationToggleTurnsTheNextImageAndNamesItsRotateFlipType()
+    {
+      using (Host(out PictureBox pictureBox))
+      {
+        var editor = new DrawingContextFormsMaskEditor(pictureBox) { DefaultImageRotation = Rotation4.Rotation270 };
+        Assert.Equal(RotateFlipType.Rotate270FlipNone, DrawingContext.RotateFlipTypeFromImageRotation(editor.CurrentRotationIndex));
+        editor.ToggleImageRotation();
+        Assert.Equal(Rotation4.RotationNone, editor.CurrentRotationIndex);
+        editor.ToggleImageRotation();
+        editor.Image = CodedImage();
+        // Turned 90 degrees clockwise: 100 x 200, fitted at 2 from x 100; screen (110, 20) shows
+        // the turned pixel (5, 10), which was (10, 94).
+        Assert.Equal(new Size(100, 200), editor.Image.Size);
+        AssertColor(10, 94, 128, Paint(pictureBox).GetPixel(110, 20));
+        editor.ToggleImageRotation();
+        editor.ToggleImageRotation();
+        Assert.Equal(0, editor.RotationToggleIndex);
+        Assert.Equal(RotateFlipType.Rotate180FlipNone, DrawingContext.RotateFlipTypeFromRotationIndex(2));
+        Assert.Equal(RotateFlipType.RotateNoneFlipNone, DrawingContext.RotateFlipTypeFromRotationIndex(7));
+
+        // An image box turns with its image, regions of interest and processing area alike.
+        var box = new ImageBox(new Rectangle(10, 20, 30, 40), null, Color.Red);
+        box.RegionsOfInterest.Add(new ImageUI.Shapes.Rectangle(new Rectangle(15, 25, 5, 5), null, Color.Blue));
+        box.ApplyRotation(Rotation4.Rotation90, new Size(200, 100));
+        Assert.Equal(new Rectangle(40, 10, 40, 30), box.BoundingBox);
+        Assert.Equal(new Rectangle(70, 15, 5, 5), box.RegionsOfInterest[0].BoundingBox);
+        Assert.True(ImageAreaTransformation.IsLateralImageRotation(Rotation4.Rotation270));
+        Assert.False(ImageAreaTransformation.IsLateralImageRotation(Rotation4.Rotation180));
+      }
+    }
   }
 }
