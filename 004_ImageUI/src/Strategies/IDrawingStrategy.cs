@@ -16,8 +16,6 @@ namespace ImageUI.Strategies
 
         Color SelectedShapeOutlineColor { get; }
 
-        IShapeIdLayout ShapeIdLayout { get; set; }
-
         void DrawRectangle(Shapes.Rectangle rectangle);
 
         void DrawEllipse(Ellipse ellipse);
