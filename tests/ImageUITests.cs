@@ -15,12 +15,17 @@ using Rectangle = System.Drawing.Rectangle;
 
 namespace Tests
 {
+  /// <summary>Run alone: forms and text drawn on several threads at once crashed libgdiplus (pango) here.</summary>
+  [CollectionDefinition("ImageUI", DisableParallelization = true)]
+  public class ImageUICollection { }
+
   /// <summary>
   /// The WinForms drawing side of ImageUI on a PictureBox in a form: painted through DrawToBitmap,
   /// mouse events through the drawing context's protected handlers. The test image codes its own
   /// coordinates (red = x, green = y), so a painted pixel tells which image pixel it shows. At the
   /// fitted zoom of 2 the 200 x 100 image fills screen (0, 100)-(400, 300) of the 400 x 400 box.
   /// </summary>
+  [Collection("ImageUI")]
   public class ImageUITests
   {
     static Form Host(out PictureBox pictureBox)
