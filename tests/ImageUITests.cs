@@ -370,6 +370,7 @@ namespace Tests
         Drag(tool, 300, 200, 320, 210);
         Assert.Equal(1, moves);
         Assert.Equal(new Point(50, 50), GraphicCalculations.GetCenterOfRectangle(zone.Reticles[0].BoundingBox));
+        Assert.Equal(new[] { new Point(80, 51), new Point(130, 54) }, zone.Connector.Points);
         Assert.Equal(new Point(320, 210), tool.GetReticleCenterScreenById(1));
         tool.ChangeSelectedReticleProcesingAreaExtension(true, 40);
 

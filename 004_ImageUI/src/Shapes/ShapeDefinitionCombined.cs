@@ -28,7 +28,7 @@ namespace ImageUI.Shapes
 
     /// <summary>
     /// Children are matched by index, so both shapes must list their children in the same order.
-    /// Relocate runs before each move.
+    /// Relocate runs after each move.
     /// </summary>
     public void MoveShape(Point shift, Shape shapeToMove, Shape originalShape, bool selectedChildrenOnly) {
       List<Shape> movingChildren = shapeToMove.Children;
@@ -38,9 +38,9 @@ namespace ImageUI.Shapes
         if (selectedChildrenOnly && !movingChild.IsSelected)
           continue;
 
-        shapeToMove.Relocate(movingChild);
         int index = movingChildren.IndexOf(movingChild);
         movingChild.Move(shift, originalChildren[index], selectedChildrenOnly);
+        shapeToMove.Relocate(movingChild);
       }
     }
   }
