@@ -3,7 +3,7 @@ namespace Native
   /// <summary>
   /// A circular buffer holding a snapshot of the lines of a ring: RowsInUse lines from TopLine on.
   /// </summary>
-  public class ExclusiveNativeSnapshootBuffer : ExclusiveNativeBuffer
+  public partial class ExclusiveNativeSnapshootBuffer : ExclusiveNativeBuffer
   {
     /// <summary>
     /// The height must be a power of two for the lines to wrap correctly.

@@ -36,6 +36,12 @@ namespace TubeHardware
 		/// <summary>Two bits (6 and 7) holding the 5M240 flash duration index 0..3.</summary>
 		public const int IOFlashDurationShift = 6;
 
+		/// <summary>
+		/// Where the controller's registers start on the stripe camera's bus, from the system
+		/// settings: added to each controller register address (0: they start at 0).
+		/// </summary>
+		public static int RegisterAddressForI2COnStripeCamera;
+
 		private const ushort ClockSignal = 0x8000;
 		private const ushort WordValueMask = 0x1FFF;
 
@@ -155,6 +161,10 @@ namespace TubeHardware
 
 		private int Write(byte device, int register, bool waitForAcknowledge, params byte[] data)
 		{
+			if (device == ControllerAddress)
+			{
+				register += RegisterAddressForI2COnStripeCamera;
+			}
 			return camera.WriteOverSerialBus(nqEye.SerialPortType.sptAuto, device, register, waitForAcknowledge, data);
 		}
 	}

@@ -180,7 +180,7 @@ namespace TubeScan
 		{
 			if (GD.Vision != null)
 			{
-				GD.Vision.ChangeStripeCameraStateSync(uEyeThreadClass.State.Acquisition, false);
+				GD.Vision.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running, false);
 			}
 		}
 
@@ -188,7 +188,7 @@ namespace TubeScan
 		{
 			if (GD.Vision != null)
 			{
-				GD.Vision.ChangeStripeCameraStateSync(uEyeThreadClass.State.Pause, false);
+				GD.Vision.ChangeStripeCameraStateSync(uEyeThreadClass.State.Paused, false);
 			}
 		}
 
@@ -257,7 +257,7 @@ namespace TubeScan
 			{
 				if (GD.Vision != null)
 				{
-					GD.Vision.ChangeTraversingCameraStateSync(uEyeThreadClass.State.Pause);
+					GD.Vision.ChangeTraversingCameraStateSync(uEyeThreadClass.State.Paused);
 				}
 			}
 
@@ -280,7 +280,7 @@ namespace TubeScan
 
 			if (traversingCameraPausedTemporarelyForChange)
 			{
-				GD.Vision.ChangeTraversingCameraStateSync(uEyeThreadClass.State.Acquisition);
+				GD.Vision.ChangeTraversingCameraStateSync(uEyeThreadClass.State.Running);
 			}
 		}
 

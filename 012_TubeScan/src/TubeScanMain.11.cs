@@ -692,7 +692,7 @@ namespace TubeScan
 
         private uEyeThreadClass.State SimulationToolWindow_EvtGetCameraState()
         {
-            return GD.Vision?.GetCurrentStripeCameraState() ?? uEyeThreadClass.State.HardwareOff;
+            return GD.Vision?.GetCurrentStripeCameraState() ?? uEyeThreadClass.State.NotYetStarted;
         }
 
         private void butSimulationDebugView_MouseHover(object sender, EventArgs e)
@@ -808,7 +808,7 @@ namespace TubeScan
             butLiveView.Image = Properties.Resources.button_Stop;
             butLiveView.Refresh();
             // This requires an existing camera thread object; it is null after StopCameraThread.
-            mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Grabbing, aFromOtherThread); //; TubeScanDefectImageProcessingClass.RollMapDefectImageProcessor_PreProcessDefectImageDataEvent_ImageProcessor
+            mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running, aFromOtherThread); //; TubeScanDefectImageProcessingClass.RollMapDefectImageProcessor_PreProcessDefectImageDataEvent_ImageProcessor
                                                                                        //; uEyeThreadClass.StripeCameraThread: this.stateActOnAcquisitionController(this.StripeCameraState); //; Open the gate at hardware
         }
 
@@ -830,7 +830,7 @@ namespace TubeScan
             // running.
             if (tsThreadWatchDog.IsStripeCameraThreadRunning)
             {
-                mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Neutral, aFromOtherThread); //; uEyeThreadClass.StripeCameraThread: this.stateActOnAcquisitionController(this.StripeCameraState); //; Close the gate at hardware
+                mEyeThreadClassObject.ChangeStripeCameraStateSync(uEyeThreadClass.State.Paused, aFromOtherThread); //; uEyeThreadClass.StripeCameraThread: this.stateActOnAcquisitionController(this.StripeCameraState); //; Close the gate at hardware
                 if (GD.StartParams.UseSimulation)
                 {
                     // In simulation, zero speed is signalled 100 ms after the stop, since there is

@@ -460,15 +460,15 @@ namespace TubeScan
             var stripeCameraSerialPortSettings = new Dictionary<byte, nqEye.SerialPortType>{
                 {
                     100,  // For Stripe Cameras and ECLR
-                    nqEye.SerialPortType.FullLength
+                    nqEye.SerialPortType.sptI2CxCP
                 },
                 {
                     66, // For TC Cameras
-                    nqEye.SerialPortType.VFD
+                    nqEye.SerialPortType.sptI2CxLE
                 },
                 {
                     98,
-                    nqEye.SerialPortType.VFD
+                    nqEye.SerialPortType.sptI2CxLE
                 }
             };
 

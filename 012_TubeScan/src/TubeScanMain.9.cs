@@ -83,7 +83,7 @@ namespace TubeScan
 
 			// If the grabber is shutting down, the global trigger-disable output is reset so it is
 			// not left asserted.
-			if ((null != mEyeThreadClassObject) && (mEyeThreadClassObject.DesiredStripeCameraState == uEyeThreadClass.State.ShuttingDown))
+			if ((null != mEyeThreadClassObject) && (mEyeThreadClassObject.DesiredStripeCameraState == uEyeThreadClass.State.Stopped))
 			{
 				mEyeThreadClassObject.MasterCamera.I2C.ResetGlobalTriggerDisableIO();
 			}

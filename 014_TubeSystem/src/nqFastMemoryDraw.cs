@@ -57,5 +57,36 @@ namespace TubeSystem
                 }
             }
         }
+
+        /// <summary>
+        /// Width (pixels) of one simulated sync LED.
+        /// </summary>
+        public const int LedWidth = 4;
+
+        /// <summary>
+        /// Draws four sync LEDs over the stripe's full height, the first at column aLedPosition and
+        /// each next one aLedPositionShift further: white when on, black when off.
+        /// </summary>
+        public static unsafe void Draw4LEDOnOff(IntPtr aStripe, int aWidth, int aHeight, int aLedPosition, int aLedPositionShift,
+            bool aLed1On, bool aLed2On, bool aLed3On, bool aLed4On)
+        {
+            bool[] leds = { aLed1On, aLed2On, aLed3On, aLed4On };
+            int* pixels = (int*)aStripe.ToPointer();
+            for (int led = 0; led < leds.Length; led++)
+            {
+                int left = aLedPosition + led * aLedPositionShift;
+                for (int y = 0; y < aHeight; y++)
+                    for (int x = Math.Max(0, left); x < Math.Min(aWidth, left + LedWidth); x++)
+                        pixels[y * aWidth + x] = leds[led] ? 0x00FFFFFF : 0;
+            }
+        }
+
+        /// <summary>
+        /// Draws the low four bits of aCode on the four sync LEDs, bit 0 on the first.
+        /// </summary>
+        public static void DrawLEDCode(IntPtr aStripe, int aWidth, int aHeight, int aLedPosition, int aLedPositionShift, int aCode)
+        {
+            Draw4LEDOnOff(aStripe, aWidth, aHeight, aLedPosition, aLedPositionShift, (aCode & 1) != 0, (aCode & 2) != 0, (aCode & 4) != 0, (aCode & 8) != 0);
+        }
     }
 }

@@ -23,6 +23,30 @@ namespace TubeSystem.Statistic
 		public long UNKNOWN_Errors;
 		public long TIMING_Errors;
 		public readonly tsCaptureStatusErrors IS_CAP_STATUS_Errors = new tsCaptureStatusErrors();
+
+		/// <summary>
+		/// The errors not shown on their own (all but the lost USB transfers, device time-outs and
+		/// missing destination memories of the capture status).
+		/// </summary>
+		public long OtherErrors
+		{
+			get
+			{
+				tsCaptureStatusErrors c = IS_CAP_STATUS_Errors;
+				return IS_NO_SUCCESS_Errors + IS_IO_REQUEST_FAILED_Errors + IS_CANT_COMMUNICATE_WITH_DRIVER_Errors + IS_TIMED_OUT_Errors
+					+ IS_INVALID_PARAMETER_Errors + IS_INVALID_MEMORY_POINTER_Errors + UNKNOWN_Errors + TIMING_Errors
+					+ c.Total - c.IS_CAP_STATUS_USB_TRANSFER_FAILED_Errors - c.IS_CAP_STATUS_DEV_TIMEOUT_Errors - c.IS_CAP_STATUS_API_NO_DEST_MEM_Errors;
+			}
+		}
+
+		public bool ErrorOccured
+		{
+			get
+			{
+				tsCaptureStatusErrors c = IS_CAP_STATUS_Errors;
+				return OtherErrors + c.IS_CAP_STATUS_USB_TRANSFER_FAILED_Errors + c.IS_CAP_STATUS_DEV_TIMEOUT_Errors + c.IS_CAP_STATUS_API_NO_DEST_MEM_Errors > 0;
+			}
+		}
 	}
 
 	/// <summary>

@@ -7,6 +7,14 @@ namespace TubeSystem
 	{
 		public readonly tsI2CErrorCounter Read = new tsI2CErrorCounter();
 		public readonly tsI2CErrorCounter Write = new tsI2CErrorCounter();
+
+		/// <summary>
+		/// Failed transfers, reads and writes.
+		/// </summary>
+		public long Errors
+		{
+			get { return Read.Errors + Write.Errors; }
+		}
 	}
 
 	public class tsI2CErrorCounter

@@ -5,6 +5,8 @@ namespace TubeSystem
     /// </summary>
     public abstract class nqBaseThread
     {
+        public abstract void Start();
+
         /// <summary>
         /// Waits up to aMaxTerminateTime_ms for the thread's body to return after it was asked to
         /// stop, aborts it if it has not, and clears the reference. True when it had to be aborted.

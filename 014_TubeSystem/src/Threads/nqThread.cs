@@ -4,23 +4,25 @@ namespace TubeSystem
 {
     /// <summary>
     /// A worker thread made by a thread factory; the factory counts it as running from Start until
-    /// its body returns.
+    /// its body returns. Its stop continuation, if any, runs on the thread after the body.
     /// </summary>
-    public class nqThread
+    public class nqThread : nqBaseThread
     {
         private static int lastSequencyID;
         private readonly Thread thread;
         private readonly nqThreadBody body;
         private readonly nqThreadFactoryBase factory;
+        private readonly nqThreadStop stop;
 
         /// <summary>
         /// Numbers every thread made, across all factories, from 1; the body gets it as its id.
         /// </summary>
         public readonly int uniqueSequencyID;
 
-        internal nqThread(nqThreadBody aBody, nqThreadFactoryBase aFactory)
+        internal nqThread(nqThreadBody aBody, nqThreadFactoryBase aFactory, nqThreadStop aStop = null)
         {
             body = aBody;
+            stop = aStop;
             factory = aFactory;
             uniqueSequencyID = Interlocked.Increment(ref lastSequencyID);
             thread = new Thread(Run) { IsBackground = true, Name = aFactory.GetType().Name + " " + uniqueSequencyID };
@@ -31,7 +33,7 @@ namespace TubeSystem
             get { return thread; }
         }
 
-        public void Start()
+        public override void Start()
         {
             factory.ThreadStarted();
             thread.Start();
@@ -47,6 +49,7 @@ namespace TubeSystem
             {
                 factory.ThreadEnded();
             }
+            stop?.Invoke(uniqueSequencyID);
         }
     }
 
@@ -65,6 +68,23 @@ namespace TubeSystem
         public nqThread CreateThread(nqThreadBody aBody)
         {
             return new nqThread(aBody, this);
+        }
+
+        /// <summary>
+        /// A thread whose aStop runs after its body, e.g. to continue on the window's thread.
+        /// </summary>
+        public nqThread CreateThread(nqThreadBody aBody, nqThreadStop aStop)
+        {
+            return new nqThread(aBody, this, aStop);
+        }
+
+        /// <summary>
+        /// A thread that runs aBody with aThreadParams and hands its result to aStop.
+        /// </summary>
+        public nqThread CreateThread<T>(nqParametrizedThreadBodyWithResult<T> aBody, object aThreadParams, nqThreadStopWithResult<T> aStop)
+        {
+            T result = default(T);
+            return new nqThread(id => result = aBody(id, aThreadParams), this, id => aStop(id, result));
         }
 
         internal void ThreadStarted() { Interlocked.Increment(ref runningThreadsCount); }
