@@ -7,6 +7,7 @@ using TubeHardware;
 using TubeLog;
 using TubeStorage.Xml;
 using TubeSystem;
+using TubeSystem.CameraLiveStream;
 
 namespace TubeBase
 {
@@ -26,9 +27,28 @@ namespace TubeBase
         private const string TraversingCameraCalibrationFileName = "TraversingCameraCalibration.xml";
 
         public static tsSettings Settings = new tsSettings();
+        public static tsStartParams StartParams = new tsStartParams();
         public static tsProduction Production = new tsProduction();
         public static tsTCProduction TCProduction = new tsTCProduction();
-        public static tsStartParams StartParams = new tsStartParams();
+        public static readonly tsSystemProvider SystemProvider = new tsSystemProvider();
+        public static readonly tsStatistic Statistic = new tsStatistic();
+        public static readonly tsStatisticFI StatisticFI = new tsStatisticFI();
+        public static readonly tsDebug Debug = new tsDebug();
+        public static readonly tsManagedMemory ManagedMemory = new tsManagedMemory();
+        public static readonly nqCameraStreamWriter CameraStreamWriter = new nqCameraStreamWriter();
+
+        /// <summary>
+        /// The live view's window (set by the window itself; WPF, so held as an object here).
+        /// </summary>
+        public static object StrobeWindow;
+
+        /// <summary>
+        /// How many lines before its position a final stop is given, so the machine stops there.
+        /// </summary>
+        public static long DynStopDistance_Lines
+        {
+            get { return Settings.HoldBeforeStop_lines; }
+        }
 
         /// <summary>
         /// Re-created by the camera initialisation when the cameras need more room.
@@ -79,6 +99,9 @@ namespace TubeBase
         /// the defaults of what it lacks (written by the next save, which goes to this folder).
         /// Settings missing from a file keep their defaults. A file that cannot be read is logged
         /// when aLogToTextBufferIfErrorsInConfigFiles asks so, and the settings stay as they were.
+        /// reInitCameraAndMemory makes the main memory anew when the settings need more room than
+        /// it has (aDoPreAllocateCalibrationImageBuffers: with the LED calibration's images made
+        /// at once); aMemoryImageBufferHeight is the least repeat height it holds.
         /// </summary>
         public static void ReInitFromDirectory(string aDirPath, bool reInitCameraAndMemory, bool aLogToTextBufferIfErrorsInConfigFiles, int aMemoryImageBufferHeight, bool aDoPreAllocateCalibrationImageBuffers)
         {
@@ -90,19 +113,43 @@ namespace TubeBase
                     tsSettings job = Load<tsSettings>(jobFile);
                     job.mSystemSettings = Settings.mSystemSettings;
                     Settings = job;
-                    return;
+                }
+                else
+                {
+                    tsSettings settings = Load<tsSettings>(Path.Combine(aDirPath, SettingsFileName));
+                    settings.mSystemSettings.CylinderSettings = Load<nqCylinderSettings>(Path.Combine(aDirPath, CylinderSettingsFileName));
+                    settings.mSystemSettings.TraversingCameraCalibrationSettings = Load<nqTraversingCameraCalibrationSettings>(Path.Combine(aDirPath, TraversingCameraCalibrationFileName));
+                    Settings = settings;
+                    configDirectory = aDirPath;
                 }
 
-                tsSettings settings = Load<tsSettings>(Path.Combine(aDirPath, SettingsFileName));
-                settings.mSystemSettings.CylinderSettings = Load<nqCylinderSettings>(Path.Combine(aDirPath, CylinderSettingsFileName));
-                settings.mSystemSettings.TraversingCameraCalibrationSettings = Load<nqTraversingCameraCalibrationSettings>(Path.Combine(aDirPath, TraversingCameraCalibrationFileName));
-                Settings = settings;
-                configDirectory = aDirPath;
             }
             catch (Exception ex) when (aLogToTextBufferIfErrorsInConfigFiles && LogLoadError(ex, aDirPath))
             {
                 throw;
             }
+            if (reInitCameraAndMemory)
+                ReInitMemory(aMemoryImageBufferHeight, aDoPreAllocateCalibrationImageBuffers);
+        }
+
+        /// <summary>
+        /// Main memory for the settings' cameras and longest repeat, made anew only when the one
+        /// there is too small (or the traversing camera's images changed).
+        /// </summary>
+        private static void ReInitMemory(int aMinimumHeight, bool aDoPreAllocateCalibrationImageBuffers)
+        {
+            var camera = SystemSettings.TraversingCameraConfiguration.CameraImage;
+            int height = Math.Max(Settings.MaxCameraRepeatHeight_lines, aMinimumHeight);
+            int distance = Settings.TraversingCamera_MaxDistanceBetweenImages_StripeCameraLines;
+            if (tsMemory.IsTooSmall(Memory, Settings.StripeWidthTotal, height, Settings.NumberOfStripeCamerasExpected, Settings.StripeWidthPerCamera,
+                Settings.CameraSensorHeightOfStripeCameras, distance, Settings.NumberOfTubeScanImageBuffersForTraversingCamera, camera.ImageWidth, camera.ImageHeight))
+            {
+                AuxiliaryFunctions.Termination.SafeDispose(ref Memory);
+                Memory = new tsMemory(Settings.StripeWidthTotal, height, Settings.NumberOfStripeCamerasExpected, Settings.StripeWidthPerCamera,
+                    Settings.CameraSensorHeightOfStripeCameras, distance, Settings.NumberOfTubeScanImageBuffersForTraversingCamera, camera.ImageWidth, camera.ImageHeight);
+            }
+            if (aDoPreAllocateCalibrationImageBuffers)
+                Memory.PreAllocateCalibrationImageBuffers();
         }
 
         /// <summary>

@@ -1,33 +1,6 @@
 namespace TubeBase
 {
     /// <summary>
-    /// The state of production with the stripe cameras.
-    /// </summary>
-    public class tsProduction
-    {
-        /// <summary>
-        /// The stripe cameras are triggered by software instead of the encoder.
-        /// </summary>
-        public bool SoftwareTriggerForStripeCamerasEnabled;
-        /// <summary>
-        /// Command line /localxml: the program's XML files are read from where it runs.
-        /// </summary>
-        public bool UseLocalXML;
-        /// <summary>
-        /// Command line /captureonly: the stripes are captured, not inspected.
-        /// </summary>
-        public bool CaptureOnly;
-    }
-
-    /// <summary>
-    /// The state of production with the traversing camera.
-    /// </summary>
-    public class tsTCProduction
-    {
-        public bool SoftwareTriggerEnabled;
-    }
-
-    /// <summary>
     /// How the program was started: the values of its command-line options (simulation instead
     /// of cameras and its input, language, server, workflow).
     /// </summary>
