@@ -164,6 +164,16 @@ namespace Native
     }
 
     /// <summary>
+    /// Copies aHeight lines from line aTopLine on (round the ring for a circular buffer), of each
+    /// aWidthBytes bytes from byte aLeftByte on, into aDestination one row after the other.
+    /// </summary>
+    public void ReadRectangle( int aLeftByte, int aTopLine, int aWidthBytes, int aHeight, byte[] aDestination )
+    {
+      for (int y = 0; y < aHeight; y++)
+        Marshal.Copy( mNativeAlignedResource + RowOfLine( aTopLine + y ) * Stride + aLeftByte, aDestination, y * aWidthBytes, aWidthBytes );
+    }
+
+    /// <summary>
     /// Copies the whole buffer (Width x Height pixels) to native memory, e.g. a bitmap's pixels.
     /// </summary>
     public void ToIntPtr( IntPtr aDestination )

@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 
+using TubeBase.Production;
+
 using Native;
 using TubeSystem;
 

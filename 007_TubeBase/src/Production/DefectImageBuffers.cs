@@ -20,6 +20,10 @@ namespace TubeBase
         }
     }
 
+}
+
+namespace TubeBase.Production
+{
     /// <summary>
     /// The QLink rewinder's defect buffers, made anew when a roll's defect file needs more room.
     /// </summary>

@@ -1895,6 +1895,109 @@ namespace TubeRecorder.DefectFile
         }
       }
 
+      /// <summary>
+      /// The entry's reference (ReferenceColumnsInUse x ReferenceRowsInUse BGRA pixels) into the
+      /// buffer's top left corner; the buffer's used area becomes the reference's.
+      /// </summary>
+      public void AsReferenceImageToBuffer(ExclusiveNativeBuffer aBuffer)
+      {
+        int columns = (int)Math.Min(referenceColumnsInUse, (uint)aBuffer.Width);
+        int rows = (int)Math.Min(referenceRowsInUse, (uint)aBuffer.Height);
+        byte[] row = new byte[columns * 4];
+        aBuffer.Lock();
+        try
+        {
+          for (int y = 0; y < rows; y++)
+          {
+            Marshal.Copy(_entryReferenceDataPtr + (int)(y * referenceColumnsInUse * 4), row, 0, row.Length);
+            Marshal.Copy(row, 0, aBuffer.MemoryPtr + y * aBuffer.Stride, row.Length);
+          }
+        }
+        finally
+        {
+          aBuffer.Unlock();
+        }
+        aBuffer.ColumnsInUse = columns;
+        aBuffer.RowsInUse = rows;
+      }
+
+      /// <summary>
+      /// The entry's defect as it was seen: the reference with the live pixels of the stored
+      /// blobs drawn over it.
+      /// </summary>
+      public void AsDefectImageToBuffer(ExclusiveNativeBuffer aBuffer)
+      {
+        AsReferenceImageToBuffer(aBuffer);
+        aBuffer.Lock();
+        try
+        {
+          ForEachDefectPixel((x, y, bgr) =>
+          {
+            if (x < aBuffer.ColumnsInUse && y < aBuffer.RowsInUse)
+              Marshal.WriteInt32(aBuffer.MemoryPtr, y * aBuffer.Stride + 4 * x, bgr);
+          });
+        }
+        finally
+        {
+          aBuffer.Unlock();
+        }
+      }
+
+      /// <summary>
+      /// The entry's defect pixels as a mask of one byte a pixel (four a word of the buffer): 1
+      /// where a stored blob has a defect pixel, 0 elsewhere in the reference's area.
+      /// </summary>
+      public void AsDefectMaskToByteBuffer(ExclusiveNativeBuffer aBuffer)
+      {
+        int columns = (int)Math.Min(referenceColumnsInUse, (uint)aBuffer.Stride);
+        int rows = (int)Math.Min(referenceRowsInUse, (uint)aBuffer.Height);
+        aBuffer.Lock();
+        try
+        {
+          byte[] zeros = new byte[columns];
+          for (int y = 0; y < rows; y++)
+            Marshal.Copy(zeros, 0, aBuffer.MemoryPtr + y * aBuffer.Stride, columns);
+          ForEachDefectPixel((x, y, bgr) =>
+          {
+            if (x < columns && y < rows)
+              Marshal.WriteByte(aBuffer.MemoryPtr, y * aBuffer.Stride + x, 1);
+          });
+        }
+        finally
+        {
+          aBuffer.Unlock();
+        }
+        aBuffer.ColumnsInUse = columns;
+        aBuffer.RowsInUse = rows;
+      }
+
+      /// <summary>
+      /// The defect pixels of the stored blobs with their live colour (0x00RRGGBB): a blob's visual
+      /// data holds, row by row from its top, blocks of (x offset | length &lt;&lt; 16) each followed
+      /// by its BGR pixels, a 0 block ending the row.
+      /// </summary>
+      private void ForEachDefectPixel(Action<int, int, int> aPixel)
+      {
+        for (uint blob = 0; blob < numberOfStoredBlobs; blob++)
+        {
+          GotoAndReadBlobHeader(blob);
+          if (!CurrentBlob.DefectFlags.HasFlag(nqDefectBlobFlags.dbfHasDefectPixels) || CurrentBlob.VisualDataStream == IntPtr.Zero)
+            continue;
+          IntPtr data = CurrentBlob.VisualDataStream;
+          int offset = 0;
+          for (int y = CurrentBlob.Top; y <= CurrentBlob.Bottom; y++)
+          {
+            for (uint block; (block = (uint)Marshal.ReadInt32(data, offset)) != 0; )
+            {
+              offset += 4;
+              for (int i = 0, x = CurrentBlob.Left + (int)(block & 0xFFFF); i < block >> 16; i++, x++, offset += 3)
+                aPixel(x, y, Marshal.ReadByte(data, offset) | Marshal.ReadByte(data, offset + 1) << 8 | Marshal.ReadByte(data, offset + 2) << 16);
+            }
+            offset += 4;
+          }
+        }
+      }
+
       public uint FillDefectiveLanesArray(bool[] aDefectiveLanes)
       {
         if (aDefectiveLanes == null)
