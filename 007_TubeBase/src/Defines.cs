@@ -16,6 +16,15 @@ namespace TubeBase {
   public struct sRegistration {
     public int RegX;
     public int RegY;
+    /// <summary>
+    /// The registration could not be trusted (e.g. too low a match).
+    /// </summary>
+    public bool MayBeWrong;
+
+    /// <summary>
+    /// No offset.
+    /// </summary>
+    public static readonly sRegistration Zero = new sRegistration();
   }
 
 } // TubeBase

@@ -208,10 +208,10 @@ namespace TubeScan
 
         /// <summary>
         /// All signal entries are built here, so every queue sees the same fields whichever insert
-        /// strategy is used.
+        /// strategy is used. Signals without a source (the repeat count stops) count as the inspection's.
         /// </summary>
         private void InsertSignalInQueue(TubeBase.SystemQueues.nqRingBufferWithPriority<TubeBase.SystemQueues.nqSignalEntry, long> aQueue,
-            long aSignalPosition, long aDataLine, int aRegX, int aRegY, double aRegQuality, Func<long, bool> aFunctor, int repeatID, bool isSkippable, TubeBase.SystemQueues.EntrySource aSignalSource)
+            long aSignalPosition, long aDataLine, int aRegX, int aRegY, double aRegQuality, Func<long, bool> aFunctor, int repeatID, bool isSkippable, TubeBase.SystemQueues.EntrySource aSignalSource = TubeBase.SystemQueues.EntrySource.INSPECTION)
         {
             var entry = new TubeBase.SystemQueues.nqSignalEntry
             {

@@ -137,8 +137,13 @@ namespace TubeSystem.CameraLiveStream
 		/// Calling Start while recording is ignored and returns true without replacing files or
 		/// draw settings; one file per expected camera is created under fullPath.
 		/// </summary>
-		public bool Start (int aStripeWidthPerCamera, int aNumberOfStripeCamerasExpected, string	fullPath, nqLineNumberDraw aLineNumberDraw, nqSyncLedStateDraw aSyncLedStateDraw)
+		/// <summary>
+		/// Without line numbers or sync LED states to draw, none are drawn into the stripes.
+		/// </summary>
+		public bool Start (int aStripeWidthPerCamera, int aNumberOfStripeCamerasExpected, string	fullPath, nqLineNumberDraw aLineNumberDraw = null, nqSyncLedStateDraw aSyncLedStateDraw = null)
 		{
+			aLineNumberDraw = aLineNumberDraw ?? nqLineNumberDraw.CreateEmpty();
+			aSyncLedStateDraw = aSyncLedStateDraw ?? nqSyncLedStateDraw.CreateEmpty();
 			if (! isRecordingOn)
 			{
 				this.numberOfStripeCamerasExpected = aNumberOfStripeCamerasExpected;
