@@ -122,10 +122,7 @@ namespace TubeBase
             }
         }
     }
-}
 
-namespace TubeBase.Production
-{
     /// <summary>
     /// The QLink rewinder's defect viewer: the defects go to the rewinder's viewing thread.
     /// </summary>
