@@ -55,7 +55,7 @@ namespace ImageUI.WpfControls
         /// Notify subscribers, that there are points of new mask/chip brush to check.
         /// </summary>
         /// <field name="DrawingLineInfo">Data of point-based stroke drawn.</field>
-        /// <field name="isGlass">Indicator, if the stroke is drawn in glass mode.</field>
+        /// <field name="isGlass">Indicator, if the stroke is drawn in glass mode (Eraser, which takes mask away; Pen draws mask).</field>
         /// <field name="currentZone">Zone type the stroke is related to.</field>
         public Action<DrawingLineInfo, bool, ZoneType> NewPixelBasedStrokeDrawnAction;
 
@@ -139,7 +139,7 @@ namespace ImageUI.WpfControls
 
         protected bool IsPixelBasedDrawingActive
         {
-            get { return drawingMode == ZoneEditorDrawingMode.Glass || drawingMode == ZoneEditorDrawingMode.Mask; }
+            get { return drawingMode == ZoneEditorDrawingMode.Eraser || drawingMode == ZoneEditorDrawingMode.Pen; }
         }
 
         protected bool IsShapeBasedDrawingActive
@@ -178,17 +178,17 @@ namespace ImageUI.WpfControls
         };
 
         protected List<ShapeBase> shapes = new List<ShapeBase>();
-        protected ZoneType currentZoneType = ZoneType.Glass;
+        protected ZoneType currentZoneType = ZoneType.Matrix;
 
 
         /// <summary>
-        /// SelectedShape is draggable even in mode ZoneEditorDrawingMode.Navigation.
+        /// SelectedShape is draggable even in mode ZoneEditorDrawingMode.Drag.
         /// </summary>
         protected bool AllowDragging
         {
             // Shape-level dragging and panning apply only in navigation mode and never while all
             // shapes are being moved.
-            get { return drawingMode == ZoneEditorDrawingMode.Navigation && !moveAllShapes; }
+            get { return drawingMode == ZoneEditorDrawingMode.Drag && !moveAllShapes; }
         }
 
 
@@ -254,8 +254,8 @@ namespace ImageUI.WpfControls
         public static ZoneType ZoneTypeFromShapeLayout(ShapeBase shape)
         {
             return shape.Layout is ShapeMaskLayout
-                ? ZoneType.ExclusionMask
-                : (shape.Layout is ShapeSecondaryLayout ? ZoneType.WelldetectingExclusionMask : ZoneType.Glass);
+                ? ZoneType.Mask
+                : (shape.Layout is ShapeSecondaryLayout ? ZoneType.Secondary : ZoneType.Matrix);
         }
 
         protected bool OnShapeStartMove(System.Windows.Point p)
@@ -403,7 +403,7 @@ namespace ImageUI.WpfControls
         }
 
         /// <summary>
-        /// Used is ZoneEditorDrawingMode.Navigation
+        /// Used is ZoneEditorDrawingMode.Drag
         /// With "Dragging" behaviour is in variable startPoint
         /// Shapes not selected or selected and on "Move" gripper
         /// without IsMouseCaptured null == startShape.
@@ -493,7 +493,7 @@ namespace ImageUI.WpfControls
 
                 NewPixelBasedStrokeDrawnAction?.Invoke(new DrawingLineInfo(
                         p.X, p.Y, p.X, p.Y, (int) DrawingIndicatorSize),
-                    drawingMode == ZoneEditorDrawingMode.Glass, currentZoneType);
+                    drawingMode == ZoneEditorDrawingMode.Eraser, currentZoneType);
 
                 PrepareDrawingIndicator(startPoint.Value);
                 drawingIndicator.Visibility = Visibility.Visible;
@@ -571,7 +571,7 @@ namespace ImageUI.WpfControls
             // delta. The other modes keep startPoint fixed, so they add the cumulative translation
             // measured from the original touch point.
             var offset =
-                IsPixelBasedDrawingActive && drawingMode != ZoneEditorDrawingMode.Navigation && !MoveAllShapes
+                IsPixelBasedDrawingActive && drawingMode != ZoneEditorDrawingMode.Drag && !MoveAllShapes
                     ? new System.Windows.Point(e.DeltaManipulation.Translation.X,
                         e.DeltaManipulation.Translation.Y)
                     : new System.Windows.Point(e.CumulativeManipulation.Translation.X,
@@ -686,7 +686,7 @@ namespace ImageUI.WpfControls
 
             switch (drawingMode)
             {
-                case ZoneEditorDrawingMode.ContourLine:
+                case ZoneEditorDrawingMode.ContourLines:
                     contourLine.Visibility = Visibility.Visible;
                     contourLine.X1 = startPoint.Value.X;
                     contourLine.Y1 = startPoint.Value.Y;
@@ -694,12 +694,12 @@ namespace ImageUI.WpfControls
                     contourLine.Y2 = currentPoint.Y;
                     break;
 
-                case ZoneEditorDrawingMode.Mask:
-                case ZoneEditorDrawingMode.Glass:
+                case ZoneEditorDrawingMode.Pen:
+                case ZoneEditorDrawingMode.Eraser:
                     NewPixelBasedStrokeDrawnAction?.Invoke(new DrawingLineInfo(
                             (int) startPoint.Value.X, (int) startPoint.Value.Y, (int) currentPoint.X, (int) currentPoint.Y,
                             (int) DrawingIndicatorSize),
-                        drawingMode == ZoneEditorDrawingMode.Glass, currentZoneType);
+                        drawingMode == ZoneEditorDrawingMode.Eraser, currentZoneType);
                     // Each reported segment starts where the previous one ended. For example,
                     // moves to (10,10) and then (14,12) are reported as segments (s→10,10) and
                     // then (10,10→14,12), which gives a continuous stroke with no overlap.
@@ -787,8 +787,8 @@ namespace ImageUI.WpfControls
 
             switch (drawingMode)
             {
-                case ZoneEditorDrawingMode.Mask:
-                case ZoneEditorDrawingMode.Glass:
+                case ZoneEditorDrawingMode.Pen:
+                case ZoneEditorDrawingMode.Eraser:
                     PixelBasedDrawingFinishedAction?.Invoke();
                     break;
 
@@ -819,7 +819,7 @@ namespace ImageUI.WpfControls
                     //(as stopping trigger, when user creates Polygon using gripper "Add", where under mouse/fingertip is also the MoveGripper ).
                 case ZoneEditorDrawingMode.Polygon:
                 case ZoneEditorDrawingMode.MagicWand:
-                case ZoneEditorDrawingMode.Navigation:
+                case ZoneEditorDrawingMode.Drag:
                     break;
 
                 // ContourLine and any other unlisted mode end up here. Outside move-all mode the

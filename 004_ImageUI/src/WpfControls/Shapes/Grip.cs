@@ -20,8 +20,8 @@ namespace ImageUI.WpfControls.Shapes
         protected const int ResponseRadius = 20;
         protected static readonly Color FillColor = new Color { A = 127, R = 255, G = 255, B = 255 };
         protected static readonly Color ContourColor = Colors.Black;
-        protected Ellipse responsiveArea;
-        protected Ellipse gripCircle;
+        protected System.Windows.Shapes.Ellipse responsiveArea;
+        protected System.Windows.Shapes.Ellipse gripCircle;
         protected ImageControl imageControl;
 
         public Action<Grip, Point> CenterPositionChanged;
@@ -62,7 +62,7 @@ namespace ImageUI.WpfControls.Shapes
             var innerRadius = ResponseRadius;
             var diameter = innerRadius * 2;
 
-            responsiveArea = new Ellipse()
+            responsiveArea = new System.Windows.Shapes.Ellipse()
             {
                 Name = "responsiveArea",
                 Height = diameter,
@@ -70,7 +70,7 @@ namespace ImageUI.WpfControls.Shapes
                 Fill = new SolidColorBrush(Colors.Transparent)
             };
 
-            gripCircle = new Ellipse()
+            gripCircle = new System.Windows.Shapes.Ellipse()
             {
                 Name = "gripCircle",
                 Height = innerRadius,
@@ -132,7 +132,7 @@ namespace ImageUI.WpfControls.Shapes
         /// Only the X scaling is read, so non-uniform scaling would leave the ellipse visually
         /// stretched.
         /// </summary>
-        protected void SuppressScaling(Ellipse ellipse, double radius, double? strokeThickness = null)
+        protected void SuppressScaling(System.Windows.Shapes.Ellipse ellipse, double radius, double? strokeThickness = null)
         {
             var diameter = radius * 2;
             var factor = ScaleFactor;
@@ -198,13 +198,13 @@ namespace ImageUI.WpfControls.Shapes
                 Math.Max(0, Math.Min(Canvas.ActualHeight - 1, p.Y)));
         }
 
-        protected void SetPosition(Ellipse ellipse, Point center, double radius)
+        protected void SetPosition(System.Windows.Shapes.Ellipse ellipse, Point center, double radius)
         {
             Canvas.SetLeft(ellipse, center.X - radius);
             Canvas.SetTop(ellipse, center.Y - radius);
         }
 
-        protected Point GetPosition(Ellipse ellipse)
+        protected Point GetPosition(System.Windows.Shapes.Ellipse ellipse)
         {
             return new Point(Canvas.GetLeft(ellipse), Canvas.GetTop(ellipse));
         }
