@@ -12,7 +12,7 @@ namespace TubeSystem.Objects
         Accepted,
         NotAccepted,
         Wasted,
-        Undecided
+        Undecided = Unknown
     }
 
     /// <summary>

@@ -11,14 +11,15 @@ namespace TubeSystem.Objects
 		StartBackgroundWorker,
 		PauseBackgroundWorker,
 		ResumeBackgroundWorker,
-		Update,
-		AddDefect,
-		AddEvent,
-		StopInspection,
-		InspectionRunning,
-		InspectionPause,
-		InspectionResume,
-		StopUpdate,
+		// The roll map's names for the same actions.
+		Update = Invalidate,
+		AddDefect = UpdateMaximum,
+		AddEvent = NavigateToCurrent,
+		StopInspection = StopBackgroundWorker,
+		InspectionRunning = StartBackgroundWorker,
+		InspectionPause = PauseBackgroundWorker,
+		InspectionResume = ResumeBackgroundWorker,
+		StopUpdate = StopBackgroundWorker,
 	}
 
 	/// <summary>
