@@ -46,6 +46,8 @@ namespace TubeResources
 		public static string NO_JOB { get { return Get("NO_JOB"); } }
 		public static string NO_JOB_NO_PRODUCTION { get { return Get("NO_JOB_NO_PRODUCTION"); } }
 		public static string NO_VALID_LICENSE_FOUND { get { return Get("NO_VALID_LICENSE_FOUND"); } }
+		/// <summary>Format text; {0} is the roll counter.</summary>
+		public static string PRODUCTION_OF_ROLL { get { return Get("PRODUCTION_OF_ROLL"); } }
 		public static string QUESTION_PRESERVE_OLD_ROLLS { get { return Get("QUESTION_PRESERVE_OLD_ROLLS"); } }
 		public static string REPEATS_ON_CYLINDER { get { return Get("REPEATS_ON_CYLINDER"); } }
 		public static string REPEAT_LENGTH { get { return Get("REPEAT_LENGTH"); } }
