@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TubeSystem.Objects;
+using TubeWpfControls;
 using Xunit;
 
 namespace Tests
@@ -41,6 +42,15 @@ namespace Tests
 
       Assert.NotEqual(DefectAcceptedState.Undecided, data.ToggleDefect(found, 1));
       Assert.Equal(DefectAcceptedState.Undecided, data.ToggleDefect(new SelectedDefectEntry(new LaneError(), 0), 1));
+    }
+
+    [Fact]
+    public void CloseActionsTubeScanSetsAreTheOnesTheRollMapWindowKnows()
+    {
+      // 012 closes the roll map window with Close, hides it with Collapse and keeps it with
+      // DoNotCloseJustMinimize, the window's default.
+      Assert.Equal(new[] { CloseAction.ReallyClose, CloseAction.OnlyHide, CloseAction.DrawIconized },
+        new[] { CloseAction.Close, CloseAction.Collapse, CloseAction.DoNotCloseJustMinimize });
     }
   }
 }

@@ -13,10 +13,15 @@ namespace TubeWpfControls
         ReallyClose = 0,
         DrawIconized = 1,
         OnlyHide = 2,
+        // The names TubeScan uses for the same actions.
+        Close = ReallyClose,
+        DoNotCloseJustMinimize = DrawIconized,
+        Collapse = OnlyHide,
     }
 
     public delegate void DataStorageSelectionEventHandler(int storageIndex);
     public delegate void DefectFocusEventHandler(int lane, double defectPosition);
+    public delegate void DefectSelectionEventHandler(SelectedDefectEntry selectedEntry);
     public delegate void DefinitionEventHandler(DefinitionEventArgs e);
     public delegate void EventFocusEventHandler(int track, double eventPosition);
     /// <summary>
@@ -42,6 +47,7 @@ namespace TubeWpfControls
         Ignore = 3,
         AutoWaste = 4,
         AutoWasteScale = 5,
+        FilledRectangle = 6,
     }
 
     public enum SelectionSymbolMode

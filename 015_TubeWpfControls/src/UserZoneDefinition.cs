@@ -92,5 +92,45 @@ namespace TubeWpfControls
         protected double mStop;
     }
 
+    /// <summary>
+    /// A user waste zone drawn on the roll map: over the whole web, or over the lanes FirstLane to
+    /// LastLane (both included).
+    /// </summary>
+    public class UserWasteZoneDefinitionEventArgs : UserZoneDefinitionEventArgs
+    {
+        public bool IsWebZone { get; }
+        public int FirstLane { get; }
+        public int LastLane { get; }
+
+        public UserWasteZoneDefinitionEventArgs(double start, double stop, DefinitionEventArgs e)
+            : base(start, stop, e)
+        {
+            IsWebZone = true;
+        }
+
+        public UserWasteZoneDefinitionEventArgs(double start, double stop, DefinitionEventArgs e, int firstLane, int lastLane)
+            : base(start, stop, e)
+        {
+            FirstLane = firstLane;
+            LastLane = lastLane;
+        }
+    }
+
+    /// <summary>
+    /// A user ignore zone drawn on the roll map over the lanes FirstLane to LastLane (both included).
+    /// </summary>
+    public class UserIgnoreZoneDefinitionEventArgs : UserZoneDefinitionEventArgs
+    {
+        public int FirstLane { get; }
+        public int LastLane { get; }
+
+        public UserIgnoreZoneDefinitionEventArgs(double start, double stop, DefinitionEventArgs e, int firstLane, int lastLane)
+            : base(start, stop, e)
+        {
+            FirstLane = firstLane;
+            LastLane = lastLane;
+        }
+    }
+
 
 }

@@ -9,7 +9,6 @@ using TubeSystem.Objects.Orders;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using TubeWpfControls.RollMap;
-using TubeRecorder.Objects;
 using TubeResources;
 using TubeContracts.Rollmap;
 

@@ -759,7 +759,6 @@ namespace TubeWpfControls.RollMap
         
         public TubeSystem.Objects.Orders.RollTicket ActiveRoll = null;
         protected internal DefectsData defectsData = null;
-        protected nqWPFRollMapControl parent;
 		
 		const int RollMapMaxActiveLanes = 20;
 		// space not only between rollmap lanes, but above first and below last

@@ -7,12 +7,6 @@ using System.IO;
 using Path = System.IO.Path;
 
 using TubeSystem.Objects;
-using TubeSystem.Defects;
-using TubeSystem.Events;
-using TubeSystem.Utilities.Helper;
-using TubeSystem.Log;
-using TubeSystem.Utilities.Reporting;
-using TubeSystem.Options;
 using TubeHardware;
 using System.Windows.Controls.Primitives;
 

@@ -24,7 +24,6 @@ using TubeStorage;
 using TubeStorage.Binary;
 using TubeSystem;
 using TubeSystem.Objects;
-using TubeSystem.Objects.Factory;
 using TubeSystem.Objects.Orders;
 using TubeSystem.Objects.Workflow;
 using TubeSystem.Workflow;

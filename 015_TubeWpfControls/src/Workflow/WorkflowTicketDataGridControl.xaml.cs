@@ -4,24 +4,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using TubeSystem.Objects.Orders.SalesOrder;
-using TubeWpfControls.Windows;
-using static TubeWpfControls.Windows.OrderInformationsWindow;
-using TubeWpfControls.Rolls;
 using TubeSystem.Objects.Orders;
-using TubeWpfControls.Controls.FurtherProcessing;
-using static TubeWpfControls.Controls.FurtherProcessing.InspectionOptions;
-using TubeWpfControls.Tools;
-using static TubeWpfControls.Controls.Misc.StandardComboboxTextManipulation;
-using static TubeWpfControls.Dialogs.IncomingRollConfigurationDialog;
-using TubeUtilities.Extensions;
-using TubeContracts.Order;
-using static TubeWpfControls.Controls.FurtherProcessing.pdfInspectionOptions;
-using static TubeBase.BaseMarkingState.BaseMarkingState;
-using TubeWpfControls.Converter;
-using TNetCounterDataSet = TubeStorage.DataSets.NetCounterDataSet;
-using TRollDescription = TubeStorage.DataSets.NetCounterDataSet.RollDescriptionsRow;
-using TWebDescription = TubeStorage.DataSets.NetCounterDataSet.WebLinesRow;
 
 namespace TubeWpfControls.Workflow
 {
