@@ -92,6 +92,13 @@ namespace TubeWpfControls
             defectControl.PreviewMouseDown += defectControl_PreviewMouseDown;
             defectControl.UserWasteZoneDefined += defectControl_UserWasteZoneDefined;
             defectControl.UserWasteZoneChanged += defectControl_UserWasteZoneChanged;
+            defectControl.DefectFocused += defectControl_DefectFocused;
+            defectControl.DefectClicked += defectControl_DefectClicked;
+            defectControl.EventClicked += defectControl_ExtraTrackClicked;
+            defectControl.UserWasteZoneClicked += defectControl_UserWasteZoneClicked;
+            defectControl.LaneClicked += defectControl_LaneClicked;
+            cbxLaneArrangement.ItemsSource = Enum.GetNames(typeof(LaneArrangement));
+            cbxRollDirection.ItemsSource = RollDirection.GUINames();
 
             // Removed again in OnClosing. That works because delegates with the same target and
             // method compare equal.

@@ -946,9 +946,9 @@ namespace TubeWpfControls.RollMap
 		private bool isFrozen = false;
 
         /// <summary>
-        /// readonly value, specification in actualScrollBarButtonsWidth is preferred by parameter settings
+        /// specification in actualScrollBarButtonsWidth is preferred by parameter settings
         /// </summary>
-        private readonly double actualScrollBarButtonsWidth;
+        private double actualScrollBarButtonsWidth;
         
         /// <summary>
         /// When invalidateVisual is false nothing happens on any thread. Off the UI thread the call
@@ -1064,7 +1064,8 @@ namespace TubeWpfControls.RollMap
             }
             else
             {
-                actualScrollBarButtonsWidth = hScroller.Track.Thumb.Width;
+                // The Track is a template part and exists only once the control has loaded.
+                Loaded += (s, e) => actualScrollBarButtonsWidth = hScroller.Track.Thumb.ActualWidth;
             }
 
             
