@@ -255,7 +255,7 @@ namespace TubeWpfControls.RollMap
                 Data = parent.defectsData,
                 VirtualX = mVirtualX,
                 DefectSize = mCurrentDefectSize,
-                Width = ActualWidth,
+                Width = mVirtualWidth > 0 ? mVirtualWidth : ActualWidth,
                 Height = ActualHeight,
                 LaneHeight = config.LaneHeight,
                 TrackHeight = config.TrackHeight,

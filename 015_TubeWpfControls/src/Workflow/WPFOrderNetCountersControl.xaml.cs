@@ -2,19 +2,10 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static TubeSystem.Station.StationConfiguration;
-using TDescription = TubeStorage.DataSets.NetCounterDataSet.RollDescriptionsRow; 
 using TubeSystem.Workflow.NetCounters;
 using TubeSystem.Objects.Orders;
-using WebCount = TubeStorage.DataSets.NetCounterDataSet.WebLinesRow;
-using TubeStorage.DataSets;
-using TubeWpfControls.Windows;
-using static TubeSystem.Objects.Orders.HistoryItemMachiningInformation;
 using TubeRollHistory;
-using TubeWpfControls.Utilities;
 using System.Windows.Threading;
-using TubeBase.TubeExceptions; 
-using TubeSystem.General;
 using TubeUtilities.Extensions;
 
 namespace TubeWpfControls.Workflow
