@@ -2222,6 +2222,8 @@ namespace TubeWpfControls.RollMap
 
 	    public void NotifyUpdate(bool aReverseDirection, IDefectBookmarksData aDefectBookmarksData)
 	    {
+	        // The scroll bar draws the bookmarks.
+	        hScroller.NotifyUpdate(aReverseDirection, aDefectBookmarksData);
 	    }
 
 	    #endregion
