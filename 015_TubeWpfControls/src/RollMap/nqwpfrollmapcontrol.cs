@@ -759,7 +759,6 @@ namespace TubeWpfControls.RollMap
         
         public TubeSystem.Objects.Orders.RollTicket ActiveRoll = null;
         protected internal DefectsData defectsData = null;
-        protected nqWPFRollMapControl parent;
 		
 		const int RollMapMaxActiveLanes = 20;
 		// space not only between rollmap lanes, but above first and below last
@@ -947,9 +946,9 @@ namespace TubeWpfControls.RollMap
 		private bool isFrozen = false;
 
         /// <summary>
-        /// readonly value, specification in actualScrollBarButtonsWidth is preferred by parameter settings
+        /// specification in actualScrollBarButtonsWidth is preferred by parameter settings
         /// </summary>
-        private readonly double actualScrollBarButtonsWidth;
+        private double actualScrollBarButtonsWidth;
         
         /// <summary>
         /// When invalidateVisual is false nothing happens on any thread. Off the UI thread the call
@@ -1065,7 +1064,8 @@ namespace TubeWpfControls.RollMap
             }
             else
             {
-                actualScrollBarButtonsWidth = hScroller.Track.Thumb.Width;
+                // The Track is a template part and exists only once the control has loaded.
+                Loaded += (s, e) => actualScrollBarButtonsWidth = hScroller.Track.Thumb.ActualWidth;
             }
 
             
@@ -2222,6 +2222,8 @@ namespace TubeWpfControls.RollMap
 
 	    public void NotifyUpdate(bool aReverseDirection, IDefectBookmarksData aDefectBookmarksData)
 	    {
+	        // The scroll bar draws the bookmarks.
+	        hScroller.NotifyUpdate(aReverseDirection, aDefectBookmarksData);
 	    }
 
 	    #endregion
