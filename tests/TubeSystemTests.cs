@@ -297,5 +297,31 @@ namespace Tests
         Assert.Equal(expected.Concat(expected), pixels);
       }
     }
+
+    [Fact]
+    public void Job9_UnloadingARollClearsTheUserChangesOnly()
+    {
+      var data = NewDefectsData();
+      data.AddLaneDefect(0, 3);
+      data.AddLaneDefect(0, 12);
+      data.AddLaneDefect(1, 7);
+      data.LaneWaste[1].Add(new nqWasteStartStop { Start = 5, Stop = 8 });
+      data.ToggleDefect(data.FindDefect(7, 2), 2);
+      data.Workflow.ToggleDefectsInIgnoreZone(data.Workflow.AddUserIgnoreZone(11, 13, 0, 0));
+      data.Workflow.AddUserWasteZone(false, 2, 4, 0, 0);
+      data.Workflow.SelectLane(1);
+      data.Workflow.DisableLanes(new[] { 0 });
+
+      // The rewinder unloads a roll so.
+      data.Workflow.Clear(DefectWorkflowData.ClearWorkflowMode.ClearUserChanges);
+
+      Assert.Equal(new[] { 3.0, 12.0 }, data.Defects[0].Select(d => d.DefectPosition));
+      Assert.Equal(7.0, data.Defects[1].Single().DefectPosition);
+      Assert.All(data.Workflow.AcceptedDefects, Assert.Empty);
+      Assert.Empty(data.Workflow.UserWasteZoneCollection);
+      Assert.Empty(data.Workflow.UserIgnoreZoneCollection);
+      Assert.All(data.Workflow.UserLaneState, state => Assert.Equal(nqLaneState.lsNormal, state));
+      Assert.Equal((5.0, 8.0), (data.LaneWaste[1].Single().Start, data.LaneWaste[1].Single().Stop));
+    }
   }
 }

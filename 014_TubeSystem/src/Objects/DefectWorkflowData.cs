@@ -98,6 +98,11 @@ namespace TubeSystem.Objects
             LeaveAcceptedDefects = 0,
             ClearAcceptedDefects = 1,
             RejectAcceptedDefects = 2,
+            /// <summary>
+            /// Undoes all the user did: accepted defects go back to the parent's defects, waste
+            /// and ignore zones go, lanes are enabled and unselected.
+            /// </summary>
+            ClearUserChanges = 3,
         }
 
         public enum ToggleBool
@@ -347,7 +352,7 @@ namespace TubeSystem.Objects
 
         /// <summary>
         /// Waste zones are cleared and all lanes enabled before the accepted defects are handled.
-        /// Ignore zones are left in place in every mode.
+        /// Ignore zones are left in place in every mode but ClearUserChanges.
         /// </summary>
         public void Clear(ClearWorkflowMode aClearWorkflowMode)
         {
@@ -361,6 +366,11 @@ namespace TubeSystem.Objects
                     break;
                 case ClearWorkflowMode.RejectAcceptedDefects:
                     RejectAcceptedDefects();
+                    break;
+                case ClearWorkflowMode.ClearUserChanges:
+                    RejectAcceptedDefects();
+                    ClearAllUserIgnoreZones();
+                    UnselectAllLanes();
                     break;
                 case ClearWorkflowMode.LeaveAcceptedDefects:
                 default:
