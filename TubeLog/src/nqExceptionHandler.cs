@@ -16,6 +16,16 @@ namespace TubeLog
 		}
 
 		/// <summary>
+		/// As HandleExceptionWithID, for a thread without a sequence id.
+		/// </summary>
+		public static void HandleException(string threadName, Exception exception)
+		{
+			string where = string.Format("Thread '{0}'", threadName);
+			nqLog.LogException(exception, where);
+			nqExceptionBox.Show(where + " stopped by an error:\r\n" + exception.Message, nqExceptionBox.nqMessageBoxButtons.OK);
+		}
+
+		/// <summary>
 		/// As HandleExceptionWithID, with the message telling what the thread was doing; the
 		/// caller has logged the exception already.
 		/// </summary>
