@@ -429,7 +429,7 @@ namespace TubeWpfControls.Workflow
 			if (selectedDefectEntry.DefectPosition != SelectedDefectEntry.DefectPosition)
 			{
 				rollMap.SelectDefect(selectedDefectEntry);
-				rollMap.UnFreeze(animate: false);
+				rollMap.UnFreeze(scrollToMaximumPosition: false);
 				CommandManager.InvalidateRequerySuggested();
 			}
 		}
@@ -461,8 +461,8 @@ namespace TubeWpfControls.Workflow
 			{
 				// On stop, the defect at the last reached signal position is selected. On start,
 				// the next defect is selected instead.
-				SelectedDefectEntry arg = ((!p) ? rollMap.FindAndSelectNextDefect(FindEntryOrFirstHigherThenFirst: false) : rollMap.FindAndSelectDefect(lastReachedSignalPosition));
-				rollMap.UnFreeze(animate: false);
+				SelectedDefectEntry arg = ((!p) ? rollMap.FindAndSelectNextDefect(findAccepted: false) : rollMap.FindAndSelectDefect(lastReachedSignalPosition));
+				rollMap.UnFreeze(scrollToMaximumPosition: false);
 				nqLog.LogInfo($"MachineStoppedAction: MachineStopped = {p}, foundEntry = {arg}");
 			}
 			CommandManager.InvalidateRequerySuggested();
@@ -597,7 +597,7 @@ namespace TubeWpfControls.Workflow
 
 		private void rollMap_LaneClicked(int selected, int unselected)
 		{
-			DefectsDataInstance.Workflow.SelectLane(selected, forceRefresh: true);
+			DefectsDataInstance.Workflow.SelectLane(selected, unselectOthers: true);
 		}
 
 		private void RollMap_FreezeChanged(bool isFrozen)
@@ -814,7 +814,7 @@ namespace TubeWpfControls.Workflow
 		{
 			// Any mouse press on the roll map freezes it before the map handles the press. Sync,
 			// skip, machine stop or start and reached entries unfreeze it.
-			rollMap.Freeze(animate: true, draw: false);
+			rollMap.Freeze(freeze: true, scrollToMaximum: false);
 		}
 
 		private void ZoomMimimap_MouseDown(object sender, MouseButtonEventArgs e)
@@ -973,7 +973,7 @@ namespace TubeWpfControls.Workflow
 			// shifted by RepeatOffset and the current position is set from it.
 			syncInfo.CaptureSyncData(GD.Statistic.AccumulatedLines0, GD.Settings.CurrentCameraToTarget_lines, GD.Settings.CurrentCameraToDefect_lines, GD.Production.ActiveRollDefectHistory.RepeatCounterTotal, SelectedDefectEntry.DefectPosition, GD.Production.DynRepeatHeight.AverageValue);
 			DefectsDataInstance.ShiftEntries(syncInfo.RepeatOffset, CurrentRoll.RepeatConfig.LaneCount);
-			DefectsDataInstance.SetCurrentPosition(sync: true, syncInfo.TubeScanRepeatIndex);
+			DefectsDataInstance.SetCurrentPosition(invalidateVisual: true, syncInfo.TubeScanRepeatIndex);
 			rollMap.ShowAndReplaceSelectedDefectAndEventVisuals(SelectedDefectEntry.Lane, SelectedDefectEntry.DefectPosition);
 			// Maximum moves by the same offset as the entries; with RepeatOffset 5, a Maximum of
 			// 1000 becomes 1005.
@@ -985,7 +985,7 @@ namespace TubeWpfControls.Workflow
 			{
 				eventTargetSynced(DefectsDataInstance, syncInfo, CurrentRoll);
 			}
-			rollMap.UnFreeze(animate: false);
+			rollMap.UnFreeze(scrollToMaximumPosition: false);
 			isInSync = true;
 			CommandManager.InvalidateRequerySuggested();
 		}
@@ -1002,7 +1002,7 @@ namespace TubeWpfControls.Workflow
 					defectsDataInstance.ExternalUpdateAllPresenters();
 					rollMap.ResizeDefectSelectionVisual(SelectedDefectEntry);
 					SelectNextDefect(selectAccepted: false);
-					rollMap.UnFreeze(animate: false);
+					rollMap.UnFreeze(scrollToMaximumPosition: false);
 				}
 			}
 		}
