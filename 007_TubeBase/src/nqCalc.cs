@@ -4,7 +4,7 @@ namespace TubeBase
 {
     // ************************************************************************************
 
-    public static class nqCalc
+    public static partial class nqCalc
     {
         //
         // Compute LiveAverageBuffer based on input aBuffer and GridX, GridY

@@ -3,7 +3,7 @@ using Native;
 using Utilities;
 
 namespace TubeBase {
-  public static class nqImaging {
+  public static partial class nqImaging {
     // ***************************************************************
     // *** CopyStripe
     // ***************************************************************

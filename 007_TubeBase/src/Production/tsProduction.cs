@@ -280,22 +280,33 @@ namespace TubeBase
         public const double DynRepeatHeightTolerance = 0.1;
 
         /// <summary>
-        /// The repeat height starts anew from the height the settings give (a new reference).
+        /// The repeat height starts anew from the height the settings give (a new reference), the
+        /// histograms of the Y registration with it.
         /// </summary>
         public void CreateDynRegistrationY(int aRepeatHeight_lines)
         {
             var handlers = averageValueHandlers;
+            // The Y histograms: the reference's rows, the live ones half a repeat up and down.
+            HistogramRefYData = new int[aRepeatHeight_lines];
+            HistogramActYData = new int[2 * aRepeatHeight_lines];
+            HistogramDif2YData = new int[aRepeatHeight_lines];
             DynRepeatHeight = new nqToleranceQueue<double, double>(DynRepeatHeightLength, DynRepeatHeightTolerance, aRepeatHeight_lines);
             DynRepeatHeight.EvtAverageValue += handlers;
         }
 
         /// <summary>
-        /// The horizontal registration starts anew: no offset, the current as the last good one.
+        /// The horizontal registration starts anew: no offset, the current as the last good one, the
+        /// histograms of the X registration sized for the band and the web movement.
         /// </summary>
         public void CreateDynBestMatchX()
         {
             RegistrationXY.RegX = 0;
             LastGoodRegistrationX = 0;
+            // The X histograms: the band's columns, the live ones the web movement to each side.
+            int movement = GD.Settings.WebMovementXMax;
+            HistogramRefXData = new int[GD.Settings.HistogramW];
+            HistogramActXData = new int[GD.Settings.HistogramW + 2 * movement];
+            HistogramDif2XData = new int[2 * movement + 1];
         }
 
         private bool referenceImagePresent;
