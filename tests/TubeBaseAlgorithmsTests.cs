@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Native;
+using TubeAlgorithms;
 using TubeBase;
+using TubeSpeedAlgorithms;
 using Xunit;
 
 namespace Tests
@@ -131,6 +133,137 @@ namespace Tests
       Assert.Equal((60 + 36 + 720) / 24, Byte(average.Gray, 1, 2));
       // the last cell reaches past the image: only its columns 14 and 15 count
       Assert.Equal(14, Byte(average.R, 3, 0));
+    }
+
+    /// <summary>The web: light, with dark bars in every third group of 8 columns, 6 of 16 lines high, and a thin line at column 110.</summary>
+    static int Web(int x, int line) { return Gray((x / 8) % 3 == 0 && line % 16 < 6 || x == 110 && line % 16 >= 8 && line % 16 < 12 ? 40 : 200); }
+
+    /// <summary>Memory for the small repeat, two lanes (columns 0..63 and 64..127), and its templates.</summary>
+    static nqFineInspection Templates(List<nqShape> exclusion = null, List<nqShape> secondary = null)
+    {
+      GD.Memory = new tsMemory(W, 64, 1, W, 64, 64, 1, 8, 8);
+      GD.Settings.NumberOfLanes = 2;
+      GD.Settings.Lanes[0] = new LANEstruc { left_pos = 0, width = 64, enabled = true };
+      GD.Settings.Lanes[1] = new LANEstruc { left_pos = 64, width = 64, enabled = true };
+      GD.Settings.Lanes[2] = new LANEstruc { left_pos = W };
+      // the reference holds two repeats, the second a little lighter
+      Fill(GD.Memory.mReferenceClone, (x, y) => Web(x, y) + (y >= Repeat ? Gray(6) : 0));
+      var fine = new nqFineInspection();
+      var result = new nqTemplateGeneratorResult();
+      fine.Signed_GenerateMinMaxImagesAndInspectionZonesMultipleZones(false, true, true, exclusion, secondary, null, GD.Settings.GetDeepLanesCopy(), false, false, result);
+      Assert.True(result.NewMinMaxReady && result.NewInspectionZonesReady);
+      return fine;
+    }
+
+    /// <summary>Inspects the ring holding the web (with a change of its pixels) as the repeat.</summary>
+    static bool Inspect(nqFineInspection fine, Func<int, int, int> change, int[,] results, nqBlobFilter[] filters, bool referenceToLive = true)
+    {
+      var ring = GD.Memory.StripedBitmapRingBuffer;
+      Fill(ring, (x, y) => change(x, y) >= 0 ? change(x, y) : Web(x, y));
+      var snapshot = ring.CreateCircularSnapShot(0, Repeat + 2 * Extra);
+      var m = GD.Memory;
+      return fine.Signed_FineInspection(new[] { m.mPrimaryInspectionZonesByte, m.mSecondaryInspectionZonesByte, m.mMatrixInspectionZonesByte }, m.mLaneInfoByte,
+        m.mFeatureMapByte, m.mFeatureMapDWord, m.mMinRefGrRGB, m.mMaxRefGrRGB, m.mAvgRefGrRGB, snapshot, 0, 0, filters, false, true, true, referenceToLive,
+        results, new nqFineInspection.TimeProfileCreateMinMax(), new nqFineInspection.TimeProfileDefectDetect());
+    }
+
+    static nqBlobFilter[] Filters()
+    {
+      return Enumerable.Range(0, 3).Select(i => new nqBlobFilter(W, 64, 1) { MinBlobWidth = 2, MinBlobHeight = 2, MinBlobExclusionWidth = 2, MinBlobExclusionHeight = 2 }).ToArray();
+    }
+
+    /// <summary>A black 4 x 4 spot on the light web of lane 2.</summary>
+    static int Spot(int x, int y) { return x >= 90 && x < 94 && y >= Extra + 20 && y < Extra + 24 ? 0 : -1; }
+
+    [Fact]
+    public void MinMaxTemplatesBoundEveryRepeatOfTheReference()
+    {
+      Templates();
+      var m = GD.Memory;
+      for (int y = 0; y < Repeat; y++)
+        for (int x = 0; x < W; x += 3)
+          foreach (int repeat in new[] { 0, 1 })
+          {
+            int value = (Web(x, Extra + y) + (repeat == 1 ? Gray(6) : 0)) & 0xff;
+            Assert.InRange(value, Byte(m.mMinRefGrRGB.B, x, Extra + y), Byte(m.mMaxRefGrRGB.B, x, Extra + y));
+          }
+      // the band is no wider than the tolerances make it: a light pixel's band leaves out black
+      Assert.True(Byte(m.mMinRefGrRGB.R, 100, Extra + 10) > 100);
+      Assert.Equal(203, Byte(m.mAvgRefGrRGB.G, 100, Extra + 10));
+    }
+
+    [Fact]
+    public void FineInspectionFindsAPlantedDefectInItsLaneAndPassesACleanRepeat()
+    {
+      var fine = Templates();
+      var results = new int[4, 32];
+      var filters = Filters();
+      Assert.True(Inspect(fine, Spot, results, filters));
+      // one blob, counted in lane 2 (column 2: lanes count from 1), image 0
+      Assert.Equal(1, results[0, 2]);
+      Assert.Equal(1, results.Cast<int>().Sum());
+      Assert.Equal(255, Byte(GD.Memory.mDefectResult.R, 91, Extra + 21));
+
+      results = new int[4, 32];
+      Assert.False(Inspect(fine, (x, y) => -1, results, filters));
+      Assert.Equal(0, results.Cast<int>().Sum());
+      Assert.Equal(0, Byte(GD.Memory.mDefectResult.R, 91, Extra + 21));
+    }
+
+    [Fact]
+    public void ExclusionRegionsHideAndSecondaryZonesTakeTheirOwnFilter()
+    {
+      var around = new nqShape { Location = new System.Drawing.Point(86, Extra + 16), Size = new System.Drawing.Size(12, 12) };
+      var results = new int[4, 32];
+      Assert.False(Inspect(Templates(exclusion: new List<nqShape> { around }), Spot, results, Filters()));
+
+      var filters = Filters();
+      Assert.True(Inspect(Templates(secondary: new List<nqShape> { around }), Spot, results, filters));
+      Assert.Equal(0, filters[0].GetBlobCount());
+      Assert.Equal(1, filters[1].GetBlobCount());
+      Assert.Equal(254, Byte(GD.Memory.mDefectResult.R, 91, Extra + 21));
+    }
+
+    [Fact]
+    public void MissingPrintIsFoundByComparingTheReferenceWithTheLiveImage()
+    {
+      var fine = Templates();
+      // a stroke of the thin line is not printed: no band of the reference, widened round its
+      // neighbours, can tell; only the reference's mean against the live band does
+      Func<int, int, int> missing = (x, y) => x == 110 && y >= 8 && y < 12 ? Gray(200) : -1;
+      Assert.False(Inspect(fine, missing, new int[4, 32], Filters(), referenceToLive: false));
+      var results = new int[4, 32];
+      Assert.True(Inspect(fine, missing, results, Filters()));
+      Assert.Equal(1, results[0, 2]);
+    }
+
+    [Fact]
+    public void ZoneProcessingFindsTheLanesAndTheLabelTopOfAStripedReference()
+    {
+      GD.Memory = new tsMemory(W, 64, 1, W, 64, 64, 1, 8, 8);
+      // labels (a checkered print) in columns 8..39, 56..87 and 100..123, lines 8..23 of the repeat
+      Func<int, bool> label = x => (x >= 8 && x < 40) || (x >= 56 && x < 88) || (x >= 100 && x < 124);
+      Fill(GD.Memory.mReference, (x, y) => label(x) && y - Extra >= 8 && y - Extra < 24 && (x + y) % 2 == 0 ? Gray(30) : Gray(220));
+      GD.Settings.UserControlWindowScaleWidth = 0.5f;
+      var zones = new nqZoneProcessing(new List<System.Drawing.Color> { DrawContourCommand.EraseDrawingColor }, DrawPenCommand.PenColorMask);
+
+      var result = zones.RunAutoMatrixDetection(new nqZoneProcessing.AutoMatrixDetectionAsyncTaskArguments { DoLaneDetection = true, DoLabelTopCorrection = true });
+      Assert.True(result.LaneDetectionSucceeded);
+      // left edge, the middles of the two gaps, right edge, in the reference view's pixels
+      Assert.Equal(new[] { 4, 24, 47, 62 }, result.LaneDividerPositions);
+      Assert.True(result.LabelTopCorrectionSucceeded);
+      Assert.Equal(8, result.LabelTopPosition);
+
+      // a plain reference has no lanes, and an asynchronous run hands its result out once
+      Fill(GD.Memory.mReference, (x, y) => Gray(220));
+      zones.StartAutoMatrixDetectionAsync(new nqZoneProcessing.AutoMatrixDetectionAsyncTaskArguments { DoLaneDetection = true });
+      nqZoneProcessing.AutoMatrixDetectionAsyncTaskResult pending;
+      while (zones.CheckIfAutoMatrixDetectionIsPending(out pending))
+        System.Threading.Thread.Sleep(5);
+      Assert.False(pending.LaneDetectionSucceeded);
+      Assert.Null(pending.LabelTopCorrectionSucceeded);
+      Assert.False(zones.CheckIfAutoMatrixDetectionIsPending(out pending));
+      Assert.Null(pending);
     }
   }
 }

@@ -173,6 +173,14 @@ namespace TubeBase
             Write(SystemSettings.TraversingCameraCalibrationSettings, folder, TraversingCameraCalibrationFileName);
         }
 
+        /// <summary>
+        /// The zone processing's pixel map goes beside the settings into the config folder.
+        /// </summary>
+        public static void SaveZonePixelMap()
+        {
+            Production.ZoneProcessing?.SaveZonePixelMap(ConfigDirectory);
+        }
+
         public static void SaveCylinderSettings()
         {
             SaveBesideSettings(SystemSettings.CylinderSettings, CylinderSettingsFileName);

@@ -256,6 +256,11 @@ namespace TubeBase
         public int DefectRepeatAccumulated;
         #endregion
 
+        /// <summary>
+        /// The zones beyond the lanes and their automatic detection (made at the program's start).
+        /// </summary>
+        public nqZoneProcessing ZoneProcessing;
+
         #region registration and reference
         public sRegistration RegistrationXY;
         public int LastGoodRegistrationX;

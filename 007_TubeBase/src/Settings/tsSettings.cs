@@ -198,6 +198,19 @@ namespace TubeBase
         private bool showLengthInsteadOfRepeatCount;
         private bool countLabelsAsBadWhenInspectionIsOff;
 
+        /// <summary>
+        /// The zones drawn on the reference image: regions not inspected, zones inspected with
+        /// the secondary and with the matrix settings.
+        /// </summary>
+        public List<nqShape> ExclusionRegions = new List<nqShape>();
+        public List<nqShape> SecondaryInspectionZones = new List<nqShape>();
+        public List<nqShape> MatrixInspectionZones = new List<nqShape>();
+
+        /// <summary>
+        /// The measurement zones of the distance monitoring.
+        /// </summary>
+        public nqMeasurementSettings mMeasurementSettings = new nqMeasurementSettings();
+
         public event Action NumberOfLanesChanged;
         /// <summary>
         /// What the counters count or show changed.
@@ -546,6 +559,16 @@ namespace TubeBase
         public LANEstruc[] GetDeepLanesCopy()
         {
             return (LANEstruc[])lanes.Clone();
+        }
+
+        /// <summary>
+        /// New zones of the three kinds; none (null) leaves that kind without zones.
+        /// </summary>
+        public void SetZones(List<nqShape> aExclusionRegions, List<nqShape> aSecondaryInspectionZones, List<nqShape> aMatrixInspectionZones)
+        {
+            ExclusionRegions = aExclusionRegions ?? new List<nqShape>();
+            SecondaryInspectionZones = aSecondaryInspectionZones ?? new List<nqShape>();
+            MatrixInspectionZones = aMatrixInspectionZones ?? new List<nqShape>();
         }
 
         public void RaiseLanePositionsChangedEvent()
