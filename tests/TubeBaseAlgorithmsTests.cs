@@ -265,5 +265,38 @@ namespace Tests
       Assert.False(zones.CheckIfAutoMatrixDetectionIsPending(out pending));
       Assert.Null(pending);
     }
+
+    [Fact]
+    public void DistanceBetweenTwoMarksIsMeasuredAgainstTheReference()
+    {
+      GD.Memory = new tsMemory(W, 64, 1, W, 64, 64, 1, 8, 8);
+      // two dark marks across the web, their upper edges 20 lines apart on the reference
+      Func<int, int, Func<int, int, int>> web = (a, b) => (x, y) => Gray(y >= a && y < a + 4 || y >= b && y < b + 4 ? 30 : 210);
+      Fill(GD.Memory.mReference, web(10, 30));
+      var zone = new DomainObjects.Inspection.MeasurementData { Id = 7 };
+      zone.Reticles.Add(new DomainObjects.Inspection.ReticleData { Location = new System.Drawing.Point(50, 10), ProcessingAreaWidth = 10, ProcessingAreaHeight = 24 });
+      zone.Reticles.Add(new DomainObjects.Inspection.ReticleData { Location = new System.Drawing.Point(50, 30), ProcessingAreaWidth = 10, ProcessingAreaHeight = 24 });
+      var monitoring = nqDistanceMonitoring.Instance;
+      monitoring.CreateZones(new nqMeasurementSettings { MeasurementZones = { zone } }, false);
+      Assert.False(zone.ReferenceFailed);
+      Assert.Equal(2.0, monitoring.Zones[0].ReferenceDistanceInMillimeter, 6);
+
+      var ring = GD.Memory.StripedBitmapRingBuffer;
+      var live = ring.CreateCircularSnapShot(0, Repeat + 2 * Extra);
+      // 2 lines further apart is within the tolerance (0.5 mm)
+      Fill(ring, web(10, 32));
+      Assert.Null(monitoring.DoMeasure(live, 1, 0, false));
+      Assert.False(zone.Failed);
+      // 8 lines further apart is not
+      Fill(ring, web(10, 38));
+      var results = monitoring.DoMeasure(live, 2, 0, false);
+      Assert.Equal(TubeContracts.Enums.MeasurementFailure.OutOfTolerance, results.Single().MeasurementError);
+      Assert.Equal(0.8, results[0].DifferenceInMillimeter, 6);
+      Assert.True(zone.Failed);
+      Assert.Equal(2, zone.RepeatIndexLastDefect);
+      // without its second mark the partner edge is missing
+      Fill(ring, (x, y) => Gray(y >= 10 && y < 14 ? 30 : 210));
+      Assert.Equal(TubeContracts.Enums.MeasurementFailure.PatnerEdgesNotFound, monitoring.DoMeasure(live, 3, 0, false)[0].MeasurementError);
+    }
   }
 }
