@@ -298,5 +298,90 @@ namespace Tests
       Fill(ring, (x, y) => Gray(y >= 10 && y < 14 ? 30 : 210));
       Assert.Equal(TubeContracts.Enums.MeasurementFailure.PatnerEdgesNotFound, monitoring.DoMeasure(live, 3, 0, false)[0].MeasurementError);
     }
+
+    [Fact]
+    public void EdgeTemplateLocatesTheBandWithTheEdges()
+    {
+      var image = new ExclusiveNativeBuffer(0, 256, 64);
+      // horizontal edges (4 dark, 4 light lines) only in columns 160..199, flat gray elsewhere
+      Fill(image, (x, y) => Gray(x >= 160 && x < 200 ? (y / 4 % 2 == 0 ? 40 : 220) : 128));
+      GD.SystemSettings.TraversingCameraConfiguration.CameraImage.Stabilization.NumberOfColumns = 40;
+      var t = nqEdgeMathTemplate.Instance;
+      t.SetParams(256, 64, 256, 8, 0, 8, 0, 0.25, 0.75);
+      nqEdgeMath.MakeLogFromGrayscale2SSE2_DiffOfLogOfShrink_double(image, t.MorphBuffers, t.ChannelBuffers, t.TempBuffer, 256, 8, 8, 0, 0, out double spread,
+        t.Ysums, t.Xsums, t.Lookup, t.Weight_x, t.Weight_y, out int firstColumn, out int jitter);
+      Assert.Equal(160, firstColumn);
+      Assert.Equal(0, jitter);
+      Assert.True(spread > 0.5);
+    }
+
+    [Fact]
+    public void LedCodeReadsBackWhatWasDrawn()
+    {
+      var stripe = new ExclusiveNativeBuffer(0, 200, 8);
+      stripe.Lock();
+      IntPtr pixels = stripe.MemoryPtr;
+      var code = nqTraversingCameraCode.Instance;
+      // LEDs from column 50 towards the left edge, and from column 150 towards the right one
+      TubeSystem.nqFastMemoryDraw.DrawLEDCode(pixels, 200, 8, 50, -15, 11);
+      TubeSystem.nqFastMemoryDraw.DrawLEDCode(pixels, 200, 8, 150, 15, 6);
+      Assert.Equal(11, code.ReadTraversingCameraSyncLedsState(200, false, false, pixels, 50, 3, 128, 8));
+      Assert.Equal(6, code.ReadTraversingCameraSyncLedsState(200, false, false, pixels, 150, 3, 128, 8));
+      // the stripe stored mirrored left to right: the LEDs are read where the mirror put them
+      for (int y = 0; y < 8; y++)
+        for (int x = 0; x < 100; x++)
+        {
+          int a = Marshal.ReadInt32(pixels, (y * 200 + x) * 4), b = Marshal.ReadInt32(pixels, (y * 200 + 199 - x) * 4);
+          Marshal.WriteInt32(pixels, (y * 200 + x) * 4, b);
+          Marshal.WriteInt32(pixels, (y * 200 + 199 - x) * 4, a);
+        }
+      Assert.Equal(11, code.ReadTraversingCameraSyncLedsState(200, true, false, pixels, 50, 3, 128, 8));
+      Assert.Equal(0, code.ReadTraversingCameraSyncLedsState(200, false, false, pixels, 50, 3, 128, 8));
+      stripe.Unlock();
+    }
+
+    [Fact]
+    public void TriggerPositionsOfTheLedCodeAreFoundWithinTheRepeat()
+    {
+      var positions = new System.Collections.Concurrent.ConcurrentQueue<AbsLine_TopLine>();
+      foreach (long line in new long[] { 900, 1150, 1990 })
+        positions.Enqueue(new AbsLine_TopLine { AbsLine = line, TopLine = (int)line % 512 });
+      var code = nqTraversingCameraCode.Instance;
+      // the repeat from line 1000, 500 lines: 900 is past (more than a stripe of 64 before), 1150 lies within
+      Assert.True(code.IsLedCodeWithinLines(positions, 1000, 500, 64, out int topLine));
+      Assert.Equal(1150 % 512, topLine);
+      Assert.False(code.IsLedCodeWithinLines(positions, 1000, 500, 64, out topLine));
+      Assert.Equal(-1, topLine);
+      // the last position, counted from the registered repeat's top within a label repeat of 300 lines
+      Assert.Equal((1990 - 1210) % 300, code.LocateTraversingCameraSequence_lines(300, positions, 1200, 10, out long absolute));
+      Assert.Equal(1990, absolute);
+      Assert.Equal(int.MaxValue, code.LocateTraversingCameraSequence_lines(300, new System.Collections.Concurrent.ConcurrentQueue<AbsLine_TopLine>(), 1200, 0, out absolute));
+    }
+
+    [Fact]
+    public void StabilizationFindsHowFarTheTraversingCameraImageMoved()
+    {
+      Func<int, Func<int, int, int>> picture = shift => (x, y) => Pattern(0, y - shift);
+      var image = new ExclusiveNativeBuffer(0, 32, 96);
+      var locking = new System.Threading.ReaderWriterLockSlim();
+      IntPtr reference = IntPtr.Zero, live = IntPtr.Zero;
+      int referenceLength = 0, liveLength = 0;
+      var code = nqTraversingCameraCode.Instance;
+      Fill(image, picture(0));
+      Assert.True(code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true, true, ref reference, ref liveLength, out int start));
+      Assert.Equal(16, start);
+      Assert.True(code.ComputeTraversingCameraRegistration(reference, live, 16, 48, out int registrationY) > 0.99);
+      Assert.Equal(0, registrationY);
+      // the web moved 5 lines down in the next image
+      Fill(image, picture(5));
+      code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true, false, ref reference, ref liveLength, out start);
+      Assert.True(code.ComputeTraversingCameraRegistration(reference, live, 16, 48, out registrationY) > 0.99);
+      Assert.Equal(5, registrationY);
+      // a writer holding the image: nothing is computed
+      locking.EnterWriteLock();
+      Assert.False(System.Threading.Tasks.Task.Run(() => code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true, false,
+        ref reference, ref liveLength, out start)).Result);
+      locking.ExitWriteLock();
+    }
   }
 }
