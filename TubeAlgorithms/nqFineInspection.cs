@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 using Native;
 using TubeBase;
@@ -389,13 +390,14 @@ namespace TubeAlgorithms
 
         /// <summary>
         /// A 3 x 3 filter over the repeat (the border repeated): aOperation -1 the least value, 1 the
-        /// greatest, 0 the mean; then times aPercent / 100 (none for 0) plus aOffset, within 0..255.
+        /// greatest, 0 the mean; then times aPercent / 100 (none for 0) plus aOffset, within 0..255. Rows
+        /// are filtered by up to nqAlgorithms.NumberOfFeeds threads.
         /// </summary>
         private static byte[] Filter3x3(byte[] aValues, Geometry aGeometry, int aOperation, int aOffset, int aPercent)
         {
             int width = aGeometry.Width, height = aGeometry.Height;
             var result = new byte[aValues.Length];
-            for (int y = 0; y < height; y++)
+            Parallel.For(0, height, new ParallelOptions { MaxDegreeOfParallelism = nqAlgorithms.NumberOfFeeds }, y =>
             {
                 for (int x = 0; x < width; x++)
                 {
@@ -416,7 +418,7 @@ namespace TubeAlgorithms
                         value = value * aPercent / 100;
                     result[y * width + x] = (byte)Math.Max(0, Math.Min(255, value + aOffset));
                 }
-            }
+            });
             return result;
         }
 

@@ -319,6 +319,7 @@ namespace Tests
     public void LedCodeReadsBackWhatWasDrawn()
     {
       var stripe = new ExclusiveNativeBuffer(0, 200, 8);
+      stripe.Clear();
       stripe.Lock();
       IntPtr pixels = stripe.MemoryPtr;
       var code = nqTraversingCameraCode.Instance;
