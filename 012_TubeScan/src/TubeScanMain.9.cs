@@ -549,7 +549,7 @@ namespace TubeScan
 
 				if (!lRollDefectHistory.IncrementRepeatAndLabelCounters(GD.Settings.ImagesPerLane,
 																		GD.Settings.NumberOfLanes,
-																		NewInspectionZonesLanes,
+																		System.Linq.Enumerable.Select(NewInspectionZonesLanes, lane => new TubeContracts.Structs.LANEstruc { left_pos = lane.left_pos, width = lane.width, enabled = lane.enabled }),
 																		GD.Production.InspectionEnabled))
 				{
 					// The overflow window is shown only once. On a second failure the loop just

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows.Media.Imaging;
 
-namespace TubeBase.ImageProcessing
+namespace TubeBase
 {
     /// <summary>
     /// WPF images written to files (WPF-typed: nothing that runs under Mono touches these).
