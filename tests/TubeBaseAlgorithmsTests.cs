@@ -138,16 +138,21 @@ namespace Tests
     /// <summary>The web: light, with dark bars in every third group of 8 columns, 6 of 16 lines high, and a thin line at column 110.</summary>
     static int Web(int x, int line) { return Gray((x / 8) % 3 == 0 && line % 16 < 6 || x == 110 && line % 16 >= 8 && line % 16 < 12 ? 40 : 200); }
 
-    /// <summary>Memory for the small repeat, two lanes (columns 0..63 and 64..127), and its templates.</summary>
-    static nqFineInspection Templates(List<nqShape> exclusion = null, List<nqShape> secondary = null)
+    /// <summary>Memory for the small repeat, two lanes (columns 0..63 and 64..127), a reference of two repeats, the second a little lighter.</summary>
+    static void TwoLanes()
     {
       GD.Memory = new tsMemory(W, 64, 1, W, 64, 64, 1, 8, 8);
       GD.Settings.NumberOfLanes = 2;
       GD.Settings.Lanes[0] = new LANEstruc { left_pos = 0, width = 64, enabled = true };
       GD.Settings.Lanes[1] = new LANEstruc { left_pos = 64, width = 64, enabled = true };
       GD.Settings.Lanes[2] = new LANEstruc { left_pos = W };
-      // the reference holds two repeats, the second a little lighter
       Fill(GD.Memory.mReferenceClone, (x, y) => Web(x, y) + (y >= Repeat ? Gray(6) : 0));
+    }
+
+    /// <summary>The fine inspection's templates of the reference.</summary>
+    static nqFineInspection Templates(List<nqShape> exclusion = null, List<nqShape> secondary = null)
+    {
+      TwoLanes();
       var fine = new nqFineInspection();
       var result = new nqTemplateGeneratorResult();
       fine.Signed_GenerateMinMaxImagesAndInspectionZonesMultipleZones(false, true, true, exclusion, secondary, null, GD.Settings.GetDeepLanesCopy(), false, false, result);
@@ -383,6 +388,68 @@ namespace Tests
       Assert.False(System.Threading.Tasks.Task.Run(() => code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true, false,
         ref reference, ref liveLength, out start)).Result);
       locking.ExitWriteLock();
+    }
+
+    [Fact]
+    public void CoarseInspectionFindsADefectiveCellInItsLaneAndPassesACleanRepeat()
+    {
+      TwoLanes();
+      var m = GD.Memory;
+      m.mReferenceClone.RowsInUse = Repeat;
+      // as the coarse generation does it: cell bands over both repeats, eroded and dilated, lane zones
+      nqCalc.CalculateMinMaxOnCurrentBufferChannels(m.mReferenceClone, m.mMinRefGrRGBTmp, m.mMaxRefGrRGBTmp, 4, 4, 30, 30, 30, true, 30, 30, 30);
+      nqMorph.ErodeRawRGBChannels(m.mMinRefGrRGBTmp, m.mMinRefGrRGB);
+      nqMorph.DilateRawRGBChannels(m.mMaxRefGrRGBTmp, m.mMaxRefGrRGB);
+      nqCalc.CalculateInspectionZones(m.mInspectionZones, m.mLaneAreas, m.mMinRefGrRGBTmp.RowsInUse, m.mMinRefGrRGBTmp.ColumnsInUse, 1, 2, 4, 1, GD.Settings.Lanes);
+      Assert.Equal(16 * 8, m.mLaneAreas[2]);
+
+      Func<bool, int> inspect = withSpot =>
+      {
+        var results = new int[4, 32];
+        var ring = m.StripedBitmapRingBuffer;
+        // a black 16 x 12 spot on the light web of lane 2
+        Fill(ring, (x, y) => withSpot && x >= 80 && x < 96 && y >= 12 && y < 24 ? 0 : Web(x, y));
+        var live = ring.CreateCircularSnapShot(0, Repeat + 2 * Extra);
+        live.ColumnsInUse = W;
+        nqCalc.CalculateLiveAverageChannels(0, 0, live, m.mMinLiveGrRGB, 4, 4);
+        nqMorph.AverageRawChannel(m.mMinLiveGrRGB, m.mAvgLiveGrRGB);
+        int cells = nqCalc.CalculateDefectImageChannels(results, m.mDefectResult.R, m.mAvgLiveGrRGB, m.mInspectionZones, m.mMinRefGrRGB, m.mMaxRefGrRGB, 4, 4, 1, 2, 1);
+        Assert.Equal(cells, results[0, 2]);
+        Assert.Equal(0, results[0, 1]);
+        return cells;
+      };
+      Assert.True(inspect(true) > 0);
+      Assert.Equal(0, inspect(false));
+    }
+
+    [Fact]
+    public void ZonesAndMeasurementZonesAreKeptWithTheSettings()
+    {
+      var settings = new tsSettings();
+      var triangle = new nqShape { ShapeType = nqShapeType.Polygon, Location = new System.Drawing.Point(1, 2), Size = new System.Drawing.Size(10, 10) };
+      triangle.PolygonPoints.AddRange(new[] { new System.Drawing.Point(1, 2), new System.Drawing.Point(11, 2), new System.Drawing.Point(6, 12) });
+      settings.SetZones(null, new List<nqShape> { triangle }, null);
+      var zone = new DomainObjects.Inspection.MeasurementData { Id = 3, Orientation = TubeContracts.Enums.MeasurementOrientation.Horizontal };
+      zone.Reticles.Add(new DomainObjects.Inspection.ReticleData { Location = new System.Drawing.Point(5, 6), ProcessingAreaWidth = 30 });
+      settings.mMeasurementSettings.MeasurementZones.Add(zone);
+      string file = System.IO.Path.GetTempFileName();
+      try
+      {
+        TubeStorage.Xml.CustomXmlSerializer.SerializeToFile(settings, file, TubeStorage.Xml.CustomXmlSerializer.EncodingEnum.Utf8, "Tests", 1, System.IO.FileOptions.None);
+        var loaded = TubeStorage.Xml.CustomXmlDeserializer.DeserializeTypeFile<tsSettings>(file);
+        Assert.Empty(loaded.ExclusionRegions);
+        nqShape shape = loaded.SecondaryInspectionZones.Single();
+        Assert.Equal(new System.Drawing.Point(6, 12), shape.PolygonPoints[2]);
+        Assert.True(shape.Contains(6, 4) && !shape.Contains(2, 10));
+        var reticle = loaded.mMeasurementSettings.MeasurementZones.Single().Reticles.Single();
+        Assert.Equal(new System.Drawing.Point(5, 6), reticle.Location);
+        Assert.Equal(30, reticle.ProcessingAreaWidth);
+        Assert.Equal(TubeContracts.Enums.MeasurementOrientation.Horizontal, loaded.mMeasurementSettings.MeasurementZones[0].Orientation);
+      }
+      finally
+      {
+        System.IO.File.Delete(file);
+      }
     }
   }
 }
