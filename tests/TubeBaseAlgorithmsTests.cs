@@ -18,6 +18,7 @@ namespace Tests
     readonly tsSettings previousSettings = GD.Settings;
     readonly tsMemory previousMemory = GD.Memory;
     readonly int previousExtra = GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
+    readonly nqZoneProcessing previousZoneProcessing = GD.Production.ZoneProcessing;
 
     public TubeBaseAlgorithmsTests()
     {
@@ -30,6 +31,7 @@ namespace Tests
       GD.Settings = previousSettings;
       GD.Memory = previousMemory;
       GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat = previousExtra;
+      GD.Production.ZoneProcessing = previousZoneProcessing;
     }
 
     /// <summary>Writes rows 0 up to aRows (a buffer with margin rows may hold more than Height).</summary>
@@ -216,11 +218,19 @@ namespace Tests
     }
 
     [Fact]
-    public void ExclusionRegionsHideAndSecondaryZonesTakeTheirOwnFilter()
+    public void ExclusionRegionsAndTheMaskHideAndSecondaryZonesTakeTheirOwnFilter()
     {
       var around = new nqShape { Location = new System.Drawing.Point(86, Extra + 16), Size = new System.Drawing.Size(12, 12) };
       var results = new int[4, 32];
       Assert.False(Inspect(Templates(exclusion: new List<nqShape> { around }), Spot, results, Filters()));
+
+      // the zone editor's mask pen painted over the spot in the zone pixel map
+      var map = new System.Drawing.Bitmap(W, Repeat);
+      using (var graphics = System.Drawing.Graphics.FromImage(map))
+        graphics.FillRectangle(new System.Drawing.SolidBrush(DrawPenCommand.PenColorMask), 86, 16, 12, 12);
+      GD.Production.ZoneProcessing = new nqZoneProcessing(new List<System.Drawing.Color> { DrawContourCommand.EraseDrawingColor }, DrawPenCommand.PenColorMask) { ZonePixelMap = map };
+      Assert.False(Inspect(Templates(), Spot, results, Filters()));
+      GD.Production.ZoneProcessing = null;
 
       var filters = Filters();
       Assert.True(Inspect(Templates(secondary: new List<nqShape> { around }), Spot, results, filters));
@@ -385,9 +395,13 @@ namespace Tests
       Assert.Equal(5, registrationY);
       // a writer holding the image: nothing is computed
       locking.EnterWriteLock();
-      Assert.False(System.Threading.Tasks.Task.Run(() => code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true, false,
-        ref reference, ref liveLength, out start)).Result);
+      bool computed = true;
+      var other = new System.Threading.Thread(() => computed = code.ComputeTraversingCameraImages(locking, image, 32, 48, 16, ref referenceLength, 4, 20, ref live, true,
+        false, ref reference, ref liveLength, out start));
+      other.Start();
+      other.Join();
       locking.ExitWriteLock();
+      Assert.False(computed);
     }
 
     [Fact]

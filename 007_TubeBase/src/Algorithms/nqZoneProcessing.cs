@@ -112,14 +112,27 @@ namespace TubeBase
             if (map == null)
                 return null;
             var masked = new bool[aWidth * aHeight];
+            int mask = maskColor.ToArgb();
+            bool maskIsNoZone = noZoneColors.Any(c => c.ToArgb() == mask);
             lock (map)
             {
-                for (int y = 0; y < Math.Min(aHeight, map.Height); y++)
-                    for (int x = 0; x < Math.Min(aWidth, map.Width); x++)
+                int width = Math.Min(aWidth, map.Width), height = Math.Min(aHeight, map.Height);
+                var data = map.LockBits(new Rectangle(0, 0, map.Width, map.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly,
+                    System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                try
+                {
+                    var row = new int[map.Width];
+                    for (int y = 0; y < height; y++)
                     {
-                        Color color = map.GetPixel(x, y);
-                        masked[y * aWidth + x] = color.ToArgb() == maskColor.ToArgb() && !noZoneColors.Any(c => c.ToArgb() == color.ToArgb());
+                        System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, map.Width);
+                        for (int x = 0; x < width; x++)
+                            masked[y * aWidth + x] = row[x] == mask && !maskIsNoZone;
                     }
+                }
+                finally
+                {
+                    map.UnlockBits(data);
+                }
             }
             return masked;
         }
