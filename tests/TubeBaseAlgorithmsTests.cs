@@ -465,5 +465,30 @@ namespace Tests
         System.IO.File.Delete(file);
       }
     }
+
+    [Fact]
+    public void ZonePixelMapIsSavedWithTheJobAndLoadedWithIt()
+    {
+      string previousBase = TubeSystem.nqDirectory.BasePath;
+      TubeSystem.nqDirectory.BasePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zones-" + Guid.NewGuid().ToString("N"));
+      try
+      {
+        var map = new System.Drawing.Bitmap(8, 4);
+        map.SetPixel(3, 2, DrawPenCommand.PenColorMask);
+        var zones = GD.Production.ZoneProcessing = new nqZoneProcessing(new List<System.Drawing.Color>(), DrawPenCommand.PenColorMask) { ZonePixelMap = map };
+        GD.SaveJob("Job1");
+        zones.DiscardZonePixelMap(false);
+        Assert.Null(zones.MaskedPixels(8, 4));
+        zones.ZonePixelMapFromFile(System.IO.Path.Combine(TubeSystem.nqDirectory.pathJobs, "Job1"));
+        bool[] masked = zones.MaskedPixels(8, 4);
+        Assert.True(masked[2 * 8 + 3]);
+        Assert.Equal(1, masked.Count(m => m));
+      }
+      finally
+      {
+        System.IO.Directory.Delete(TubeSystem.nqDirectory.BasePath, true);
+        TubeSystem.nqDirectory.BasePath = previousBase;
+      }
+    }
   }
 }

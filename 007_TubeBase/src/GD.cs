@@ -200,12 +200,14 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Writes the user settings into the job's folder below the jobs folder.
+        /// Writes the user settings and the zone pixel map into the job's folder below the jobs
+        /// folder.
         /// </summary>
         public static void SaveJob(string aJobName)
         {
             Settings.Version = nqTubeScanVersion.TubeScanAssemblyVersion;
             Write(Settings.CopyWithoutSystemSettings(), Path.Combine(nqDirectory.pathJobs, aJobName), nqFile.DefinitionUserSettingsFileName);
+            Production.ZoneProcessing?.SaveZonePixelMap(Path.Combine(nqDirectory.pathJobs, aJobName));
         }
 
         /// <summary>
