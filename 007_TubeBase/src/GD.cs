@@ -173,6 +173,14 @@ namespace TubeBase
             Write(SystemSettings.TraversingCameraCalibrationSettings, folder, TraversingCameraCalibrationFileName);
         }
 
+        /// <summary>
+        /// The zone processing's pixel map goes beside the settings into the config folder.
+        /// </summary>
+        public static void SaveZonePixelMap()
+        {
+            Production.ZoneProcessing?.SaveZonePixelMap(ConfigDirectory);
+        }
+
         public static void SaveCylinderSettings()
         {
             SaveBesideSettings(SystemSettings.CylinderSettings, CylinderSettingsFileName);
@@ -192,12 +200,14 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Writes the user settings into the job's folder below the jobs folder.
+        /// Writes the user settings and the zone pixel map into the job's folder below the jobs
+        /// folder.
         /// </summary>
         public static void SaveJob(string aJobName)
         {
             Settings.Version = nqTubeScanVersion.TubeScanAssemblyVersion;
             Write(Settings.CopyWithoutSystemSettings(), Path.Combine(nqDirectory.pathJobs, aJobName), nqFile.DefinitionUserSettingsFileName);
+            Production.ZoneProcessing?.SaveZonePixelMap(Path.Combine(nqDirectory.pathJobs, aJobName));
         }
 
         /// <summary>
