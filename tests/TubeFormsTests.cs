@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Windows.Forms;
+using TubeBase;
+using TubeControls;
 using TubeForms;
 using Xunit;
 
@@ -39,6 +41,58 @@ namespace Tests
         Assert.Equal(new[] { "e_Write e_shortWordRegister True 40 12 False 1234", "e_Read e_shortWordRegister False 40 12 True 1234" }, calls);
         Assert.Equal(0xBEEF, fields[2].Value);
         Assert.Contains("Return code: 0", form.Controls.OfType<Label>().Select(l => l.Text));
+      }
+    }
+      /// <summary>Shows each modal window the way the program does, pressing the keys named once it is shown.</summary>
+    internal static void PressOnShow(params string[] keys)
+    {
+      WindowHelper.ShowModalFormHandler = form =>
+      {
+        form.Shown += (sender, e) => { foreach (string key in keys) ((Button)form.Controls[key]).PerformClick(); };
+        return form.ShowDialog();
+      };
+    }
+
+    [Fact]
+    public void NumericKeyboardReturnsTheTypedValueAndNothingOnCancel()
+    {
+      try
+      {
+        // The value the keyboard opens with is selected, so the first key replaces it.
+        PressOnShow("key1", "key2", "keyOK");
+        Assert.Equal(12, nqNumKeyboard.GetIntFromNumericalKeyboard("7"));
+        PressOnShow("keyBack", "key.", "key5", "keyOK");
+        Assert.Equal(0.5, nqNumKeyboard.GetDoubleFromNumericalKeyboard("3"));
+        PressOnShow("key4", "keyCancel");
+        Assert.Null(nqNumKeyboard.GetIntFromNumericalKeyboard());
+      }
+      finally
+      {
+        WindowHelper.ShowModalFormHandler = null;
+      }
+    }
+  }
+
+  [Collection("GD")]
+  public class TubeFormsGDTests
+  {
+    static Button Find(Control form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
+
+    [Fact]
+    public void ExitWindowRaisesItsEventWithTheChosenShutdown()
+    {
+      using (var exit = new ExitWindow())
+      {
+        var gotoOS = new System.Collections.Generic.List<bool>();
+        exit.EventExitProgram += () => gotoOS.Add(GD.Production.GotoOSOnExit);
+        exit.Show();
+        Find(exit, "Cancel").PerformClick();
+        Assert.False(exit.Visible);
+        exit.Show();
+        Find(exit, "Exit to operating system").PerformClick();
+        exit.Show();
+        Find(exit, "Shut down system").PerformClick();
+        Assert.Equal(new[] { true, false }, gotoOS);
       }
     }
   }
