@@ -1,8 +1,11 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using TubeBase;
 using TubeControls;
 using TubeForms;
+using TubeSystem;
 using Xunit;
 
 namespace Tests
@@ -74,8 +77,25 @@ namespace Tests
   }
 
   [Collection("GD")]
-  public class TubeFormsGDTests
+  public class TubeFormsGDTests : IDisposable
   {
+    readonly string dir = Path.Combine(Path.GetTempPath(), "tubeforms-" + Guid.NewGuid().ToString("N"));
+    readonly string basePath = nqDirectory.BasePath;
+
+    public TubeFormsGDTests()
+    {
+      nqDirectory.BasePath = dir;
+      Directory.CreateDirectory(nqDirectory.pathRenlatixConfig);
+      GD.ReInitFromDirectory(nqDirectory.pathRenlatixConfig, false, false, 0, false);
+    }
+
+    public void Dispose()
+    {
+      nqDirectory.BasePath = basePath;
+      GD.Settings = new tsSettings();
+      Directory.Delete(dir, true);
+    }
+
     static Button Find(Control form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
 
     [Fact]
@@ -93,6 +113,34 @@ namespace Tests
         exit.Show();
         Find(exit, "Shut down system").PerformClick();
         Assert.Equal(new[] { true, false }, gotoOS);
+      }
+    }
+  
+    [Fact]
+    public void SettingsWindowOpensOnTheAskedTabAndWritesAChangedValueBackToGD()
+    {
+      using (var owner = new Form())
+      using (var settings = new nqSettingsWindow(owner, 800) { SaveSettingsOnClose = true })
+      {
+        int feedsChanged = 0;
+        settings.NumberOfParallelFeedsInAlgorithmsChanged += () => feedsChanged++;
+        settings.SelectTab(nqSettingsWindow.PreSelectableTab.Inspection);
+        settings.Show();
+        Assert.Equal("Inspection", settings.Controls.OfType<TabControl>().Single().SelectedTab.Text);
+
+        settings.Controls.Find("GridX", true).Single().Text = "9";
+        settings.Controls.Find("NumberOfParallelFeedsInAlgorithms", true).Single().Text = "x";
+        Assert.Equal(0, feedsChanged);
+        settings.Controls.Find("NumberOfParallelFeedsInAlgorithms", true).Single().Text = "3";
+        Assert.Equal((9, 3, 1), (GD.Settings.DefectInspectionSetting.GridX, GD.Settings.NumberOfParallelFeedsInAlgorithms, feedsChanged));
+
+        // Closing hides the window and saves the settings into the config folder.
+        settings.ExternalClose();
+        Assert.False(settings.Visible);
+        GD.ReInitFromDirectory(nqDirectory.pathRenlatixConfig, false, false, 0, false);
+        Assert.Equal(9, GD.Settings.DefectInspectionSetting.GridX);
+        settings.ReloadData(true, false);
+        Assert.Equal("3", settings.Controls.Find("NumberOfParallelFeedsInAlgorithms", true).Single().Text);
       }
     }
   }
