@@ -6,6 +6,7 @@ using TubeBase;
 using TubeControls;
 using TubeForms;
 using TubeSystem;
+using TubeSystem.Statistic;
 using Xunit;
 
 namespace Tests
@@ -74,6 +75,22 @@ namespace Tests
         WindowHelper.ShowModalFormHandler = null;
       }
     }
+    [Fact]
+    public void CameraErrorFormShowsTheCountersItIsGiven()
+    {
+      var counters = new tsCameraErrorCounters { IS_TIMED_OUT_Errors = 5 };
+      counters.IS_CAP_STATUS_Errors.Total = 3;
+      counters.IS_CAP_STATUS_Errors.IS_CAP_STATUS_DEV_TIMEOUT_Errors = 2;
+      var i2c = new tsI2CErrors();
+      i2c.Write.ParseReturnCode(7);
+      using (var form = new nqCameraErrorsForm(counters, i2c))
+      {
+        form.Show();
+        var values = form.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems[1].Text);
+        Assert.Equal(("5", "2", "6"), (values["IS_TIMED_OUT_Errors"], values["Capture status IS_CAP_STATUS_DEV_TIMEOUT_Errors"], values["Other errors"]));
+        Assert.Equal(("1", "1", "0"), (values["I2C write Transfers"], values["I2C write Errors"], values["I2C read Errors"]));
+      }
+    }
   }
 
   [Collection("GD")]
@@ -81,17 +98,22 @@ namespace Tests
   {
     readonly string dir = Path.Combine(Path.GetTempPath(), "tubeforms-" + Guid.NewGuid().ToString("N"));
     readonly string basePath = nqDirectory.BasePath;
+    readonly tsProduction production = GD.Production;
 
     public TubeFormsGDTests()
     {
       nqDirectory.BasePath = dir;
       Directory.CreateDirectory(nqDirectory.pathRenlatixConfig);
       GD.ReInitFromDirectory(nqDirectory.pathRenlatixConfig, false, false, 0, false);
+      // Roll histories as short as the tests need.
+      GD.SystemSettings.MaximumNumberOfRepeatsPerRoll = 10;
+      GD.Production = new tsProduction();
     }
 
     public void Dispose()
     {
       nqDirectory.BasePath = basePath;
+      GD.Production = production;
       GD.Settings = new tsSettings();
       Directory.Delete(dir, true);
     }
@@ -141,6 +163,27 @@ namespace Tests
         Assert.Equal(9, GD.Settings.DefectInspectionSetting.GridX);
         settings.ReloadData(true, false);
         Assert.Equal("3", settings.Controls.Find("NumberOfParallelFeedsInAlgorithms", true).Single().Text);
+      }
+    }
+  
+    [Fact]
+    public void RepeatOverflowWindowEndsTheRollByItselfAndCloses()
+    {
+      var resets = new System.Collections.Generic.List<bool>();
+      using (var overflow = new nqRepeatOverflowWindow(1))
+      {
+        bool closed = false;
+        overflow.ResetEvent += changeState => { resets.Add(changeState); return false; };
+        overflow.FormClosed += (sender, e) => closed = true;
+        overflow.Show();
+        DateTime until = DateTime.Now.AddSeconds(10);
+        while (!closed && DateTime.Now < until)
+        {
+          Application.DoEvents();
+          System.Threading.Thread.Sleep(10);
+        }
+        Assert.True(closed);
+        Assert.Equal(new[] { false }, resets);
       }
     }
   }
