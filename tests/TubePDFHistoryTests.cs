@@ -128,6 +128,32 @@ namespace Tests
     }
 
     [Fact]
+    public void ReportCreatorWritesThePdfOfARollWithItsText()
+    {
+      string path = nqPdfReportCreator.CreatePdfReport(RecordRoll(), "Job/A", "7", PdfTextLanguage.English);
+      try
+      {
+        Assert.Contains("Job_A_7", path);
+        using (PdfDocument read = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+        {
+          var operators = ContentReader.ReadContent(Assert.Single(read.Pages.Cast<PdfSharp.Pdf.PdfPage>())).OfType<COperator>().ToList();
+          var texts = operators.Where(op => op.OpCode.Name == "Tj").Select(op => op.Operands[0]).OfType<CString>().Select(text => text.Value).ToList();
+          Assert.Contains("Job: Job/A", texts);
+          Assert.Contains("Roll: 7", texts);
+          Assert.Contains("Total repeats: 4", texts);
+          Assert.Contains("Defective labels: 3", texts);
+          // The chart: the defect symbol of lane 2 (four curves), its lane's one defective label over the lane numbers.
+          Assert.Equal(4, operators.Count(op => op.OpCode.Name == "c"));
+          Assert.Equal(new[] { "0", "1", "0" }, texts.Skip(texts.Count - 3));
+        }
+      }
+      finally
+      {
+        File.Delete(path);
+      }
+    }
+
+    [Fact]
     public void RemoteStreamHoldsTheWholeHistory()
     {
       PdfRollDefectHistory history = RecordRoll();

@@ -387,6 +387,14 @@ namespace TubeRollHistory
             Array.Copy(from.imageInspectionOff, imageInspectionOff, imageInspectionOff.Length);
         }
 
+        /// <summary>
+        /// The lanes the history holds room for.
+        /// </summary>
+        public int MaxNumberOfLanes
+        {
+            get { return labelCounterOfLane.Length; }
+        }
+
         public int GetLabelCounterOfLane(int laneID)
         {
             return labelCounterOfLane[laneID];
