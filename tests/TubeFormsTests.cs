@@ -118,7 +118,8 @@ namespace Tests
       Directory.Delete(dir, true);
     }
 
-    static Button Find(Control form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
+    static System.Collections.Generic.IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    static Button Find(Control form, string text) => All(form).OfType<Button>().Single(b => b.Text == text);
 
     [Fact]
     public void ExitWindowRaisesItsEventWithTheChosenShutdown()
@@ -184,6 +185,44 @@ namespace Tests
         }
         Assert.True(closed);
         Assert.Equal(new[] { false }, resets);
+      }
+    }
+  
+    [Fact]
+    public void AJobIsSavedUnderTheTypedNameListedAndLoaded()
+    {
+      var saved = new System.Collections.Generic.List<string>();
+      var loaded = new System.Collections.Generic.List<string>();
+      Action<string> onSaved = saved.Add;
+      Action onLoad = () => loaded.Add(GD.Production.CurrentlyLoadedJobName);
+      GD.SystemProvider.JobSaved += onSaved;
+      GD.SystemProvider.LoadNewJobEvent += onLoad;
+      try
+      {
+        GD.Settings.NumberOfLanes = 5;
+        using (var jobs = new nqJobManagementWindow())
+        {
+          jobs.Show();
+          TubeFormsTests.PressOnShow("keyj", "keyo", "keyb", "key_", "key1", "keyOK");
+          Find(jobs, "Save").PerformClick();
+          var list = All(jobs).OfType<ListBox>().Single();
+          Assert.Equal(new[] { "job_1" }, list.Items.Cast<string>());
+          Assert.Equal(new[] { "job_1" }, saved);
+          Assert.Equal(new[] { "job_1" }, nqJobsWindow.JobNames());
+
+          GD.Production.CurrentlyLoadedJobName = null;
+          list.SelectedIndex = 0;
+          Find(jobs, "Load").PerformClick();
+          Assert.Equal(new[] { "job_1" }, loaded);
+        }
+        GD.ReInitFromDirectory(Path.Combine(nqDirectory.pathJobs, "job_1"), false, false, 0, false);
+        Assert.Equal(5, GD.Settings.NumberOfLanes);
+      }
+      finally
+      {
+        WindowHelper.ShowModalFormHandler = null;
+        GD.SystemProvider.JobSaved -= onSaved;
+        GD.SystemProvider.LoadNewJobEvent -= onLoad;
       }
     }
   }

@@ -1,0 +1,63 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using TubeBase;
+using TubeSystem;
+
+namespace TubeForms
+{
+    /// <summary>
+    /// The jobs of the simulation menu: the main window loads the one picked, or saves the
+    /// settings as a job (JobUpdate).
+    /// </summary>
+    public class nqJobsWindow : Form
+    {
+        protected readonly ListBox listBox = new ListBox { Dock = DockStyle.Fill };
+        protected readonly FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+
+        public event Action<nqJobUpdateMode, string> JobUpdate;
+
+        public nqJobsWindow()
+        {
+            Text = "Jobs";
+            ClientSize = new Size(360, 400);
+            StartPosition = FormStartPosition.CenterScreen;
+            Controls.Add(listBox);
+            Controls.Add(buttons);
+            AddButton("Load", () => { if (SelectedJob != null) JobUpdate?.Invoke(nqJobUpdateMode.umJobLoad, SelectedJob); });
+            AddButton("Save", () => { JobUpdate?.Invoke(nqJobUpdateMode.umJobSave, null); RefreshList(); });
+            RefreshList();
+        }
+
+        /// <summary>
+        /// The jobs: the folders of the jobs folder that hold a job's user settings.
+        /// </summary>
+        public static string[] JobNames()
+        {
+            if (!Directory.Exists(nqDirectory.pathJobs))
+                return new string[0];
+            return Directory.GetDirectories(nqDirectory.pathJobs).Where(dir => File.Exists(Path.Combine(dir, nqFile.DefinitionUserSettingsFileName)))
+                .Select(Path.GetFileName).OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase).ToArray();
+        }
+
+        protected string SelectedJob
+        {
+            get { return (string)listBox.SelectedItem; }
+        }
+
+        protected void AddButton(string aText, Action aAction)
+        {
+            var button = new Button { Text = aText, AutoSize = true };
+            button.Click += (sender, e) => aAction();
+            buttons.Controls.Add(button);
+        }
+
+        protected void RefreshList()
+        {
+            listBox.Items.Clear();
+            listBox.Items.AddRange(JobNames());
+        }
+    }
+}

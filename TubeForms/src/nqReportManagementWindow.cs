@@ -1,0 +1,63 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using TubeBase;
+using TubeSystem;
+
+namespace TubeForms
+{
+    /// <summary>
+    /// The reports kept (the reports folder's PDF files, the newest first): shown or deleted.
+    /// </summary>
+    public class nqReportManagementWindow : Form
+    {
+        private readonly ListBox listBox = new ListBox { Dock = DockStyle.Fill };
+
+        public nqReportManagementWindow()
+        {
+            Text = "Reports";
+            ClientSize = new Size(420, 400);
+            StartPosition = FormStartPosition.CenterScreen;
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            foreach (var command in new (string, Action)[] { ("Show", ShowReport), ("Delete", DeleteReport), ("Close", Close) })
+            {
+                var button = new Button { Text = command.Item1, AutoSize = true };
+                button.Click += (sender, e) => command.Item2();
+                buttons.Controls.Add(button);
+            }
+            Controls.Add(listBox);
+            Controls.Add(buttons);
+            RefreshList();
+        }
+
+        private string SelectedPath
+        {
+            get { return listBox.SelectedItem == null ? null : Path.Combine(nqDirectory.pathReports, (string)listBox.SelectedItem); }
+        }
+
+        private void RefreshList()
+        {
+            listBox.Items.Clear();
+            if (Directory.Exists(nqDirectory.pathReports))
+                listBox.Items.AddRange(new DirectoryInfo(nqDirectory.pathReports).GetFiles("*.pdf").OrderByDescending(f => f.LastWriteTimeUtc).Select(f => f.Name).ToArray());
+        }
+
+        private void ShowReport()
+        {
+            if (SelectedPath != null)
+                using (var viewer = new nqPdfViewerControlWindow(SelectedPath))
+                    nqWindowManager.Instance.ShowModal(viewer);
+        }
+
+        private void DeleteReport()
+        {
+            if (SelectedPath != null && nqMessageBox.Show("Delete " + listBox.SelectedItem + "?", nqMessageBox.nqMessageBoxButtons.YesNo) == DialogResult.Yes)
+            {
+                File.Delete(SelectedPath);
+                RefreshList();
+            }
+        }
+    }
+}
