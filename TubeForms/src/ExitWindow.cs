@@ -26,6 +26,7 @@ namespace TubeForms
             AddButton("Shut down system", 0, () => Exit(false));
             AddButton("Exit to operating system", 1, () => Exit(true));
             AddButton("Cancel", 2, Hide);
+            FormHelper.HideWhenClosed(this);
         }
 
         private void AddButton(string aText, int aRow, Action aAction)
@@ -40,16 +41,6 @@ namespace TubeForms
             Hide();
             GD.Production.GotoOSOnExit = aGotoOS;
             EventExitProgram?.Invoke();
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Hide();
-            }
-            base.OnFormClosing(e);
         }
     }
 }

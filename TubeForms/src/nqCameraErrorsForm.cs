@@ -16,7 +16,6 @@ namespace TubeForms
         private readonly tsCameraErrorCounters cameraErrors;
         private readonly tsI2CErrors i2cErrors;
         private readonly ListView listView = new ListView { View = View.Details, Dock = DockStyle.Fill };
-        private readonly Timer refreshTimer = new Timer { Interval = 1000 };
 
         public nqCameraErrorsForm(tsCameraErrorCounters aCameraErrors, tsI2CErrors aI2CErrors)
         {
@@ -28,7 +27,7 @@ namespace TubeForms
             listView.Columns.Add("Counter", 300);
             listView.Columns.Add("Value", 90);
             Controls.Add(listView);
-            refreshTimer.Tick += (sender, e) => RefreshCounters();
+            FormHelper.RunWhileShown(this, 1000, RefreshCounters);
             RefreshCounters();
         }
 
@@ -60,18 +59,6 @@ namespace TubeForms
         private void Add(string aName, long aValue)
         {
             listView.Items.Add(new ListViewItem(new[] { aName, aValue.ToString() }) { ForeColor = aValue != 0 ? Color.Red : Color.Black });
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            refreshTimer.Start();
-            base.OnShown(e);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            refreshTimer.Dispose();
-            base.OnFormClosed(e);
         }
     }
 }

@@ -14,7 +14,6 @@ namespace TubeForms
     public class nqDefectCountWindow : Form
     {
         private readonly ListView listView = new ListView { View = View.Details, Dock = DockStyle.Fill, FullRowSelect = true };
-        private readonly Timer refreshTimer = new Timer { Interval = 1000 };
 
         public nqDefectCountWindow()
         {
@@ -24,7 +23,7 @@ namespace TubeForms
             foreach (string column in new[] { "Lane", UserMessages.TOTAL_LABELS, UserMessages.DEFECTIVE_LABELS, UserMessages.GOOD_LABELS })
                 listView.Columns.Add(column, 100);
             Controls.Add(listView);
-            refreshTimer.Tick += (sender, e) => RefreshCounters();
+            FormHelper.RunWhileShown(this, 1000, RefreshCounters);
             RefreshCounters();
         }
 
@@ -38,18 +37,6 @@ namespace TubeForms
                 listView.Items.Add(new ListViewItem(new[] { (lane + 1).ToString(), history.GetLabelCounterOfLane(lane).ToString(),
                     history.GetDefectiveLabelCounterOfLane(lane, inspectionOffIsBad).ToString(), history.GetGoodLabelCounterOfLane(lane, inspectionOffIsBad).ToString() }));
             listView.EndUpdate();
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            refreshTimer.Start();
-            base.OnShown(e);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            refreshTimer.Dispose();
-            base.OnFormClosed(e);
         }
     }
 }

@@ -33,15 +33,12 @@ namespace TubeForms
             Text = "Defect queue";
             ClientSize = new Size(360, 400);
             StartPosition = FormStartPosition.CenterScreen;
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
-            var show = new Button { Text = "Show", AutoSize = true };
-            var clear = new Button { Text = "Clear", AutoSize = true };
-            show.Click += (sender, e) => SelectPosition();
             listBox.DoubleClick += (sender, e) => SelectPosition();
-            clear.Click += (sender, e) => Clear();
-            buttons.Controls.AddRange(new Control[] { show, clear });
             Controls.Add(listBox);
-            Controls.Add(buttons);
+            FlowLayoutPanel buttons = FormHelper.AddButtonRow(this);
+            FormHelper.AddButton(buttons, "Show", SelectPosition);
+            FormHelper.AddButton(buttons, "Clear", Clear);
+            FormHelper.HideWhenClosed(this);
         }
 
         /// <summary>
@@ -72,16 +69,6 @@ namespace TubeForms
             entries = new nqErrorEntry[0];
             listBox.Items.Clear();
             ClearDefectAndRewinderControlQueuesEvent?.Invoke(this, EventArgs.Empty);
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Hide();
-            }
-            base.OnFormClosing(e);
         }
     }
 }

@@ -15,10 +15,10 @@ namespace TubeForms
         {
             Text = "Job management";
             buttons.Controls.Clear();
-            AddButton("Load", LoadJob);
-            AddButton("Save", SaveJob);
-            AddButton("Delete", DeleteJob);
-            AddButton("Close", Close);
+            FormHelper.AddButton(buttons, "Load", LoadJob);
+            FormHelper.AddButton(buttons, "Save", SaveJob);
+            FormHelper.AddButton(buttons, "Delete", DeleteJob);
+            FormHelper.AddButton(buttons, "Close", Close);
         }
 
         private void LoadJob()

@@ -15,7 +15,7 @@ namespace TubeForms
     public class nqJobsWindow : Form
     {
         protected readonly ListBox listBox = new ListBox { Dock = DockStyle.Fill };
-        protected readonly FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        protected readonly FlowLayoutPanel buttons;
 
         public event Action<nqJobUpdateMode, string> JobUpdate;
 
@@ -25,9 +25,9 @@ namespace TubeForms
             ClientSize = new Size(360, 400);
             StartPosition = FormStartPosition.CenterScreen;
             Controls.Add(listBox);
-            Controls.Add(buttons);
-            AddButton("Load", () => { if (SelectedJob != null) JobUpdate?.Invoke(nqJobUpdateMode.umJobLoad, SelectedJob); });
-            AddButton("Save", () => { JobUpdate?.Invoke(nqJobUpdateMode.umJobSave, null); RefreshList(); });
+            buttons = FormHelper.AddButtonRow(this);
+            FormHelper.AddButton(buttons, "Load", () => { if (SelectedJob != null) JobUpdate?.Invoke(nqJobUpdateMode.umJobLoad, SelectedJob); });
+            FormHelper.AddButton(buttons, "Save", () => { JobUpdate?.Invoke(nqJobUpdateMode.umJobSave, null); RefreshList(); });
             RefreshList();
         }
 
@@ -45,13 +45,6 @@ namespace TubeForms
         protected string SelectedJob
         {
             get { return (string)listBox.SelectedItem; }
-        }
-
-        protected void AddButton(string aText, Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            buttons.Controls.Add(button);
         }
 
         protected void RefreshList()

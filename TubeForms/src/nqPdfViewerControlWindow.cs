@@ -24,18 +24,11 @@ namespace TubeForms
             ClientSize = new Size(420, 90);
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill };
             panel.Controls.Add(new Label { Text = aPath, AutoSize = true, MaximumSize = new Size(400, 0) });
-            AddButton(panel, "Open", Open);
+            FormHelper.AddButton(panel, "Open", Open);
             if (Path.GetDirectoryName(Path.GetFullPath(aPath)) != Path.GetFullPath(nqDirectory.pathReports))
-                AddButton(panel, "Save to reports", SaveToReports);
-            AddButton(panel, "Close", Close);
+                FormHelper.AddButton(panel, "Save to reports", SaveToReports);
+            FormHelper.AddButton(panel, "Close", Close);
             Controls.Add(panel);
-        }
-
-        private static void AddButton(Control aPanel, string aText, Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            aPanel.Controls.Add(button);
         }
 
         private void Open()

@@ -12,7 +12,7 @@ namespace TubeForms
     public class nqRepeatOverflowWindow : nqTotalCountWindow
     {
         private readonly Label labelMessage = new Label { Dock = DockStyle.Top, Height = 40 };
-        private readonly Timer countdownTimer = new Timer { Interval = 1000 };
+        private readonly Timer countdownTimer;
         private int secondsLeft;
 
         public nqRepeatOverflowWindow(int aAutoResetSeconds)
@@ -21,7 +21,7 @@ namespace TubeForms
             Text = "Repeat overflow";
             secondsLeft = aAutoResetSeconds;
             Controls.Add(labelMessage);
-            countdownTimer.Tick += (sender, e) => CountDown();
+            countdownTimer = FormHelper.RunWhileShown(this, 1000, CountDown);
             ShowMessage();
         }
 
@@ -40,18 +40,6 @@ namespace TubeForms
         {
             labelMessage.Text = string.Format("The roll has reached the most repeats a roll may have ({0}).\nIt is reset in {1} s.",
                 GD.SystemSettings.MaximumNumberOfRepeatsPerRoll, Math.Max(0, secondsLeft));
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            countdownTimer.Start();
-            base.OnShown(e);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            countdownTimer.Dispose();
-            base.OnFormClosed(e);
         }
     }
 }

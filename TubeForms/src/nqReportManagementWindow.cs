@@ -20,15 +20,11 @@ namespace TubeForms
             Text = "Reports";
             ClientSize = new Size(420, 400);
             StartPosition = FormStartPosition.CenterScreen;
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
-            foreach (var command in new (string, Action)[] { ("Show", ShowReport), ("Delete", DeleteReport), ("Close", Close) })
-            {
-                var button = new Button { Text = command.Item1, AutoSize = true };
-                button.Click += (sender, e) => command.Item2();
-                buttons.Controls.Add(button);
-            }
             Controls.Add(listBox);
-            Controls.Add(buttons);
+            FlowLayoutPanel buttons = FormHelper.AddButtonRow(this);
+            FormHelper.AddButton(buttons, "Show", ShowReport);
+            FormHelper.AddButton(buttons, "Delete", DeleteReport);
+            FormHelper.AddButton(buttons, "Close", Close);
             RefreshList();
         }
 

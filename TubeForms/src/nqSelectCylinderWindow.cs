@@ -20,32 +20,24 @@ namespace TubeForms
             ClientSize = new Size(360, 360);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.FixedDialog;
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
-            AddButton(buttons, "Add", AddCylinder);
-            AddButton(buttons, "Length", ChangeLength);
-            AddButton(buttons, "Delete", DeleteCylinder);
-            AddButton(buttons, "OK", () => DialogResult = DialogResult.OK);
-            AddButton(buttons, "Cancel", () => DialogResult = DialogResult.Cancel);
             listBox.Format += (sender, e) =>
             {
                 var cylinder = (nqCylinderSetting)e.ListItem;
                 e.Value = string.Format(CultureInfo.CurrentCulture, "{0}  ({1:0.000} mm)", cylinder.Name, cylinder.RealLength_mm);
             };
             Controls.Add(listBox);
-            Controls.Add(buttons);
+            FlowLayoutPanel buttons = FormHelper.AddButtonRow(this);
+            FormHelper.AddButton(buttons, "Add", AddCylinder);
+            FormHelper.AddButton(buttons, "Length", ChangeLength);
+            FormHelper.AddButton(buttons, "Delete", DeleteCylinder);
+            FormHelper.AddButton(buttons, "OK", () => DialogResult = DialogResult.OK);
+            FormHelper.AddButton(buttons, "Cancel", () => DialogResult = DialogResult.Cancel);
             RefreshList(GD.Settings.CurrentCylinderSetting);
         }
 
         public nqCylinderSetting SelectedCylinder
         {
             get { return (nqCylinderSetting)listBox.SelectedItem; }
-        }
-
-        private static void AddButton(Control aPanel, string aText, System.Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            aPanel.Controls.Add(button);
         }
 
         private void RefreshList(nqCylinderSetting aSelected)

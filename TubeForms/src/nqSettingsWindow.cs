@@ -65,7 +65,7 @@ namespace TubeForms
                 "TotalRepeatCountStop", "GenerateDebugImages");
             generalFields.Add(() => GD.SystemSettings, "bMetric", "CurrentLanguage", "LogTraceWarnings", "LogTraceInfos", "LogTraceDebugs",
                 "LogTraceTimings", "ShutDownCommandString", "MaximumNumberOfRepeatsPerRoll", "MaximumNumberOfRepeatsOverflowAutoreset_sec");
-            AddPage(generalPage, generalFields, CommandButton("Terminate system threads", () => EventTerminateSystemThreads?.Invoke()));
+            FormHelper.AddButton(AddPage(generalPage, generalFields), "Terminate system threads", () => EventTerminateSystemThreads?.Invoke());
             generalPage.Controls.Add(labelInfos);
 
             visionFields.Add(() => GD.Settings, "MirrorLeftRight", "MirrorUpDown", "RotateLiveImage", "InvertEncoderDirection", "CameraResolution_mm",
@@ -74,7 +74,9 @@ namespace TubeForms
             visionFields.Add(() => GD.SystemSettings, "EnableStripeCamerasMissingTriggerDetection", "NumberOfMissingTriggerAsEmergencyError");
             visionFields.Add(() => GD.SystemSettings.StripeCameraConfiguration, "ReconnectTimeout_ms", "CameraHShift", "CameraVShift");
             butLiveAverageImage.Click += (sender, e) => EventLiveAverageImage?.Invoke();
-            AddPage(visionPage, visionFields, butLiveAverageImage, CommandButton("Catch Average Image", () => EventCatchLiveAverageImage?.Invoke()));
+            FlowLayoutPanel visionButtons = AddPage(visionPage, visionFields);
+            visionButtons.Controls.Add(butLiveAverageImage);
+            FormHelper.AddButton(visionButtons, "Catch Average Image", () => EventCatchLiveAverageImage?.Invoke());
 
             inspectionFields.Add(() => GD.Settings, "NumberOfParallelFeedsInAlgorithms", "DefectRepeatAccumulation", "ResumeAfterStart_repeats",
                 "DefectSignalDuration_stripes", "AlarmSignalDuration_ms", "HoldBeforeStop_lines", "DefectsAfterGlowTime", "DefectBlinkingOnTime",
@@ -217,20 +219,14 @@ namespace TubeForms
             }
         }
 
-        private void AddPage(TabPage aPage, nqFieldPanel aFields, params Button[] aButtons)
+        /// <summary>
+        /// Adds the page with its fields; the row for its buttons under them is returned.
+        /// </summary>
+        private FlowLayoutPanel AddPage(TabPage aPage, nqFieldPanel aFields)
         {
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
-            buttons.Controls.AddRange(aButtons);
             aPage.Controls.Add(aFields);
-            aPage.Controls.Add(buttons);
             tabs.TabPages.Add(aPage);
-        }
-
-        private static Button CommandButton(string aText, Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            return button;
+            return FormHelper.AddButtonRow(aPage);
         }
 
         /// <summary>

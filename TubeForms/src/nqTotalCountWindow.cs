@@ -16,10 +16,8 @@ namespace TubeForms
     /// </summary>
     public class nqTotalCountWindow : Form
     {
-        protected readonly FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
         private readonly Label labelCounters = new Label { Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericSansSerif, 12) };
         private readonly Button buttonFinishRoll;
-        private readonly Timer refreshTimer = new Timer { Interval = 1000 };
 
         /// <summary>
         /// Ends the roll; the argument asks to change the production state too. The answer: a
@@ -33,28 +31,20 @@ namespace TubeForms
             Text = UserMessages.TOTAL_REPEATS;
             ClientSize = new Size(380, 240);
             StartPosition = FormStartPosition.CenterScreen;
-            AddButton("Reset", () => Reset(false));
-            buttonFinishRoll = AddButton("Finish roll", () => Reset(true));
-            AddButton("Report", () => CreateAndShowPdfReportEvent?.Invoke());
-            AddButton("Close", Close);
             Controls.Add(labelCounters);
-            Controls.Add(buttons);
+            FlowLayoutPanel buttons = FormHelper.AddButtonRow(this);
+            FormHelper.AddButton(buttons, "Reset", () => Reset(false));
+            buttonFinishRoll = FormHelper.AddButton(buttons, "Finish roll", () => Reset(true));
+            FormHelper.AddButton(buttons, "Report", () => CreateAndShowPdfReportEvent?.Invoke());
+            FormHelper.AddButton(buttons, "Close", Close);
             setProdutionState(GD.Production.State.IsInProduction);
-            refreshTimer.Tick += (sender, e) => RefreshCounters();
+            FormHelper.RunWhileShown(this, 1000, RefreshCounters);
             RefreshCounters();
         }
 
         public void setProdutionState(bool aInProduction)
         {
             buttonFinishRoll.Visible = aInProduction;
-        }
-
-        protected Button AddButton(string aText, Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            buttons.Controls.Add(button);
-            return button;
         }
 
         protected void Reset(bool aChangeProductionState)
@@ -66,7 +56,7 @@ namespace TubeForms
                 Close();
         }
 
-        protected virtual void RefreshCounters()
+        private void RefreshCounters()
         {
             PdfRollDefectHistory history = GD.Production.ActiveRollDefectHistory;
             bool inspectionOffIsBad = GD.Settings.CountLabelsAsBadWhenInspectionIsOff;
@@ -77,18 +67,6 @@ namespace TubeForms
                 UserMessages.TOTAL_LABELS, history.LabelCounterTotal,
                 UserMessages.DEFECTIVE_LABELS, history.GetDefectiveLabelCounterTotal(inspectionOffIsBad),
                 UserMessages.GOOD_LABELS, history.GetGoodLabelCounterTotal(inspectionOffIsBad));
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            refreshTimer.Start();
-            base.OnShown(e);
-        }
-
-        protected override void OnFormClosed(FormClosedEventArgs e)
-        {
-            refreshTimer.Dispose();
-            base.OnFormClosed(e);
         }
     }
 }

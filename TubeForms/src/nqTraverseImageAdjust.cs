@@ -36,11 +36,12 @@ namespace TubeForms
             StartPosition = FormStartPosition.CenterScreen;
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoSize = true };
             var buttons = new FlowLayoutPanel { AutoSize = true };
-            AddButton(buttons, "View +", () => ChangeViewZoom(ViewZoomStep));
-            AddButton(buttons, "View -", () => ChangeViewZoom(1 / ViewZoomStep));
-            AddButton(buttons, "Rotate", () => OnToggleRotation?.Invoke());
+            FormHelper.AddButton(buttons, "View +", () => ChangeViewZoom(ViewZoomStep));
+            FormHelper.AddButton(buttons, "View -", () => ChangeViewZoom(1 / ViewZoomStep));
+            FormHelper.AddButton(buttons, "Rotate", () => OnToggleRotation?.Invoke());
             panel.Controls.AddRange(new Control[] { buttons, label_RotationDegrees, labelZoom, zoomPanelHost });
             Controls.Add(panel);
+            FormHelper.HideWhenClosed(this);
             ClientSize = new Size(ZoomPanelExtent + 20, ZoomPanelExtent + 110);
         }
 
@@ -87,23 +88,6 @@ namespace TubeForms
             GD.SystemSettings.TraversingCameraConfiguration.ViewWindow.ViewZoom *= aFactor;
             UpdateControls();
             OnTraversingCameraZoomChanged?.Invoke();
-        }
-
-        private static void AddButton(Control aPanel, string aText, Action aAction)
-        {
-            var button = new Button { Text = aText, AutoSize = true };
-            button.Click += (sender, e) => aAction();
-            aPanel.Controls.Add(button);
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Hide();
-            }
-            base.OnFormClosing(e);
         }
     }
 }
