@@ -43,10 +43,13 @@ namespace TubeWpfControls.Workflow
       initUpdateViewTimer();
       }
 
+    /// <summary>
+    /// Shows and counts into the given order instead; the view timer of the constructor goes on.
+    /// </summary>
     internal void initialize(TubeSystem.Workflow.NetCounters.Order order)
       {
+      Order = order;
       this.DataContext = order;
-      initUpdateViewTimer();
       }
 
     public TubeSystem.Workflow.NetCounters.Order Order { get; private set; }
