@@ -201,5 +201,33 @@ namespace TubeScan
 				}
 			}
 
+		/// <summary>
+		/// Shows the image of the given buffer moved up by registrationY lines, so the line that
+		/// matched the reference stands at the top (a negative value moves it down); the lines that
+		/// move in are black. The copy is taken under the buffer's read lock on the calling (camera)
+		/// thread and written into the bitmap on the window's thread.
+		/// </summary>
+		private void ShowTraversingCameraImage(int imageIndex, int registrationY)
+			{
+			int shift = Math.Max(-imageHeight, Math.Min(imageHeight, registrationY));
+			int rows = imageHeight - Math.Abs(shift);
+			byte[] pixels = new byte[imageSize];
+			var imageLock = GD.Memory.TraversingCameraImageReaderWriterLockSlims[imageIndex];
+			imageLock.EnterReadLock();
+			try
+				{
+				GD.Memory.TraversingCameraImages[imageIndex].ReadRectangle(0, Math.Max(shift, 0), imageStride, rows, pixels);
+				}
+			finally
+				{
+				imageLock.ExitReadLock();
+				}
+			if (shift < 0)
+				{
+				Array.Copy(pixels, 0, pixels, -shift * imageStride, rows * imageStride);
+				Array.Clear(pixels, 0, -shift * imageStride);
+				}
+			Dispatcher.BeginInvoke(new Action(() => imageWriteableBitmap.WritePixels(sourceRect, pixels, imageStride, 0)));
+			}
 		}
 	}

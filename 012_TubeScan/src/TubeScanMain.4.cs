@@ -720,7 +720,7 @@ namespace TubeScan
 
             if (GD.Production.RunCoarseInspection)
             {
-                _WPFClearDefectImage();
+                _inv_WPFClearDefectImage();
                 defectWindowWPF.Show();
             }
             panel_RepeatZone.Enabled = false;
