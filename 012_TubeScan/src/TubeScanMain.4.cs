@@ -129,7 +129,7 @@ namespace TubeScan
             {
                 // Exceptions are only logged so that the completion event below is always raised,
                 // even when drawing fails.
-                ShowImageInStrobeWindow(liveBuffer, defectBuffer, showDefectBuffer, registrationX, 0, 0, GD.Settings.StripeWidthTotalNumberOfUsedPixels, top, defectTop, showHeight, PixelFormat.Bgr32, showLiveImage, wasteInfo);
+                _inv_ShowImageInStrobeWindow(liveBuffer, defectBuffer, showDefectBuffer, registrationX, 0, 0, GD.Settings.StripeWidthTotalNumberOfUsedPixels, top, defectTop, showHeight, PixelFormat.Bgr32, showLiveImage, wasteInfo);
             }
             catch (Exception e)
             {
@@ -192,7 +192,7 @@ namespace TubeScan
                 // correction during running production.
                 if (!keepControlPanelDisabled)
                 {
-                    SetControlPanelEnabledState(true);    
+                    _inv_SetControlPanelEnabledState(true);    
                 }            
             }
         }
@@ -266,7 +266,7 @@ namespace TubeScan
                     if (buffer.ColumnsInUse > 0 && buffer.RowsInUse > 0 &&
                         CheckIfNothingToInspect(buffer))
                     {
-                        ShowNothingToInspectDialogBox();
+                        _inv_ShowNothingToInspectDialogBox();
                     }
                     UseShadowBufferInspectionZones = inspectionZonesContainsZeros;
                     NewInspectionZonesReady = true;
@@ -308,7 +308,7 @@ namespace TubeScan
                     this.Invoke(new Action(() => _GenerateMinMaxImagesAndInspectionZonesThreadStop()), null);
                     return;
                 }
-                SetControlPanelEnabledState(true);
+                _inv_SetControlPanelEnabledState(true);
 
                 // enable inspection button after complete calculation
                 button_Inspection.Enabled = CurrentInspectionEnabledStatus;
@@ -335,7 +335,7 @@ namespace TubeScan
                 button_Inspection.Enabled = false;
                 if (GD.Production.ZoneProcessing.AutoMatrixDetectionEnabled)
                 {
-                    SetControlPanelEnabledState(false); // Set this only if Auto Matrix Detection will likely be performed 
+                    _inv_SetControlPanelEnabledState(false); // Set this only if Auto Matrix Detection will likely be performed 
                 }
             }
             catch
@@ -375,7 +375,7 @@ namespace TubeScan
             GD.Settings.UserControlWindowScaleWidth = (Single)(pictureBox_ReferenceImage.Width) / GD.Settings.StripeWidthTotalNumberOfUsedPixels;
             var sw = new Stopwatch();
             
-            SetControlPanelEnabledState(false);
+            _inv_SetControlPanelEnabledState(false);
             
             sw.Start();
 
@@ -418,7 +418,7 @@ namespace TubeScan
             // sets it again is not overwritten afterwards.
             pendingLabelTopShift = false;
 
-            SetControlPanelEnabledState(false);
+            _inv_SetControlPanelEnabledState(false);
 
             zoneProcessing.StartAutoMatrixDetectionAsync(autoMatrixDetectionAsyncTaskArguments);
 

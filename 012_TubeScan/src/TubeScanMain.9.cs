@@ -414,7 +414,7 @@ namespace TubeScan
 
 				// The next repeat starts one averaged repeat height below the registered top line
 				// of this one, so registration drift is followed rather than accumulated.
-				nextUsedLine = lBitmapRingBufferRegion.ApplyOffset(lBitmapRingBufferRegion.TopLine, dynRepeatHeightAverage);
+				nextUsedLine = (int)lBitmapRingBufferRegion.ApplyOffset(lBitmapRingBufferRegion.TopLine, dynRepeatHeightAverage);
 
 				int lNewTriggerPosition_lines;
 				long lNewTriggerAbsolutePositions_lines;

@@ -112,6 +112,13 @@ namespace TubeWpfControls.RollMap
 		}
 
 		/// <summary>
+		/// The roll map settings' direction (TubeBase) is the same thing by value.
+		/// </summary>
+		public static explicit operator RollDirection(TubeBase.nqRollMapConfiguration.RollmapSettingsRollDirection val) => (RollDirection)(int)val;
+
+		public static explicit operator TubeBase.nqRollMapConfiguration.RollmapSettingsRollDirection(RollDirection rollDirection) => (TubeBase.nqRollMapConfiguration.RollmapSettingsRollDirection)rollDirection.value;
+
+		/// <summary>
 		/// The array is built on the first call and then cached, so instances added later would not
 		/// show up in it.
 		/// </summary>
