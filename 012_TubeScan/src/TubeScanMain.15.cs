@@ -6,11 +6,16 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
+using System.ServiceModel;
 using System.Windows.Forms;
+using RemotableObjects.WcfService.Implementation;
+using RemoteCore.WCF.ClientServer;
+using RemoteCore.WCF.Configuration;
 using TubeBase;
 using TubeHardware;
 using TubeInterop;
@@ -199,6 +204,69 @@ namespace TubeScan
             aDefectiveRepeatCounterTotal = pdfRollDefectHistory.GetDefectiveRepeatCounterTotal(TubeBase.GD.Settings.CountLabelsAsBadWhenInspectionIsOff);
 
             machineStopped = TubeBase.GD.Production.MachineStopped;
+        }
+
+        /// <summary>
+        /// The defect file of the running roll, whose index the file service hands out.
+        /// </summary>
+        private static TubeRecorder.DefectFile.nqDefectFile exposedDefectFile;
+
+        private static void ExposeDefectFileToService(TubeRecorder.DefectFile.nqDefectFile aDefectFile)
+        {
+            exposedDefectFile = aDefectFile;
+        }
+
+        /// <summary>
+        /// Creates the defect data. With /Server the six services are opened on net.tcp, on this machine for
+        /// Local and on its network name for Network, their data in the registered binary types (a form whose
+        /// message limits are raised: net counters of many lanes exceed WCF's defaults), each answered here.
+        /// </summary>
+        private static DefectsData CreateDefectsDataInstanceAsServer(nqServerMode aServerMode)
+        {
+            DefectsData defectsData = new DefectsData(DefectPresentersRegistrarInstance, BookmarksPresentersRegistrarInstance);
+            if (aServerMode == nqServerMode.None)
+                return defectsData;
+
+            defectsData.ReadAllMachineCounters += DefectsData_ReadAllMachineCounters;
+            ServiceTypeDescriptor.TcpHost = aServerMode == nqServerMode.Network ? Dns.GetHostName() : "localhost";
+            var form = WcfDataContractType.CustomDataContractSerializer;
+            var types = nqRegisterKnownBinaryTubeScanTypes.Instance;
+            var tcpSecurity = SecurityMode.None;
+            var pipeSecurity = NetNamedPipeSecurityMode.None;
+
+            dataServiceHost = Server.MakeWcfDataService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity, defectsData);
+            ((WcfDataService)dataServiceHost.SingletonInstance).GetAllMachineCountersEvt += () => DataServer_GetAllMachineCountersEvt(defectsData);
+            fileServiceHost = Server.MakeWcfFileService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity);
+            ((WcfFileService)fileServiceHost.SingletonInstance).GetAllIndexDataEvt += () => exposedDefectFile.GetAllIndexData();
+            ((WcfFileService)fileServiceHost.SingletonInstance).GetNewIndexDataEvt += () => exposedDefectFile.GetNewIndexData();
+            configServiceHost = Server.MakeWcfConfigService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity);
+            ((WcfConfigService)configServiceHost.SingletonInstance).GetLaneInfoEvt += ConfigServer_GetLaneInfoEvt;
+            ((WcfConfigService)configServiceHost.SingletonInstance).GetStaticSizesEvt += ConfigServer_GetStaticSizesEvt;
+            rollHistoryServiceHost = Server.MakeWcfRollHistoryService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity);
+            ((WcfRollHistoryService)rollHistoryServiceHost.SingletonInstance).GetAllRollDataEvt += RollHistoryServer_GetAllRollDataEvt;
+            jobServiceHost = Server.MakeWcfJobService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity);
+            ((WcfJobService)jobServiceHost.SingletonInstance).GetAllJobDataEvt += JobServer_GetAllJobDataEvt;
+            workflowServiceHost = Server.MakeWcfWorkflowService(form, true, types, TransferMode.Buffered, tcpSecurity, false, pipeSecurity);
+            ((WcfWorkflowService)workflowServiceHost.SingletonInstance).UpdateNetCountersEvt += WorkflowServer_UpdateNetCountersEvt;
+            return defectsData;
+        }
+
+        /// <summary>
+        /// The machine counters of the defect data, in the order GetAllMachineCounters gives them.
+        /// </summary>
+        private static Stream DataServer_GetAllMachineCountersEvt(DefectsData defectsData)
+        {
+            defectsData.GetAllMachineCounters(out bool machineStopped, out ProductionStateId state, out int clearCounter, out double position,
+                out int repeats, out int labels, out int goodLabels, out int defectiveLabels, out int goodRepeats, out int defectiveRepeats);
+            MemoryStream result = new MemoryStream();
+            BinaryWriter bw = new BinaryWriter(result);
+            bw.Write(machineStopped);
+            bw.Write((int)state);
+            bw.Write(clearCounter);
+            bw.Write(position);
+            foreach (int counter in new[] { repeats, labels, goodLabels, defectiveLabels, goodRepeats, defectiveRepeats })
+                bw.Write(counter);
+            return result;
         }
         #endregion
 

@@ -15,6 +15,12 @@ namespace RemoteCore.WCF.ClientServer
 
         public static readonly Dictionary<Type, ServiceTypeDescriptor> Descriptors;
 
+        /// <summary>
+        /// Host of the net.tcp addresses: this machine by its loopback name, or by its network name where the
+        /// services are served to other machines.
+        /// </summary>
+        public static string TcpHost = "localhost";
+
         static ServiceTypeDescriptor()
         {
             Descriptors = InitilaizeDescriptors();
@@ -27,7 +33,7 @@ namespace RemoteCore.WCF.ClientServer
                 return String.Format(string.Format("net.pipe://localhost/{0}", UriName));
             }
 
-            return String.Format(string.Format("net.tcp://localhost:{0}/{1}", UriPort, UriName));
+            return String.Format(string.Format("net.tcp://{2}:{0}/{1}", UriPort, UriName, TcpHost));
         }
 
         public Uri GeClientBindingAddress(bool useTcp)
