@@ -472,8 +472,8 @@ namespace TubeScan
 		{
 			if (traversingCameraControlWindow == null)
 				return;
-			// The close handler is attached on every call, so a window shown more than once gets
-			// it more than once.
+			// The close handler is attached once, however often the window is shown.
+			traversingCameraControlWindow.FormClosed -= traversingCameraControlWindow_FormClosed;
 			traversingCameraControlWindow.FormClosed += traversingCameraControlWindow_FormClosed;
 			traversingCameraControlWindow.Show();
 			traversingCameraControlWindow.BringToFront();
