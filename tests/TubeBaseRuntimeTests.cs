@@ -152,13 +152,23 @@ namespace Tests
       Assert.True(running.Wait(5000));
       Assert.Equal(1, nqDataProcessingThreadFactory.Instance.RunningThreadsCount);
 
+      // The window's closing continues through the context of the thread that made the termination thread.
       var continued = new ManualResetEventSlim();
       int runningWhenContinued = -1;
-      nqSystemThreadsTerminationThreadFactory.Instance.CreateThread(id =>
+      SynchronizationContext before = SynchronizationContext.Current, window = new SynchronizationContext();
+      SynchronizationContext.SetSynchronizationContext(window);
+      try
       {
-        Volatile.Write(ref finish, true);
-        nqBaseThread.TerminateThread(ref worker, 5000);
-      }, id => { runningWhenContinued = nqDataProcessingThreadFactory.Instance.RunningThreadsCount; continued.Set(); }).Start();
+        nqSystemThreadsTerminationThreadFactory.Instance.CreateThread(id =>
+        {
+          Volatile.Write(ref finish, true);
+          nqBaseThread.TerminateThread(ref worker, 5000);
+        }, id => { runningWhenContinued = nqDataProcessingThreadFactory.Instance.RunningThreadsCount; Assert.Same(window, SynchronizationContext.Current); SynchronizationContext.Current.Post(state => continued.Set(), null); }).Start();
+      }
+      finally
+      {
+        SynchronizationContext.SetSynchronizationContext(before);
+      }
 
       Assert.True(continued.Wait(5000));
       Assert.Equal(0, runningWhenContinued);

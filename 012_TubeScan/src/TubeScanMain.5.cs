@@ -204,8 +204,8 @@ namespace TubeScan
                 // The thread name is captured here because inside the posted callback
                 // Thread.CurrentThread would be the target context's thread.
                 string callingThreadName = Thread.CurrentThread.Name;
-                // Posts the exception to the current synchronization context for reporting; a
-                // thread with no context leaves SynchronizationContext.Current null.
+                // Posts the exception for reporting to the synchronization context the thread
+                // was made with, the window's.
                 SynchronizationContext.Current.Post(new SendOrPostCallback((object state) => nqExceptionHandler.HandleExceptionWithID(callingThreadName, ex, aThreadId)), null);
             }
             catch (Exception ex)

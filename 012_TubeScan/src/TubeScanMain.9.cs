@@ -136,8 +136,8 @@ namespace TubeScan
 			{
 				nqLog.LogException(ex);
 				string threadName = Thread.CurrentThread.Name;
-				// SynchronizationContext.Current can be null on a plain worker thread. The
-				// exception is logged first, so the log entry exists even if posting fails.
+				// The exception is logged first, then reported through the synchronization
+				// context the thread was made with.
 				SynchronizationContext.Current.Post(obj =>
 				{
 					nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID);

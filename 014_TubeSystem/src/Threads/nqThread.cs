@@ -4,7 +4,9 @@ namespace TubeSystem
 {
     /// <summary>
     /// A worker thread made by a thread factory; the factory counts it as running from Start until
-    /// its body returns. Its stop continuation, if any, runs on the thread after the body.
+    /// its body returns. Its stop continuation, if any, runs on the thread after the body. Body and
+    /// continuation see the synchronization context of the thread that made it, through which they
+    /// post their results and errors to that thread.
     /// </summary>
     public class nqThread : nqBaseThread
     {
@@ -13,6 +15,7 @@ namespace TubeSystem
         private readonly nqThreadBody body;
         private readonly nqThreadFactoryBase factory;
         private readonly nqThreadStop stop;
+        private readonly SynchronizationContext context = SynchronizationContext.Current;
 
         /// <summary>
         /// Numbers every thread made, across all factories, from 1; the body gets it as its id.
@@ -41,6 +44,7 @@ namespace TubeSystem
 
         private void Run()
         {
+            SynchronizationContext.SetSynchronizationContext(context);
             try
             {
                 body(uniqueSequencyID);
