@@ -1,5 +1,7 @@
 using TubeBase;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace TubeScan
 {
     /// <summary>
