@@ -50,6 +50,7 @@ namespace Tests
       GD.Settings.PhysicalRepeatHeight_mm = 123.4;
       GD.Settings.MirrorLeftRight = true;
       GD.Settings.LRDefectWindowDefectImageMonoColor = 0xFF00FF00;
+      GD.Settings.CameraSerialNumberOfCameraIDMinus1[1] = "4102779513";
       GD.SystemSettings.bMetric = false;
       GD.SystemSettings.CurrentLanguage = nqLanguage.Dutch;
       GD.SystemSettings.RollmapConfiguration.RollmapDirection = nqRollMapConfiguration.RollmapSettingsRollDirection.RightLeft;
@@ -71,6 +72,9 @@ namespace Tests
       Assert.Equal(123.4, GD.Settings.PhysicalRepeatHeight_mm);
       Assert.True(GD.Settings.WebViewingSetting.MirrorLeftRight);
       Assert.Equal(0xFF00FF00, GD.Settings.LRDefectWindowDefectImageMonoColor);
+      // A camera ID without a serial number keeps its place.
+      Assert.Equal(new[] { null, "4102779513", null }, GD.Settings.CameraSerialNumberOfCameraIDMinus1.Take(3));
+      Assert.Equal(tsSettings.MaxNumberOfStripeCameras, GD.Settings.CameraSerialNumberOfCameraIDMinus1.Length);
       Assert.False(GD.SystemSettings.bMetric);
       Assert.Equal(nqLanguage.Dutch, GD.SystemSettings.CurrentLanguage);
       Assert.Equal(Color.Teal.ToArgb(), GD.SystemSettings.ZoneProcessingConfiguration.MatrixColor.ToArgb());

@@ -29,6 +29,7 @@ namespace TubeStorage.Xml
     }
 
     internal const string TypeAttribute = "type";
+    internal static readonly XName Nil = XNamespace.Get("http://www.w3.org/2001/XMLSchema-instance") + "nil";
 
     /// <summary>
     /// Writes the object to the file, creating its folder. The application name and version go
@@ -42,6 +43,7 @@ namespace TubeStorage.Xml
         var root = ToElement(XmlConvert.EncodeLocalName(obj.GetType().Name), obj.GetType(), obj);
         root.SetAttributeValue("application", application);
         root.SetAttributeValue("version", version);
+        root.SetAttributeValue(XNamespace.Xmlns + "xsi", Nil.NamespaceName);
 
         string folder = Path.GetDirectoryName(Path.GetFullPath(fileName));
         Directory.CreateDirectory(folder);
@@ -85,8 +87,9 @@ namespace TubeStorage.Xml
         Type itemType = XmlMembers.ItemType(type);
         foreach (object item in list)
         {
-          if (item != null)
-            element.Add(ToElement(XmlMembers.ItemName(item.GetType() == itemType ? itemType : item.GetType()), itemType, item));
+          // A null item keeps its place, marked nil as XmlSerializer does.
+          element.Add(item != null ? ToElement(XmlMembers.ItemName(item.GetType() == itemType ? itemType : item.GetType()), itemType, item)
+            : new XElement(XmlMembers.ItemName(itemType), new XAttribute(Nil, true)));
         }
       }
       else
@@ -132,6 +135,8 @@ namespace TubeStorage.Xml
 
     private static object FromElement(XElement element, Type declared)
     {
+      if ((bool?)element.Attribute(CustomXmlSerializer.Nil) == true)
+        return null;
       Type type = declared;
       var typeName = (string)element.Attribute(CustomXmlSerializer.TypeAttribute);
       if (typeName != null)
