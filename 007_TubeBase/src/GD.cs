@@ -56,6 +56,16 @@ namespace TubeBase
         public static tsMemory Memory;
 
         /// <summary>
+        /// The settings of the program's config folder are there from GD's first use on: the
+        /// start reads their language, trace switches and stripe width before the main window
+        /// loads them again.
+        /// </summary>
+        static GD()
+        {
+            ReInitFromDirectory(nqDirectory.pathRenlatixConfig, false, true, 0, false);
+        }
+
+        /// <summary>
         /// The config folder the settings came from, where they are saved; the program's config
         /// folder until one is loaded.
         /// </summary>

@@ -409,6 +409,7 @@ namespace TubeScan
 				if (GD.StartParams.langSave)
 					{
 					GD.SystemSettings.CurrentLanguage = GD.StartParams.CurrentLanguage.Value;
+					GD.SaveSettings();
 					}
 
 
@@ -422,6 +423,7 @@ namespace TubeScan
 						GD.SystemSettings.LogTraceInfos = false;
 						GD.SystemSettings.LogTraceDebugs = false;
 						GD.SystemSettings.LogTraceTimings = false;
+						GD.SaveSettings();
 						}
 					else
 						{
