@@ -133,7 +133,7 @@ namespace Tests
       GD.ReInitFromDirectory(config, true, false, 1024, false);
       GD.SystemSettings.CylinderSettings.AddRange(new[]
       {
-        new nqCylinderSetting { Name = "b 500", UserEnteredLength_mm = 500, LengthOffset_mm = 0.5 },
+        new nqCylinderSetting { Name = "b 500", UserEnteredLength_mm = 500 },
         new nqCylinderSetting { Name = "A 640", UserEnteredLength_mm = 640 },
       });
       GD.SaveCylinderSettings();
@@ -150,6 +150,9 @@ namespace Tests
       };
       GD.SystemSettings.TraversingCameraCalibrationSettings.SupportingPoints = points.Select(p => p.Copy()).ToList();
       GD.SaveTCCalibrationSettings();
+      // A cylinder's offset that the traversing camera corrected is kept by the save at exit.
+      GD.SystemSettings.CylinderSettings.ElementFromName("b 500").LengthOffset_mm = 0.5;
+      GD.SaveSettings();
 
       GD.Settings = new tsSettings();
       GD.ReInitFromDirectory(config, true, false, 1024, false);

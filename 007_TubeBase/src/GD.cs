@@ -163,12 +163,12 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Writes the settings (system settings inside) to the config folder, stamped with the
-        /// program version and the time.
+        /// Writes the settings (system settings inside, stamped with the program version and the
+        /// time), the cylinders and the calibration to the config folder.
         /// </summary>
         public static void SaveSettings()
         {
-            SaveSettingsTo(ConfigDirectory);
+            SaveAllSettings(null);
         }
 
         /// <summary>
