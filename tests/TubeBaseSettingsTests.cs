@@ -96,15 +96,31 @@ namespace Tests
       {
         GD.ReInitFromDirectory(config, true, false, 1024, false);
         GD.Settings.NumberOfLanes = 4;
+        GD.Settings.StripeWidthPerCamera = 8;
         GD.SystemSettings.bMetric = false;
         GD.SystemSettings.CylinderSettings.Add(new nqCylinderSetting { Name = "C1", UserEnteredLength_mm = 600 });
         GD.SaveAllSettings(null);
+        GD.ReInitFromDirectory(config, true, false, 1024, false);
+
+        // The reference goes into the job as loading the job reads it: the repeats with the
+        // invisible lines before and after them.
+        int extra = GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat;
+        var reference = new Bitmap(8, 2 * 30 + 2 * extra);
+        reference.SetPixel(5, extra + 31, Color.Red);
+        GD.Memory.mReference.FromBitmap(reference, -extra);
+        GD.Memory.mReference.RowsInUse = 30;
+        GD.Production.ReferenceImagePresent = true;
 
         GD.Settings.NumberOfLanes = 6;
         GD.Settings.PhysicalRepeatHeight_mm = 250;
         GD.SaveJob("Job1");
         string job = Path.Combine(nqDirectory.pathJobs, "Job1");
         Assert.Null(XDocument.Load(Path.Combine(job, nqFile.DefinitionUserSettingsFileName)).Root.Element("mSystemSettings"));
+        using (var saved = new Bitmap(Path.Combine(job, nqFile.ReferenceFileName)))
+        {
+          Assert.Equal(reference.Size, saved.Size);
+          Assert.Equal(Color.Red.ToArgb(), saved.GetPixel(5, extra + 31).ToArgb());
+        }
 
         GD.ReInitFromDirectory(config, true, false, 1024, false);
         Assert.Equal(4, GD.Settings.NumberOfLanes);
@@ -123,6 +139,7 @@ namespace Tests
       }
       finally
       {
+        GD.Production.ReferenceImagePresent = false;
         nqDirectory.BasePath = basePath;
       }
     }

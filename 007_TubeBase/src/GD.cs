@@ -210,14 +210,19 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Writes the user settings and the zone pixel map into the job's folder below the jobs
-        /// folder.
+        /// Writes the user settings, the zone pixel map and the reference image (its repeats with
+        /// the invisible lines before and after them, as loading a job reads it) into the job's
+        /// folder below the jobs folder.
         /// </summary>
         public static void SaveJob(string aJobName)
         {
+            string folder = Path.Combine(nqDirectory.pathJobs, aJobName);
             Settings.Version = nqTubeScanVersion.TubeScanAssemblyVersion;
-            Write(Settings.CopyWithoutSystemSettings(), Path.Combine(nqDirectory.pathJobs, aJobName), nqFile.DefinitionUserSettingsFileName);
-            Production.ZoneProcessing?.SaveZonePixelMap(Path.Combine(nqDirectory.pathJobs, aJobName));
+            Write(Settings.CopyWithoutSystemSettings(), folder, nqFile.DefinitionUserSettingsFileName);
+            Production.ZoneProcessing?.SaveZonePixelMap(folder);
+            int extra = Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat;
+            if (Memory != null && Production.ReferenceImagePresent)
+                TubeSystem.nqUtilities.SaveBuffer(Memory.mReference, folder, nqFile.ReferenceFileName, -extra, SystemSettings.RepeatsInReferenceImage * Memory.mReference.RowsInUse + extra);
         }
 
         /// <summary>
