@@ -177,6 +177,15 @@ namespace Tests
         settings.Controls.Find("NumberOfParallelFeedsInAlgorithms", true).Single().Text = "3";
         Assert.Equal((9, 3, 1), (GD.Settings.DefectInspectionSetting.GridX, GD.Settings.NumberOfParallelFeedsInAlgorithms, feedsChanged));
 
+        // The main window takes a changed view over (acquisition paused) through the system provider.
+        var views = new System.Collections.Generic.List<(bool, bool)>();
+        Action<nqWebViewingSetting, bool> view = (setting, leftRight) => views.Add((setting.MirrorLeftRight, leftRight));
+        GD.SystemProvider.ChangeWebViewingSetting += view;
+        ((CheckBox)settings.Controls.Find("MirrorLeftRight", true).Single()).Checked = true;
+        GD.SystemProvider.ChangeWebViewingSetting -= view;
+        Assert.Equal(new[] { (true, true) }, views);
+        Assert.False(GD.Settings.MirrorLeftRight);
+
         // Closing hides the window and saves the settings into the config folder.
         settings.ExternalClose();
         Assert.False(settings.Visible);

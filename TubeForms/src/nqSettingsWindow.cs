@@ -37,6 +37,9 @@ namespace TubeForms
         private readonly nqFieldPanel traversingCameraFields = new nqFieldPanel();
         private readonly Label labelInfos = new Label { Dock = DockStyle.Bottom, Height = 60 };
         private bool changed;
+        // The stripe camera view as edited: the main window takes it over through GD.SystemProvider,
+        // with acquisition paused.
+        private nqWebViewingSetting webViewing;
 
         public event Action NumberOfParallelFeedsInAlgorithmsChanged;
         public event Action EventCatchLiveAverageImage;
@@ -68,7 +71,9 @@ namespace TubeForms
             FormHelper.AddButton(AddPage(generalPage, generalFields), "Terminate system threads", () => EventTerminateSystemThreads?.Invoke());
             generalPage.Controls.Add(labelInfos);
 
-            visionFields.Add(() => GD.Settings, "MirrorLeftRight", "MirrorUpDown", "RotateLiveImage", "InvertEncoderDirection", "CameraResolution_mm",
+            CopyWebViewing();
+            visionFields.Add(() => webViewing, "MirrorLeftRight", "MirrorUpDown", "RotateLiveImage", "InvertEncoderDirection");
+            visionFields.Add(() => GD.Settings, "CameraResolution_mm",
                 "StripeCamera_StaticStripeCorrectionFactor", "ColorSaturationU", "ColorSaturationV", "bWhiteBalance", "WhiteBalRedAverage",
                 "WhiteBalGreenAverage", "WhiteBalBlueAverage", "bDeSkew", "FlashDurationIndex", "LRDefectWindowReferenceImageOpacityInPercent");
             visionFields.Add(() => GD.SystemSettings, "EnableStripeCamerasMissingTriggerDetection", "NumberOfMissingTriggerAsEmergencyError");
@@ -145,6 +150,7 @@ namespace TubeForms
         /// </summary>
         public void ReloadData(bool aUserSettingsReloaded, bool aSystemSettingsReloaded)
         {
+            CopyWebViewing();
             foreach (nqFieldPanel fields in new[] { generalFields, visionFields, inspectionFields, traversingCameraFields })
                 fields.Reload();
             UpdateInfos();
@@ -205,10 +211,10 @@ namespace TubeForms
                     NumberOfParallelFeedsInAlgorithmsChanged?.Invoke();
                     break;
                 case "MirrorLeftRight":
-                    EventChangeLeftRightMirrorMode?.Invoke();
-                    break;
+                case "MirrorUpDown":
                 case "RotateLiveImage":
-                    GD.SystemProvider.RaiseStripeCameraImageRotationChangedEvent();
+                case "InvertEncoderDirection":
+                    GD.SystemProvider.RaiseChangeWebViewingSetting(webViewing, aName == "MirrorLeftRight");
                     break;
                 case "CameraToDefect_mm":
                     GD.SystemProvider.RaiseCameraToDefectChanged();
@@ -217,6 +223,12 @@ namespace TubeForms
                     GD.SystemProvider.RaiseTargetPositionChanged();
                     break;
             }
+        }
+
+        private void CopyWebViewing()
+        {
+            webViewing = new nqWebViewingSetting { MirrorLeftRight = GD.Settings.MirrorLeftRight, MirrorUpDown = GD.Settings.MirrorUpDown,
+                RotateLiveImage = GD.Settings.RotateLiveImage, InvertEncoderDirection = GD.Settings.InvertEncoderDirection };
         }
 
         /// <summary>
