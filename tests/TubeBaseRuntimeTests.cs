@@ -3,16 +3,23 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Drawing;
+using System.Runtime.InteropServices;
 using AuxiliaryFunctions;
+using Native;
 using TubeBase;
+using TubeBase.ImageProcessing;
 using TubeBase.SystemQueues;
+using TubeHardware;
+using TubeScan;
 using TubeSystem;
 using TubeSystem.Threads.DataProcessing;
 using Xunit;
 
 namespace Tests
 {
-  /// <summary>GD's runtime: signal queues, the repeat height, the task queue, the main memory, the termination thread.</summary>
+  /// <summary>GD's runtime: signal queues, the repeat height, the task queue, the main memory, the termination thread,
+  /// the camera thread on the uEye stand-in, the snapshot recording.</summary>
   [Collection("GD")]
   public class TubeBaseRuntimeTests
   {
@@ -172,6 +179,143 @@ namespace Tests
 
       Assert.True(continued.Wait(5000));
       Assert.Equal(0, runningWhenContinued);
+    }
+
+    [Fact]
+    public void CameraThreadStartsWithGDsValuesQueuesTheStripesAndReachesTheSignalTheCameraPasses()
+    {
+      string basePath = nqDirectory.BasePath, dir = Path.Combine(Path.GetTempPath(), "camera-" + Guid.NewGuid().ToString("N"));
+      SynchronizationContext context = SynchronizationContext.Current;
+      nqDirectory.BasePath = dir;
+      uEyeScanThreadClass thread = null;
+      var reached = new List<long>();
+      nqRingBufferWithPriority<nqSignalEntry, long>.ReachedSignalHandler onReached = (s, camera, position) => reached.Add(camera);
+      try
+      {
+        // TubeScanMain_Load, InitializeAfterGDLoad
+        Directory.CreateDirectory(nqDirectory.pathRenlatixConfig);
+        // the stripe camera's parameter and white balance files
+        File.WriteAllText(Path.Combine(nqDirectory.pathRenlatixConfig, "ueye_SIM1280C_Stripe_0000000001.ini"), "");
+        using (var white = new Bitmap(8, 8))
+          white.Save(Path.Combine(nqDirectory.pathRenlatixConfig, "whtbal_SIM1280C_Stripe_0000000001.bmp"), System.Drawing.Imaging.ImageFormat.Bmp);
+        GD.ReInitFromDirectory(nqDirectory.pathRenlatixConfig, true, false, 1024, false);
+        // made where the window's context is (xunit's would wait for the thread's open operation)
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        thread = new uEyeScanThreadClass(GD.Settings.NumberOfStripeCamerasExpected, GD.SystemSettings.TraversingCameraExpected, GD.StartParams.UseSimulation,
+          GD.SystemSettings.EnableStripeCamerasMissingTriggerDetection, GD.SystemSettings.TraversingCameraConfiguration.StepperMotor);
+        SynchronizationContext.SetSynchronizationContext(context);
+        I2C.RegisterAddressForI2COnStripeCamera = GD.SystemSettings.I2CRegisterAddress;
+        thread.InitCameras(new Dictionary<byte, nqEye.SerialPortType> { { 100, nqEye.SerialPortType.sptI2CxCP }, { 66, nqEye.SerialPortType.sptI2CxLE }, { 98, nqEye.SerialPortType.sptI2CxLE } },
+          GD.SystemSettings.StripeCameraConfiguration.ReconnectTimeout_ms, CameraSettings.Instance, GD.Settings.IlluminationSettingsDigitalStrobe,
+          GD.Settings.IlluminationSettingsEagleView, GD.SystemSettings.HardwareDefinition.HasFpgaType5M570, GD.Settings.ScanModeInspectionSetting.StripeCamera_EncoderStripeOffset_pulses,
+          GD.Settings.StripeCamera_EncoderStripeHeightWithOffset_pulses, 2, GD.SystemSettings.BayerFilter.ColorConversionMode,
+          GD.SystemSettings.TraversingCameraConfiguration.CameraImage.BayerFilter.ColorConversionMode, uint.MaxValue, GD.Settings.NoOfStripeBuffers, GD.Settings.MirrorLeftRight,
+          GD.Settings.MirrorUpDown, GD.Production.SoftwareTriggerForStripeCamerasEnabled, GD.Settings.NumberOfStripeCamerasExpected, GD.Settings.GetFullNumberOfCamerasExpected(),
+          out GD.Settings.StripeWidthPerCamera, GD.Settings.CameraStripeHeight_lines, GD.Settings.ScanModeInspectionSetting.GlobalStripeOffset, GD.Settings.StripeOffsets,
+          GD.SystemSettings.StripeCameraConfiguration.HiddenCameraAoiExtensionBottom, 200, out uint timeOutVFD_ms, GD.StartParams.UseSimulation,
+          GD.StartParams.ForceUseRealTraversingCameraDuringSimulation, GD.SystemSettings.TraversingCameraExpected, GD.StartParams.TcGuiSimulation,
+          GD.Settings.CameraSerialNumberOfTraversingCamera, ref GD.Settings.cameraSerialNumberOfTraversingCamera, GD.Settings.CameraSerialNumberOfCameraIDMinus1,
+          GD.SystemSettings.CameraMasterGains, GD.SystemSettings.CameraGainBoosts, out GD.Settings.CameraSensorHeightOfStripeCameras,
+          GD.Settings.NumberOfCameraDriverImageBuffersForTraversingCamera, out GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ImageWidth,
+          out GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ImageHeight, GD.Settings.StripeWidthTotal, GD.Settings.MaxCameraRepeatHeight_lines,
+          GD.Settings.NumberOfTubeScanImageBuffersForTraversingCamera, GD.Settings.ColorSaturationU, GD.Settings.ColorSaturationV, GD.TCProduction.SoftwareTriggerEnabled,
+          GD.Settings.WebViewingSetting.TraversingCameraMirrorLeftRight, GD.Settings.WebViewingSetting.TraversingCameraMirrorUpDown,
+          GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ColorSaturationU, GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ColorSaturationV,
+          GD.Settings.TraversingCameraCameraMasterGainFactor, GD.SystemSettings.TraversingCameraConfiguration.StepperMotor, GD.SystemSettings.StripeCameraConfiguration.CameraHShift,
+          GD.SystemSettings.StripeCameraConfiguration.CameraVShift, GD.StartParams.InputSimulationDelayMS, GD.Settings.CameraStripeHeight_lines,
+          GD.StartParams.InputSimulationPixelWidth, GD.StartParams.InputSimulationStreamFileNamePattern);
+        thread.InitializeAveragingTask();
+        GD.Settings.InitAfterCameraInitialization();
+        GD.Production.InitAfterCameraInitializiation();
+        // uEyeThread_ReinitMainMemory
+        var image = GD.SystemSettings.TraversingCameraConfiguration.CameraImage;
+        if (tsMemory.IsTooSmall(GD.Memory, GD.Settings.StripeWidthTotal, GD.Settings.MaxCameraRepeatHeight_lines, GD.Settings.NumberOfStripeCamerasExpected, GD.Settings.StripeWidthPerCamera,
+          GD.Settings.CameraSensorHeightOfStripeCameras, GD.Settings.TraversingCamera_MaxDistanceBetweenImages_StripeCameraLines, GD.Settings.NumberOfTubeScanImageBuffersForTraversingCamera, image.ImageWidth, image.ImageHeight))
+        {
+          Termination.SafeDispose(ref GD.Memory);
+          GD.Memory = new tsMemory(GD.Settings.StripeWidthTotal, GD.Settings.MaxCameraRepeatHeight_lines, GD.Settings.NumberOfStripeCamerasExpected, GD.Settings.StripeWidthPerCamera,
+            GD.Settings.CameraSensorHeightOfStripeCameras, GD.Settings.TraversingCamera_MaxDistanceBetweenImages_StripeCameraLines, GD.Settings.NumberOfTubeScanImageBuffersForTraversingCamera, image.ImageWidth, image.ImageHeight);
+        }
+        thread.stripedBitmapRingBufferSnapshot = GD.Memory.StripedBitmapRingBuffer.CreateCircularSnapShot(0, GD.Memory.StripedBitmapRingBuffer.Height);
+        GD.Production.UpdateNumberOfLinesToSkipFromTopDuringCopyStripe();
+        thread.CalculateColorCorrForStripeCameras(GD.Production.UseWhiteBalanceShadowBuffer, GD.Memory.WhiteBalanceBuffer, GD.Memory.WhiteBalanceShadowBuffer, GD.Settings.WhiteBalBlueAverage,
+          GD.Settings.WhiteBalGreenAverage, GD.Settings.WhiteBalRedAverage, GD.Settings.MirrorUpDown, GD.Settings.MirrorLeftRight, GD.Settings.ScanModeInspectionSetting.BackingBarIsAngled, false);
+        Assert.Equal(GD.Settings.StripeWidthPerCamera, GD.Memory.CurrentStripeWidthPerCamera);
+
+        // a defect signal three stripes ahead of the camera
+        int stripe = GD.Settings.CameraStripeHeight_lines;
+        long start = GD.Statistic.AccumulatedLines0;
+        var signal = Signal(start + 3 * stripe, 7);
+        GD.Production.qDefects.Clear();
+        GD.Production.qDefects.EvtReachedSignal += onReached;
+        GD.Production.qDefects.Enqueue(ref signal);
+        while (SequentialTasks.ConcurrentTasks.TryTake(out _)) { }
+
+        // StartCameraThreadClassObject, ResumeAcquisition
+        thread.MasterCamera.I2C.SendMasterInitialI2CInstructions(-1, GD.Settings.InvertEncoderDirection, GD.SystemSettings.HardwareDefinition.HasFpgaType5M570);
+        GD.SetThreadClassObject(thread);
+        thread.StartCameraThread();
+        SpinWait.SpinUntil(() => thread.GetCurrentStripeCameraState() != uEyeThreadClass.State.NotYetStarted, 5000);
+        thread.ChangeStripeCameraStateSync(uEyeThreadClass.State.Running, false);
+        for (int i = 1; i <= 4; i++)
+        {
+          Assert.True(SequentialTasks.ConcurrentTasks.TryTake(out SequentialTask task, 5000));
+          var stripes = Assert.IsType<NormalInspectionTask>(task);
+          Assert.Equal((stripe, start + i * stripe), (stripes.AcquiredLines[0], stripes.AccumulatedLines[0]));
+        }
+        Assert.Equal(new[] { start + 3 * stripe }, reached);
+        Assert.Equal(0, GD.Production.qDefects.Count());
+      }
+      finally
+      {
+        thread?.StopCameraThread(out bool _, out bool _, true);
+        GD.Production.qDefects.EvtReachedSignal -= onReached;
+        Termination.SafeDispose(ref GD.Memory);
+        GD.Settings = new tsSettings();
+        nqDirectory.BasePath = basePath;
+        Directory.Delete(dir, true);
+      }
+    }
+
+    [Fact]
+    public void SnapshotRecordingWritesTheAcceptedRepeatAndWaitsForTheMinimumDistance()
+    {
+      string dir = Path.Combine(Path.GetTempPath(), "snapshots-" + Guid.NewGuid().ToString("N"));
+      var ring = new ExclusiveNativeBuffer(0, 8, 16, true);
+      ring.Lock();
+      for (int y = 0; y < 16; y++)
+        for (int x = 0; x < 8; x++)
+          Marshal.WriteInt32(ring.MemoryPtr, y * ring.Stride + 4 * x, (y << 8) | x);
+      ring.Unlock();
+      // the repeat wraps round the ring: lines 12..15, 0..3
+      ExclusiveNativeSnapshootBuffer repeat = ring.CreateCircularSnapShot(12, 8);
+      repeat.ColumnsInUse = 8;
+      var stopped = new ManualResetEventSlim();
+      try
+      {
+        using (var recording = new nqSnapshotRecordingClass(new ExclusiveNativeBuffer(1, 8, 10), true, "job", 100, 0.5, dir, (ImageFileFormat)"png"))
+        {
+          recording.ThreadStop += id => stopped.Set();
+          Assert.True(recording.CanAcceptSnapshot(0));
+          recording.AcceptSnaphsot(2000, repeat, 7);
+          SpinWait.SpinUntil(() => recording.CanAcceptSnapshot(2100), 5000);
+          Assert.False(recording.CanAcceptSnapshot(2099));
+        }
+        Assert.True(stopped.Wait(5000));
+        string file = Assert.Single(Directory.GetFiles(dir));
+        Assert.StartsWith("job_", Path.GetFileName(file));
+        Assert.EndsWith("_1.0m_7.png", file);
+        using (var bitmap = new Bitmap(file))
+        {
+          Assert.Equal((8, 8), (bitmap.Width, bitmap.Height));
+          Assert.Equal((12 << 8) | 3, bitmap.GetPixel(3, 0).ToArgb() & 0xFFFFFF);
+          Assert.Equal((3 << 8) | 5, bitmap.GetPixel(5, 7).ToArgb() & 0xFFFFFF);
+        }
+      }
+      finally
+      {
+        Directory.Delete(dir, true);
+      }
     }
   }
 }

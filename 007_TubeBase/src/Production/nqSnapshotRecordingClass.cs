@@ -55,7 +55,7 @@ namespace TubeBase
         /// </summary>
         public bool CanAcceptSnapshot(long aCurrentLastProcessedLines)
         {
-            return !writing && aCurrentLastProcessedLines - lastAcceptedLines >= minimumDistance_lines;
+            return !writing && aCurrentLastProcessedLines >= lastAcceptedLines + minimumDistance_lines;
         }
 
         /// <summary>

@@ -69,7 +69,10 @@ namespace TubeBase
 
         #region roll, job and history
         public RollTicket CurrentRollTicket = RollTicket.Dummy;
-        public int RollCounter;
+        /// <summary>
+        /// The number of the roll in production, from 1; the program counts it on.
+        /// </summary>
+        public int RollCounter = 1;
         public bool JobIsLoaded;
         private string currentlyLoadedJobName;
         public bool UseRollDefectHistoryShadow;
@@ -146,11 +149,10 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// A new roll: the next roll number with the job's repeat layout, its history emptied.
+        /// A new roll: the ticket of roll RollCounter with the job's repeat layout, its history emptied.
         /// </summary>
         public void GenerateNewRollTicket()
         {
-            RollCounter++;
             CurrentRollTicket = new RollTicket(CurrentlyLoadedJobNameOrNoName, RollCounter, CreateRepeatConfig())
             {
                 InspectionMachineSerialNumber = tsProductionLicense.LicenseSystemSN
@@ -389,12 +391,9 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Someone waits for the first stripe camera's stripes.
+        /// The camera thread hands each new traversing camera image to the windows attached to it.
         /// </summary>
-        public bool RaiseNewTraversingCameraImageEvent
-        {
-            get { return NewMasterCameraStripeOnEagleViewEvent != null; }
-        }
+        public bool RaiseNewTraversingCameraImageEvent = true;
 
         private int simulationXOffset;
         public int SimulationXOffset
