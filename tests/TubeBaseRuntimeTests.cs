@@ -182,6 +182,28 @@ namespace Tests
     }
 
     [Fact]
+    public void ARollFinishesInProductionAndTheNextTicketHasTheRollNumberTheProgramCounted()
+    {
+      var state = GD.Production.State;
+      state.Reset();
+      Assert.True(state.ChangeState() && state.ChangeState() && state.IsInProduction);
+      try
+      {
+        GD.Production.RollCounter = 3;
+        GD.Production.GenerateNewRollTicket();
+        var roll = GD.Production.CurrentRollTicket;
+        GD.Production.FinishRoll();
+        Assert.True(state.IsInProduction);
+        Assert.Equal((3, 0), (roll.RollNumber, roll.RepeatCounter));
+        Assert.True(roll.UtcFinishTime >= roll.UtcCreationTime);
+      }
+      finally
+      {
+        state.Reset();
+      }
+    }
+
+    [Fact]
     public void CameraThreadStartsWithGDsValuesQueuesTheStripesAndReachesTheSignalTheCameraPasses()
     {
       string basePath = nqDirectory.BasePath, dir = Path.Combine(Path.GetTempPath(), "camera-" + Guid.NewGuid().ToString("N"));

@@ -178,11 +178,15 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// The roll is done: production goes back to its first state.
+        /// The roll is done: its ticket gets the time and the repeats and defective repeats of its
+        /// history. Production keeps its state, which the program changes on its own.
         /// </summary>
         public void FinishRoll()
         {
-            State.Reset();
+            CurrentRollTicket.LocalFinishTime = DateTime.Now;
+            CurrentRollTicket.UtcFinishTime = CurrentRollTicket.LocalFinishTime.ToUniversalTime();
+            CurrentRollTicket.RepeatCounter = ActiveRollDefectHistory.RepeatCounterTotal;
+            CurrentRollTicket.DefectCounter = ActiveRollDefectHistory.DefectiveRepeatCounterTotal;
         }
         #endregion
 
