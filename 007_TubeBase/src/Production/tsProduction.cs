@@ -69,7 +69,10 @@ namespace TubeBase
 
         #region roll, job and history
         public RollTicket CurrentRollTicket = RollTicket.Dummy;
-        public int RollCounter;
+        /// <summary>
+        /// The number of the roll in production, from 1; the program counts it on.
+        /// </summary>
+        public int RollCounter = 1;
         public bool JobIsLoaded;
         private string currentlyLoadedJobName;
         public bool UseRollDefectHistoryShadow;
@@ -146,11 +149,10 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// A new roll: the next roll number with the job's repeat layout, its history emptied.
+        /// A new roll: the ticket of roll RollCounter with the job's repeat layout, its history emptied.
         /// </summary>
         public void GenerateNewRollTicket()
         {
-            RollCounter++;
             CurrentRollTicket = new RollTicket(CurrentlyLoadedJobNameOrNoName, RollCounter, CreateRepeatConfig())
             {
                 InspectionMachineSerialNumber = tsProductionLicense.LicenseSystemSN
@@ -176,11 +178,15 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// The roll is done: production goes back to its first state.
+        /// The roll is done: its ticket gets the time and the repeats and defective repeats of its
+        /// history. Production keeps its state, which the program changes on its own.
         /// </summary>
         public void FinishRoll()
         {
-            State.Reset();
+            CurrentRollTicket.LocalFinishTime = DateTime.Now;
+            CurrentRollTicket.UtcFinishTime = CurrentRollTicket.LocalFinishTime.ToUniversalTime();
+            CurrentRollTicket.RepeatCounter = ActiveRollDefectHistory.RepeatCounterTotal;
+            CurrentRollTicket.DefectCounter = ActiveRollDefectHistory.DefectiveRepeatCounterTotal;
         }
         #endregion
 
@@ -389,12 +395,9 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Someone waits for the first stripe camera's stripes.
+        /// The camera thread hands each new traversing camera image to the windows attached to it.
         /// </summary>
-        public bool RaiseNewTraversingCameraImageEvent
-        {
-            get { return NewMasterCameraStripeOnEagleViewEvent != null; }
-        }
+        public bool RaiseNewTraversingCameraImageEvent = true;
 
         private int simulationXOffset;
         public int SimulationXOffset
