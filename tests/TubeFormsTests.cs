@@ -237,7 +237,12 @@ namespace Tests
           var list = All(jobs).OfType<ListBox>().Single();
           Assert.Equal(new[] { "job_1" }, list.Items.Cast<string>());
           Assert.Equal(new[] { "job_1" }, saved);
-          Assert.Equal(new[] { "job_1" }, nqJobsWindow.JobNames());
+          Assert.Equal(new[] { "job_1" }, nqJobsWindow.JobNames(nqDirectory.pathJobs));
+          // The simulation menu lists the simulation jobs, from where the main window loads them.
+          string simulation = Directory.CreateDirectory(Path.Combine(nqDirectory.pathInputSim, "sim_1")).FullName;
+          File.WriteAllBytes(Path.Combine(simulation, string.Format(nqFile.InputSimulationStreamFileNamePattern, 0)), new byte[8]);
+          using (var menu = new nqJobsWindow())
+            Assert.Equal(new[] { "sim_1" }, All(menu).OfType<ListBox>().Single().Items.Cast<string>());
 
           GD.Production.CurrentlyLoadedJobName = null;
           list.SelectedIndex = 0;

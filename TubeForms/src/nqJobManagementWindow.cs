@@ -21,6 +21,11 @@ namespace TubeForms
             FormHelper.AddButton(buttons, "Close", Close);
         }
 
+        protected override string JobsFolder
+        {
+            get { return nqDirectory.pathJobs; }
+        }
+
         private void LoadJob()
         {
             if (SelectedJob == null)

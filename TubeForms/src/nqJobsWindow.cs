@@ -32,13 +32,23 @@ namespace TubeForms
         }
 
         /// <summary>
-        /// The jobs: the folders of the jobs folder that hold a job's user settings.
+        /// The folder listed: the simulation jobs, which the main window loads from there.
         /// </summary>
-        public static string[] JobNames()
+        protected virtual string JobsFolder
         {
-            if (!Directory.Exists(nqDirectory.pathJobs))
+            get { return nqDirectory.pathInputSim; }
+        }
+
+        /// <summary>
+        /// The jobs: the folders of the folder that hold a job's user settings or a simulation's
+        /// first camera stream.
+        /// </summary>
+        public static string[] JobNames(string aFolder)
+        {
+            if (!Directory.Exists(aFolder))
                 return new string[0];
-            return Directory.GetDirectories(nqDirectory.pathJobs).Where(dir => File.Exists(Path.Combine(dir, nqFile.DefinitionUserSettingsFileName)))
+            return Directory.GetDirectories(aFolder).Where(dir => File.Exists(Path.Combine(dir, nqFile.DefinitionUserSettingsFileName))
+                    || File.Exists(Path.Combine(dir, string.Format(nqFile.InputSimulationStreamFileNamePattern, 0))))
                 .Select(Path.GetFileName).OrderBy(name => name, StringComparer.CurrentCultureIgnoreCase).ToArray();
         }
 
@@ -50,7 +60,7 @@ namespace TubeForms
         protected void RefreshList()
         {
             listBox.Items.Clear();
-            listBox.Items.AddRange(JobNames());
+            listBox.Items.AddRange(JobNames(JobsFolder));
         }
     }
 }
