@@ -107,8 +107,9 @@ namespace Tests
       var data = new DefectsData(new nqDefectPresentersRegistrar(), new nqBookmarksPresentersRegistrar());
       using (var reader = new nqDefectFile(basePath, "roll", true))
         nqRollMapOffline.ParseRollMap(reader, data);
-      Assert.Equal(new[] { (1.0, 1), (2.0, 2) }, data.Defects[1].Select(d => (d.DefectPosition, d.DefectStorageIndex)));
-      Assert.Empty(data.Defects[0]);
+      // the file's lane 1 is the roll map's first lane, as the live roll map adds it
+      Assert.Equal(new[] { (1.0, 1), (2.0, 2) }, data.Defects[0].Select(d => (d.DefectPosition, d.DefectStorageIndex)));
+      Assert.Empty(data.Defects[1]);
       Assert.Equal(2.0, data.Maximum);
     }
   }

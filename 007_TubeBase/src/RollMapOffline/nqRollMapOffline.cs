@@ -10,8 +10,9 @@ namespace TubeBase.RollMapOffline
     {
         /// <summary>
         /// Fills the roll map's data from the defect file: each defective lane of a defect entry
-        /// becomes a defect at its repeat (0-based lane, the entry as its storage index), each
-        /// reference entry a reference bookmark; the map reaches to the last repeat.
+        /// becomes a defect at its repeat (the file counts lanes from 1, the roll map from 0; the
+        /// entry as its storage index), each reference entry a reference bookmark; the map reaches
+        /// to the last repeat.
         /// </summary>
         public static void ParseRollMap(nqDefectFile aDefectFile, DefectsData aDefectsData)
         {
@@ -30,7 +31,7 @@ namespace TubeBase.RollMapOffline
                 for (uint lane = 0; lane < entry.NumberOfDefectiveLanes; lane++)
                 {
                     entry.CurrentLane.SelectIndexedPosition(lane);
-                    aDefectsData.AddLaneDefect(entry.CurrentLane.RealLaneNumber, (int)repeat, (int)index);
+                    aDefectsData.AddLaneDefect(entry.CurrentLane.RealLaneNumber - 1, (int)repeat, (int)index);
                 }
                 if (repeat > lastRepeat)
                     lastRepeat = repeat;
