@@ -78,7 +78,7 @@ namespace TubeBase
         /// <summary>
         /// A stripe arrived: aAcquiredLines gets the lines each camera brought (its stripe and the
         /// stripes of its missed triggers, by which the camera thread moved its top line), which
-        /// are counted; the speed follows from the camera clock (µs ticks) and, when the lag
+        /// are counted; the speed follows from the camera clock (0.1 µs ticks) and, when the lag
         /// passes the ring's limits, the data overrun is told.
         /// </summary>
         public void NewStripeArrived(int[] aMissedTriggers, ulong aHardwareTimestamp, int[] aAcquiredLines, int aNumberOfCameras)
@@ -87,7 +87,7 @@ namespace TubeBase
                 AccumulatedLines[i] += aAcquiredLines[i] = (1 + aMissedTriggers[i]) * GD.Settings.CameraStripeHeight_lines;
             double stripe_m = aAcquiredLines[0] * GD.Settings.CameraResolution_mm / 1000.0;
             if (lastHardwareTimestamp != 0 && aHardwareTimestamp > lastHardwareTimestamp)
-                HardwareBasedShortAverageMachineSpeed_m_per_sec = stripe_m / ((aHardwareTimestamp - lastHardwareTimestamp) / 1e6);
+                HardwareBasedShortAverageMachineSpeed_m_per_sec = stripe_m / ((aHardwareTimestamp - lastHardwareTimestamp) / 1e7);
             lastHardwareTimestamp = aHardwareTimestamp;
             speedLines += aAcquiredLines[0];
             double seconds = (Stopwatch.GetTimestamp() - speedStartTimestamp) / (double)Stopwatch.Frequency;
