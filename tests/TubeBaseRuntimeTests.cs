@@ -125,7 +125,8 @@ namespace Tests
         GD.SaveAllSettings(dir);
         GD.ReInitFromDirectory(dir, true, false, 100, true);
         tsMemory memory = GD.Memory;
-        Assert.Equal(new[] { 128, 300, 2, 64, 512 }, new[] { memory.CurrentWidth, memory.CurrentHeight, memory.CurrentNumberOfCameras,
+        // the ring keeps the five repeats and 25 lines the live view may lag behind
+        Assert.Equal(new[] { 128, 300, 2, 64, 2048 }, new[] { memory.CurrentWidth, memory.CurrentHeight, memory.CurrentNumberOfCameras,
           memory.CurrentStripeWidthPerCamera, memory.StripedBitmapRingBuffer.Height });
         Assert.Equal(2, memory.WhiteBalanceBuffer.Length);
         Assert.Equal(GD.SystemSettings.RepeatsInReferenceImage * 300, memory.mReference.Height);
@@ -187,11 +188,16 @@ namespace Tests
       var state = GD.Production.State;
       state.Reset();
       Assert.True(state.ChangeState() && state.ChangeState() && state.IsInProduction);
+      tsSettings before = GD.Settings;
       try
       {
+        GD.Settings = new tsSettings { StripeWidthPerCamera = 1000, NumberOfStripeCamerasExpected = 2, CameraResolution_mm = 0.1, NumberOfLanes = 2 };
+        GD.Settings.Lanes[1].left_pos = tsSettings.LaneCoordinateRange / 2;
         GD.Production.RollCounter = 3;
         GD.Production.GenerateNewRollTicket();
         var roll = GD.Production.CurrentRollTicket;
+        // The lanes, kept across the used width in lane units, reach the defect file in pixels.
+        Assert.Equal(GD.Settings.StripeWidthTotalNumberOfUsedPixels / 2.0, roll.RepeatConfig.InPixels.Lanes[1].Left, 6);
         GD.Production.FinishRoll();
         Assert.True(state.IsInProduction);
         Assert.Equal((3, 0), (roll.RollNumber, roll.RepeatCounter));
@@ -199,6 +205,7 @@ namespace Tests
       }
       finally
       {
+        GD.Settings = before;
         state.Reset();
       }
     }

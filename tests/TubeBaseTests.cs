@@ -75,14 +75,15 @@ namespace Tests
       {
         GD.Memory = new tsMemory(2 * 1280, 1000, 2, 1280, 1024, 1, 4, 0, 0);
         ExclusiveNativeBuffer ring = GD.Memory.StripedBitmapRingBuffer;
-        Assert.Equal(new[] { 2560, 1024 }, new[] { ring.Width, ring.Height });
+        // five repeats and 25 lines, the lag the live view allows, rounded up to a power of two
+        Assert.Equal(new[] { 2560, 8192 }, new[] { ring.Width, ring.Height });
         Assert.True(ring.IsCircular);
         Assert.Equal(new[] { 2560, 1000, 2, 1280, 1024, 1, 4 }, new[] { GD.Memory.CurrentWidth, GD.Memory.CurrentHeight,
           GD.Memory.CurrentNumberOfCameras, GD.Memory.CurrentStripeWidthPerCamera, GD.Memory.CurrentCameraSensorHeightOfStripeCameras,
           GD.Memory.CurrentMaxDistanceBetweenTraversingCameraImages_StripeCameraLines, GD.Memory.CurrentTraversingCameraImagesLength });
 
         ExclusiveNativeSnapshootBuffer snapshot = ring.CreateCircularSnapShot(ring.Height + 5, 10);
-        Assert.Equal(new[] { 5, 10, 2560, 1024 }, new[] { snapshot.TopLine, snapshot.RowsInUse, snapshot.Width, snapshot.Height });
+        Assert.Equal(new[] { 5, 10, 2560, 8192 }, new[] { snapshot.TopLine, snapshot.RowsInUse, snapshot.Width, snapshot.Height });
         Assert.Equal(2, snapshot.ApplyOffset(snapshot.TopLine, -3 - ring.Height));
         ring.Lock();
         Marshal.WriteInt32(ring.MemoryPtr, 5 * ring.Stride + 4 * 7, 0x00123456);

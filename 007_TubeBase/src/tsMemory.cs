@@ -90,8 +90,11 @@ namespace TubeBase
             CurrentTraversingCameraImageWidth = traversingCameraImageWidth;
             CurrentTraversingCameraImageHeight = traversingCameraImageHeight;
 
+            // The ring keeps the lines the live view may still show behind the camera (the lag it
+            // allows), which are more than the data processing waits for.
+            int laggingLines = requiredHeight * (GD.Production.NumberOfRepeatsToShowInLiveView + GD.SystemSettings.RepeatsInReferenceImageMinus1 + 3) + 25;
             int ringHeight = 1;
-            while (ringHeight < requiredHeight)
+            while (ringHeight < laggingLines)
                 ringHeight <<= 1;
             StripedBitmapRingBuffer = new ExclusiveNativeBuffer(0, requiredWidth, ringHeight, true);
 

@@ -172,9 +172,12 @@ namespace TubeBase
         private static RepeatConfig CreateRepeatConfig()
         {
             tsSettings s = GD.Settings;
-            return new RepeatConfig(s.PhysicalRepeatHeight_mm, s.StripeWidthTotalNumberOfUsedPixels * s.CameraResolution_mm, s.CameraResolution_mm,
+            double width_mm = s.StripeWidthTotalNumberOfUsedPixels * s.CameraResolution_mm;
+            // The lanes are kept in 1/LaneCoordinateRange of the used stripe width.
+            double mmPerLaneUnit = width_mm / tsSettings.LaneCoordinateRange;
+            return new RepeatConfig(s.PhysicalRepeatHeight_mm, width_mm, s.CameraResolution_mm,
                 s.NumberOfLanes, s.ImagesPerLane, s.RotateLiveImage,
-                Array.ConvertAll(s.Lanes, l => new LaneSize(l.left_pos * s.CameraResolution_mm, l.width * s.CameraResolution_mm)));
+                Array.ConvertAll(s.Lanes, l => new LaneSize(l.left_pos * mmPerLaneUnit, l.width * mmPerLaneUnit)));
         }
 
         /// <summary>
