@@ -346,15 +346,13 @@ namespace TubeBase
         }
 
         /// <summary>
-        /// Everything accumulated over the repeats (repeat counters since the machine start, the
-        /// queued signals) starts anew.
+        /// The counters accumulated over the repeats (repeats since the machine start, defect
+        /// repeats) start anew; the total count's signals stay given once a roll.
         /// </summary>
         public void ResetAccumulatedValues()
         {
             NumberOfRepeatsSinceLastMachineStart = 0;
             DefectRepeatAccumulated = 0;
-            RepeatCounterForDefectAlreadyTrigged = false;
-            RepeatCounterForFinalStopAlreadyTrigged = false;
         }
         #endregion
 
