@@ -92,7 +92,7 @@ namespace TubeBase
 
             // The ring keeps the lines the live view may still show behind the camera (the lag it
             // allows), which are more than the data processing waits for.
-            int laggingLines = requiredHeight * (GD.Production.NumberOfRepeatsToShowInLiveView + GD.SystemSettings.RepeatsInReferenceImageMinus1 + 3) + 25;
+            int laggingLines = GD.Production.LiveViewMaxLineLag(requiredHeight);
             int ringHeight = 1;
             while (ringHeight < laggingLines)
                 ringHeight <<= 1;

@@ -264,7 +264,7 @@ namespace TubeScan
         /// repeat of 1000 lines, 2 shown repeats and 1 reference repeat, up to 6025 lines of lag
         /// are allowed.
         /// </summary>
-        private bool AllowShowImage => TubeBase.GD.Statistic.LineLag <= TubeBase.GD.Settings.CameraRepeatHeightCorrected_lines * (TubeBase.GD.Production.NumberOfRepeatsToShowInLiveView + TubeBase.GD.SystemSettings.RepeatsInReferenceImageMinus1 + 3) + 25;
+        private bool AllowShowImage => TubeBase.GD.Statistic.LineLag <= TubeBase.GD.Production.LiveViewMaxLineLag(TubeBase.GD.Settings.CameraRepeatHeightCorrected_lines);
         private bool IsDynamicRollMap => dynamicRollMapWindow != null;
         private bool IsSnapshotRecording => snapshotRecordingClassObject != null;
         private bool IsQLinkClient => QLinkRewinder != null;

@@ -455,6 +455,14 @@ namespace TubeBase
         public bool ShowLiveImagesInFullHeightDuringProcessStripedImage;
         public bool ShowLiveImagesInFullHeightDuringSpecialProcessBuffer;
         public int NumberOfRepeatsToShowInLiveView = 1;
+        /// <summary>
+        /// The lines the live view may lag behind the camera and still show its images, for
+        /// repeats of aRepeatHeight lines: the shown and the reference repeats, 3 more and 25 lines.
+        /// </summary>
+        public int LiveViewMaxLineLag(int aRepeatHeight)
+        {
+            return aRepeatHeight * (NumberOfRepeatsToShowInLiveView + GD.SystemSettings.RepeatsInReferenceImageMinus1 + 3) + 25;
+        }
         public double LiveViewZoom = 1.0;
         public double LiveViewZoomCenterX = 0.5;
         public double LiveViewZoomCenterY = 0.5;
