@@ -54,7 +54,7 @@ namespace Tests
       return reference;
     }
 
-    static void Fill(ExclusiveNativeBuffer buffer, Func<int, int, int> pixel)
+    internal static void Fill(ExclusiveNativeBuffer buffer, Func<int, int, int> pixel)
     {
       buffer.Lock();
       for (int y = 0; y < buffer.Height; y++)

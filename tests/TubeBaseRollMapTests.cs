@@ -31,9 +31,9 @@ namespace Tests
       nqDirectory.BasePath = basePath;
       Directory.CreateDirectory(basePath);
       GD.Settings = new tsSettings { NumberOfStripeCamerasExpected = 1, StripeWidthPerCamera = W, MaxCameraRepeatHeight_lines = H, NumberOfLanes = 2 };
-      Fill(reference, (x, y) => 0x00100000 | (y << 8) | x);
-      Fill(live, (x, y) => 0x00C00000 | (y << 8) | x);
-      Fill(featureMap, (x, y) => x >= 10 && x < 14 && y >= 5 && y < 8 ? 1 : 0);
+      DefectFileTests.Fill(reference, (x, y) => 0x00100000 | (y << 8) | x);
+      DefectFileTests.Fill(live, (x, y) => 0x00C00000 | (y << 8) | x);
+      DefectFileTests.Fill(featureMap, (x, y) => x >= 10 && x < 14 && y >= 5 && y < 8 ? 1 : 0);
       Assert.True(filter.ProcessFilter(featureMap));
     }
 
@@ -45,15 +45,6 @@ namespace Tests
       GC.Collect();
       GC.WaitForPendingFinalizers();
       Directory.Delete(basePath, true);
-    }
-
-    static void Fill(ExclusiveNativeBuffer buffer, Func<int, int, int> pixel)
-    {
-      buffer.Lock();
-      for (int y = 0; y < buffer.Height; y++)
-        for (int x = 0; x < buffer.Width; x++)
-          Marshal.WriteInt32(buffer.MemoryPtr, y * buffer.Stride + 4 * x, pixel(x, y));
-      buffer.Unlock();
     }
 
     static int Pixel(ExclusiveNativeBuffer buffer, int x, int y, int bytesPerPixel = 4)
