@@ -43,7 +43,6 @@ namespace TubeSpeedAlgorithms
     private const int BlobHeaderSize = 22;
 
     private readonly int width;
-    private readonly int height;
     private readonly int numberOfThreads;
     private int[] objectsMap;
     private readonly List<int> parents = new List<int>();
@@ -70,7 +69,6 @@ namespace TubeSpeedAlgorithms
     public nqBlobFilter(int aWidth, int aHeight, int aNumberOfThreads)
     {
       width = aWidth;
-      height = aHeight;
       numberOfThreads = aNumberOfThreads;
       objectsMap = new int[aWidth * aHeight];
     }
@@ -91,7 +89,7 @@ namespace TubeSpeedAlgorithms
       aBottom = blob.Bottom;
     }
 
-    /// <summary>Finds the blobs of the feature map (its first width x height pixels); true if any passed the limits.</summary>
+    /// <summary>Finds the blobs of the feature map (its first width columns, all its rows); true if any passed the limits.</summary>
     public bool ProcessFilter(ExclusiveNativeBuffer aFeatureMap)
     {
       if (disposed)
@@ -156,7 +154,9 @@ namespace TubeSpeedAlgorithms
     private unsafe void BuildObjectsMap(ExclusiveNativeBuffer aFeatureMap)
     {
       mapWidth = Math.Min(width, aFeatureMap.Width);
-      mapHeight = Math.Min(height, aFeatureMap.Height);
+      mapHeight = aFeatureMap.Height;
+      if (objectsMap.Length < width * mapHeight)
+        objectsMap = new int[width * mapHeight];
       parents.Clear();
       parents.Add(0);
       bool locked = !aFeatureMap.IsLocked;

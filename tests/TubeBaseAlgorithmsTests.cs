@@ -148,7 +148,8 @@ namespace Tests
       GD.Settings.Lanes[0] = new LANEstruc { left_pos = 0, width = 64, enabled = true };
       GD.Settings.Lanes[1] = new LANEstruc { left_pos = 64, width = 64, enabled = true };
       GD.Settings.Lanes[2] = new LANEstruc { left_pos = W };
-      Fill(GD.Memory.mReferenceClone, (x, y) => Web(x, y) + (y >= Repeat ? Gray(6) : 0));
+      // the last repeat's visible extra lines lie in the margin after the reference
+      Fill(GD.Memory.mReferenceClone, (x, y) => Web(x, y) + (y >= Repeat ? Gray(6) : 0), GD.Memory.mReferenceClone.Height + Extra);
     }
 
     /// <summary>The fine inspection's templates of the reference.</summary>
@@ -163,11 +164,11 @@ namespace Tests
     }
 
     /// <summary>Inspects the ring holding the web (with a change of its pixels) as the repeat.</summary>
-    static bool Inspect(nqFineInspection fine, Func<int, int, int> change, int[,] results, nqBlobFilter[] filters, bool referenceToLive = true)
+    static bool Inspect(nqFineInspection fine, Func<int, int, int> change, int[,] results, nqBlobFilter[] filters, bool referenceToLive = true, int repeat = Repeat)
     {
       var ring = GD.Memory.StripedBitmapRingBuffer;
       Fill(ring, (x, y) => change(x, y) >= 0 ? change(x, y) : Web(x, y));
-      var snapshot = ring.CreateCircularSnapShot(0, Repeat + 2 * Extra);
+      var snapshot = ring.CreateCircularSnapShot(0, repeat + 2 * Extra);
       var m = GD.Memory;
       return fine.Signed_FineInspection(new[] { m.mPrimaryInspectionZonesByte, m.mSecondaryInspectionZonesByte, m.mMatrixInspectionZonesByte }, m.mLaneInfoByte,
         m.mFeatureMapByte, m.mFeatureMapDWord, m.mMinRefGrRGB, m.mMaxRefGrRGB, m.mAvgRefGrRGB, snapshot, 0, 0, filters, false, true, true, referenceToLive,
@@ -215,6 +216,23 @@ namespace Tests
       Assert.False(Inspect(fine, (x, y) => -1, results, filters));
       Assert.Equal(0, results.Cast<int>().Sum());
       Assert.Equal(0, Byte(GD.Memory.mDefectResult.R, 91, Extra + 21));
+    }
+
+    [Fact]
+    public void FineInspectionAtTheLongestRepeatStaysInItsMapsAndFindsADefectInTheRepeatsLastLines()
+    {
+      // the longest repeat the settings allow (64 lines), in memory and filters sized from the settings
+      GD.Settings.PhysicalRepeatHeight_mm = GD.Settings.MaxCameraRepeatHeight_lines * 0.1;
+      var fine = Templates();
+      var results = new int[4, 32];
+      int last = Extra + GD.Settings.MaxCameraRepeatHeight_lines - 4;
+      Assert.True(Inspect(fine, (x, y) => x >= 90 && x < 94 && y >= last ? 0 : -1, results, Filters(), true, GD.Settings.MaxCameraRepeatHeight_lines));
+      Assert.Equal(1, results[0, 2]);
+      Assert.Equal(255, Byte(GD.Memory.mDefectResult.R, 91, last + 2));
+      var m = GD.Memory;
+      var maps = new[] { m.mMinRefGrRGB, m.mMaxRefGrRGB, m.mAvgRefGrRGB }.SelectMany(t => new[] { t.Gray, t.R, t.G, t.B })
+        .Concat(new[] { m.mLaneInfoByte, m.mFeatureMapByte, m.mPrimaryInspectionZonesByte, m.mSecondaryInspectionZonesByte, m.mMatrixInspectionZonesByte, m.mInspectionZones, m.mDefectResult.R });
+      Assert.All(maps, map => Assert.InRange(map.RowsInUse, Extra + GD.Settings.MaxCameraRepeatHeight_lines, map.Height));
     }
 
     [Fact]

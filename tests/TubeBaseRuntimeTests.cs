@@ -183,6 +183,30 @@ namespace Tests
     }
 
     [Fact]
+    public void ProductionStartsInNoWorkflowAndItsFirstChangeMakesReady()
+    {
+      // a new application domain: the program's first sight of the state, untouched by other tests
+      AppDomain domain = AppDomain.CreateDomain("first start", null, AppDomain.CurrentDomain.SetupInformation);
+      try
+      {
+        domain.DoCallBack(FirstStates);
+        Assert.Equal("NoWorkflow,MakeReady", domain.GetData("states"));
+      }
+      finally
+      {
+        AppDomain.Unload(domain);
+      }
+    }
+
+    static void FirstStates()
+    {
+      var state = GD.Production.State;
+      string first = state.Current?.Id.ToString();
+      state.ChangeState();
+      AppDomain.CurrentDomain.SetData("states", first + "," + state.Current?.Id);
+    }
+
+    [Fact]
     public void ARollFinishesInProductionAndTheNextTicketHasTheRollNumberTheProgramCounted()
     {
       var state = GD.Production.State;

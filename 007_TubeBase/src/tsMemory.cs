@@ -106,8 +106,9 @@ namespace TubeBase
             int visibleHeight = requiredHeight + 2 * GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
             mSnapshot = new ExclusiveNativeBuffer(4, requiredWidth, visibleHeight);
 
+            // The maps hold the repeat with the visible extra lines before it, as the fine inspection writes them.
             int words = (requiredWidth + 3) / 4;
-            Func<ExclusiveNativeBuffer> channel = () => new ExclusiveNativeBuffer(0, words, requiredHeight);
+            Func<ExclusiveNativeBuffer> channel = () => new ExclusiveNativeBuffer(0, words, visibleHeight);
             Func<ExclusiveNativeBufferGrRGBTuple> tuple = () => new ExclusiveNativeBufferGrRGBTuple(channel(), channel(), channel(), channel());
             mDefectResult = new tsDefectResult(channel(), channel(), channel(), channel());
             mDefectResultZoom = new ExclusiveNativeBuffer(5, words, (GD.Production.NumberOfRepeatsToShowInLiveView + 1) * visibleHeight);
@@ -115,8 +116,8 @@ namespace TubeBase
             mMinRefGrRGB = tuple(); mMinRefGrRGBShadow = tuple(); mMaxRefGrRGB = tuple(); mMaxRefGrRGBShadow = tuple();
             mAvgRefGrRGB = tuple(); mAvgRefGrRGBShadow = tuple(); mMinRefGrRGBTmp = tuple(); mMaxRefGrRGBTmp = tuple();
             mFeatureMapByte = channel(); mFeatureMapByteShadow = channel();
-            mFeatureMapDWord = new ExclusiveNativeBuffer(6, requiredWidth, requiredHeight);
-            mFeatureMapDWordShadow = new ExclusiveNativeBuffer(7, requiredWidth, requiredHeight);
+            mFeatureMapDWord = new ExclusiveNativeBuffer(6, requiredWidth, visibleHeight);
+            mFeatureMapDWordShadow = new ExclusiveNativeBuffer(7, requiredWidth, visibleHeight);
             mInspectionZones = channel(); mInspectionZonesShadow = channel();
             mPrimaryInspectionZonesByte = channel(); mPrimaryInspectionZonesByteShadow = channel();
             mSecondaryInspectionZonesByte = channel(); mSecondaryInspectionZonesByteShadow = channel();

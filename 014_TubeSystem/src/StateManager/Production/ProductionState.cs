@@ -6,6 +6,14 @@ namespace TubeSystem.StateManager.Production
     public class ProductionState : StateManager<ProductionState, IProductionState>
     {
         /// <summary>
+        /// The state machine starts in NoWorkflow.
+        /// </summary>
+        public ProductionState()
+        {
+            Reset();
+        }
+
+        /// <summary>
         /// Reset always returns to NoWorkflow, the only state that is not re-entered through the
         /// Next chain.
         /// </summary>
