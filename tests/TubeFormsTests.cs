@@ -96,6 +96,58 @@ namespace Tests
       }
     }
     [Fact]
+    public void KeyboardKeysLieInsideTheWindowAndNoneCoversAnother()
+    {
+      var seen = new System.Collections.Generic.List<(System.Drawing.Rectangle Client, System.Drawing.Rectangle[] Keys)>();
+      WindowHelper.ShowModalFormHandler = form =>
+      {
+        seen.Add((form.ClientRectangle, form.Controls.OfType<ButtonBase>().Select(b => b.Bounds).ToArray()));
+        return DialogResult.Cancel;
+      };
+      try
+      {
+        nqNumKeyboard.GetIntFromNumericalKeyboard("1");
+        nqTextKeyboard.GetStringFromTextKeyboard("a", "Job");
+      }
+      finally
+      {
+        WindowHelper.ShowModalFormHandler = null;
+      }
+      Assert.Equal(2, seen.Count);
+      foreach (var (client, keys) in seen)
+        for (int i = 0; i < keys.Length; i++)
+        {
+          Assert.True(client.Contains(keys[i]), keys[i] + " outside " + client);
+          for (int j = i + 1; j < keys.Length; j++)
+            Assert.False(keys[i].IntersectsWith(keys[j]), keys[i] + " over " + keys[j]);
+        }
+    }
+
+    [Fact]
+    public void CreateReportKeepsARollFieldHoldingNoNumberWhenTheKeyboardIsCancelled()
+    {
+      using (var window = new nqCreateReportWindow(5, "Job", 2))
+      {
+        bool accepted = false;
+        window.OK = (owner, self) => accepted = true;
+        TextBox roll = window.Controls[0].Controls.OfType<TextBox>().Last();
+        roll.Text = "";
+        try
+        {
+          PressOnShow("keyCancel");
+          typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(roll, new object[] { EventArgs.Empty });
+        }
+        finally
+        {
+          WindowHelper.ShowModalFormHandler = null;
+        }
+        Assert.Equal("", roll.Text);
+        window.Controls[0].Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        Assert.False(accepted);
+      }
+    }
+
+    [Fact]
     public void CameraErrorFormShowsTheCountersItIsGiven()
     {
       var counters = new tsCameraErrorCounters { IS_TIMED_OUT_Errors = 5 };

@@ -522,6 +522,7 @@ namespace TubeScan
 				Self.Close();
 				selectOperatorWindow = null;
 				Owner.Close();
+				createReportWindow = null;
 				// The history is taken from the version kept on the report dialog, which is read
 				// after Close.
 				PdfRollDefectHistory pdfRollDefectHistory = GD.Production.GetHistory((nqRollHistoryVersion)Owner.HistoryVersion);

@@ -30,7 +30,7 @@ namespace TubeForms
             textBoxJobName.Text = aJobName;
             textBoxRollNumber.Text = aRollNumber.ToString();
             textBoxJobName.Click += (sender, e) => textBoxJobName.Text = nqTextKeyboard.GetStringFromTextKeyboard(textBoxJobName.Text, "Job") ?? textBoxJobName.Text;
-            textBoxRollNumber.Click += (sender, e) => textBoxRollNumber.Text = (nqNumKeyboard.GetIntFromNumericalKeyboard(textBoxRollNumber.Text) ?? RollNumber).ToString();
+            textBoxRollNumber.Click += (sender, e) => textBoxRollNumber.Text = nqNumKeyboard.GetIntFromNumericalKeyboard(textBoxRollNumber.Text)?.ToString() ?? textBoxRollNumber.Text;
             var table = new TableLayoutPanel { ColumnCount = 2, Dock = DockStyle.Fill };
             table.Controls.Add(new Label { Text = "Job", AutoSize = true });
             table.Controls.Add(textBoxJobName);

@@ -64,10 +64,13 @@ namespace TubeForms
         /// </summary>
         protected void AddCommandRow()
         {
+            // Back, OK and Cancel are two keys wide each; the row is at least six keys wide.
+            int okColumn = Math.Max(2, columns - 4);
             AddKey("Back", 0, key => Back()).Width = 2 * KeySize - 4;
-            Button ok = AddKey("OK", Math.Max(2, columns - 4), key => Accept());
-            Button cancel = AddKey("Cancel", Math.Max(3, columns - 2), key => { DialogResult = DialogResult.Cancel; });
+            Button ok = AddKey("OK", okColumn, key => Accept());
+            Button cancel = AddKey("Cancel", okColumn + 2, key => { DialogResult = DialogResult.Cancel; });
             ok.Width = cancel.Width = 2 * KeySize - 4;
+            columns = Math.Max(columns, okColumn + 4);
             rows++;
             CancelButton = cancel;
             textBox.Width = columns * KeySize - 4;
