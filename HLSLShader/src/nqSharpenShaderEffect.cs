@@ -5,7 +5,7 @@ using System.Windows.Media.Effects;
 namespace HLSLShader
 {
     /// <summary>
-    /// Sharpens the element's image on the GPU (pixel shader Shaders/nqSharpenShaderEffect.ps):
+    /// Sharpens the element's image on the GPU (pixel shader Shaders/nqSharpenShaderEffect.hlsl):
     /// against the neighbours up to Width pixels away, with the strength Amount; the element is
     /// TextureSize2D pixels large. Shader registers: s0 the input, c0 TextureSize2D, c1 Width,
     /// c2 Amount.

@@ -6,7 +6,7 @@ using System.Windows.Media.Media3D;
 namespace HLSLShader
 {
     /// <summary>
-    /// Zooms the element's image on the GPU (pixel shader Shaders/nqZoomShaderEffect.ps): the
+    /// Zooms the element's image on the GPU (pixel shader Shaders/nqZoomShaderEffect.hlsl): the
     /// element is TextureSize2D pixels large, the image fills it less the Paddings (left, top,
     /// right, bottom) that it leaves empty, and is shown Zoom times enlarged, moved by OffsetX and
     /// OffsetY. Shader registers: s0 the input, c0 TextureSize2D, c1 Zoom, c2 OffsetX, c3 OffsetY,

@@ -15,7 +15,7 @@ using TubeContracts.Enums;
 
 namespace ImageUI.WpfControls
 {
-    public class ZoneEditorControl : ImageControl
+    public partial class ZoneEditorControl : ImageControl
     {
         protected delegate ShapeBase CreateShape(ImageControl imageControl, Action<ShapeBase> shapeSelectedAction,
             Func<System.Windows.Point, bool> shapeStartMoveAction, Func<System.Windows.Point, bool> ShapeMovingAction);
@@ -102,6 +102,22 @@ namespace ImageUI.WpfControls
                 (ic, ssa, ssma, sma) => new ImageUI.WpfControls.Shapes.Ellipse(ic, ssa, ssma, sma);
             shapeFactory[ZoneEditorDrawingMode.Polygon] =
                 (ic, ssa, ssma, sma) => new ImageUI.WpfControls.Shapes.Polygon(ic, ssa, ssma, sma);
+        }
+
+        public ZoneEditorControl() : base()
+        {
+            InitializeComponent();
+            image = zoneImage;
+            grid = gridMain;
+            canvas = canvasZones;
+            viewbox = viewboxImage;
+            translateTransformImage = imageTranslateTransform;
+            translateTransformCanvas = canvasTranslateTransform;
+            rotateTransformImage = imageRotateTransform;
+            rotateTransformCanvas = canvasRotateTransform;
+            scaleTransformImage = imageScaleTransform;
+            scaleTransformCanvas = canvasScaleTransform;
+            drawingIndicator = rectangleDrawingIndicator;
         }
 
         public bool MoveAllShapes
