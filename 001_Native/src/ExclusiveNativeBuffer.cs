@@ -54,7 +54,7 @@ namespace Native
       // Get the native int gfx buffer
       var lDest = this;
       var Rect = new Rectangle( 0, 0, lDest.Width, lDest.Height );
-      var bmpData = aBitmap.LockBits( Rect, ImageLockMode.WriteOnly, aBitmap.PixelFormat );
+      var bmpData = aBitmap.LockBits( Rect, ImageLockMode.ReadOnly, aBitmap.PixelFormat );
       {
         // The lock is taken after LockBits and released before UnlockBits. An exception in between
         // leaves both held, because nothing uses try/finally.
