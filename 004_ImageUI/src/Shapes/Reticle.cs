@@ -64,13 +64,14 @@ namespace ImageUI.Shapes
     }
 
     /// <summary>
-    /// Builds the standard crosshair lines through Initialize, then appends copies of the lines
-    /// from the source reticle.
+    /// Builds the standard crosshair lines through Initialize, then replaces them with copies of
+    /// the lines from the source reticle.
     /// </summary>
     public override Shape Clone() {
       var clone = new Reticle(BoundingBox, DrawingStrategy, Color, OutlineThickness);
       clone.CopyFromOther(this, false);
 
+      clone.Lines.Clear();
       foreach (var line in Lines)
         clone.AddLine(line.Points[0], line.Points[1], line.DrawingStrategy, line.Color, line.OutlineThickness);
 
