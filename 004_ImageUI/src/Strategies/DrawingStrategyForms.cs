@@ -10,7 +10,7 @@ namespace ImageUI.Strategies
 {
     /// <summary>
     /// GDI+ drawing of the shape types onto Graphics; every Draw call does nothing while Graphics
-    /// is null, except DrawImageBox, which checks only for a missing image.
+    /// is null, and DrawImageBox also does nothing without an image.
     /// </summary>
     public class DrawingStrategyForms: IDrawingStrategy
     {
@@ -245,7 +245,7 @@ namespace ImageUI.Strategies
 
         public void DrawImageBox(ImageBox imageBox)
         {
-            if(imageBox.Image==null)
+            if(imageBox.Image==null || Graphics==null)
             {
                 return;
             }
