@@ -497,6 +497,11 @@ namespace ImageUI.WpfControls
         {
             OnSetMovingStartPoint(ValidPoint(canvasPosition));
 
+            contourLine.X1 = startPoint.Value.X;
+            contourLine.Y1 = startPoint.Value.Y;
+            contourLine.X2 = startPoint.Value.X;
+            contourLine.Y2 = startPoint.Value.Y;
+
             if (moveAllShapes)
             {
                 shapes.ForEach(x => x.PrepareStartPosition());
