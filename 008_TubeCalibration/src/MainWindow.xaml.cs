@@ -228,7 +228,7 @@ namespace TubeCalibration
 			get
 			{
 				if (this.ComboBox_FlashDuration != null)
-				{ return this.ComboBox_FlashDuration.SelectedIndex; } else
+				{ return Math.Max(0, this.ComboBox_FlashDuration.SelectedIndex); } else
 				{ return 0; }
 			}
 		}
@@ -1004,8 +1004,8 @@ namespace TubeCalibration
 			int bufferSize = stride * imageHeight;
 
 			bool resetGraphics = (this.averagedCameraImageBitmap == null)
-					|| (this.averagedCameraImageBitmap.Width != imageWidth)
-					|| (this.averagedCameraImageBitmap.Height != imageHeight);
+					|| (this.averagedCameraImageBitmap.PixelWidth != imageWidth)
+					|| (this.averagedCameraImageBitmap.PixelHeight != imageHeight);
 			if (resetGraphics)
 			{
 				this.averagedCameraImageBitmap
@@ -1038,6 +1038,12 @@ namespace TubeCalibration
 				this.sumImage = new ulong[imageHeight, imageWidth];
 
 				this.gradientLinePositions.Clear();
+				foreach (var label in this.gradientLabels)
+				{ this.Grid_MainGrid.Children.Remove(element: label); }
+				foreach (var label in this.inflectionPointLabels)
+				{ this.Grid_MainGrid.Children.Remove(element: label); }
+				this.gradientLabels.Clear();
+				this.inflectionPointLabels.Clear();
 			}
 
 			if (this.clearAccumulatedCameraImages)
@@ -1111,8 +1117,11 @@ namespace TubeCalibration
 						= (this.lineOverlayImageBitmap.Format.BitsPerPixel + 7)
 								/ 8;
 				int cameraAoiWidth__DividedBy2_2 = imageWidth / 2;
-				int cameraAoiHeight__DividedBy2_2 = imageHeight / 2
-						+ this.GlobalStripeOffset;
+				int cameraAoiHeight__DividedBy2_2 = Math.Min(
+						Math.Max(imageHeight / 2 + this.GlobalStripeOffset,
+							this.RealCameraStripeHeightDiv2_px + gradientAndDistanceLineRadiusY),
+						imageHeight - 1 - this.RealCameraStripeHeightDiv2_px
+							- gradientAndDistanceLineRadiusY);
 				uint* pointerFirst;
 				uint* pointerSecond;
 				uint* pointerThird;
