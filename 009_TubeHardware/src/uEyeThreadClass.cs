@@ -1834,8 +1834,9 @@ namespace TubeHardware
 				long[] currentTimestamps = new long[NumberOfStripeCamerasExpected];
 				long[] lastTimestampDifferences = new long[NumberOfStripeCamerasExpected];
 				long[] currentTimestampDifferences = new long[NumberOfStripeCamerasExpected];
-				// Sized 4, not by camera count, so more than four stripe cameras would overrun it.
-				int[] missedTriggers = new int[4];
+				// One entry per stripe camera, and at least 4, as the frame handler reads the first two
+				// whatever the camera count.
+				int[] missedTriggers = new int[Math.Max(4, NumberOfStripeCamerasExpected)];
 				topLines = new int[NumberOfStripeCamerasExpected];
 				SkipStripes = new int[NumberOfStripeCamerasExpected];
 				// The number of full frames at sufficient speed to use only for building the
@@ -2261,6 +2262,7 @@ namespace TubeHardware
 						{
 							// On real hardware only camera 0's skip counter is decremented here.
 							SkipStripes[0]--;
+							TotalSkipStripes--;
 						}
 					}
 				}

@@ -52,7 +52,7 @@ namespace TubeScan
     public bool TakeSyncLedsOffImage;
     public bool TakeSyncLedsOnImage;
     private readonly AreaDetectAveraging averagingTask = new AreaDetectAveraging();
-    private int[] acquiredLines = new int[4];
+    private int[] acquiredLines = new int[tsSettings.MaxNumberOfStripeCameras];
     private uEyeScanThreadClass()
     {
     }
