@@ -301,6 +301,12 @@ namespace TubeRecorder.DefectFile
               Kernel32.EFileAccess.GenericRead | Kernel32.EFileAccess.GenericWrite,
               Kernel32.EFileShare.Read, IntPtr.Zero, Kernel32.ECreationDisposition.CreateAlways,
               Kernel32.EFileAttributes.Normal, IntPtr.Zero);
+      if (defectDataW.IsInvalid)
+      {
+        defectDataW.Dispose();
+        GC.SuppressFinalize(this);
+        throw new IOException($"Defect file {fileName} could not be created.");
+      }
       hFileW = defectDataW.DangerousGetHandle().ToInt32();
       WriteHeader(hFileW);
       indexFile = new nqDefectIndexFile(aFilePath, aFileName, aMaxNumberOfEntries, aUtcNow ?? defectFileHeader.defectFileUtcTime);

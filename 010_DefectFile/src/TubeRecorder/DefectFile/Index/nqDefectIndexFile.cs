@@ -143,6 +143,12 @@ namespace TubeRecorder.DefectFile.Index
                 Kernel32.ECreationDisposition.CreateAlways,
                 Kernel32.EFileAttributes.Normal,
                 IntPtr.Zero);
+            if (defectDataW.IsInvalid)
+            {
+                defectDataW.Dispose();
+                defectDataW = null;
+                throw new IOException($"Index file {indexFileName} could not be created.");
+            }
             hFile = defectDataW.DangerousGetHandle().ToInt32();
 
             WriteHeader();
@@ -234,6 +240,9 @@ namespace TubeRecorder.DefectFile.Index
 
         internal protected void WriteReferenceEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex)
         {
+            if (indexFileEntries.CurrentEntryIndex >= indexFileEntries.maxNumberOfEntries)
+                throw new Exception("Max number of entries for index file reached.");
+
             CurrentEntry.SetData(nqDefectFileEntryType.dfeReference, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex, 0, indexFileEntries.CurrentEntryIndex);
 
             indexFileHeader.indexFileTotalSize += CurrentEntry.Write(hFile);
@@ -250,6 +259,9 @@ namespace TubeRecorder.DefectFile.Index
 
         internal protected void WriteDefectEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex, uint aDefectiveLanes)
         {
+            if (indexFileEntries.CurrentEntryIndex >= indexFileEntries.maxNumberOfEntries)
+                throw new Exception("Max number of entries for index file reached.");
+
             CurrentEntry.SetData(nqDefectFileEntryType.dfeDefect, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex, aDefectiveLanes, currentIndexOfReferenceEntry);
 
             indexFileHeader.indexFileTotalSize += CurrentEntry.Write(hFile);
