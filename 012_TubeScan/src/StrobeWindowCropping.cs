@@ -73,10 +73,10 @@ namespace TubeScan
             }
             set
             {
-                // Recalculates when the size changes or any zoom setting changed; the || means
-                // settings are only re-read when the size is unchanged, and Update then re-reads
+                // Recalculates when the size changes or any zoom setting changed; the | means
+                // settings are always re-read, since Update re-reads
                 // nothing itself.
-                if (this.sourceSize != value || this.UpdateZoomSettings())
+                if (this.sourceSize != value | this.UpdateZoomSettings())
                 {
                     this.Update(value);
                 }
