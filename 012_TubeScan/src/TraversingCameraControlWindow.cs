@@ -1639,6 +1639,10 @@ namespace TubeScan
 
         private void buttonAdjustTraverseImage_Click(object sender, EventArgs e)
         {
+            if (traverseImageAdjustWindow == null)
+            {
+                InitializeTCAdjustWindow();
+            }
             if (traverseImageAdjustWindow.Visible)
             {
                 traverseImageAdjustWindow.BringToFront();
