@@ -294,6 +294,7 @@ namespace TubeScan
 		private void Update_WebViewingSettings(nqWebViewingSetting webViewingSetting, bool leftRightMirrorIsChanged)
 		{
 			bool changeOccured = tf_PauseSystem();
+			bool rotationIsChanged = GD.Settings.RotateLiveImage != webViewingSetting.RotateLiveImage;
 
 			GD.SystemProvider.RaiseDeactivateInspectionEvent(false);
 
@@ -321,7 +322,10 @@ namespace TubeScan
 				GD.Settings.RefreshCameraSequence();
 			}
 
-			GD.SystemProvider.RaiseStripeCameraImageRotationChangedEvent();
+			if (rotationIsChanged)
+			{
+				GD.SystemProvider.RaiseStripeCameraImageRotationChangedEvent();
+			}
 			GD.SystemProvider.RaiseDiscardReferenceImageEvent();
 
 			tf_ResumeSystem(changeOccured);
@@ -939,6 +943,8 @@ namespace TubeScan
 				{
 					nqLog.LogWarning("Data processing thread with sequency ID {0} is already unexpected terminated.", dataProcessingThreadSequencyID);
 				}
+
+				dataProcessingThread = null;
 			}
 		}
 
