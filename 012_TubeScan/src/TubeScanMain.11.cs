@@ -277,6 +277,7 @@ namespace TubeScan
             StopCameraThread(false);
 
             uEyeThreadClass ts = CreateCameraThreadClassObject();
+            mEyeThreadClassObject = ts;
 
             StartCameraThreadClassObject(ts);
         }
