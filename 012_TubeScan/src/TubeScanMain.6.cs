@@ -201,9 +201,9 @@ namespace TubeScan
         public void InsertWorkflowSignalInQueue(TubeBase.SystemQueues.nqRingBufferWithPriority<TubeBase.SystemQueues.nqSignalEntry, long> queue, long signalPosition, int repeatID)
         {
             // The current registration values are snapshotted at the moment of insertion. The
-            // entry is marked skippable and tagged as a workflow source.
+            // entry is marked not skippable and tagged as a workflow source.
             InsertSignalInQueue(queue, signalPosition, currentTopLineAfterRegistration, TubeBase.GD.Production.RegistrationXY.RegX,
-                            TubeBase.GD.Production.RegistrationXY.RegY, TubeBase.GD.Production.CurrentFineRegistrationPrecision, null, repeatID, true, TubeBase.SystemQueues.EntrySource.WORKFLOW);
+                            TubeBase.GD.Production.RegistrationXY.RegY, TubeBase.GD.Production.CurrentFineRegistrationPrecision, null, repeatID, false, TubeBase.SystemQueues.EntrySource.WORKFLOW);
         }
 
         /// <summary>
