@@ -585,6 +585,7 @@ namespace TubeScan
 				// A Windows session end runs the same closing logic. The message is not passed on
 				// to the base class.
 				this.TubeScanMain_FormClosing(this, new FormClosingEventArgs(CloseReason.WindowsShutDown, false));
+				m.Result = new IntPtr(1);
 				return;
 			}
 
