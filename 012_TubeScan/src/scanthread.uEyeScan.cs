@@ -276,17 +276,21 @@ namespace TubeScan
         }
       }
 
-      // With capture only, stripes are released without being stored or shown, but recording below
-      // still gets the pointers.
+      // With capture only, stripes are released without being stored or shown; recording still
+      // gets the pointers before they are released.
       if (GD.Production.CaptureOnlyWithoutDisplay)
       {
+        RecordStripes(aLastStripes);
         UnlockAllBuffers(aLastStripes);
       }
       else
       {
         ProcessCameraStripes(aLastStripes, aTopLines, aMissedTriggers, aHardwareTimestamp, maxMissedTriggers, aEmergencyError);
       }
+    }
 
+    private void RecordStripes(IntPtr[] aLastStripes)
+    {
       if (GD.CameraStreamWriter.IsRecordingOn)
       {
         GD.CameraStreamWriter.Record(
@@ -762,6 +766,7 @@ namespace TubeScan
       if(TraversingCameraExpected || GD.StartParams.TcGuiSimulation)
         ProcessSingleStripeOnEagleView(aLastStripes, aTopLines);
 
+      RecordStripes(aLastStripes);
       UnlockAllBuffers(aLastStripes);
 
       if (GD.Production.CaptureOnly == false)
