@@ -627,6 +627,9 @@ namespace TubeScanCalib
       }
       UserControlWindow.SizeMode = PictureBoxSizeMode.Zoom;
 
+      Image oldImage = UserControlWindow.Image;
+      Bitmap oldCalibBitmap = CalibBitmap;
+
       if (Globals.CalibMode == 1)
       {
         UserControlWindow.Height = Globals.StripedBitmapBuffer[aStripedImageReady].RowsInUse * ZoomFactor;
@@ -648,6 +651,12 @@ namespace TubeScanCalib
         Bitmap target = null;
         target = src.Clone(cropRect, src.PixelFormat);
         UserControlWindow.Image = target;
+      }
+
+      if (CalibBitmap != oldCalibBitmap)
+      {
+        if (oldImage != null && oldImage != oldCalibBitmap) oldImage.Dispose();
+        if (oldCalibBitmap != null) oldCalibBitmap.Dispose();
       }
 
       // save shoot
