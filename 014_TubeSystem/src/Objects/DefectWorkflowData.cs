@@ -669,8 +669,6 @@ namespace TubeSystem.Objects
 
             lock (userIgnoreLock)
             {
-                UserIgnoreZoneCollection.Clear();
-
                 if (IsSelected)
                 {
                     int tempCount = UserIgnoreZoneCollection.Count;
