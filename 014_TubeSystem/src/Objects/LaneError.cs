@@ -79,9 +79,9 @@ namespace TubeSystem.Objects
 
 		private short _version = 0;
 		/// <summary>
-		/// Size matches the stored double only; the Int32 written after it is not counted, so the
-		/// returned size is 8 while 12 bytes go to the stream.
+		/// Size matches the stored double and the Int32 written after it, so the returned size
+		/// equals the 12 bytes that go to the stream.
 		/// </summary>
-		private Int32 _storageSize = sizeof(Double);
+		private Int32 _storageSize = sizeof(Double) + sizeof(Int32);
 	}
 }
