@@ -317,8 +317,8 @@ namespace TubeSystem.Objects.Orders
 		}
 
 		/// <summary>
-		/// Reads into a new object and copies via SetValues, so the fields SetValues skips keep
-		/// their current values here.
+		/// Reads into a new object and copies via SetValues plus the counters, so the other fields
+		/// SetValues skips keep their current values here.
 		/// </summary>
 		public void Load(string data)
 		{
@@ -326,7 +326,12 @@ namespace TubeSystem.Objects.Orders
 			{
 				var ser = new DataContractSerializer(typeof(RollTicket));
 
-				this.SetValues((RollTicket)ser.ReadObject(ms));
+				var loaded = (RollTicket)ser.ReadObject(ms);
+				this.SetValues(loaded);
+				this.RepeatCounter = loaded.RepeatCounter;
+				this.DefectCounter = loaded.DefectCounter;
+				this.InspectionOffCounter = loaded.InspectionOffCounter;
+				this.DefectDuringInspectionOffCounter = loaded.DefectDuringInspectionOffCounter;
 			}
 		}
 		#endregion
