@@ -136,9 +136,9 @@ namespace TubeSystem.Objects
           }
           else
           {
-            // Otherwise the off position falls at or before the current on point, which is moved
-            // to one unit before it.
-            last.On = offBookmarkPosition - 1;
+            // Otherwise the off position falls at or before the current on point, so the last
+            // interval stays or becomes open-ended.
+            last.On = double.MaxValue;
           }
         }
         else
@@ -155,9 +155,12 @@ namespace TubeSystem.Objects
     /// </summary>
     public void AddNewInspectionOnBookmark(double onBookmarkPosition)
     {
-      // No lock and no empty check: this throws on an empty list and writes while off marks may
-      // also be writing.
-      InspectionOffOnCollection[InspectionOffOnCollection.Count - 1].On = onBookmarkPosition;
+      // With no interval, inspection is already on and there is nothing to close.
+      lock (offOnBookmarksLock)
+      {
+        if (InspectionOffOnCollection.Count > 0)
+          InspectionOffOnCollection[InspectionOffOnCollection.Count - 1].On = onBookmarkPosition;
+      }
 
       NotifyAllBookmarksPresentersToUpdate();
     }
