@@ -92,7 +92,7 @@ namespace TubeSystem.Objects
             else // paper mapping
             {
                 aStart = Math.Floor(z) + 1;
-                aStop = Math.Round(s, MidpointRounding.AwayFromZero) - 1;
+                aStop = Math.Ceiling(s) - 1;
 
                 // Shorter than one repeat: snap to one line, taking s if it is whole, else z if
                 // whole, else the rounded middle. Start 3.7 and stop 3.2 give 3.45, rounded to 3.
