@@ -270,6 +270,11 @@ namespace TubeSystem.Workflow.NetCounters
     /// <param name="activeLanes">The active lanes.</param>
     private void CalculateRollNetCounters(int rollNumber, int activeLanes)
     {
+      if (RollCounters.Count < rollNumber)
+      {
+        return;
+      }
+
       // update roll
       double goodLength_m = 0.0;
       double totalLength_m = 0.0;
