@@ -416,8 +416,8 @@ namespace TubeWpfControls.DefectQueue
                     this.MaxWidth = this.MinWidth;
                     this.Width = this.MinWidth;
 
-                    this.Height = mainGridRow0.ActualHeight + 10;  //10 is to nearly fit
-                    this.MaxHeight = mainGridRow0.ActualHeight + 10;  //10 is to nearly fit
+                    this.Height = factorializedHeight + 10;  //10 is to nearly fit
+                    this.MaxHeight = factorializedHeight + 10;  //10 is to nearly fit
 
                     // Set before moving to the icon position, so Window_LocationChanged does not
                     // store the icon position as the window position.
