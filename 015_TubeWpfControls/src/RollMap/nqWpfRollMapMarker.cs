@@ -211,9 +211,7 @@ namespace TubeWpfControls.RollMap
             }
             set
             {
-                // Assigning by index neither attaches nor detaches handlers and raises no change
-                // event.
-                Markers[index] = (nqRollMapMarker)value;
+                this[index] = (nqRollMapMarker)value;
             }
         }
 
@@ -272,7 +270,7 @@ namespace TubeWpfControls.RollMap
             }
             set
             {
-                Markers[index] = value;
+                this[index] = value;
             }
         }
 
@@ -289,8 +287,9 @@ namespace TubeWpfControls.RollMap
         {
             foreach (nqRollMapMarker i in Markers)
                 i.PropertyChanged -= new Action<bool>(item_PropertyChanged);
-            // Unlike IList.Clear, this clear raises no change event.
+            // Like IList.Clear, this clear raises a change event.
             Markers.Clear();
+            _firePropertyChanged();
         }
 
         bool ICollection<nqRollMapMarker>.Contains(nqRollMapMarker item)
@@ -354,7 +353,11 @@ namespace TubeWpfControls.RollMap
             }
             set
             {
+                Markers[index].PropertyChanged -= new Action<bool>(item_PropertyChanged);
+                value.PropertyChanged -= new Action<bool>(item_PropertyChanged);
+                value.PropertyChanged += new Action<bool>(item_PropertyChanged);
                 Markers[index] = value;
+                _firePropertyChanged();
             }
         }
     }
