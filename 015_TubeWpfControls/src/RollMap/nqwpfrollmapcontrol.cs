@@ -915,9 +915,9 @@ namespace TubeWpfControls.RollMap
 			else
 				Freeze(true, scrollToMaximum);		
 			
-			// Raised with true on every call, whether or not the state changed and whatever the
-			// new state is.
-			if (FreezeClicked!=null) FreezeClicked(true);
+			// Raised on every call, whether or not the state changed, with true when the view
+			// runs afterwards, as the roll map window raises it.
+			if (FreezeClicked!=null) FreezeClicked(!isFrozen);
 		}
 		
 		public void FreezeToggle(bool scrollToMaximum)
