@@ -16,8 +16,22 @@ namespace TubeWpfControls
 		public nqUniformButtonsGrid()
 		{
 			PopulateButtons();
+			Loaded += OnLoaded;
+			Unloaded += OnUnloaded;
+		}
+
+		private void OnLoaded(object sender, RoutedEventArgs e)
+		{
+			OnUnloaded(sender, e);
 			DependencyPropertyDescriptor.FromProperty(RowsProperty, typeof (nqUniformButtonsGrid)).AddValueChanged(this, RowsChanged);
 			DependencyPropertyDescriptor.FromProperty(ColumnsProperty, typeof(nqUniformButtonsGrid)).AddValueChanged(this, ColumnsChanged);
+			PopulateButtons();
+		}
+
+		private void OnUnloaded(object sender, RoutedEventArgs e)
+		{
+			DependencyPropertyDescriptor.FromProperty(RowsProperty, typeof (nqUniformButtonsGrid)).RemoveValueChanged(this, RowsChanged);
+			DependencyPropertyDescriptor.FromProperty(ColumnsProperty, typeof(nqUniformButtonsGrid)).RemoveValueChanged(this, ColumnsChanged);
 		}
 
 		private void RowsChanged(object sender, EventArgs e)
