@@ -78,9 +78,10 @@ namespace TubeWpfControls
 
 		void nqWPFBookmarkedRectangle_Loaded(object sender, RoutedEventArgs e)
 		{
-			// The handler runs only once, so reloading the control does not create a second
+			// An existing adorner is kept, so a second Loaded does not create a second
 			// adorner.
-			Loaded -= nqWPFBookmarkedRectangle_Loaded;
+			if (rectAdorner != null)
+				return;
 
 			AdornerLayer layer = AdornerLayer.GetAdornerLayer(this);
 			rectAdorner = new nqWPFBookmarksFullAdorner(this, ParentAsControlState);
@@ -95,9 +96,9 @@ namespace TubeWpfControls
 		}
 		void nqWPFBookmarkedRectangle_Unloaded(object sender, RoutedEventArgs e)
 		{
-			// Unloaded also runs only once; after it, rectAdorner is null and NotifyUpdate would
-			// throw.
-			Unloaded -= nqWPFBookmarkedRectangle_Unloaded;
+			// After Unloaded, rectAdorner is null and NotifyUpdate would throw until the control
+			// loads again.
+			this.SizeChanged -= nqWPFBookmarkedRectangle_SizeChanged;
 			if (rectAdorner != null)
 			{
 				AdornerLayer layer = AdornerLayer.GetAdornerLayer(this);
