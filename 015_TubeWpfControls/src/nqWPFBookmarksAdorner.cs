@@ -119,7 +119,7 @@ namespace TubeWpfControls
 				double actualWidth = this.ActualWidth;
 				// hiddenArea is passed on but no drawer uses it.
 				double hiddenArea = parentAsControlState.VirtualWidth / parentAsControlState.CurrentDefectSize / 2d;
-				double wsf = actualWidth / parentAsControlState.Maximum;
+				double wsf = (actualWidth - xSubstract) / parentAsControlState.Maximum;
 
 				DrawBookmarks(bookmarksData, dc, defectZero, wsf, hiddenArea, xSubstract / 2, reverseDirection);
 			}
