@@ -127,6 +127,7 @@ namespace TubeWpfControls
                 {
                     aLayer.Remove(sbAdorner);
                 }
+                Track.SizeChanged -= new SizeChangedEventHandler(Track_SizeChanged);
                 sbAdorner.Dispose();
                 sbAdorner = null;
             }
