@@ -86,6 +86,12 @@ namespace AccelButton {
             base.OnMouseDown(e);
             if (e.Button == MouseButtons.Left)
             {
+                if (mTimer != null)
+                {
+                    mTimer.Stop();
+                    mTimer.Tick -= new EventHandler(NQTimer_Tick);
+                    mTimer.Dispose();
+                }
                 // Each new hold restarts the increment from StartingInc.
                 mCurrentInc = mStartingInc;
                 // One click fires immediately, before any timer delay.
