@@ -295,6 +295,24 @@ namespace Tests
     }
 
     [Fact]
+    public void FilesThatCannotBeCreatedThrowAndAFullIndexTakesNoMoreEntries()
+    {
+      string missing = Path.Combine(dir, "missing");
+      Assert.Throws<IOException>(() => new nqDefectFile(32, 8, missing, "roll", 100, nqReferenceEntryPixelFormat.refBGRA, 4, W, H, DateTime.UtcNow));
+      Assert.Throws<IOException>(() => new nqDefectIndexFile(missing, "index", 10));
+      // Their finalizers write no header into the handles that were never opened.
+      GC.Collect();
+      GC.WaitForPendingFinalizers();
+
+      using (var index = new nqDefectIndexFile(dir, "eight", 8))
+        index.IndexFileCreate("eight");
+      using (var index = new nqDefectIndexFile(dir, "seven", 7))
+        Assert.Throws<Exception>(() => index.IndexFileCreate("seven"));
+      Assert.Equal(new FileInfo(Directory.GetFiles(dir, "eight.*")[0]).Length - nqDefectIndexFile.EntryData.indexFileCurrentVersionEntrySize,
+        new FileInfo(Directory.GetFiles(dir, "seven.*")[0]).Length);
+    }
+
+    [Fact]
     public void RollWhoseIndexDoesNotMatchIsRefused()
     {
       WriteRoll("roll");

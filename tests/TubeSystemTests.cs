@@ -167,6 +167,7 @@ namespace Tests
     {
       RollTicket ticket = NewTicket("Labels", 3);
       ticket.OrderStatus = nqOrderStatus.Skipped;
+      ticket.RepeatCounter = 40;
 
       var text = new RollTicket();
       text.Load(ticket.Store());
@@ -175,7 +176,7 @@ namespace Tests
       foreach (RollTicket loaded in new[] { text, binary })
       {
         Assert.Same(nqOrderStatus.Skipped, loaded.OrderStatus);
-        Assert.Equal((ticket.RollId, "Roll 3", 150.0), (loaded.RollId, loaded.RollName, loaded.RepeatConfig.Lanes[1].Left));
+        Assert.Equal((ticket.RollId, "Roll 3", 150.0, 40), (loaded.RollId, loaded.RollName, loaded.RepeatConfig.Lanes[1].Left, loaded.RepeatCounter));
       }
     }
 
@@ -209,6 +210,33 @@ namespace Tests
 
       Assert.Equal(new[] { 8, 11 }, order.RollCounters[0].CountersPerLane.Take(2).Select(c => c.NettoLabelCount));
       Assert.Equal((19L, 9), (order.TotalNettoLabels, order.TotalNettoRepeats));
+
+      // A roll the order does not hold yet changes nothing.
+      order.UpdateRollCounters(history, 2, 2, false);
+      Assert.Equal((19L, 9), (order.TotalNettoLabels, order.TotalNettoRepeats));
+    }
+
+    [Fact]
+    public void OffMarksKeepInspectionOffAndUserZonesKeepTheirRepeats()
+    {
+      var data = NewDefectsData();
+      // Inspection is off from the start, so a further off mark leaves it off.
+      data.Bookmarks.AddNewInspectionOffBookmark(7);
+      Assert.Equal(new[] { (0.0, double.MaxValue) }, data.Bookmarks.InspectionOffOnCollection.Select(o => (o.Off, o.On)));
+      // Cleared while on, an on mark finds nothing to close.
+      data.Bookmarks.AddNewInspectionOnBookmark(10);
+      data.Bookmarks.Clear();
+      data.Bookmarks.AddNewInspectionOnBookmark(12);
+      Assert.Empty(data.Bookmarks.InspectionOffOnCollection);
+
+      data.Workflow.AddUserIgnoreZone(1, 2, 0, 0);
+      data.Workflow.AddUserIgnoreZone(5, 6, 0, 0);
+      Assert.Equal(new[] { 1.0, 5.0 }, data.Workflow.UserIgnoreZoneCollection.Select(z => z.Start));
+
+      // Dragged on paper from 5.4 back to 2.3: the whole repeats 3 to 5 lie inside.
+      double start = 5.4, stop = 2.3;
+      nqUserZone.ArrangeStartStop(ref start, ref stop);
+      Assert.Equal((3.0, 5.0), (start, stop));
     }
 
     /// <summary>
