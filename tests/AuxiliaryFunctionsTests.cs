@@ -10,7 +10,7 @@ namespace Tests
 {
   public class AuxiliaryFunctionsTests
   {
-    /// <summary>The gains 008 keeps in a camera's parameter file: written into its [Gain] section, read back, the rest left alone.</summary>
+    /// <summary>The gains TubeCalibration keeps in a camera's parameter file: written into its [Gain] section, read back, the rest left alone.</summary>
     [Fact]
     public void GainsGoIntoTheCameraIniAndComeBack()
     {
@@ -47,7 +47,7 @@ namespace Tests
       }
     }
 
-    /// <summary>Numbers typed or read from a file (008's resolution and stripe height), and the brightness clamp.</summary>
+    /// <summary>Numbers typed or read from a file (TubeCalibration's resolution and stripe height), and the brightness clamp.</summary>
     [Fact]
     public void NumbersAreReadInEitherWritingAndClamped()
     {

@@ -106,7 +106,7 @@ namespace Tests
       }
     }
 
-    /// <summary>008's centre pixel read: 4 bytes a pixel, rows one after the other.</summary>
+    /// <summary>TubeCalibration's centre pixel read: 4 bytes a pixel, rows one after the other.</summary>
     [Fact]
     public void ImagePointerAddressesThePixelOfALocation()
     {
@@ -122,7 +122,7 @@ namespace Tests
       }
     }
 
-    /// <summary>Issue 15: a second instance of a program is stopped. This process holds its own program's claim after the call.</summary>
+    /// <summary>A second instance of a program is stopped. This process holds its own program's claim after the call.</summary>
     [Fact]
     public void SecondInstanceOfAProgramIsRefused()
     {

@@ -24,7 +24,7 @@ namespace Tests
       using (var container = new Panel())
       using (var manager = new nqShapeManager { ContainerControl = container })
       {
-        // As 012's transformation: it moves the shape it is given.
+        // As TubeScan's transformation: it moves the shape it is given.
         manager.FromShapeList(new[] { new[] { exclusion }.ToList(), new[] { matrix }.ToList() }.ToList(),
           new[] { System.Drawing.Color.Red, System.Drawing.Color.Blue }.ToList(),
           s => { s.Location = new System.Drawing.Point(s.Location.X * 2, s.Location.Y * 2); return s; });

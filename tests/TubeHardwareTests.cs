@@ -12,8 +12,8 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// TubeHardware's jobs through nqEye, made the way 012 and 008 make it: a real camera on the
-  /// uEye stand-in (CreateRealCamera) and a simulated one over stream files written by 014's
+  /// TubeHardware's jobs through nqEye, made the way TubeScan and TubeCalibration make it: a real camera on the
+  /// uEye stand-in (CreateRealCamera) and a simulated one over stream files written by TubeSystem's
   /// camera stream writer (CreateSimulatedCamera).
   /// </summary>
   [Collection("GD")]

@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// What 012's start (Program.Main, InitializeAfterGDLoad) reads from the libraries: folders and
+  /// What TubeScan's start (Program.Main, InitializeAfterGDLoad) reads from the libraries: folders and
   /// file names, the upgrade state, the licence. nqDirectory is static, so the classes that move
   /// its folders run one after the other.
   /// </summary>
@@ -144,7 +144,7 @@ namespace Tests
     [Fact]
     public void PowerLossMessageOfTheShutDownHelperIsTheOneTubeScanRegisters()
     {
-      // 003 registers and broadcasts it with its own P/Invoke; 012's WndProc compares with TubeInterop's.
+      // TubeScanShutDown registers and broadcasts it with its own P/Invoke; TubeScan's WndProc compares with TubeInterop's.
       Type shutDown = Type.GetType("TubeScanShutDown.Program, TubeScanShutDown", true);
       int posted = (int)shutDown.GetField("WM_MY_TUBESCANCLOSE", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
       Assert.Equal((uint)posted, TubeInterop.User32.RegisterWindowMessage("WM_MY_TUBESCANCLOSE"));

@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// TubeScan's (012) classes that hold no WPF type, so they load under Mono where its main form can't: the live
+  /// TubeScan's classes that hold no WPF type, so they load under Mono where its main form can't: the live
   /// view's cropping, the traversing camera's geometry and calibration grid, the roll map's tracks, the camera
   /// thread's view of the inspection.
   /// </summary>

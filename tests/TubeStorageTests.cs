@@ -13,7 +13,7 @@ namespace Tests
 {
   public class TubeStorageTests
   {
-    // Written the way 014's records and containers implement IBinaryAccess.
+    // Written the way TubeSystem's records and containers implement IBinaryAccess.
     public class Span : IBinaryAccess
     {
       public double Start, Stop;

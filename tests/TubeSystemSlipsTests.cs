@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The slips of 014 TubeSystem that gave wrong results.
+  /// The slips of TubeSystem that gave wrong results.
   /// </summary>
   public partial class TubeSystemTests
   {
@@ -58,7 +58,7 @@ namespace Tests
     [Fact]
     public void WasteNamesOf012AreTheStatesTheCalculationProduces()
     {
-      // 012's non-automatic mode hands every defect on as Detected: it is recorded.
+      // TubeScan's non-automatic mode hands every defect on as Detected: it is recorded.
       var data = NewDefectsData();
       data.SetCurrentPosition(false, 4);
       data.rmwAddLaneDefectOnCurrentPosition(1, 0, WasteState.Detected);

@@ -22,7 +22,7 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The jobs of 014 TubeSystem, through its classes as 012 and 015 join them.
+  /// The jobs of TubeSystem, through its classes as TubeScan and TubeWpfControls join them.
   /// </summary>
   public partial class TubeSystemTests : IDisposable
   {
@@ -43,7 +43,7 @@ namespace Tests
       return new RollTicket(product, rollNumber, new RepeatConfig(500, 300, 0.1, 2, 1, false, lanes)) { TicketName = product + rollNumber };
     }
 
-    // 012 writes the .tbp and 015 reads it back into its own DefectsData.
+    // TubeScan writes the .tbp and TubeWpfControls reads it back into its own DefectsData.
     private static T WriteAndRead<T>(string file, object written, Func<BinaryReader, BinaryTypeIO, T> read)
     {
       var io = new BinaryTypeIO(nqRegisterKnownBinaryTubeScanTypes.Instance);
@@ -253,7 +253,7 @@ namespace Tests
       return queue;
     }
 
-    // As 012 translates the final stop queue at the current repeat.
+    // As TubeScan translates the final stop queue at the current repeat.
     private static List<double> Translate(nqWorkflowSignalQueue queue, int repeatCounterTotal)
     {
       var delivered = new List<double>();

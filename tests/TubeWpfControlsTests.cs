@@ -6,8 +6,8 @@ using Xunit;
 namespace Tests
 {
   /// <summary>
-  /// The values 014 and 015 share. The roll map's WPF classes do not load under Mono, so only
-  /// the names both sides must agree on are checked here, through 014's own calls.
+  /// The values TubeSystem and TubeWpfControls share. The roll map's WPF classes do not load under Mono, so only
+  /// the names both sides must agree on are checked here, through TubeSystem's own calls.
   /// </summary>
   public class TubeWpfControlsTests
   {
@@ -29,7 +29,7 @@ namespace Tests
       data.Clear();
 
       Assert.Equal(new[] { NotifyAction.Update, NotifyAction.AddDefect, NotifyAction.AddEvent, NotifyAction.InspectionPause, NotifyAction.InspectionResume }, presenter.Actions.ToArray());
-      // 012 stops the rewinder's map with StopUpdate, which the map handles as StopInspection.
+      // TubeScan stops the rewinder's map with StopUpdate, which the map handles as StopInspection.
       Assert.Equal(NotifyAction.StopInspection, NotifyAction.StopUpdate);
     }
 
@@ -47,7 +47,7 @@ namespace Tests
     [Fact]
     public void CloseActionsTubeScanSetsAreTheOnesTheRollMapWindowKnows()
     {
-      // 012 closes the roll map window with Close, hides it with Collapse and keeps it with
+      // TubeScan closes the roll map window with Close, hides it with Collapse and keeps it with
       // DoNotCloseJustMinimize, the window's default.
       Assert.Equal(new[] { CloseAction.ReallyClose, CloseAction.OnlyHide, CloseAction.DrawIconized },
         new[] { CloseAction.Close, CloseAction.Collapse, CloseAction.DoNotCloseJustMinimize });

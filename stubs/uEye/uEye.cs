@@ -7,7 +7,7 @@
  * for presence, I2C writes are kept per device and register, edge enhancement, the trigger mode and
  * the hardware-gamma switch are only stored (the simulated trigger line pulses at the frame rate).
  *
- * For TubeHardware (009) it is a set of such cameras, the stripe cameras and the traversing camera
+ * For TubeHardware it is a set of such cameras, the stripe cameras and the traversing camera
  * of a line: UEYE_STANDIN_CAMERAS in the environment gives how many are connected (1 when unset),
  * with device ids 1..n and the device id in ten digits as serial number. Besides the above it keeps
  * the settings written (pixel clock, exposure, flash, GPIOs, shutter mode, colour mode and
