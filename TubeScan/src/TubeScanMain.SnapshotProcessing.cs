@@ -34,7 +34,7 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     out bool aIsInStripeCorrectionArea,
     bool isSkippable)
   {
-    bool flag1 = GD.Production.ZoneProcessing.AutoMatrixDetectionEnabled;
+    bool autoMatrixDetectionEnabled = GD.Production.ZoneProcessing.AutoMatrixDetectionEnabled;
     long timestamp1 = Stopwatch.GetTimestamp();
     if (this.lastGuiFrameTime > 0L)
       GD.Statistic.RegisterGuiFrameTime(timestamp1 - this.lastGuiFrameTime);
@@ -64,65 +64,65 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     }
     // Checks both stripe correction areas with the registration Y from the previous repeat, so
     // that registration is skipped entirely when the repeat already falls inside one.
-    bool flag2 = this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[0], aStripeCorrectionAreaEnd[0], GD.Production.RegistrationXY.RegY) || this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[1], aStripeCorrectionAreaEnd[1], GD.Production.RegistrationXY.RegY);
+    bool inStripeCorrectionAreaBefore = this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[0], aStripeCorrectionAreaEnd[0], GD.Production.RegistrationXY.RegY) || this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[1], aStripeCorrectionAreaEnd[1], GD.Production.RegistrationXY.RegY);
     // These hold the previous registration so it can be put back if the repeat turns out to be in
     // a stripe correction area after the new registration.
     int regX = GD.Production.RegistrationXY.RegX;
     int regY = GD.Production.RegistrationXY.RegY;
-    sRegistration sRegistration1 = sRegistration.Zero;
-    bool flag3 = false;
+    sRegistration fineRegistration = sRegistration.Zero;
+    bool inStripeCorrectionAreaAfter = false;
     // Net number of lines the snapshot has been shifted during this call. It is used to undo every
     // shift in one step if the repeat must not be aligned.
-    int num1 = 0;
-    if (!flag2)
+    int shiftedLines = 0;
+    if (!inStripeCorrectionAreaBefore)
     {
       // && binds tighter than ||, so sync correction alone is enough. Otherwise a new reference
       // must be pending after the first one, and either auto matrix detection is off or a label
       // top shift is pending.
-      if (GD.Production.SyncCorrectionEnabled || this.veryFirstReferenceImageHasBeenTaken && this.TakeNewReference && (!flag1 || this.pendingLabelTopShift))
+      if (GD.Production.SyncCorrectionEnabled || this.veryFirstReferenceImageHasBeenTaken && this.TakeNewReference && (!autoMatrixDetectionEnabled || this.pendingLabelTopShift))
       {
         long timestamp2 = Stopwatch.GetTimestamp();
         // X may only be taken from the histogram when the previous fine registration was precise,
         // or when fine tuning is off and the histogram is the only source.
-        bool flag4 = (double) GD.Production.LastFineRegistrationPrecision > 0.85;
-        bool maySyncX = !GD.Settings.EnableRegistrationFineTuning || flag4;
-        sRegistration sRegistration2 = nqCalc.CalculateHistogramForSnapshootLong4(maySyncX, stripedBitmapRingBufferSnapshot, GD.Settings.HistogramX, GD.Settings.HistogramW, GD.Settings.CameraRepeatHeightCorrected_lines, (int) byte.MaxValue, GD.Settings.WebMovementXMax, speedAboveZeroSpeedThreshold, GD.Production.HistogramActXData, GD.Production.HistogramRefXData, GD.Production.HistogramActYData, GD.Production.HistogramRefYData, GD.Production.HistogramDif2XData, GD.Production.HistogramDif2YData, GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat);
+        bool lastFineRegistrationPrecise = GD.Production.LastFineRegistrationPrecision > 0.85;
+        bool maySyncX = !GD.Settings.EnableRegistrationFineTuning || lastFineRegistrationPrecise;
+        sRegistration histogramRegistration = nqCalc.CalculateHistogramForSnapshootLong4(maySyncX, stripedBitmapRingBufferSnapshot, GD.Settings.HistogramX, GD.Settings.HistogramW, GD.Settings.CameraRepeatHeightCorrected_lines, byte.MaxValue, GD.Settings.WebMovementXMax, speedAboveZeroSpeedThreshold, GD.Production.HistogramActXData, GD.Production.HistogramRefXData, GD.Production.HistogramActYData, GD.Production.HistogramRefYData, GD.Production.HistogramDif2XData, GD.Production.HistogramDif2YData, GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat);
         if (GD.Settings.DisableXSynchronisation)
-          sRegistration2.RegX = 0;
+          histogramRegistration.RegX = 0;
         if (GD.Settings.DisableYSynchronisation)
-          sRegistration2.RegY = 0;
+          histogramRegistration.RegY = 0;
         long timestamp3 = Stopwatch.GetTimestamp();
         GD.Statistic.RegisterRegistrationHistogramMethodTime(timestamp3 - timestamp2);
-        GD.Production.RegistrationXY = sRegistration2;
-        double lastAcceptedValue = ((nqToleranceQueue<double, double>) GD.Production.DynRepeatHeight).LastAcceptedValue;
+        GD.Production.RegistrationXY = histogramRegistration;
+        double lastAcceptedValue = GD.Production.DynRepeatHeight.LastAcceptedValue;
         // With a precise previous fine registration, a histogram Y above 90% of the repeat height
         // is treated as a wrap, not a real shift. For example, with height 1000, any |RegY| > 900
         // is dropped to 0.
-        if (flag4 && Math.Abs(sRegistration2.RegY) > 0.9 * lastAcceptedValue)
+        if (lastFineRegistrationPrecise && Math.Abs(histogramRegistration.RegY) > 0.9 * lastAcceptedValue)
           GD.Production.RegistrationXY.RegY = 0;
         stripedBitmapRingBufferSnapshot.Shift(GD.Production.RegistrationXY.RegY);
-        num1 += GD.Production.RegistrationXY.RegY;
+        shiftedLines += GD.Production.RegistrationXY.RegY;
         if (GD.Settings.EnableRegistrationFineTuning)
         {
           long timestamp4 = Stopwatch.GetTimestamp();
-          GD.Production.CurrentFineRegistrationPrecision = this.fastNCCRegistration(stripedBitmapRingBufferSnapshot, GD.Settings.DisableXSynchronisation, GD.Settings.DisableYSynchronisation, GD.Production.RegistrationXY.RegX, out sRegistration1.RegX, out sRegistration1.RegY);
+          GD.Production.CurrentFineRegistrationPrecision = this.fastNCCRegistration(stripedBitmapRingBufferSnapshot, GD.Settings.DisableXSynchronisation, GD.Settings.DisableYSynchronisation, GD.Production.RegistrationXY.RegX, out fineRegistration.RegX, out fineRegistration.RegY);
           long timestamp5 = Stopwatch.GetTimestamp();
           GD.Statistic.RegisterRegistrationNCCMethodTime(timestamp5 - timestamp4);
           // The fine X offset is always added, even when precision is too low to accept the Y
           // offset. The else branch below then replaces X with the last good value.
-          GD.Production.RegistrationXY.RegX += sRegistration1.RegX;
-          if ((double) GD.Production.CurrentFineRegistrationPrecision > 0.85)
+          GD.Production.RegistrationXY.RegX += fineRegistration.RegX;
+          if (GD.Production.CurrentFineRegistrationPrecision > 0.85)
           {
-            stripedBitmapRingBufferSnapshot.Shift(sRegistration1.RegY);
-            num1 += sRegistration1.RegY;
-            GD.Production.RegistrationXY.RegY += sRegistration1.RegY;
+            stripedBitmapRingBufferSnapshot.Shift(fineRegistration.RegY);
+            shiftedLines += fineRegistration.RegY;
+            GD.Production.RegistrationXY.RegY += fineRegistration.RegY;
           }
           else
           {
             // A low fine precision discards the histogram Y too. The shift already applied is
             // undone so that the snapshot and RegY stay consistent at 0.
             stripedBitmapRingBufferSnapshot.Shift(-GD.Production.RegistrationXY.RegY);
-            num1 -= GD.Production.RegistrationXY.RegY;
+            shiftedLines -= GD.Production.RegistrationXY.RegY;
             GD.Production.RegistrationXY.RegY = 0;
             GD.Production.RegistrationXY.RegX = GD.Production.LastGoodRegistrationX;
           }
@@ -132,9 +132,9 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         GD.Production.RegistrationXY = sRegistration.Zero;
       // The check is repeated with the new RegY, because alignment can move the repeat into a
       // stripe correction area.
-      flag3 = this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[0], aStripeCorrectionAreaEnd[0], GD.Production.RegistrationXY.RegY) || this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[1], aStripeCorrectionAreaEnd[1], GD.Production.RegistrationXY.RegY);
+      inStripeCorrectionAreaAfter = this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[0], aStripeCorrectionAreaEnd[0], GD.Production.RegistrationXY.RegY) || this.IsInStripeCorrectionArea(processedLines, stripedBitmapRingBufferSnapshot, aStripeCorrectionAreaStart[1], aStripeCorrectionAreaEnd[1], GD.Production.RegistrationXY.RegY);
     }
-    aIsInStripeCorrectionArea = flag2 | flag3;
+    aIsInStripeCorrectionArea = inStripeCorrectionAreaBefore | inStripeCorrectionAreaAfter;
     // An emergency error inside a stripe correction area sets the counter to 3. Each repeat
     // outside the area then lowers it by one, so inspection resumes only after enough clean
     // repeats.
@@ -148,20 +148,20 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     {
       GD.Production.RegistrationXY.RegX = regX;
       GD.Production.RegistrationXY.RegY = regY;
-      stripedBitmapRingBufferSnapshot.Shift(-num1);
-      sRegistration1.RegY = 0;
+      stripedBitmapRingBufferSnapshot.Shift(-shiftedLines);
+      fineRegistration.RegY = 0;
     }
     if (GD.Production.RegistrationXY.MayBeWrong)
       nqLog.LogTraceWarning("MAY BE WRONG Y-SYNC.");
     // Inspection is allowed outside stripe correction areas with counter 0. At counter 1 it is
     // allowed only if the Y sync is not flagged as possibly wrong. At 2 or more it is never
     // allowed.
-    bool flag5 = !aIsInStripeCorrectionArea && this.emergencyErrorCounter < 2 && (this.emergencyErrorCounter != 1 || !GD.Production.RegistrationXY.MayBeWrong);
+    bool inspectionAllowed = !aIsInStripeCorrectionArea && this.emergencyErrorCounter < 2 && (this.emergencyErrorCounter != 1 || !GD.Production.RegistrationXY.MayBeWrong);
     // The motor flags are read before they are reset, so the started state of this repeat still
     // controls inspection below.
-    bool flag6 = this.stepperMotorStopped;
-    bool flag7 = this.stepperMotorStarted;
-    if (flag6)
+    bool motorStopped = this.stepperMotorStopped;
+    bool motorStarted = this.stepperMotorStarted;
+    if (motorStopped)
     {
       this.stepperMotorStopped = false;
       // With no interval the started flag is cleared at once. Otherwise the one-shot timer is
@@ -175,33 +175,31 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         System.Timers.Timer timer = this.Timer;
         timer.Stop();
         timer.AutoReset = false;
-        timer.Interval = (double) this.interval_ms;
+        timer.Interval = this.interval_ms;
         timer.Start();
       }
     }
-    int num2 = flag5 ? 1 : 0;
-    int num3 = flag7 ? 1 : 0;
-    // num4 is 1 only when inspection is allowed and the stepper motor is not flagged as started.
+    // True only when inspection is allowed and the stepper motor is not flagged as started.
     // This gates taking a reference, inspection and template generation.
-    int num4 = num2 & (num3 == 0 ? 1 : 0);
-    bool flag8 = false;
-    if (this.TakeNewReference & num4 != 0)
+    bool mayInspect = inspectionAllowed && !motorStarted;
+    bool referenceTaken = false;
+    if (this.TakeNewReference & mayInspect)
     {
       // A pending reference request stays pending until the min/max and zone buffers are ready,
       // unless inspection is disabled.
       if (this.MinMaxAndInspectionZonesBuffersReady || !GD.Production.InspectionEnabled)
       {
         this.TakeNewReference = false;
-        flag8 = true;
+        referenceTaken = true;
         // The previous reference repeat number is kept only once a real reference exists, so the
         // very first reference leaves it null.
         if (this.veryFirstReferenceImageHasBeenTaken)
-          this.lastRepeatNumberOfReferenceImageSinceLastProgramReset = new int?(GD.Production.RepeatNumberOfReferenceImageSinceLastProgramReset);
+          this.lastRepeatNumberOfReferenceImageSinceLastProgramReset = GD.Production.RepeatNumberOfReferenceImageSinceLastProgramReset;
         GD.Production.RepeatNumberOfReferenceImageSinceLastProgramReset = GD.Production.NumberOfRepeatsSinceLastProgramReset;
         GD.Production.RepeatNumberOfReferenceImage = GD.Production.ActiveRollDefectHistory.RepeatCounterTotal;
         // Absolute line of the reference includes the current camera repeat offset and the
         // registration Y applied to this snapshot.
-        GD.Production.LineNumberOfReferenceImage = GD.Statistic.ProcessedLines + (long) GD.Production.CameraRepeatY + (long) GD.Production.RegistrationXY.RegY;
+        GD.Production.LineNumberOfReferenceImage = GD.Statistic.ProcessedLines + GD.Production.CameraRepeatY + GD.Production.RegistrationXY.RegY;
         bool firstRepeat = GD.Production.CameraRepeatY == 0;
         nqUtilities.CopyBufferNTimesLength(stripedBitmapRingBufferSnapshot, GD.Memory.mReference, GD.SystemSettings.RepeatsInReferenceImage, GD.Production.CameraRepeatY, GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat, GD.Settings.StripeWidthTotalNumberOfUsedPixels);
         if (GD.Settings.GenerateDebugImages)
@@ -210,16 +208,16 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
           string referenceFileName = nqFile.ReferenceFileName;
           // The debug image starts above row 0 by the invisible extra lines, so the margin before
           // the repeat is saved too. The row count adds the same margin.
-          int? nullable = new int?(-GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat);
-          int? noOfRows = new int?(GD.SystemSettings.RepeatsInReferenceImage * GD.Memory.mReference.RowsInUse + GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat);
-          nqUtilities.SaveBuffer(GD.Memory.mReference, pathDebug, referenceFileName, nullable, noOfRows);
+          int? firstRow = -GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat;
+          int? noOfRows = GD.SystemSettings.RepeatsInReferenceImage * GD.Memory.mReference.RowsInUse + GD.Production.NumberOfInvisibleExtraLinesBeforeAndAfterRepeat;
+          nqUtilities.SaveBuffer(GD.Memory.mReference, pathDebug, referenceFileName, firstRow, noOfRows);
         }
         this.ResetRepeatZoneLocation(!this.pendingLabelTopShift);
         // The registration sample zone is clamped to fit inside the new reference. Its width is 64
         // pixels and its height is 21 lines, so for example a stripe width of 4096 limits X to
         // 0..4032.
-        GD.Settings.RegistrationSampleZoneX = AuxMath.LimitValue<int>(GD.Settings.RegistrationSampleZoneX, 0, GD.Settings.StripeWidthTotalNumberOfUsedPixels - 64);
-        GD.Settings.RegistrationSampleZoneY = AuxMath.LimitValue<int>(GD.Settings.RegistrationSampleZoneY, 0, GD.Settings.CameraRepeatHeightCorrected_lines - 21);
+        GD.Settings.RegistrationSampleZoneX = AuxMath.LimitValue<int>(GD.Settings.RegistrationSampleZoneX, 0, GD.Settings.StripeWidthTotalNumberOfUsedPixels - tsSettings.RegistrationSampleZoneWidth);
+        GD.Settings.RegistrationSampleZoneY = AuxMath.LimitValue<int>(GD.Settings.RegistrationSampleZoneY, 0, GD.Settings.CameraRepeatHeightCorrected_lines - tsSettings.RegistrationSampleZoneHeight);
         this.CalculateReferenceImageScaling();
         this.CreateNewReferenceTemplateImages();
         this.veryFirstReferenceImageHasBeenTaken = true;
@@ -232,13 +230,13 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     int led_code = -1;
     // The LED code lookup is skipped while a match is still pending and on a repeat that just
     // became the reference. The match stays set until a full sequence is taken.
-    if (!this.IsLedCodeWithinLinesRecentlyFound && GD.TCProduction.TakeNewReferenceImageSequence && !flag8)
+    if (!this.IsLedCodeWithinLinesRecentlyFound && GD.TCProduction.TakeNewReferenceImageSequence && !referenceTaken)
     {
-      long processedAbsLine_lines = GD.Statistic.ProcessedLines + (long) GD.Production.CameraRepeatY + (long) GD.Production.RegistrationXY.RegY;
-      int heightAbsLine_lines = (int) Math.Round(((nqToleranceQueue<double, double>) GD.Production.DynRepeatHeight).LastAcceptedValue);
+      long processedAbsLine_lines = GD.Statistic.ProcessedLines + GD.Production.CameraRepeatY + GD.Production.RegistrationXY.RegY;
+      int heightAbsLine_lines = (int) Math.Round(GD.Production.DynRepeatHeight.LastAcceptedValue);
       this.IsLedCodeWithinLinesRecentlyFound = nqTraversingCameraCode.Instance.IsLedCodeWithinLines(GD.TCProduction.TriggerAbsolutePositions_lines, processedAbsLine_lines, heightAbsLine_lines, GD.Settings.CameraStripeHeight_lines, out led_code);
     }
-    if (GD.TCProduction.TakeNewReferenceImageSequence && !flag8 && this.IsLedCodeWithinLinesRecentlyFound && GD.TCProduction.TakeNewReferenceImageSequence && !flag8 && this.IsLedCodeWithinLinesRecentlyFound)
+    if (GD.TCProduction.TakeNewReferenceImageSequence && !referenceTaken && this.IsLedCodeWithinLinesRecentlyFound && GD.TCProduction.TakeNewReferenceImageSequence && !referenceTaken && this.IsLedCodeWithinLinesRecentlyFound)
     {
       // The first sequence step only records where the sequence starts. The last step takes the
       // corrected distance between images instead of a full repeat height.
@@ -247,7 +245,7 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
       int heightToTake = !needToTakeRest ? GD.Settings.CameraRepeatHeightCorrected_lines : GD.Settings.TraversingCamera_CorrectedDistanceBetweenImages_StripeCameraLinesRounded;
       if (heightToTakeIsInvisible)
       {
-        this.sequence_StripedBitmapRingBufferSnapshot_TopLine_Repeat = ((ExclusiveNativeBuffer) stripedBitmapRingBufferSnapshot).TopLine;
+        this.sequence_StripedBitmapRingBufferSnapshot_TopLine_Repeat = stripedBitmapRingBufferSnapshot.TopLine;
         this.sequence_StripedBitmapRingBufferSnapshot_TopLine_LedCode = led_code;
       }
       nqUtilities.AppendBufferContinuousSkip(heightToTakeIsInvisible, needToTakeRest, heightToTake, ref this.sequence_RowsInUse);
@@ -290,12 +288,12 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
       if (!this.pendingLabelTopShift)
         this._inv_ShowNewReference();
     }
-    this._inv_UpdateRegistrationText(GD.Production.RegistrationXY, sRegistration1, GD.Production.CurrentFineRegistrationPrecision);
+    this._inv_UpdateRegistrationText(GD.Production.RegistrationXY, fineRegistration, GD.Production.CurrentFineRegistrationPrecision);
     if (this.clearDefectBuffers)
     {
-      ((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).R.Clear();
-      ((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).G.Clear();
-      ((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).B.Clear();
+      GD.Memory.mDefectResult.R.Clear();
+      GD.Memory.mDefectResult.G.Clear();
+      GD.Memory.mDefectResult.B.Clear();
       GD.Memory.mDefectResult.Gray.Clear();
       GD.Memory.mDefectResult.Green.Clear();
       GD.Memory.mDefectResult.mGray.Clear();
@@ -304,7 +302,7 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     }
     // Template generation is requested only on a repeat that may be inspected. The request flags
     // are cleared before the thread starts, so each request starts only one generation.
-    if ((GD.Production.RunCoarseInspection || GD.Production.RunFineInspection) && num4 != 0)
+    if ((GD.Production.RunCoarseInspection || GD.Production.RunFineInspection) && mayInspect)
     {
       if (this.generateMinMaxImages || this.generateInspectionZones)
       {
@@ -322,13 +320,13 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         // The reference is cloned before the generator thread starts, so the thread works on a
         // copy while the reference may be replaced.
         ExclusiveNativeBuffer.CloneData(GD.Memory.mReference, GD.Memory.mReferenceClone);
-        ((nqBaseThread) (!GD.Production.RunCoarseInspection ? nqFineInspectionGenerateMinMaxImagesAndInspectionZonesThreadFactory.Instance.CreateThread<nqTemplateGeneratorResult>(new nqParametrizedThreadBodyWithResult<nqTemplateGeneratorResult>(this.Thread_FineMainGenerateMinMaxImagesAndInspectionZones), (object) templateGeneratorInput, new nqThreadStopWithResult<nqTemplateGeneratorResult>(this.GenerateMinMaxImagesAndInspectionZonesThreadStop)) : nqCoarseInspectionGenerateMinMaxImagesAndInspectionZonesThreadFactory.Instance.CreateThread<nqTemplateGeneratorResult>(new nqParametrizedThreadBodyWithResult<nqTemplateGeneratorResult>(this.Thread_CoarseMainGenerateMinMaxImagesAndInspectionZones), (object) templateGeneratorInput, new nqThreadStopWithResult<nqTemplateGeneratorResult>(this.GenerateMinMaxImagesAndInspectionZonesThreadStop)))).Start();
+        ((nqBaseThread) (!GD.Production.RunCoarseInspection ? nqFineInspectionGenerateMinMaxImagesAndInspectionZonesThreadFactory.Instance.CreateThread<nqTemplateGeneratorResult>(new nqParametrizedThreadBodyWithResult<nqTemplateGeneratorResult>(this.Thread_FineMainGenerateMinMaxImagesAndInspectionZones), templateGeneratorInput, new nqThreadStopWithResult<nqTemplateGeneratorResult>(this.GenerateMinMaxImagesAndInspectionZonesThreadStop)) : nqCoarseInspectionGenerateMinMaxImagesAndInspectionZonesThreadFactory.Instance.CreateThread<nqTemplateGeneratorResult>(new nqParametrizedThreadBodyWithResult<nqTemplateGeneratorResult>(this.Thread_CoarseMainGenerateMinMaxImagesAndInspectionZones), templateGeneratorInput, new nqThreadStopWithResult<nqTemplateGeneratorResult>(this.GenerateMinMaxImagesAndInspectionZonesThreadStop)))).Start();
       }
       else
         this.canDoCalculationMinMaxImagesOrInspectionZones = true;
     }
     TubeScanMain.InspectionDefectType inspectionDefectType = TubeScanMain.InspectionDefectType.NoDefect;
-    if (num4 != 0)
+    if (mayInspect)
     {
       // The buffer selection is read once, so the inspection and the distance check use the same
       // buffers even if generation finishes meanwhile.
@@ -380,28 +378,28 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
       {
         // The distance check gets whether inspection already found a defect. It runs only when
         // templates exist.
-        if (this.DistanceMeasurement(stripedBitmapRingBufferSnapshot, repeatCounterTotal, -1L, -1, GD.Production.RegistrationXY.RegX, GD.Production.RegistrationXY.RegY, GD.Settings.RotateLiveImage, false, processedLines, GD.Production.CurrentFineRegistrationPrecision, inspectionDefectType.HasFlag((Enum) TubeScanMain.InspectionDefectType.InspectionDefect), isSkippable))
+        if (this.DistanceMeasurement(stripedBitmapRingBufferSnapshot, repeatCounterTotal, -1L, -1, GD.Production.RegistrationXY.RegX, GD.Production.RegistrationXY.RegY, GD.Settings.RotateLiveImage, false, processedLines, GD.Production.CurrentFineRegistrationPrecision, inspectionDefectType.HasFlag(TubeScanMain.InspectionDefectType.InspectionDefect), isSkippable))
           inspectionDefectType |= TubeScanMain.InspectionDefectType.MeasurementDefect;
         this.previousRegistrationX = GD.Production.RegistrationXY.RegX;
-        this.previousTopLine = ((ExclusiveNativeBuffer) stripedBitmapRingBufferSnapshot).TopLine;
+        this.previousTopLine = stripedBitmapRingBufferSnapshot.TopLine;
       }
       long timestamp7 = Stopwatch.GetTimestamp();
       GD.Statistic.RegisterInspectionTime(timestamp7 - timestamp6);
     }
     // While the stepper motor is flagged as started, no inspection runs and empty results are
     // filled instead.
-    if (num3 != 0)
+    if (motorStarted)
       this.FillNoInspectionResults();
-    nqLog.LogTraceInfo("aIsInStripeCorrectionArea={0}, emergencyErrorCounter={1}, GD.Production.RegistrationXY.MayBeWrong={2}, defectType={3}", (object) aIsInStripeCorrectionArea, (object) this.emergencyErrorCounter, (object) GD.Production.RegistrationXY.MayBeWrong, (object) inspectionDefectType);
+    nqLog.LogTraceInfo("aIsInStripeCorrectionArea={0}, emergencyErrorCounter={1}, GD.Production.RegistrationXY.MayBeWrong={2}, defectType={3}", aIsInStripeCorrectionArea, this.emergencyErrorCounter, GD.Production.RegistrationXY.MayBeWrong, inspectionDefectType);
     // The first repeat shown in the live view fixes the top line. The later repeats of the same
     // view are placed by their line distance from it.
     if (indexOfCurrentRepeatInLiveView == 0)
     {
-      this.topLineToDisplayFrom = ((ExclusiveNativeBuffer) stripedBitmapRingBufferSnapshot).TopLine;
+      this.topLineToDisplayFrom = stripedBitmapRingBufferSnapshot.TopLine;
       this.showDefectBuffer = false;
     }
-    int linesDiff = stripedBitmapRingBufferSnapshot.GetLinesDiff(((ExclusiveNativeBuffer) stripedBitmapRingBufferSnapshot).TopLine, this.topLineToDisplayFrom);
-    GD.Memory.mDefectResultZoom.CopyLines(((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).R, GD.Production.RegistrationXY.RegX, 0, linesDiff, ((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).R.RowsInUse);
+    int linesDiff = stripedBitmapRingBufferSnapshot.GetLinesDiff(stripedBitmapRingBufferSnapshot.TopLine, this.topLineToDisplayFrom);
+    GD.Memory.mDefectResultZoom.CopyLines(GD.Memory.mDefectResult.R, GD.Production.RegistrationXY.RegX, 0, linesDiff, GD.Memory.mDefectResult.R.RowsInUse);
     // The defect overlay stays on once any repeat of the current view had a fine inspection
     // defect.
     this.showDefectBuffer = this.showDefectBuffer || GD.Production.RunFineInspection && (int) inspectionDefectType > 0;
@@ -409,30 +407,27 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
     // average repeat height, and optionally the extra lines on both sides.
     if (indexOfCurrentRepeatInLiveView == numberOfRepeatsToShowInLiveView - 1)
     {
-      double num7 = ((nqToleranceQueue<double, double>) GD.Production.DynRepeatHeight).AverageValue;
-      int num8 = (int) Math.Round(num7, MidpointRounding.AwayFromZero);
-      int num9;
-      int num10;
+      int averageRepeatHeight = (int) Math.Round(GD.Production.DynRepeatHeight.AverageValue, MidpointRounding.AwayFromZero);
+      int extraLinesBefore;
+      int heightToShow;
       if (GD.Production.ShowLiveImagesInFullHeightDuringProcessStripedImage)
       {
-        num9 = 0;
-        num10 = linesDiff + num8 + 2 * GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
+        extraLinesBefore = 0;
+        heightToShow = linesDiff + averageRepeatHeight + 2 * GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
       }
       else
       {
-        num9 = GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
-        num10 = linesDiff + num8;
+        extraLinesBefore = GD.Production.NumberOfVisibleExtraLinesBeforeAndAfterRepeat;
+        heightToShow = linesDiff + averageRepeatHeight;
       }
       // The first line to show is measured back from the current snapshot to the first repeat of
       // the view, then moved by the camera repeat offset.
-      int num11 = num9 - linesDiff;
-      int num12 = num11 + GD.Production.CameraRepeatY;
-      int num13 = num10;
-      GD.Memory.mDefectResultZoom.RowsInUse = num13;
-      GD.Memory.mDefectResultZoom.ColumnsInUse = ((ExclusiveNativeBufferRGBTuple) GD.Memory.mDefectResult).R.ColumnsInUse;
+      int firstLineToShow = extraLinesBefore - linesDiff + GD.Production.CameraRepeatY;
+      GD.Memory.mDefectResultZoom.RowsInUse = heightToShow;
+      GD.Memory.mDefectResultZoom.ColumnsInUse = GD.Memory.mDefectResult.R.ColumnsInUse;
       if (GD.Production.ShowInspectionForegroundMapInsteadOfDefectImageInLiveView)
       {
-        this.ShowLiveImage(stripedBitmapRingBufferSnapshot, this.UseShadowBufferMinMax ? GD.Memory.mFeatureMapByteShadow : GD.Memory.mFeatureMapByte, true, num12, num13, false);
+        this.ShowLiveImage(stripedBitmapRingBufferSnapshot, this.UseShadowBufferMinMax ? GD.Memory.mFeatureMapByteShadow : GD.Memory.mFeatureMapByte, true, firstLineToShow, heightToShow, false);
       }
       else
       {
@@ -445,9 +440,9 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
         // snapshot.
         this.lastDefaultView_stripedBitmapRingBufferSnapshot = stripedBitmapRingBufferSnapshot;
         this.lastDefaultView_GD_Production_RegistrationXY_RegX = GD.Production.RegistrationXY.RegX;
-        this.lastDefaultView_firstLineToShow = num12;
-        this.lastDefaultView_heightToShow = num13;
-        this.ShowLiveImage(stripedBitmapRingBufferSnapshot, (ExclusiveNativeBuffer) GD.Memory.mDefectResultZoom, this.showDefectBuffer, num12, num13, false);
+        this.lastDefaultView_firstLineToShow = firstLineToShow;
+        this.lastDefaultView_heightToShow = heightToShow;
+        this.ShowLiveImage(stripedBitmapRingBufferSnapshot, GD.Memory.mDefectResultZoom, this.showDefectBuffer, firstLineToShow, heightToShow, false);
       }
       // The used zoom lines are cleared after drawing so the next view starts empty.
       GD.Memory.mDefectResultZoom.ClearUsedLines();
