@@ -629,18 +629,18 @@ namespace TubeScan
 			// The panel size is reset from the settings on every paint, so a change of UI scale
 			// shows up on the next repaint.
 			panel_RegistrationSampleZone.Width = (int)GD.Settings.RegistrationSampleZoneOnScreenWidthUIScaled;
-			panel_HistogramZone.Width = (int)((float)GD.Settings.HistogramW * GD.Settings.UserControlWindowScaleWidth);
+			panel_HistogramZone.Width = (int)(GD.Settings.HistogramW * GD.Settings.UserControlWindowScaleWidth);
 			panel_RegistrationSampleZone.Height = (int)GD.Settings.RegistrationSampleZoneOnScreenHeightUIScaled;
-			float num = GD.Settings.RegistrationSampleZoneBorderWidthUIScaled;
-			float num2 = GD.Settings.RegistrationSampleZoneBorderHeightUIScaled;
-			float num3 = GD.Settings.RegistrationSampleZoneWidthUIScaled;
-			float num4 = GD.Settings.RegistrationSampleZoneHeightUIScaled;
+			float borderWidth = GD.Settings.RegistrationSampleZoneBorderWidthUIScaled;
+			float borderHeight = GD.Settings.RegistrationSampleZoneBorderHeightUIScaled;
+			float sampleWidth = GD.Settings.RegistrationSampleZoneWidthUIScaled;
+			float sampleHeight = GD.Settings.RegistrationSampleZoneHeightUIScaled;
 			e.Graphics.FillRectangle(innerBrush, 0, 0, panel_RegistrationSampleZone.Width, panel_RegistrationSampleZone.Height);
 			e.Graphics.DrawRectangle(Pens.DarkCyan, 0, 0, panel_RegistrationSampleZone.Width - 1, panel_RegistrationSampleZone.Height - 1);
 			// The inner sample area is drawn as two nested red rectangles, one pixel apart, which
 			// gives a two-pixel frame inside the border.
-			e.Graphics.DrawRectangle(Pens.Red, num, num2, num3 - 1f, num4 - 1f);
-			e.Graphics.DrawRectangle(Pens.Red, num + 1f, num2 + 1f, num3 - 3f, num4 - 3f);
+			e.Graphics.DrawRectangle(Pens.Red, borderWidth, borderHeight, sampleWidth - 1f, sampleHeight - 1f);
+			e.Graphics.DrawRectangle(Pens.Red, borderWidth + 1f, borderHeight + 1f, sampleWidth - 3f, sampleHeight - 3f);
 		}
 
 		private void panel_RegistrationSampleZone_MouseDown(object sender, MouseEventArgs e)
@@ -681,11 +681,11 @@ namespace TubeScan
 
 		private void panel_RegistrationSampleZone_SetLocation(int left, int top)
 		{
-			int num = (int)Math.Round(GD.Settings.RegistrationSampleZoneBorderWidthUIScaled);
-			int num2 = (int)Math.Round(GD.Settings.RegistrationSampleZoneBorderHeightUIScaled);
+			int borderWidth = (int)Math.Round(GD.Settings.RegistrationSampleZoneBorderWidthUIScaled);
+			int borderHeight = (int)Math.Round(GD.Settings.RegistrationSampleZoneBorderHeightUIScaled);
 			// The border may hang outside the image by its own width, but the inner sample area
 			// stays within the picture horizontally.
-			panel_RegistrationSampleZone.Left = AuxMath.LimitValue(left, -num, pictureBox_ReferenceImage.Width - panel_RegistrationSampleZone.Width + num);
+			panel_RegistrationSampleZone.Left = AuxMath.LimitValue(left, -borderWidth, pictureBox_ReferenceImage.Width - panel_RegistrationSampleZone.Width + borderWidth);
 			// Bounds are relative to the scrolled reference image, so they move with
 			// pictureBox_ReferenceImage.Top.
 			int min = -pictureBox_ReferenceImage.Top;
@@ -695,14 +695,14 @@ namespace TubeScan
 				// The panel may go two thirds of its height past the top when the image is
 				// rotated, or past the bottom when it is not; the border height is then added on
 				// both ends.
-				min -= (int)(0.6666666666666667 * (double)panel_RegistrationSampleZone.Height);
+				min -= (int)(0.6666666666666667 * panel_RegistrationSampleZone.Height);
 			}
 			else
 			{
-				max += (int)(0.6666666666666667 * (double)panel_RegistrationSampleZone.Height);
+				max += (int)(0.6666666666666667 * panel_RegistrationSampleZone.Height);
 			}
-			min -= num2;
-			max += num2;
+			min -= borderHeight;
+			max += borderHeight;
 			panel_RegistrationSampleZone.Top = AuxMath.LimitValue(top, min, max);
 		}
 

@@ -258,9 +258,7 @@ namespace TubeWpfControls.Workflow
 			}
 			set
 			{
-				// Capped at 20, the RollMapMaxActiveLanes value.
-				int value2 = Math.Min(value, 20);
-				SetValue(ActiveLanesProperty, value2);
+				SetValue(ActiveLanesProperty, Math.Min(value, RollMapMaxActiveLanes));
 			}
 		}
 
@@ -630,15 +628,15 @@ namespace TubeWpfControls.Workflow
 					// GetConsumingEnumerable blocks while the queue is empty. The BreakTask added
 					// by FinishDataViewingThread wakes it so the flag is seen. Task types other
 					// than ShowDefectImageTask are taken off the queue and dropped.
-					foreach (SequentialTask item2 in SequentialTasks.ConcurrentTasksQLink.GetConsumingEnumerable())
+					foreach (SequentialTask task in SequentialTasks.ConcurrentTasksQLink.GetConsumingEnumerable())
 					{
 						if (finishDataViewingThread)
 						{
 							break;
 						}
-						if (item2.TaskType == SequentialTaskType.ShowDefectImageTask)
+						if (task.TaskType == SequentialTaskType.ShowDefectImageTask)
 						{
-							if (item2 is ShowDefectImageTask showDefectImageTask)
+							if (task is ShowDefectImageTask showDefectImageTask)
 							{
 								WasteInfo aWasteInfo = new WasteInfo
 								{
