@@ -754,10 +754,10 @@ namespace TubeScan
 			if (GD.Production.ReferenceImagePresent && mouseDown)
 			{
 				int y = System.Windows.Forms.Control.MousePosition.Y;
-				int num = pictureBox_ReferenceImage.Top + y - mouseDownPositionY;
+				int top = pictureBox_ReferenceImage.Top + y - mouseDownPositionY;
 				// The image can scroll up only until its bottom edge meets the bottom of the
 				// repeat zone, and never down past 0.
-				pictureBox_ReferenceImage.Top = AuxMath.LimitValue(num, -pictureBox_ReferenceImage.Height + panel_RepeatZone.Height, 0);
+				pictureBox_ReferenceImage.Top = AuxMath.LimitValue(top, -pictureBox_ReferenceImage.Height + panel_RepeatZone.Height, 0);
 				// The sample zone is clamped again because its allowed range depends on the
 				// image's new Top.
 				panel_RegistrationSampleZone_SetLocation(panel_RegistrationSampleZone.Left, panel_RegistrationSampleZone.Top);

@@ -263,7 +263,7 @@ public partial class TubeScanMain : Form, nqIHardwareInfo
           int widthTotalNumberOfUsedPixels = GD.Settings.StripeWidthTotalNumberOfUsedPixels;
           if (sequenceRowsInUse > 0 && widthTotalNumberOfUsedPixels > 0)
           {
-            ((ExclusiveNativeBuffer) GD.Memory.StripedBitmapRingBuffer.CreateCircularSnapShot(this.sequence_StripedBitmapRingBufferSnapshot_TopLine_LedCode, sequenceRowsInUse)).ToBitmap2(ref this.referenceBitmap, false, new int?(0), new int?(sequenceRowsInUse), new int?(0), new int?(widthTotalNumberOfUsedPixels));
+            ((ExclusiveNativeBuffer) GD.Memory.StripedBitmapRingBuffer.CreateCircularSnapShot(this.sequence_StripedBitmapRingBufferSnapshot_TopLine_LedCode, sequenceRowsInUse)).ToBitmap2(ref this.referenceBitmap, false, 0, sequenceRowsInUse, 0, widthTotalNumberOfUsedPixels);
             this.referenceBitmap.Save(Path.Combine(nqDirectory.pathDebug, "New_" + DateTime.Now.ToString(nqFile.CasualDateTimeFormat) + "_" + nqFile.ReferenceImageSequenceFileName), ImageFormat.Bmp);
           }
         }

@@ -264,13 +264,12 @@ namespace TubeWpfControls.Workflow
 
 		private static void ActiveLanesCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			if (!(d is WPFQLinkRewinder wPFQLinkRewinder))
+			if (!(d is WPFQLinkRewinder rewinder))
 			{
 				return;
 			}
-			int num = (int)e.NewValue;
 			// Capped again because SetValue and bindings bypass the CLR setter.
-			wPFQLinkRewinder.rollMap.ActiveLanes = Math.Min(num, 20);
+			rewinder.rollMap.ActiveLanes = Math.Min((int)e.NewValue, RollMapMaxActiveLanes);
 		}
 
 		private void UpdateDefectImageTimerSetup()
@@ -500,14 +499,14 @@ namespace TubeWpfControls.Workflow
 		{
 			// The .tdf, .tbp and .wxp files share the base path
 			// <Root>/<RelativeDirectory>/rollmap. Without the .tdf file the call does nothing.
-			string text = Path.Combine(rollTicketQueues.Root, ticketToLoad.RelativeDirectory, "rollmap");
-			text = Path.GetFullPath(text);
-			if (File.Exists(text + ".tdf"))
+			string rollMapPath = Path.Combine(rollTicketQueues.Root, ticketToLoad.RelativeDirectory, "rollmap");
+			rollMapPath = Path.GetFullPath(rollMapPath);
+			if (File.Exists(rollMapPath + ".tdf"))
 			{
 				// CurrentRoll is set before loading, so the RepeatConfig used for image rotation
 				// belongs to the new roll.
 				CurrentRoll = ticketToLoad.Clone();
-				OfflineRollMapSetup(ticketToLoad, text, invert);
+				OfflineRollMapSetup(ticketToLoad, rollMapPath, invert);
 				this.RollLoaded?.Invoke(ticketToLoad);
 				rollMap.NotifyUpdate(DefectsDataInstance, NotifyAction.Update);
 				rollMap.Zoom100();
@@ -689,10 +688,10 @@ namespace TubeWpfControls.Workflow
 				// Waits up to 10000 ms. The data viewing thread blocks in a synchronous
 				// Dispatcher.Invoke, so the waiting UI thread has to keep processing dispatcher
 				// work or neither thread finishes.
-				int num = 10000;
-				if (!ThreadEx.JoinWithPumping(dataViewingThread, num))
+				int timeout_ms = 10000;
+				if (!ThreadEx.JoinWithPumping(dataViewingThread, timeout_ms))
 				{
-					throw new InvalidOperationException(string.Format("Data viewing thread is not finished within {0} milliseconds", num));
+					throw new InvalidOperationException(string.Format("Data viewing thread is not finished within {0} milliseconds", timeout_ms));
 				}
 				dataViewingThread = null;
 			}
@@ -888,13 +887,13 @@ namespace TubeWpfControls.Workflow
 			resetZoomView();
 			defectFileR = new TubeRecorder.DefectFile.nqDefectFile(directory, fileName, true);
 			nqRollMapOffline.ParseRollMap(defectFileR, DefectsDataInstance);
-			string text = Path.Combine(directory, fileName);
-			text = Path.ChangeExtension(text, ".tbp");
+			string tbpFileName = Path.Combine(directory, fileName);
+			tbpFileName = Path.ChangeExtension(tbpFileName, ".tbp");
 			// The .tbp file is optional. It is read into DefectsData after ParseRollMap has filled
 			// it from the defect file.
-			if (File.Exists(text))
+			if (File.Exists(tbpFileName))
 			{
-				using (FileStream input = new FileStream(text, FileMode.Open))
+				using (FileStream input = new FileStream(tbpFileName, FileMode.Open))
 				{
 					using (BinaryReader binaryReader = new BinaryReader(input))
 					{
