@@ -27,7 +27,7 @@ namespace TubeRecorder.DefectFile.Index
         public readonly string indexFileName;
 
         // references to encoded defect data file (only used with Write accessMode)
-        private SafeFileHandle defectDataW;
+        private SafeFileHandle indexDataW;
         private int hFile;
 
         private const string defaultFileExtension = ".tdi";
@@ -44,7 +44,7 @@ namespace TubeRecorder.DefectFile.Index
         {
             if (disposed == false)
             {
-                if (defectDataW != null)
+                if (indexDataW != null)
                 {
                     indexFileHeader.WriteAtBegin(hFile);
                 }
@@ -58,10 +58,10 @@ namespace TubeRecorder.DefectFile.Index
                         indexFileHeader.Dispose();
                     }
 
-                    if (defectDataW != null)
+                    if (indexDataW != null)
                     {
-                        defectDataW.Dispose();
-                        defectDataW = null;
+                        indexDataW.Dispose();
+                        indexDataW = null;
                     }
                 }
             }
@@ -136,20 +136,20 @@ namespace TubeRecorder.DefectFile.Index
             indexFileHeader.indexFileUtcTimeTicks = indexFileHeader.indexFileUtcTime.Ticks;
             indexFileHeader.indexFileLocalTime = indexFileHeader.indexFileUtcTime.ToLocalTime();
 
-            defectDataW = Kernel32.CreateFile(indexFileName,
+            indexDataW = Kernel32.CreateFile(indexFileName,
                 Kernel32.EFileAccess.GenericWrite,
                 Kernel32.EFileShare.None,
                 IntPtr.Zero,
                 Kernel32.ECreationDisposition.CreateAlways,
                 Kernel32.EFileAttributes.Normal,
                 IntPtr.Zero);
-            if (defectDataW.IsInvalid)
+            if (indexDataW.IsInvalid)
             {
-                defectDataW.Dispose();
-                defectDataW = null;
+                indexDataW.Dispose();
+                indexDataW = null;
                 throw new IOException($"Index file {indexFileName} could not be created.");
             }
-            hFile = defectDataW.DangerousGetHandle().ToInt32();
+            hFile = indexDataW.DangerousGetHandle().ToInt32();
 
             WriteHeader();
         }
@@ -162,7 +162,7 @@ namespace TubeRecorder.DefectFile.Index
 
             indexFileHeader = new HeaderData(null);
 
-            using (SafeFileHandle defectDataR = Kernel32.CreateFile(indexFileName,
+            using (SafeFileHandle indexDataR = Kernel32.CreateFile(indexFileName,
                 Kernel32.EFileAccess.GenericRead,
                 Kernel32.EFileShare.None,
                 IntPtr.Zero,
@@ -170,7 +170,7 @@ namespace TubeRecorder.DefectFile.Index
                 Kernel32.EFileAttributes.Normal,
                 IntPtr.Zero))
             {
-                IntPtr hPtr = defectDataR.DangerousGetHandle();
+                IntPtr hPtr = indexDataR.DangerousGetHandle();
                 var hFile = hPtr.ToInt32();
 
                 ReadHeader(hFile);
