@@ -240,9 +240,6 @@ namespace TubeRecorder.DefectFile.Index
 
         internal protected void WriteReferenceEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex)
         {
-            if (indexFileEntries.CurrentEntryIndex >= indexFileEntries.maxNumberOfEntries)
-                throw new Exception("Max number of entries for index file reached.");
-
             CurrentEntry.SetData(nqDefectFileEntryType.dfeReference, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex, 0, indexFileEntries.CurrentEntryIndex);
 
             indexFileHeader.indexFileTotalSize += CurrentEntry.Write(hFile);
@@ -259,9 +256,6 @@ namespace TubeRecorder.DefectFile.Index
 
         internal protected void WriteDefectEntry(ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex, uint aDefectiveLanes)
         {
-            if (indexFileEntries.CurrentEntryIndex >= indexFileEntries.maxNumberOfEntries)
-                throw new Exception("Max number of entries for index file reached.");
-
             CurrentEntry.SetData(nqDefectFileEntryType.dfeDefect, aCurrentProcessedLine, aCurrentRepeatNumber, aDefectFilmIndex, aDefectiveLanes, currentIndexOfReferenceEntry);
 
             indexFileHeader.indexFileTotalSize += CurrentEntry.Write(hFile);
@@ -837,6 +831,10 @@ namespace TubeRecorder.DefectFile.Index
 
             internal unsafe void SetData(nqDefectFileEntryType aCurrentEntryType, ulong aCurrentProcessedLine, ulong aCurrentRepeatNumber, ulong aDefectFilmIndex, uint aDefectiveLanes, uint aReferenceEntryNumber)
             {
+                // Checked before the entry is written, which would land past the buffer's end.
+                if (dataEntries.CurrentEntryIndex >= dataEntries.maxNumberOfEntries)
+                    throw new Exception("Max number of entries for index file reached.");
+
                 currentEntryNumber = dataEntries.CurrentEntryIndex;
                 currentEntryType = aCurrentEntryType;
                 currentProcessedLine = aCurrentProcessedLine;
