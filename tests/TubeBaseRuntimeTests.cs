@@ -318,8 +318,8 @@ namespace Tests
         }
         Assert.Equal(new[] { start + 3 * stripe }, reached);
         Assert.Equal(0, GD.Production.qDefects.Count());
-        // a stripe a frame, a frame at most every 100 ms of the camera clock (0.1 µs ticks)
-        double stripe_m_per_s = stripe * GD.Settings.CameraResolution_mm / 1000 / 0.1;
+        // a stripe a frame, a frame at most every 200 ms of the camera clock (0.1 µs ticks)
+        double stripe_m_per_s = stripe * GD.Settings.CameraResolution_mm / 1000 / 0.2;
         Assert.InRange(GD.Statistic.HardwareBasedShortAverageMachineSpeed_m_per_sec, stripe_m_per_s / 5, stripe_m_per_s * 1.01);
       }
       finally

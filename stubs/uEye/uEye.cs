@@ -69,7 +69,7 @@ public class uEye
 
   public enum PIXELCLOCK_CMD : uint { IS_PIXELCLOCK_CMD_GET = 1, IS_PIXELCLOCK_CMD_SET = 2 }
 
-  const int SensorWidth = 1280, SensorHeight = 1024, FramePeriod_ms = 100;
+  const int SensorWidth = 1280, SensorHeight = 1024, FramePeriod_ms = 200;
 
   public struct SENSORINFO
   {
