@@ -135,6 +135,16 @@ namespace Tests
       Assert.Equal((60 + 36 + 720) / 24, Byte(average.Gray, 1, 2));
       // the last cell reaches past the image: only its columns 14 and 15 count
       Assert.Equal(14, Byte(average.R, 3, 0));
+
+      // The packed average starts at the registration's grid phase: RegX 10 on a grid of 4 starts
+      // at column 2, so the first cell is the mean of columns 2..5.
+      var packed = new ExclusiveNativeBuffer(0, 16, 8);
+      Fill(packed, (x, y) => x << 16);
+      var packedAverage = new ExclusiveNativeBuffer(0, 16, 8);
+      nqCalc.CalculateLiveAverage(10, 0, packed, packedAverage, 4, 2);
+      packedAverage.Lock();
+      Assert.Equal(3 << 16, Marshal.ReadInt32(packedAverage.MemoryPtr));
+      packedAverage.Unlock();
     }
 
     /// <summary>The web: light, with dark bars in every third group of 8 columns, 6 of 16 lines high, and a thin line at column 110.</summary>

@@ -37,13 +37,13 @@ namespace TubeBase
 
             int tempx, tempy;
 
-            // Grid phase of the registration offset: non-negative RegX gives RegX - RegX/GridX, a
-            // negative one is folded into 0..GridX by adding GridX, e.g. RegX=-3, GridX=4 gives
-            // -3+0+4=1.
-            if (RegX >= 0) tempx = RegX - RegX / Globals_GridX;
+            // Grid phase of the registration offset: non-negative RegX gives RegX modulo GridX, e.g.
+            // RegX=10, GridX=4 gives 2, a negative one is folded into 0..GridX by adding GridX,
+            // e.g. RegX=-3, GridX=4 gives -3+0+4=1.
+            if (RegX >= 0) tempx = RegX - RegX / Globals_GridX * Globals_GridX;
             else tempx = RegX - RegX / Globals_GridX * Globals_GridX + Globals_GridX;
 
-            if (RegY >= 0) tempy = RegY - RegY / Globals_GridY;
+            if (RegY >= 0) tempy = RegY - RegY / Globals_GridY * Globals_GridY;
             else tempy = RegY - RegY / Globals_GridY * Globals_GridY + Globals_GridY;
 
             int* srcBufferPtr = (int*)srcMemPtr.ToPointer();
