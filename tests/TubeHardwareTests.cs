@@ -101,6 +101,14 @@ namespace Tests
 
       nqEye real = OpenRealCamera(12, 5, 20);
       Assert.Equal(uEye.IS_SUCCESS, real.set_stripeAOI(true, true, 1024, 1200, 101, 3));
+      // The illumination sets the flash delay and duration it is given.
+      real.SetIllumination(200, 30, -3, false);
+      var flash = new uEye.IO_FLASH_PARAMS();
+      IntPtr param = Marshal.AllocHGlobal(8);
+      real.IO(uEye.IS_IO_CMD_FLASH_GET_PARAMS, param, 8);
+      Marshal.PtrToStructure(param, flash);
+      Marshal.FreeHGlobal(param);
+      Assert.Equal((-3, 30u), (flash.s32Delay, flash.u32Duration));
       real.ExitCamera();
     }
 

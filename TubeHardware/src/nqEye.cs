@@ -400,13 +400,13 @@ namespace TubeHardware
             int outputFlashDelay;
             UInt32 outputFlashDuration;
 
-            // The current delay is read back and reused below. The FlashDelay argument is never
-            // applied, so only the duration changes.
+            // The current flash settings are read first; both are then replaced by the requested
+            // delay and duration.
             this.get_Flash(out outputFlashDelay, out outputFlashDuration);
 
             uEye.IO_FLASH_PARAMS sFlParam = new uEye.IO_FLASH_PARAMS();
             sFlParam.u32Duration = FlashDuration;
-            sFlParam.s32Delay = outputFlashDelay;
+            sFlParam.s32Delay = FlashDelay;
 
             IntPtr pFlParam = Marshal.AllocHGlobal(Marshal.SizeOf(sFlParam));
             Marshal.StructureToPtr(sFlParam, pFlParam, true);
