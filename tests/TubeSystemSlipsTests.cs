@@ -102,12 +102,24 @@ namespace Tests
       data.LaneWaste[0].Add(new nqWasteStartStop { Start = 10, Stop = 20 });
       data.Workflow.AddUserWasteZone(false, 10, 12, 0, 0);
       data.Workflow.AddUserWasteZone(false, 15, 17, 0, 0);
+      // a null entry ends the lane's defect list
+      data.Defects[0].Add(null);
       var counters = new WebNetCountersSupport();
 
       counters.calculateNetCounters(data, 2);
 
       Assert.Equal(6, counters.NotAcceptedOverflowDefectsCount);
       Assert.Equal(6, counters.Lanes[0].NotAcceptedOverflowDefectsCount);
+    }
+
+    [Fact]
+    public void AWholePartIsAppendedFromRowZero()
+    {
+      // A part that is first and last is the whole: the rows counted for the image before do not count.
+      var snapshot = new ExclusiveNativeSnapshootBuffer(0, 4, 16);
+      int rows = 5;
+      long next = nqUtilities.AppendBufferContinuousSkipFull(true, true, snapshot, 2, 0, 8, ref rows);
+      Assert.Equal((8, 10L), (rows, next));
     }
 
     [Fact]

@@ -423,8 +423,15 @@ namespace TubeSystem
         {
             Kernel32.OFSTRUCT ofStruct;
             int fileHandle = Kernel32.OpenFile(aFileName, out ofStruct, Kernel32.OpenFileStyle.OF_READ);
+            // OpenFile answers HFILE_ERROR (-1) when the file cannot be opened.
+            if (fileHandle == -1)
+                throw new IOException($"{aFileName} could not be opened.");
             long fileSize;
-            Kernel32.GetFileSizeEx(fileHandle, out fileSize);
+            if (!Kernel32.GetFileSizeEx(fileHandle, out fileSize))
+            {
+                Kernel32.CloseHandle(new IntPtr(fileHandle));
+                throw new IOException($"The size of {aFileName} could not be read.");
+            }
             // The size is cut to int, so files of 2 GiB or more do not load correctly.
             int fileSizeInt = (int)fileSize;
 
@@ -439,12 +446,16 @@ namespace TubeSystem
             // Data is copied from file, into buffer system
             aBuffer.Lock();
             uint bytesRead;
-            // The return value and bytesRead are not checked. A short read leaves the rest of the
-            // buffer as it was allocated.
-            Kernel32.ReadFile(fileHandle, aBuffer.MemoryPtr, (uint)(NextLineIncrement * DestHeight), out bytesRead, IntPtr.Zero);
+            bool read = Kernel32.ReadFile(fileHandle, aBuffer.MemoryPtr, (uint)(NextLineIncrement * DestHeight), out bytesRead, IntPtr.Zero);
             aBuffer.Unlock();
 
             Kernel32.CloseHandle(new IntPtr(fileHandle));
+            // A failed or short read gives no buffer.
+            if (!read || bytesRead < (uint)(NextLineIncrement * DestHeight))
+            {
+                aBuffer.Dispose();
+                throw new IOException($"{aFileName} could not be read.");
+            }
 
             aBuffer.RowsInUse = aBuffer.Height;
             aBuffer.ColumnsInUse = aBuffer.Width;

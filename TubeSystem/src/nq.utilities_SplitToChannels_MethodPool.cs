@@ -64,6 +64,7 @@ namespace TubeSystem
             // The bitmap is copied into the buffer as 32-bit ARGB, so every pixel is one int with
             // blue in the low byte, green next and red above it.
             aWhiteBalBuffer.FromBitmapARGB(whiteBalLUT);
+            whiteBalLUT.Dispose();
 
             aWhiteBalBuffer.Lock();
             IntPtr sourcePtr = aWhiteBalBuffer.MemoryPtr;
@@ -303,8 +304,8 @@ namespace TubeSystem
             int destination = aIsFirstPart ? 0 : aDstBuffer_RowsInUse;                           //The new data is copied in the DstBuffer (defect buffer) after the old data
             // For the last part, the rows already present are subtracted, so the total reaches
             // aNumberOfLinesOfPartOrWhole and is not exceeded. For example, with 300 rows used and
-            // a whole of 500, 200 lines are added.
-            int numberOfLines = !aIsLastPart ? aNumberOfLinesOfPartOrWhole : (aNumberOfLinesOfPartOrWhole - aDstBuffer_RowsInUse);
+            // a whole of 500, 200 lines are added. A part that is both first and last is whole.
+            int numberOfLines = !aIsLastPart | aIsFirstPart ? aNumberOfLinesOfPartOrWhole : (aNumberOfLinesOfPartOrWhole - aDstBuffer_RowsInUse);
             long sourceTopLine = aSrcBuffer.ApplyOffset(aSourceTopLine, aSourceOffset);
             long mask = (long)((ExclusiveNativeBuffer)aSrcBuffer).CircularRowsMask;
             // The next source line wraps around the circular buffer through the mask. This is only

@@ -340,7 +340,7 @@ namespace TubeSystem.Workflow.NetCounters
                     {
                         if (badDefects != null)
                         {
-                            Int64 iBadCount = badDefects.Where(p => (p.DefectPosition >= joinLeft) && (p.DefectPosition <= joinRight)).LongCount();
+                            Int64 iBadCount = badDefects.TakeWhile(p => p != null).Where(p => (p.DefectPosition >= joinLeft) && (p.DefectPosition <= joinRight)).LongCount();
                             // There cannot be more defects than labels in a region. Breaking this
                             // means the input is inconsistent, so it is treated as a hard error.
                             if (iBadCount > ZoneLabelsWithoutDefects)
@@ -357,7 +357,7 @@ namespace TubeSystem.Workflow.NetCounters
                         {
                             if (goodDefects != null)
                             {
-                                Int64 iGoodCount = goodDefects.Where(p => (p.DefectPosition >= joinLeft) && (p.DefectPosition <= joinRight)).LongCount();
+                                Int64 iGoodCount = goodDefects.TakeWhile(p => p != null).Where(p => (p.DefectPosition >= joinLeft) && (p.DefectPosition <= joinRight)).LongCount();
                                 if (iGoodCount > ZoneLabelsWithoutDefects)
                                 {
                                     String message = string.Format("Postcondition failed for accepted list: it is impossible to have {0} single defects on same region with length of {1}!", iGoodCount, ZoneLabelsWithoutDefects);
