@@ -259,6 +259,10 @@ namespace TubeRecorder.DefectFile
           {
             indexFile.Dispose();
           }
+          if (defectFileEntry != null)
+          {
+            defectFileEntry.Dispose();
+          }
         }
         disposed = true;
       }
@@ -1174,11 +1178,11 @@ namespace TubeRecorder.DefectFile
         referenceEntryMaxRowsInUse = maxSizeOfStoredBlobsData = maxSizeOfStoredReferenceData = referenceEntryMaxColumnsInUse = 0;
         using (nqDefectFile.EntryData nqDefectFileEntry = new nqDefectFile.EntryData(defectFileEntryInfoSize, defectFileLaneInfoSize))
         {
-          uint readSize = aHeaderSizeRead;
+          ulong readSize = aHeaderSizeRead;
           MoveToFirst();
           for (ulong i = 0; i < totalNumberOfEntries; i++)
           {
-            uint entrySize = readSize + nqDefectFileEntry.FileReadHeaders(hFile) + nqDefectFileEntry.FileSkipBlobsDataStream(hFile);
+            ulong entrySize = readSize + nqDefectFileEntry.FileReadHeaders(hFile) + nqDefectFileEntry.FileSkipBlobsDataStream(hFile);
             MoveNext();
             if (!indexFile.CurrentEntry.ReadNext())
               throw new Exception(string.Format("Inconsistence detected during scan of defect file: index entry for current defect entry with number {0} is not available.",
