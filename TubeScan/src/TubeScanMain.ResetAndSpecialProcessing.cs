@@ -72,12 +72,12 @@ namespace TubeScan
 
 			// The I2C set-up is sent again after the swap, presumably so the hardware picks up
 			// settings that now sit at the swapped indices.
-			mEyeThreadClassObject.MasterCamera.I2C.SendMasterInitialI2CInstructions(GetFlashDurationIndex_5M240(), GD.Settings.InvertEncoderDirection,
+			mEyeThreadClassObject?.MasterCamera.I2C.SendMasterInitialI2CInstructions(GetFlashDurationIndex_5M240(), GD.Settings.InvertEncoderDirection,
 				GD.SystemSettings.HardwareDefinition.HasFpgaType5M570);
 
 			if (GD.SystemSettings.TraversingCameraExpected)
 			{
-				mEyeThreadClassObject.SendSpecialModes(GD.Settings.TraversingCamera_IsHardwareFullResolutionMode);
+				mEyeThreadClassObject?.SendSpecialModes(GD.Settings.TraversingCamera_IsHardwareFullResolutionMode);
 			}
 			GD.Vision.MasterCamera.I2C.SendPhysicalStripeHeight(GD.Settings.StripeCamera_EncoderStripeHeightWithOffset_pulses);
 
@@ -276,10 +276,9 @@ namespace TubeScan
 
 						if (lDefectType.HasFlag(InspectionDefectType.InspectionDefect))
 						{
-							// This is the index of the entry about to be written, taken from the
-							// current count. The write happens inside the null check below, yet
-							// this line already reads defectFileWrite.
-							lVectorPosOfDefect = (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1;
+							// The current count less one, taken before the entry is written below;
+							// it stays -1 while no defect file is open for writing.
+							lVectorPosOfDefect = (int)(GD.Production.defectFileWrite?.TotalNumberOfEntries ?? 0) - 1;
 
 							if (lDefectType.HasFlag(InspectionDefectType.MeasurementDefect))
 							{
@@ -343,21 +342,21 @@ namespace TubeScan
 										if (!lAutoWasteMode)
 										{
 											// Not in automatic mode -> all defects create waste:
-											DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1, WasteState.Detected, lVectorPosOfMeasurement, true);
+											DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)(GD.Production.defectFileWrite?.TotalNumberOfEntries ?? 0) - 1, WasteState.Detected, lVectorPosOfMeasurement, true);
 										}
 										else
 										{
 											// Automatic mode -> only lanes in a waste state:
 											if ((GD.Production.WasteOperationControl[lParallelLaneNumber] & (WasteState.Detected | WasteState.PrecautionaryArea | WasteState.UserPrecautionaryArea)) != 0)
 											{
-												DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], lVectorPosOfMeasurement, false);
+												DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)(GD.Production.defectFileWrite?.TotalNumberOfEntries ?? 0) - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], lVectorPosOfMeasurement, false);
 											}
 										}
 									}
 									else if (GD.Production.WasteOperationControl[lParallelLaneNumber].HasFlag(WasteState.ManualWaste))
 									{
 										// Manual Lane Waste:
-										DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], lVectorPosOfMeasurement, false);
+										DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lLaneNumber, (int)(GD.Production.defectFileWrite?.TotalNumberOfEntries ?? 0) - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], lVectorPosOfMeasurement, false);
 									}
 								}
 								DefectsDataInstance.AddWebWaste(GD.Production.WasteOperationControl.WebWasteState);
@@ -370,7 +369,7 @@ namespace TubeScan
 								// Manual Lane Waste:
 								if (GD.Production.WasteOperationControl[lParallelLaneNumber].HasFlag(WasteState.ManualWaste))
 								{
-									DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lParallelLaneNumber + 1, (int)GD.Production.defectFileWrite.TotalNumberOfEntries - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], 0, false);
+									DefectsDataInstance.rmwAddLaneDefectOnCurrentPosition(lParallelLaneNumber + 1, (int)(GD.Production.defectFileWrite?.TotalNumberOfEntries ?? 0) - 1, GD.Production.WasteOperationControl[lParallelLaneNumber], 0, false);
 								}
 							}
 							DefectsDataInstance.AddWebWaste(GD.Production.WasteOperationControl.WebWasteState);
@@ -440,13 +439,15 @@ namespace TubeScan
 					}
 				}
 
-				// The repeat height history is updated only when both this and the previous
-				// registration are above 0.8 precision.
+				// The repeat height history takes the measured distance between this and the
+				// previous registered top line only when both registrations are above 0.8
+				// precision, and only within the queue's tolerance of its average (after a reset
+				// the previous top line is 0).
 				if (GD.Production.LastFineRegistrationPrecision > 0.8 && GD.Production.CurrentFineRegistrationPrecision > 0.8)
 				{
 					int lRepeatDiffToPrevious_lines = lBitmapRingBufferRegion.GetLinesDiff(currentTopLineAfterRegistration, previousTopLineAfterRegistration);
 					double fineRegistrationPrecision = Math.Min(GD.Production.LastFineRegistrationPrecision, GD.Production.CurrentFineRegistrationPrecision);
-					GD.Production.DynRepeatHeight.PushOnly(GD.Settings.CameraRepeatHeightCorrected_lines);
+					GD.Production.DynRepeatHeight.Push(lRepeatDiffToPrevious_lines);
 				}
 
 
@@ -517,7 +518,7 @@ namespace TubeScan
 				// by one more repeat.
 				long totalShiftBack = GD.Settings.CurrentCameraToTarget_lines / averageNextRepeatHeight;
 
-				if (totalShiftBack * averageNextRepeatHeight < GD.Settings.CurrentCameraToTarget_lines)
+				if (totalShiftBack * averageNextRepeatHeight > GD.Settings.CurrentCameraToTarget_lines)
 				{
 					--totalShiftBack;
 				}
