@@ -818,7 +818,7 @@ internal partial class Module1
 							IntPtr intPtr6 = Marshal.ReAllocHGlobal(intPtr5, intPtr4);
 							ptr2 = (delegate*<void>*)((byte*)intPtr6.ToPointer() + ((byte*)ptr2 - (byte*)ptr));
 							ptr = (delegate*<void>*)intPtr6.ToPointer();
-							*__pexit_list_size += 4;
+							*__pexit_list_size += 2;
 						}
 					}
 					*ptr2 = func;
@@ -1640,7 +1640,7 @@ internal partial class Module1
 
 	internal static unsafe void BitmapClass_CreateBuffer(BitmapClass* __this, ID3D10Device* device, int imageWidth, int imageHeight, int imageStride)
 	{
-		TextureClass_CreateBuffer(__this->m_video_bufferptr, device, __this->m_bitmapWidth, __this->m_bitmapHeight, __this->m_bitmapStride);
+		TextureClass_CreateBuffer(__this->m_video_bufferptr, device, imageWidth, imageHeight, imageStride);
 	}
 
 	internal static unsafe void* BitmapClass_GetBuffer(BitmapClass* __this, int nCount)
